@@ -1,0 +1,70 @@
+// Stand-in for Jotunn (the modding library can't be had here): its GUID, the network-compatibility tag and the entity wrappers.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Jotunn
+{
+    public class Main
+    {
+        public const string ModGuid = "com.jotunn.jotunn";
+    }
+}
+
+namespace Jotunn.Utils
+{
+    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod }
+
+    public enum VersionStrictness { None, Major, Minor, Patch }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class NetworkCompatibilityAttribute : Attribute
+    {
+        public CompatibilityLevel EnforceModOnClients { get; }
+        public VersionStrictness EnforceSameVersion { get; }
+
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
+        {
+            EnforceModOnClients = enforceModOnClients;
+            EnforceSameVersion = enforceSameVersion;
+        }
+    }
+}
+
+namespace Jotunn.Entities
+{
+    public class CustomStatusEffect
+    {
+        public StatusEffect StatusEffect { get; }
+        public bool FixReference { get; }
+
+        public CustomStatusEffect(StatusEffect statusEffect, bool fixReference)
+        {
+            StatusEffect = statusEffect;
+            FixReference = fixReference;
+        }
+    }
+
+    public class CustomItem
+    {
+        public GameObject ItemPrefab { get; }
+        public ItemDrop ItemDrop { get; }
+        public bool FixReference { get; }
+
+        public CustomItem(GameObject itemPrefab, bool fixReference)
+        {
+            ItemPrefab = itemPrefab;
+            ItemDrop = itemPrefab.GetComponent<ItemDrop>();
+            FixReference = fixReference;
+        }
+    }
+
+    // A console command; the game console runs it by Name with the words after it.
+    public abstract class ConsoleCommand
+    {
+        public abstract string Name { get; }
+        public abstract string Help { get; }
+        public abstract void Run(string[] args);
+        public virtual List<string> CommandOptionList() => null;
+    }
+}

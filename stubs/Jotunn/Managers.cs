@@ -1,0 +1,76 @@
+// Stand-in for Jotunn.Managers (the modding library can't be had here): prefab, item and console-command registries.
+using System;
+using System.Collections.Generic;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace Jotunn.Managers
+{
+    public class PrefabManager
+    {
+        static PrefabManager instance;
+        public static PrefabManager Instance => instance ??= new PrefabManager();
+
+        public static event Action OnVanillaPrefabsAvailable;
+
+        // Stand-in: the game's start raises it once its own prefabs exist.
+        public static void InvokeOnVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
+
+        public List<GameObject> Prefabs { get; } = new List<GameObject>();
+
+        public void AddPrefab(GameObject prefab)
+        {
+            if (!Prefabs.Contains(prefab)) Prefabs.Add(prefab);
+        }
+
+        // Own prefabs first, then the game's items.
+        public GameObject GetPrefab(string name)
+        {
+            foreach (GameObject p in Prefabs) if (p != null && p.name == name) return p;
+            if (ObjectDB.instance != null)
+                foreach (GameObject p in ObjectDB.instance.m_items) if (p != null && p.name == name) return p;
+            return null;
+        }
+    }
+
+    public class ItemManager
+    {
+        static ItemManager instance;
+        public static ItemManager Instance => instance ??= new ItemManager();
+
+        // Everything added so far; ObjectDB.Awake takes these in when the database is made later.
+        public List<CustomItem> Items { get; } = new List<CustomItem>();
+        public List<CustomStatusEffect> StatusEffects { get; } = new List<CustomStatusEffect>();
+
+        public bool AddStatusEffect(CustomStatusEffect statusEffect)
+        {
+            if (statusEffect?.StatusEffect == null || StatusEffects.Contains(statusEffect)) return false;
+            StatusEffects.Add(statusEffect);
+            if (ObjectDB.instance != null && !ObjectDB.instance.m_StatusEffects.Contains(statusEffect.StatusEffect))
+                ObjectDB.instance.m_StatusEffects.Add(statusEffect.StatusEffect);
+            return true;
+        }
+
+        public bool AddItem(CustomItem item)
+        {
+            if (item?.ItemPrefab == null || Items.Contains(item)) return false;
+            Items.Add(item);
+            if (ObjectDB.instance != null && !ObjectDB.instance.m_items.Contains(item.ItemPrefab))
+                ObjectDB.instance.m_items.Add(item.ItemPrefab);
+            return true;
+        }
+    }
+
+    public class CommandManager
+    {
+        static CommandManager instance;
+        public static CommandManager Instance => instance ??= new CommandManager();
+
+        public List<ConsoleCommand> CustomCommands { get; } = new List<ConsoleCommand>();
+
+        public void AddConsoleCommand(ConsoleCommand cmd)
+        {
+            if (cmd != null && !CustomCommands.Contains(cmd)) CustomCommands.Add(cmd);
+        }
+    }
+}
