@@ -36,6 +36,7 @@ namespace IxleVik.Tests
             PlayerLoop.Reset();
             Chainloader.Reset();
             typeof(PrefabManager).GetField(nameof(PrefabManager.OnVanillaPrefabsAvailable), BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, null);
+            typeof(EldenheimCompat).GetField(nameof(EldenheimCompat.Changed), BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             CommandManager.Instance.CustomCommands.Clear();
             ItemManager.Instance.Items.Clear();
             ItemManager.Instance.StatusEffects.Clear();

@@ -27,12 +27,29 @@ namespace IxleVik.Tests
         }
 
         [Fact]
+        public void ABrokenPatchIsLoggedAndSkipped()
+        {
+            // Harmony's own class processor throws for one patch class, as a missing target would.
+            Host.Boot(before: () => new Harmony("tests").Patch(AccessTools.Method(typeof(PatchClassProcessor), nameof(PatchClassProcessor.Patch)),
+                prefix: new HarmonyMethod(typeof(StartTests), nameof(Break))));
+            Assert.Contains(Host.Log, l => l.StartsWith("Patch IxleVik.ThrownSpears+DropPatch failed and was skipped"));
+            Assert.Empty(Harmony.GetPatchInfo(AccessTools.Method(typeof(ItemDrop), "DropItem"))?.Postfixes ?? (System.Collections.Generic.IEnumerable<Patch>)new Patch[0]);
+            Assert.NotNull(Harmony.GetPatchInfo(AccessTools.Method(typeof(ItemDrop), "Awake")));
+            Assert.Contains("IxleVik 0.45.1 loaded.", Host.Log);
+        }
+
+        private static void Break(System.Type ___containerType)
+        {
+            if (___containerType.Name == "DropPatch") throw new System.InvalidOperationException("no target");
+        }
+
+        [Fact]
         public void CombatOnlyTakesTheShortPath()
         {
             Host.Boot("[Systems]\nSouls Combat Only = true\n");
             Assert.Contains("IxleVik 0.45.1 loaded (Souls Combat Only).", Host.Log);
             Assert.Empty(Jotunn.Managers.CommandManager.Instance.CustomCommands);
-            Assert.Empty(Harmony.GetPatchInfo(AccessTools.Method(typeof(HitData), nameof(HitData.ApplyArmor)))?.Prefixes ?? new System.Collections.ObjectModel.ReadOnlyCollection<Patch>(new Patch[0]));
+            Assert.Empty(Harmony.GetPatchInfo(AccessTools.Method(typeof(HitData), nameof(HitData.ApplyArmor)))?.Prefixes ?? (System.Collections.Generic.IEnumerable<Patch>)new Patch[0]);
         }
 
         [Fact]

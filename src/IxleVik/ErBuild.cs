@@ -1,17 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using BepInEx;
 using BepInEx.Configuration;
+using HarmonyLib;
+using IxleVik.ErPort;
 
 namespace IxleVik
 {
-    /// <summary>Builds the Elden Ring engine's data from the player's own Elden Ring install.</summary>
+    /// <summary>Builds the Elden Ring engine's data from the player's own Elden Ring install, and starts the
+    /// engine on the local player once it is there.</summary>
     public static class ErBuild
     {
+        public static ConfigEntry<string> InstallPath;
+        /// <summary>The baked animations the engine loads.</summary>
+        public static string DataFile => Path.Combine(Paths.ConfigPath, "IxleVik", "eldenring.ehan");
+        public static bool Ready { get; private set; }
+        private static volatile bool building;
+        private static volatile string status;
+
         public static void Bind(ConfigFile c)
         {
+            InstallPath = c.Bind("Elden Ring", "Install folder", "",
+                "Your Elden Ring folder (the one holding Game), read by Build Elden Ring data. Empty: the usual Steam places are searched.");
             ErEngine.Settings.Bind(c);
+            Ready = File.Exists(DataFile);
+            status = null;
         }
 
-        public static string StatusLine() => "Elden Ring data: not built.";
-        public static bool CanBuild => false;
-        public static void Rebuild() { }
+        /// <summary>The Elden Ring engine runs: its style is chosen, Eldenheim doesn't run the combat, and its data is built.</summary>
+        public static bool Runs => Plugin.Combat.Value == CombatStyle.EldenRing && !CombatOnly.Active && !EldenheimCompat.Active && Ready;
+
+        public static string StatusLine() => status ?? (Ready ? "Elden Ring data: built." : "Elden Ring data: not built. Press Build with Elden Ring installed.");
+        public static bool CanBuild => !building;
+
+        public static void Rebuild()
+        {
+            if (building) return;
+            building = true;
+            string folder = InstallPath.Value;
+            status = "Building Elden Ring data: looking for Elden Ring...";
+            Task.Run(() =>
+            {
+                try { Build(folder); }
+                catch (Exception e) { status = "Elden Ring data: the build failed: " + e.Message; Plugin.Log.LogWarning(status); }
+                finally { building = false; }
+            });
+        }
+
+        private static void Build(string folder)
+        {
+            string game = Find(folder);
+            if (game == null)
+            {
+                status = "Elden Ring not found" + (folder != "" ? " in " + folder : " in the usual Steam places") + ": set its folder in the config (Elden Ring / Install folder).";
+                return;
+            }
+            var files = new Dictionary<string, byte[]>();
+            foreach (var key in ErArchives.Keys)
+            {
+                string bhd = key.Key == "sd" ? Path.Combine(game, "sd", "sd.bhd") : Path.Combine(game, key.Key + ".bhd");
+                if (!File.Exists(bhd)) continue;
+                status = "Building Elden Ring data: reading " + key.Key + "...";
+                foreach (var f in ErArchives.Extract(ErExtract.Files, bhd, Path.ChangeExtension(bhd, ".bdt"), key.Value, true, null)) files[f.Key] = f.Value;
+            }
+            var src = new ErExtract.Source(files);
+            var names = ErBake.ClipNames(src, (new List<ErExtract.WeaponInfo>(), new List<ErExtract.Attack>(), new List<ErExtract.Air>()));
+            status = "Building Elden Ring data: baking " + names.Count + " animations...";
+            Directory.CreateDirectory(Path.GetDirectoryName(DataFile));
+            // Written aside and moved in, so a failed bake leaves the last good file.
+            using (var s = File.Create(DataFile + ".tmp")) ErBake.WriteLean(src, names, s, l => Plugin.Log.LogInfo(l));
+            File.Move(DataFile + ".tmp", DataFile, true);
+            Ready = true;
+            status = "Elden Ring data: built (" + names.Count + " animations).";
+            Plugin.Log.LogInfo(status);
+        }
+
+        /// <summary>The install's Game folder (it holds Data0.bhd), from the setting or the usual Steam places.</summary>
+        private static string Find(string folder)
+        {
+            string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            string[] places = folder != "" ? new[] { folder } : new[]
+            {
+                Path.Combine(Paths.GameRootPath, "..", "ELDEN RING"), // beside this game in its Steam library
+                @"C:\Program Files (x86)\Steam\steamapps\common\ELDEN RING",
+                Path.Combine(home, ".steam", "steam", "steamapps", "common", "ELDEN RING"),
+                Path.Combine(home, ".local", "share", "Steam", "steamapps", "common", "ELDEN RING"),
+            };
+            foreach (string p in places)
+                foreach (string game in new[] { Path.Combine(p, "Game"), p })
+                    if (File.Exists(Path.Combine(game, "Data0.bhd"))) return game;
+            return null;
+        }
+
+        // The engine joins the local player here: ErEngine's own classes stay out of the patch sweep.
+        [HarmonyPatch(typeof(Player), "Update")]
+        private static class EngineStart
+        {
+            static void Postfix(Player __instance)
+            {
+                if (__instance == Player.m_localPlayer && Runs && __instance.GetComponent<ErEngine.Controller>() == null)
+                    __instance.gameObject.AddComponent<ErEngine.Controller>();
+            }
+        }
+
+        // Hits on the local player reach its sim: a roll's i-frames let them pass, a heavy one knocks down.
+        [HarmonyPatch(typeof(Character), "Damage")]
+        private static class EngineHit
+        {
+            static bool Prefix(Character __instance, HitData hit)
+            {
+                ErEngine.Controller c = ErEngine.Controller.Local;
+                return c == null || !c.Active || c.gameObject != __instance.gameObject || c.Sim.Hit(hit.GetTotalDamage() / __instance.GetMaxHealth());
+            }
+        }
     }
 }

@@ -140,6 +140,8 @@ namespace IxleVik
             }
         }
 
+        internal static void ShowTravel() { if (IsOpen) instance.SetMode(Mode.Travel); }
+
         public static void Close()
         {
             if (!IsOpen)

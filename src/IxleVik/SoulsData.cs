@@ -34,8 +34,8 @@ namespace IxleVik
 
         public static int GetInt(string key) => int.TryParse(GetString(key), NumberStyles.Integer, Ci, out int v) ? v : 0;
         public static void SetInt(string key, int v) => SetString(key, v.ToString(Ci));
-        private static long GetLong(string key) => long.TryParse(GetString(key), NumberStyles.Integer, Ci, out long v) ? v : 0L;
-        private static void SetLong(string key, long v) => SetString(key, v.ToString(Ci));
+        public static long GetLong(string key) => long.TryParse(GetString(key), NumberStyles.Integer, Ci, out long v) ? v : 0L;
+        public static void SetLong(string key, long v) => SetString(key, v.ToString(Ci));
 
         public static long Runes => GetLong("Runes");
         public static long CraftRunes => GetLong("CraftRunes");

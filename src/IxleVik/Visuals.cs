@@ -1,3 +1,6 @@
+// Plain stand-ins: GraceGuide, StatusHud, TitleLogo, BuildupFx and DungeonRespawn. The first four only draw
+// (motes, bars, the title logo) and the last refills dungeons across the world; neither a renderer nor the game's
+// world is here, so they bind the settings the pages read and do no more.
 using BepInEx.Configuration;
 using UnityEngine;
 

@@ -1,12 +1,22 @@
 // Stand-in for the optional combat plug-in Eldenheim (com.gargantua.eldenheim), which can't be had here:
 // only what IxleVik looks up by reflection, doing the plain work its names say.
 using BepInEx;
+using BepInEx.Configuration;
 
 namespace Eldenheim
 {
     [BepInPlugin("com.gargantua.eldenheim", "Eldenheim", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
+        private void Awake() => Settings.Enabled = Config.Bind("General", "Enabled", true, "Eldenheim runs the combat.");
+
+        // the local player gets a controller while Eldenheim runs, stepped each frame
+        private void Update()
+        {
+            var p = Player.m_localPlayer;
+            Controller.Local = Settings.Enabled.Value && p != null ? Controller.Local ?? new Controller() : null;
+            Controller.Local?.Tick(p);
+        }
     }
 
     public class Sim
@@ -19,6 +29,9 @@ namespace Eldenheim
     {
         public static Controller Local;
         public Sim Sim { get; } = new Sim();
+
+        // Eldenheim's moves own the body: an emote (a sit too) ends
+        public void Tick(Player p) => p.m_sitting = false;
 
         /// <summary>The Elden Ring class a weapon plays, by its type.</summary>
         public static string ClassOf(ItemDrop.ItemData item)
@@ -41,5 +54,6 @@ namespace Eldenheim
     public static class Settings
     {
         public static int MovesetVersion;
+        public static ConfigEntry<bool> Enabled;
     }
 }

@@ -158,6 +158,18 @@ public class Piece : MonoBehaviour
     private void OnDestroy() => s_allPieces.Remove(this);
 }
 
+// A portal: takes a player to the portal it is linked to.
+public class TeleportWorld : MonoBehaviour
+{
+    public TeleportWorld m_target;           // stand-in for the link the game keeps in the portal's ZDO
+
+    public void Teleport(Player player)
+    {
+        if (m_target == null || !player.IsTeleportable()) return;
+        player.TeleportTo(m_target.transform.position + m_target.transform.forward * 1.5f, m_target.transform.rotation, true);
+    }
+}
+
 public class AutoJumpLedge : MonoBehaviour
 {
 }

@@ -24,6 +24,7 @@ public class Character : MonoBehaviour
     public HitData m_lastHit;
     public float m_staggerDamage;
     public EffectList m_jumpEffects = new EffectList();
+    public float m_jumpStaminaUsage = 10f;
     public bool m_crouchToggled;
     public float m_speed = 10f;
     public float m_radius = 0.5f;
@@ -123,6 +124,12 @@ public class Character : MonoBehaviour
         transform.rotation = rot;
         m_currentVel = Vector3.zero;
         return true;
+    }
+
+    protected void Jump(bool force = false)
+    {
+        if (!IsOnGround() || !HaveStamina(m_jumpStaminaUsage)) return;
+        UseStamina(m_jumpStaminaUsage);
     }
 
     public void Damage(HitData hit) => RPC_Damage(0L, hit);

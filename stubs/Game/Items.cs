@@ -120,6 +120,7 @@ public class Attack
     public AttackType m_attackType;
 
     public Attack Clone() => (Attack)MemberwiseClone();
+    public float GetAttackStamina() => m_attackStamina;
 
     public void Stop()
     {
@@ -259,6 +260,7 @@ public class ObjectDB : MonoBehaviour
             if (custom.ItemPrefab != null && !m_items.Contains(custom.ItemPrefab)) m_items.Add(custom.ItemPrefab);
         foreach (var custom in Jotunn.Managers.ItemManager.Instance.StatusEffects)
             if (custom.StatusEffect != null && !m_StatusEffects.Contains(custom.StatusEffect)) m_StatusEffects.Add(custom.StatusEffect);
+        Jotunn.Managers.ItemManager.InvokeOnItemsRegistered();
     }
 
     public GameObject GetItemPrefab(string name) => m_items.Find(go => go != null && go.name == name);

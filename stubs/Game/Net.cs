@@ -72,9 +72,12 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
 
+    public List<GameObject> m_prefabs = new List<GameObject>();   // the world's non-item prefabs (pieces)
+
     private void Awake() => instance = this;
 
-    public GameObject GetPrefab(string name) => ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+    public GameObject GetPrefab(string name) =>
+        m_prefabs.Find(p => p != null && p.name == name) ?? (ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null);
 }
 
 // Animator parameters as the game syncs them; kept here and handed on to an Animator when there is one.
@@ -127,4 +130,13 @@ public static class ZInput
     public static bool s_gamepad;            // stand-in: true while a gamepad is the input
 
     public static bool IsGamepadActive() => s_gamepad;
+
+    // The game's buttons on their default keys.
+    static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>
+    {
+        ["Attack"] = KeyCode.Mouse0, ["SecondaryAttack"] = KeyCode.Mouse2, ["Block"] = KeyCode.Mouse1, ["Jump"] = KeyCode.Space,
+        ["Run"] = KeyCode.LeftShift, ["Crouch"] = KeyCode.LeftControl, ["ToggleWalk"] = KeyCode.C, ["Use"] = KeyCode.E,
+    };
+
+    public static bool GetButton(string name) => !s_gamepad && s_buttons.TryGetValue(name, out KeyCode k) && Input.GetKey(k);
 }

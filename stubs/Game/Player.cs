@@ -32,6 +32,8 @@ public class Player : Humanoid
     public float m_healthRegenTimer;
     public float m_blockStaminaDrain = 10f;
     public float m_dodgeStaminaUsage = 10f;
+    public float m_sneakStaminaDrain = 5f;
+    public float m_maxCarryWeight = 300f;
     public float m_queuedDodgeTimer;
     public Vector3 m_queuedDodgeDir;
     public bool m_inDodge;
@@ -105,6 +107,7 @@ public class Player : Humanoid
         UpdateFood(dt, false);
         UpdateStats(dt);
         UpdateDodge(dt);
+        if (IsCrouching() && m_moveDir.magnitude > 0.1f) OnSneaking(dt);
         if (m_blocking) m_blockTimer += dt;
         if (m_currentAttack != null && Time.time >= m_attackEnd) m_currentAttack.Stop();
     }
@@ -148,7 +151,7 @@ public class Player : Humanoid
         if (m_staminaRegenTimer > 0f) m_staminaRegenTimer -= dt;
         else if (m_stamina < m_maxStamina)
         {
-            float mult = 1f;
+            float mult = IsBlocking() ? 0f : 1f;   // a held guard holds the regeneration
             m_seman.ModifyStaminaRegen(ref mult);
             AddStamina(m_staminaRegen * mult * dt);
         }
@@ -170,11 +173,12 @@ public class Player : Humanoid
         {
             var weapon = GetCurrentWeapon();
             var source = weapon == null ? null : secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
-            if (source != null && HaveStamina(source.m_attackStamina))
+            var swing = source?.Clone();
+            if (swing != null) swing.m_character = this;
+            if (swing != null && HaveStamina(swing.GetAttackStamina()))
             {
-                UseStamina(source.m_attackStamina);
-                m_currentAttack = source.Clone();
-                m_currentAttack.m_character = this;
+                UseStamina(swing.GetAttackStamina());
+                m_currentAttack = swing;
                 m_currentAttackIsSecondary = secondaryAttack;
                 m_attackEnd = Time.time + 1f;   // a swing lasts a second in the stand-in
             }
@@ -182,6 +186,7 @@ public class Player : Humanoid
         bool blocking = (block || blockHold) && m_currentAttack == null;
         if (blocking && !m_blocking) m_blockTimer = 0f;
         m_blocking = blocking;
+        if (jump) Jump();
         if (dodge) Dodge(movedir);
     }
 
@@ -207,6 +212,10 @@ public class Player : Humanoid
     }
 
     private float GetDodgeStaminaUse() => m_dodgeStaminaUsage;
+
+    public float GetMaxCarryWeight() => m_maxCarryWeight;
+
+    private void OnSneaking(float dt) => UseStamina(dt * m_sneakStaminaDrain);
 
     public bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
     {

@@ -57,6 +57,7 @@ public class Game : MonoBehaviour
         go.AddComponent<ZNet>();
         go.AddComponent<ZNetScene>();
         go.AddComponent<ObjectDB>();
+        go.AddComponent<ZoneSystem>();
         go.AddComponent<MessageHud>();
         go.AddComponent<DamageText>();
         var game = go.AddComponent<Game>();
@@ -101,6 +102,18 @@ public class Game : MonoBehaviour
         System.Console.WriteLine("[Game] " + player.GetPlayerName() + " died");
         if (player == Player.m_localPlayer) SavePlayerProfile(false);
     }
+}
+
+// The world's global keys: a boss's defeat sets "defeated_<boss>".
+public class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance;
+    private readonly List<string> m_globalKeys = new List<string>();
+
+    private void Awake() => instance = this;
+
+    public void SetGlobalKey(string name) { if (!m_globalKeys.Contains(name)) m_globalKeys.Add(name); }
+    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 }
 
 // The character's save as a JSON file.

@@ -38,6 +38,10 @@ namespace Jotunn.Managers
         static ItemManager instance;
         public static ItemManager Instance => instance ??= new ItemManager();
 
+        // Raised each time the game's item database is made (every world load), after it took the items in.
+        public static event Action OnItemsRegistered;
+        public static void InvokeOnItemsRegistered() => OnItemsRegistered?.Invoke();
+
         // Everything added so far; ObjectDB.Awake takes these in when the database is made later.
         public List<CustomItem> Items { get; } = new List<CustomItem>();
         public List<CustomStatusEffect> StatusEffects { get; } = new List<CustomStatusEffect>();

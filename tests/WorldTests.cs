@@ -1,0 +1,363 @@
+using System.Linq;
+using Jotunn.Managers;
+using RuneheimCore;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace IxleVik.Tests
+{
+    /// <summary>Issue 4: Sites of Grace, the world rules and the settings pages.</summary>
+    public class WorldTests
+    {
+        private static Player Start(bool eldenRing = true)
+        {
+            Host.Boot();
+            var p = Host.World();
+            if (eldenRing) Host.Set("Systems", "Elden Ring mode", "true");
+            return p;
+        }
+
+        // A grace as the hammer places it: the registered piece's parts, awake in the world.
+        private static SiteOfGrace.Grace Build(Vector3 pos)
+        {
+            var go = new GameObject(SiteOfGrace.PrefabName + "(Clone)");
+            go.transform.position = pos;
+            go.AddComponent<Piece>();
+            return go.AddComponent<SiteOfGrace.Grace>();
+        }
+
+        private static Piece GracePiece => PrefabManager.Instance.GetPrefab(SiteOfGrace.PrefabName).GetComponent<Piece>();
+
+        private static Button[] Buttons(string label) =>
+            GUIManager.CustomGUIFront.GetComponentsInChildren<Button>().Where(b => b.name == label).ToArray();
+
+        private static GameObject TravelPage => GUIManager.CustomGUIFront.GetComponentsInChildren<Transform>()
+            .First(t => t.name == "Travel" && t.GetComponent<Button>() == null).gameObject;
+
+        // The Travel page's own labels in order: name, info per shown row, then the page counter.
+        private static string[] TravelTexts => TravelPage.GetComponentsInChildren<Text>()
+            .Where(t => t.transform.parent == TravelPage.transform).Select(t => t.text).ToArray();
+
+        private static RhSettings.Row Row(string page, string title) => RhSettings.Pages[page].Rows.First(r => r.Title == title && r.Kind != RhSettings.Kind.Section);
+
+        private static string LastMessage => MessageHud.instance.m_lastMessage;
+
+        [Fact]
+        public void RestingAtABuiltGraceRefillsDiscoversAndOpensTheScreen()
+        {
+            var p = Start();
+            SoulsData.SetInt("FlaskLeft", 0);
+            var grace = Build(new Vector3(10f, 30f, 0f));
+
+            Assert.True(grace.Interact(p, false, false));
+
+            Assert.True(LevelScreen.IsOpen);
+            var panel = (RectTransform)GUIManager.CustomGUIFront.GetComponentsInChildren<Image>().First(i => i.name == "Woodpanel").transform;
+            Assert.Equal(0.74f, panel.anchorMin.x);
+            Assert.Equal(Flask.MaxCharges, Flask.Charges);
+            Assert.Equal(new[] { grace.transform.position }, SoulsData.DiscoveredGraces());
+            Assert.True(p.IsSitting());
+            Assert.Equal(Plugin.SitDistance.Value, Vector3.Distance(p.transform.position, grace.transform.position), 3);
+            Assert.Equal(p.transform.position, Game.instance.GetPlayerProfile().GetCustomSpawnPoint());
+            Buttons("Travel")[0].onClick.Invoke();
+            Assert.Equal(new[] { "Site of Grace", "You are here", "Page 1 / 1" }, TravelTexts);
+
+            LevelScreen.Close();
+            Assert.False(p.IsSitting());
+        }
+
+        [Fact]
+        public void RestingOutsideEldenRingModeKeepsTheBedRespawn()
+        {
+            var p = Start(false);
+            Build(new Vector3(10f, 30f, 0f)).Interact(p, false, false);
+            Assert.True(LevelScreen.IsOpen);
+            Assert.False(Game.instance.GetPlayerProfile().HaveCustomSpawnPoint());
+        }
+
+        [Fact]
+        public void TravelListsNearestFirstEightAPageAndTeleports()
+        {
+            var p = Start();
+            foreach (int d in new[] { 700, 100, 900, 300, 1000, 200, 600, 400, 800, 500 })
+                SoulsData.DiscoverGrace(new Vector3(d, 30f, 0f));
+            LevelScreen.Open(true);
+            Buttons("Travel")[0].onClick.Invoke();
+
+            var texts = TravelTexts;
+            Assert.Equal(17, texts.Length);
+            Assert.Equal(new[] { "100 m away", "200 m away", "300 m away", "400 m away", "500 m away", "600 m away", "700 m away", "800 m away" },
+                Enumerable.Range(0, 8).Select(i => texts[i * 2 + 1]));
+            Assert.Equal("Page 1 / 2", texts[16]);
+            Buttons("Next >")[0].onClick.Invoke();
+            Assert.Equal(new[] { "Site of Grace", "900 m away", "Site of Grace", "1.0 km away", "Page 2 / 2" }, TravelTexts);
+            Buttons("< Prev")[0].onClick.Invoke();
+
+            Buttons("Travel")[1].onClick.Invoke();
+            Assert.False(LevelScreen.IsOpen);
+            Assert.InRange(Vector3.Distance(p.transform.position, new Vector3(100f, 30f, 0f)), 1.5f, 2.5f);
+
+            Console.instance.TryRunCommand("graces");
+            Assert.StartsWith("Site of Grace: 2 m", Console.instance.m_lines.First(l => l.StartsWith("Site of Grace")));
+            Assert.Equal(10, Console.instance.m_lines.Count(l => l.StartsWith("Site of Grace")));
+        }
+
+        [Fact]
+        public void TravelRefusesWhileCarryingOre()
+        {
+            var p = Start();
+            SoulsData.DiscoverGrace(new Vector3(300f, 30f, 0f));
+            LevelScreen.Open(true);
+            Buttons("Travel")[0].onClick.Invoke();
+            var ore = new ItemDrop.ItemData();
+            ore.m_shared.m_name = "$item_copperore";
+            ore.m_shared.m_teleportable = false;
+            p.GetInventory().AddItem(ore);
+
+            Buttons("Travel")[1].onClick.Invoke();
+
+            Assert.Equal(new Vector3(0f, 30f, 0f), p.transform.position);
+            Assert.Equal("You can't travel while carrying ore or metals", LastMessage);
+            Assert.True(LevelScreen.IsOpen);
+        }
+
+        [Fact]
+        public void EldenRingModeSwitchesGracesFlasksPortalsAndTheBuildLimit()
+        {
+            var p = Start(false);
+            var portalPrefab = new GameObject("portal_wood");
+            portalPrefab.SetActive(false);
+            portalPrefab.AddComponent<Piece>();
+            portalPrefab.AddComponent<TeleportWorld>();
+            ZNetScene.instance.m_prefabs.Add(portalPrefab);
+            var portal = new GameObject("portal").AddComponent<TeleportWorld>();
+            portal.m_target = new GameObject("other").AddComponent<TeleportWorld>();
+            portal.m_target.transform.position = new Vector3(500f, 30f, 0f);
+            Build(new Vector3(10f, 30f, 0f));
+            var seed = ObjectDB.instance.GetItemPrefab("RS_GoldenSeed");
+            p.GetInventory().AddItem("RS_GoldenSeed", 2, 1, 0, 0L, "");
+            Assert.True(GracePiece.m_enabled);
+
+            Host.Set("Systems", "Elden Ring mode", "true");
+            Assert.True(Plugin.GraceSystem.Value);
+            Assert.True(Flask.Enabled);
+            Assert.False(portalPrefab.GetComponent<Piece>().m_enabled);
+            Assert.False(GracePiece.m_enabled);
+            portal.Teleport(p);
+            Assert.Equal(new Vector3(0f, 30f, 0f), p.transform.position);
+            Assert.StartsWith("Portals don't work", LastMessage);
+
+            Host.Set("Systems", "Built graces per world", "2");
+            Assert.True(GracePiece.m_enabled);
+            Build(new Vector3(50f, 30f, 0f));
+            Assert.False(GracePiece.m_enabled);
+            Assert.Equal(2, p.GetInventory().CountItems(seed.GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
+
+            Host.Set("Systems", "Elden Ring mode", "false");
+            Assert.False(Plugin.GraceSystem.Value);
+            Assert.False(Flask.Enabled);
+            Assert.True(portalPrefab.GetComponent<Piece>().m_enabled);
+            Assert.True(GracePiece.m_enabled);
+            Assert.Equal(0, p.GetInventory().CountItems(seed.GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
+            portal.Teleport(p);
+            Assert.True(Vector3.Distance(p.transform.position, new Vector3(500f, 30f, 0f)) < 2f);
+        }
+
+        [Theory]
+        [InlineData(Difficulty.Tier.Story, 0.75f, 0.5f, 1.5f, 1f, 0.5f, false, false, false)]
+        [InlineData(Difficulty.Tier.Easy, 1f, 1f, 1f, 1f, 1f, true, false, false)]
+        [InlineData(Difficulty.Tier.Normal, 1f, 1f, 1f, 1f, 1f, true, true, true)]
+        [InlineData(Difficulty.Tier.Hard, 1.5f, 1.4f, 0.85f, 1.1f, 1.5f, true, true, true)]
+        [InlineData(Difficulty.Tier.Nightmare, 2f, 1.75f, 0.7f, 1.2f, 2f, true, true, true)]
+        public void DifficultyTiersSetTheRatesAndRules(Difficulty.Tier tier, float health, float enemy, float player, float speed,
+            float stars, bool noRegen, bool noEitr, bool noMeads)
+        {
+            Start();
+            Host.Set("Systems", "Built graces per world", "-1");
+            Row("rs_difficulty", "Difficulty").SetI((int)tier);
+
+            Assert.Equal(health, Difficulty.EnemyHealth);
+            Assert.Equal(new[] { enemy, player, speed, stars },
+                new[] { Game.m_enemyDamageRate, Game.m_playerDamageRate, Game.m_enemySpeedSize, Game.m_enemyLevelUpRate });
+            Assert.Equal(new[] { noRegen, noEitr, noMeads }, new[] { Difficulty.NoHealthRegen, Difficulty.NoEitrRegen, Difficulty.NoMeads });
+            Assert.Equal(tier != Difficulty.Tier.Nightmare, GracePiece.m_enabled);
+            Assert.Equal(enemy * 100f, Row("rs_difficulty", "Enemy damage").GetF());
+        }
+
+        [Fact]
+        public void CustomLetsAnAdminSetEachRowAndOffLeavesTheWorldsOwn()
+        {
+            Start();
+            var damage = Row("rs_difficulty", "Enemy damage");
+            damage.SetF(200f);
+            Assert.Equal(1f, Game.m_enemyDamageRate);
+
+            Row("rs_difficulty", "Difficulty").SetI((int)Difficulty.Tier.Custom);
+            damage.SetF(200f);
+            Row("rs_difficulty", "Enemy health").SetF(300f);
+            Row("rs_difficulty", "Health regen").Set(true);
+            Assert.Equal(2f, Game.m_enemyDamageRate);
+            Assert.Equal(3f, Difficulty.EnemyHealth);
+            Assert.False(Difficulty.NoHealthRegen);
+            Assert.True(Difficulty.NoEitrRegen);
+
+            RhServer.IsAdmin = false;
+            damage.SetF(100f);
+            RhServer.IsAdmin = true;
+            Assert.Equal(2f, Game.m_enemyDamageRate);
+
+            Row("rs_difficulty", "Difficulty").SetI((int)Difficulty.Tier.Off);
+            Assert.Equal(1f, Game.m_enemyDamageRate);
+            Assert.Equal(1f, Difficulty.EnemyHealth);
+            Assert.False(Difficulty.NoHealthRegen);
+            Assert.True(GracePiece.m_enabled);
+        }
+
+        [Fact]
+        public void SettingsPagesReadAndWriteTheirEntries()
+        {
+            Start(false);
+            Assert.Equal("Difficulty", RhSettings.Pages["rs_difficulty"].Title);
+            var fall = Row("rs_systems", "Fall damage");
+            fall.SetF(40f);
+            Assert.Equal(40f, FallDamage.Percent.Value);
+            Assert.Equal(40f, fall.GetF());
+            Row("rs_systems", "Elden Ring mode").Set(true);
+            Assert.True(Plugin.EldenRingMode.Value);
+            Row("rs_difficulty", "Players nearby").Set(false);
+            Assert.False(EnemyScaling.Players.Value);
+            Assert.False(Row("rs_difficulty", "Health per extra player").Active());
+            Row("rs_systems", "Days between respawns").SetF(7.4f);
+            Assert.Equal(7, DungeonRespawn.Days.Value);
+
+            var only = Row("rs_systems", "Souls Combat Only");
+            var warning = RhSettings.Pages["rs_systems"].Rows[RhSettings.Pages["rs_systems"].Rows.IndexOf(only) + 1];
+            only.Set(true);
+            Assert.True(only.Get());
+            Assert.False(CombatOnly.Setting.Value);
+            Assert.Contains("turns OFF everything", warning.DynamicTitle());
+            Row("rs_systems", "Cancel").OnClick();
+            Assert.False(only.Get());
+            Assert.Equal("", warning.DynamicTitle());
+
+            only.Set(true);
+            Row("rs_systems", "Confirm").OnClick();
+            Assert.True(CombatOnly.Setting.Value);
+            Assert.False(CombatOnly.Active);
+            Assert.Contains("Restart the game", warning.DynamicTitle());
+        }
+
+        [Fact]
+        public void CombatOnlyBuildsOnlyTheReducedPage()
+        {
+            Host.Boot("[Systems]\nSouls Combat Only = true\n");
+            Assert.False(RhSettings.Pages.ContainsKey("rs_difficulty"));
+            var titles = RhSettings.Pages["rs_systems"].Rows.Select(r => r.Title).ToList();
+            Assert.Contains("Souls Combat Only", titles);
+            Assert.Contains("Build Elden Ring data", titles);
+            Assert.DoesNotContain("Elden Ring mode", titles);
+        }
+
+        [Theory]
+        [InlineData(100f, 10f)]
+        [InlineData(30f, 3f)]
+        [InlineData(0f, 0f)]
+        public void FallDamageFollowsItsShare(float percent, float taken)
+        {
+            var p = Start(false);
+            Host.Set("Player", "Fall damage %", percent.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            float before = p.GetHealth();
+            var hit = new HitData { m_hitType = HitData.HitType.Fall };
+            hit.m_damage.m_damage = 10f;
+            p.Damage(hit);
+            Assert.Equal(taken, before - p.GetHealth(), 3);
+        }
+
+        [Theory]
+        [InlineData(true, true, true, 100f, 60f)]
+        [InlineData(false, true, true, 100f, 30f)]
+        [InlineData(true, false, true, 100f, 40f)]
+        [InlineData(true, true, false, 100f, 50f)]
+        [InlineData(true, true, true, 5f, 45f)]
+        [InlineData(false, false, false, 100f, 0f)]
+        public void EnemiesScaleWithPlayersLevelAndBosses(bool players, bool level, bool bosses, float cap, float bonusPct)
+        {
+            Start(false);
+            Host.Set("Enemy scaling", "Players nearby", players.ToString());
+            Host.Set("Enemy scaling", "Player level", level.ToString());
+            Host.Set("Enemy scaling", "Bosses defeated", bosses.ToString());
+            Host.Set("Enemy scaling", "Level bonus cap %", cap.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            SoulsData.SetStats(new[] { 30, 10, 10, 10, 10, 10, 10 });   // level 21: +20 levels
+            ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+            var other = new GameObject("Friend").AddComponent<Player>();
+            other.transform.position = new Vector3(0f, 30f, 50f);
+            var foe = new GameObject("Greydwarf").AddComponent<Character>();
+            foe.transform.position = new Vector3(5f, 30f, 0f);
+            foe.SetMaxHealth(1000f);
+            foe.SetHealth(1000f);
+
+            var hit = new HitData();
+            hit.m_damage.m_damage = 100f;
+            foe.Damage(hit);
+            Assert.Equal(100f / (1f + bonusPct / 100f), 1000f - foe.GetHealth(), 2);
+
+            // Damage: 4% per extra player, 0.5% per level (capped), 5% per boss.
+            float dmgBonus = (players ? 4f : 0f) + (level ? Mathf.Min(10f, cap) : 0f) + (bosses ? 5f : 0f);
+            float before = other.GetHealth();
+            var bite = new HitData();
+            bite.m_damage.m_damage = 10f;
+            bite.SetAttacker(foe);
+            other.Damage(bite);
+            Assert.Equal(10f * (1f + dmgBonus / 100f), before - other.GetHealth(), 2);
+        }
+
+        [Fact]
+        public void RegenFollowsTheFlaskSystemAndDifficulty()
+        {
+            var p = Start();
+            p.m_foods.Add(new Player.Food { m_name = "Stew", m_health = 50f, m_eitr = 50f, m_regen = 5f });
+            Host.Tick();
+            p.SetHealth(20f);
+            p.UseEitr(30f);
+            float eitr = p.GetEitr();
+            Host.Tick(510);
+            Assert.Equal(20f, p.GetHealth());
+            Assert.Equal(eitr, p.GetEitr());
+
+            Host.Set("Difficulty", "Difficulty", "Easy");
+            Host.Tick(510);
+            Assert.Equal(20f, p.GetHealth());
+            Assert.True(p.GetEitr() > eitr);
+
+            Host.Set("Systems", "Elden Ring mode", "false");
+            Host.Tick(510);
+            Assert.True(p.GetHealth() > 20f);
+        }
+
+        [Fact]
+        public void RemovedMeadsCantBeMadeOrDrunk()
+        {
+            var p = Start();
+            var mead = new GameObject("MeadHealthMinor").AddComponent<ItemDrop>();
+            mead.m_itemData.m_shared.m_name = "$item_mead_hp_minor";
+            mead.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.m_item = mead;
+            ObjectDB.instance.m_recipes.Add(recipe);
+            var inv = p.GetInventory();
+            inv.AddItem(mead.m_itemData.Clone());
+
+            ItemManager.InvokeOnItemsRegistered();
+            Assert.False(recipe.m_enabled);
+            Assert.False(p.ConsumeItem(inv, inv.GetAllItems().Last()));
+            Assert.Equal(1, inv.CountItems("$item_mead_hp_minor"));
+
+            Host.Set("Difficulty", "Difficulty", "Story");
+            ItemManager.InvokeOnItemsRegistered();
+            Assert.True(recipe.m_enabled);
+            Assert.True(p.ConsumeItem(inv, inv.GetAllItems().Last()));
+            Assert.Equal(0, inv.CountItems("$item_mead_hp_minor"));
+        }
+    }
+}
