@@ -113,17 +113,18 @@ namespace ErEngine.Sim
             if (m > 0.1f) Yaw = Mathf.Atan2(c.Move.X, c.Move.Z);
             Sprinting = m > 0.1f && c.Sprint && !Crouching;
             Speed = m <= 0.1f ? 0f : Sprinting ? ErData.SPRINT_SPEED : Crouching || m < 0.5f ? ErData.WALK_SPEED : ErData.RUN_SPEED;
+            // Any action but the jump needs some stamina left, whatever it costs.
+            bool fresh = Stamina > 0f;
             if (c.Jump) Start(ActionTag.Jump, AttackKind.Light1);
-            else if (Stamina <= 0f) { }
-            else if (c.Dodge)
+            else if (fresh && c.Dodge)
             {
                 Start(m > 0.1f ? ActionTag.Roll : ActionTag.Backstep, AttackKind.Light1);
                 Stamina -= TalismanEffects.DodgeCost(ErData.DODGE_STAMINA);
                 DodgeIframes = m > 0.1f ? ErData.ROLL_IFRAMES : ErData.BACKSTEP_IFRAMES;
                 DodgeIframes += TalismanEffects.ExtraIframes(this);
             }
-            else if (c.Light) Attack(c.Sprint && m > 0.1f ? AttackKind.RunLight : AttackKind.Light1, ErData.LIGHT_STAMINA);
-            else if (c.Heavy)
+            else if (fresh && c.Light) Attack(c.Sprint && m > 0.1f ? AttackKind.RunLight : AttackKind.Light1, ErData.LIGHT_STAMINA);
+            else if (fresh && c.Heavy)
             {
                 Attack(AttackKind.HeavyCharge, ErData.HEAVY_STAMINA);
                 // A parry's Elder Brand: this charge starts full.
