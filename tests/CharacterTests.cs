@@ -235,8 +235,10 @@ namespace IxleVik.Tests
                 return next;
             }
             SoulsData.AddRunes(1000);
+            SoulsData.SetInt("FlaskLeft", 0);
             p = Die(p, new Vector3(50f, 30f, 0f));
             Assert.Equal(0, SoulsData.Runes);
+            Assert.Equal(Flask.MaxCharges, Flask.Charges);
             p.transform.position = new Vector3(2f, 30f, 0f);
             Host.Tick();
             Assert.Equal(1000, SoulsData.Runes);

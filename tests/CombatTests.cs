@@ -353,6 +353,7 @@ namespace IxleVik.Tests
             p.m_stamina = 1f;
             p.Damage(Hit(Foe<Character>(BlackForest), 50f));
             Assert.True(p.IsStaggering());
+            Assert.Equal("Guard broken", DamageText.instance.m_lastText);
         }
 
         // ---- 6. Controls ----

@@ -35,7 +35,8 @@ namespace IxleVik.Tests
             new Harmony("tests").UnpatchAll();
             PlayerLoop.Reset();
             Chainloader.Reset();
-            typeof(PrefabManager).GetField(nameof(PrefabManager.OnVanillaPrefabsAvailable), BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, null);
+            foreach (var e in new[] { (typeof(PrefabManager), nameof(PrefabManager.OnVanillaPrefabsAvailable)), (typeof(ItemManager), nameof(ItemManager.OnItemsRegistered)) })
+                e.Item1.GetField(e.Item2, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             typeof(EldenheimCompat).GetField(nameof(EldenheimCompat.Changed), BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             CommandManager.Instance.CustomCommands.Clear();
             ItemManager.Instance.Items.Clear();

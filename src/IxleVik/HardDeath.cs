@@ -53,7 +53,10 @@ namespace IxleVik
             // Runs before the game saves the dead character, so the save has the runes where they fell.
             private static void Prefix(Character __instance)
             {
-                if (__instance != Player.m_localPlayer || !SoulsData.Ensure() || !Enabled.Value) return;
+                if (__instance != Player.m_localPlayer || !SoulsData.Ensure()) return;
+                // The respawn comes with full flasks.
+                Flask.Refill();
+                if (!Enabled.Value) return;
                 var pos = __instance.transform.position;
                 // Runes still lying from the last death are overwritten: dying first loses them.
                 SoulsData.SetLong("LostRunes", SoulsData.Runes);

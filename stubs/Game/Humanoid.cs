@@ -93,7 +93,6 @@ public class Humanoid : Character
         float drain = this is Player player ? player.m_blockStaminaDrain : 0f;
         UseStamina(drain * Mathf.Clamp01(blockPower > 0f ? blockable / blockPower : 1f));
         hit.BlockDamage(blockPower);
-        if (!HaveStamina()) Stagger(-hit.m_dir);   // out of stamina: the guard breaks
         return true;
     }
 }
