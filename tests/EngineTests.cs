@@ -307,6 +307,12 @@ namespace IxleVik.Tests
             Host.Tick(1);
             Assert.False(c.Active);
             Assert.Null(c.Sim);
+
+            // Souls Combat Only keeps the combat animations: the engine runs there whatever the style says
+            Host.Boot("[Combat]\nCombat style = IxleVik\nStyle revision = 1\n\n[Systems]\nSouls Combat Only = true\n", keep: true);
+            player = Host.World();
+            Host.Tick(2);
+            Assert.True(player.GetComponent<Controller>().Active);
         }
 
         [Theory]

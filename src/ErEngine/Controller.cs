@@ -1,12 +1,13 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
+using HarmonyLib;
 using UnityEngine;
 
 namespace ErEngine
 {
     /// <summary>The local player's engine: owns the sim over the game's colliders, ticks it at 60 Hz from the
-    /// game's input and puts the player where it stands. ErBuild adds it while the engine runs.</summary>
+    /// game's input and puts the player where it stands. It joins the local player while the engine runs (ErBuild.Runs).</summary>
     public class Controller : MonoBehaviour
     {
         public static Controller Local;
@@ -67,6 +68,28 @@ namespace ErEngine
             // The gait's clip, played at 30 fps: its feet time the steps.
             string clip = Sim.Sprinting ? "a000_020200" : Sim.Speed <= global::ErEngine.Sim.ErData.WALK_SPEED ? "a000_020000" : "a000_020100";
             if (_clips.Sample(clip, _phase += 0.5f, true, _pose)) _steps.Feet(Sim, _pose, Sim.Speed);
+        }
+
+        // The engine joins the local player on its first frame while it runs.
+        [HarmonyPatch(typeof(Player), "Update")]
+        internal static class JoinPatch
+        {
+            static void Postfix(Player __instance)
+            {
+                if (__instance == Player.m_localPlayer && IxleVik.ErBuild.Runs && __instance.GetComponent<Controller>() == null)
+                    __instance.gameObject.AddComponent<Controller>();
+            }
+        }
+
+        // Hits on the local player reach its sim: a roll's i-frames let them pass, a heavy one knocks down.
+        [HarmonyPatch(typeof(Character), "Damage")]
+        internal static class HitPatch
+        {
+            static bool Prefix(Character __instance, HitData hit)
+            {
+                Controller c = Local;
+                return c == null || !c.Active || c.gameObject != __instance.gameObject || c.Sim.Hit(hit.GetTotalDamage() / __instance.GetMaxHealth());
+            }
         }
 
         /// <summary>This tick's buttons, by the bindings in Settings.</summary>

@@ -25,12 +25,16 @@ namespace IxleVik
             InstallPath = c.Bind("Elden Ring", "Install folder", "",
                 "Your Elden Ring folder (the one holding Game), read by Build Elden Ring data. Empty: the usual Steam places are searched.");
             ErEngine.Settings.Bind(c);
+            // The patch sweeps leave the engine out, and Combat Only runs it too: it joins the game here, in both modes.
+            var engine = new Harmony(Plugin.Guid + ".engine");
+            engine.CreateClassProcessor(typeof(ErEngine.Controller.JoinPatch)).Patch();
+            engine.CreateClassProcessor(typeof(ErEngine.Controller.HitPatch)).Patch();
             Ready = File.Exists(DataFile);
             status = null;
         }
 
         /// <summary>The Elden Ring engine runs: its style is chosen, Eldenheim doesn't run the combat, and its data is built.</summary>
-        public static bool Runs => Plugin.Combat.Value == CombatStyle.EldenRing && !CombatOnly.Active && !EldenheimCompat.Active && Ready;
+        public static bool Runs => Plugin.CombatNow == CombatStyle.EldenRing && !EldenheimCompat.Active && Ready;
 
         public static string StatusLine() => status ?? (Ready ? "Elden Ring data: built." : "Elden Ring data: not built. Press Build with Elden Ring installed.");
         public static bool CanBuild => !building;
@@ -92,28 +96,6 @@ namespace IxleVik
                 foreach (string game in new[] { Path.Combine(p, "Game"), p })
                     if (File.Exists(Path.Combine(game, "Data0.bhd"))) return game;
             return null;
-        }
-
-        // The engine joins the local player here: ErEngine's own classes stay out of the patch sweep.
-        [HarmonyPatch(typeof(Player), "Update")]
-        private static class EngineStart
-        {
-            static void Postfix(Player __instance)
-            {
-                if (__instance == Player.m_localPlayer && Runs && __instance.GetComponent<ErEngine.Controller>() == null)
-                    __instance.gameObject.AddComponent<ErEngine.Controller>();
-            }
-        }
-
-        // Hits on the local player reach its sim: a roll's i-frames let them pass, a heavy one knocks down.
-        [HarmonyPatch(typeof(Character), "Damage")]
-        private static class EngineHit
-        {
-            static bool Prefix(Character __instance, HitData hit)
-            {
-                ErEngine.Controller c = ErEngine.Controller.Local;
-                return c == null || !c.Active || c.gameObject != __instance.gameObject || c.Sim.Hit(hit.GetTotalDamage() / __instance.GetMaxHealth());
-            }
         }
     }
 }
