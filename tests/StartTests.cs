@@ -72,15 +72,16 @@ namespace IxleVik.Tests
         {
             Host.Boot();
             var player = Host.World();
-            var armor = AccessTools.Method(typeof(HitData), nameof(HitData.ApplyArmor));
-            bool Combat() => Harmony.GetPatchInfo(armor)?.Prefixes.Any(p => p.owner == Plugin.Guid + ".combat") == true;
+            // a hit's path: Character.Damage, then the armour step inside it
+            var path = new[] { AccessTools.Method(typeof(Character), nameof(Character.Damage)), AccessTools.Method(typeof(HitData), nameof(HitData.ApplyArmor)) };
+            int Combat() => path.Count(m => Harmony.GetPatchInfo(m)?.Prefixes.Any(p => p.owner == Plugin.Guid + ".combat") == true);
             LockOn.Target = player;
             Host.Set("Combat", "Combat style", "GoosCombatOverhaul");
-            Assert.False(Combat());
+            Assert.Equal(0, Combat());
             Assert.Null(LockOn.Target);
             Assert.Contains(Host.Log, l => l.StartsWith("Combat style: Goo's Combat Overhaul"));
             Host.Set("Combat", "Combat style", "EldenRing");
-            Assert.True(Combat());
+            Assert.Equal(2, Combat());
         }
 
         [Fact]
