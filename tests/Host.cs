@@ -33,7 +33,11 @@ namespace IxleVik.Tests
         public static void Reset()
         {
             new Harmony("tests").UnpatchAll();
+            // A new game's clock starts at 0, but statics such as the talismans' cooldowns outlive a boot in a test
+            // process: the clock goes on instead, far past any window an earlier boot opened.
+            float clock = Time.time;
             PlayerLoop.Reset();
+            Time.time = clock + 1000f;
             Chainloader.Reset();
             foreach (var e in new[] { (typeof(PrefabManager), nameof(PrefabManager.OnVanillaPrefabsAvailable)), (typeof(ItemManager), nameof(ItemManager.OnItemsRegistered)) })
                 e.Item1.GetField(e.Item2, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
