@@ -37,7 +37,7 @@ namespace IxleVik.Tests
             // process: the clock goes on instead, far past any window an earlier boot opened.
             float clock = Time.time;
             PlayerLoop.Reset();
-            Time.time = clock + 1000f;
+            Time.time = clock + 200f;
             Chainloader.Reset();
             foreach (var e in new[] { (typeof(PrefabManager), nameof(PrefabManager.OnVanillaPrefabsAvailable)), (typeof(ItemManager), nameof(ItemManager.OnItemsRegistered)) })
                 e.Item1.GetField(e.Item2, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);

@@ -280,7 +280,7 @@ namespace UnityEngine
         public static void Frame(float dt = 0.02f)
         {
             Time.deltaTime = dt;
-            Time.time += dt;
+            Time.Advance(dt);
             Time.frameCount++;
             var list = new List<MonoBehaviour>();
             foreach (GameObject go in GameObject.s_live.ToArray())
@@ -307,7 +307,10 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; set; }
+        // Kept in double, as Unity keeps its clock, so many small frames add up without drift.
+        static double s_time;
+        public static float time { get => (float)s_time; set => s_time = value; }
+        internal static void Advance(float dt) => s_time += dt;
         public static float deltaTime { get; set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; set; }
