@@ -26,8 +26,10 @@ namespace IxleVik
         {
             private static void Postfix(Player __instance)
             {
-                if (__instance == Player.m_localPlayer && !__instance.IsDead() && !__instance.GetSEMan().HaveStatusEffect(Hash))
-                    __instance.GetSEMan().AddStatusEffect(Hash);
+                if (__instance != Player.m_localPlayer || __instance.IsDead() || __instance.GetSEMan().HaveStatusEffect(Hash)) return;
+                __instance.GetSEMan().AddStatusEffect(Hash);
+                // The level screen is built now, so the first rest doesn't wait for it.
+                LevelScreen.Prebuild();
             }
         }
 
