@@ -31,9 +31,7 @@ namespace IxleVik
         /// <summary>Where the lost runes lie; null when there are none.</summary>
         public static Vector3? LostAt()
         {
-            var p = (SoulsData.GetString("LostAt") ?? "").Split(',');
-            if (LostRunes <= 0 || p.Length != 3) return null;
-            return new Vector3(float.Parse(p[0], Ci), float.Parse(p[1], Ci), float.Parse(p[2], Ci));
+            return LostRunes > 0 ? SoulsData.Place(SoulsData.GetString("LostAt")) : null;
         }
 
         /// <summary>Per frame for the local player: touching the spot gives the runes back.</summary>
@@ -57,10 +55,9 @@ namespace IxleVik
                 // The respawn comes with full flasks.
                 Flask.Refill();
                 if (!Enabled.Value) return;
-                var pos = __instance.transform.position;
                 // Runes still lying from the last death are overwritten: dying first loses them.
                 SoulsData.SetLong("LostRunes", SoulsData.Runes);
-                SoulsData.SetString("LostAt", string.Format(Ci, "{0},{1},{2}", pos.x, pos.y, pos.z));
+                SoulsData.SetString("LostAt", SoulsData.Text(__instance.transform.position));
                 SoulsData.SetLong("Runes", 0);
             }
         }

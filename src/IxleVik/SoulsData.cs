@@ -42,18 +42,15 @@ namespace IxleVik
         public static void AddRunes(long n) => SetLong("Runes", System.Math.Max(0L, Runes + n));
         public static void AddCraftRunes(long n) => SetLong("CraftRunes", System.Math.Max(0L, CraftRunes + n));
 
-        /// <summary>Pays the whole cost or nothing.</summary>
-        public static bool SpendRunes(long cost)
-        {
-            if (!Ensure() || cost < 0 || cost > Runes) return false;
-            SetLong("Runes", Runes - cost);
-            return true;
-        }
+        public static bool SpendRunes(long cost) => Spend("Runes", cost);
+        public static bool SpendCraftRunes(long cost) => Spend("CraftRunes", cost);
 
-        public static bool SpendCraftRunes(long cost)
+        /// <summary>Pays the whole cost or nothing.</summary>
+        private static bool Spend(string key, long cost)
         {
-            if (!Ensure() || cost < 0 || cost > CraftRunes) return false;
-            SetLong("CraftRunes", CraftRunes - cost);
+            long held = GetLong(key);
+            if (!Ensure() || cost < 0 || cost > held) return false;
+            SetLong(key, held - cost);
             return true;
         }
 
@@ -83,18 +80,24 @@ namespace IxleVik
         public static int FlaskPotencyUps => GetInt("FlaskPotencyUps");
         public static int GoldenSeeds => GetInt("GoldenSeeds");
 
-        /// <summary>Graces rested at or touched, as "x,y,z" joined by ';'.</summary>
+        /// <summary>A place as the data keeps it: "x,y,z".</summary>
+        internal static string Text(Vector3 v) => string.Format(Ci, "{0},{1},{2}", v.x, v.y, v.z);
+
+        internal static Vector3? Place(string s)
+        {
+            var p = (s ?? "").Split(',');
+            return p.Length == 3 && float.TryParse(p[0], NumberStyles.Float, Ci, out float x) &&
+                float.TryParse(p[1], NumberStyles.Float, Ci, out float y) && float.TryParse(p[2], NumberStyles.Float, Ci, out float z)
+                ? new Vector3(x, y, z) : (Vector3?)null;
+        }
+
+        /// <summary>Graces rested at or touched, as places joined by ';'.</summary>
         public static IEnumerable<Vector3> DiscoveredGraces()
         {
             var s = GetString("Graces");
             if (string.IsNullOrEmpty(s)) yield break;
             foreach (var g in s.Split(';'))
-            {
-                var p = g.Split(',');
-                if (p.Length == 3 && float.TryParse(p[0], NumberStyles.Float, Ci, out float x) &&
-                    float.TryParse(p[1], NumberStyles.Float, Ci, out float y) && float.TryParse(p[2], NumberStyles.Float, Ci, out float z))
-                    yield return new Vector3(x, y, z);
-            }
+                if (Place(g) is Vector3 v) yield return v;
         }
 
         /// <summary>False when a grace within 1 m is already known.</summary>
@@ -103,7 +106,7 @@ namespace IxleVik
             var all = DiscoveredGraces().ToList();
             if (all.Any(g => Vector3.Distance(g, pos) < 1f)) return false;
             all.Add(pos);
-            SetString("Graces", string.Join(";", all.Select(g => g.x.ToString("0.##", Ci) + "," + g.y.ToString("0.##", Ci) + "," + g.z.ToString("0.##", Ci))));
+            SetString("Graces", string.Join(";", all.Select(Text)));
             return true;
         }
     }
