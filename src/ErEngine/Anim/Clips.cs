@@ -73,7 +73,8 @@ namespace ErEngine.Anim
             return true;
         }
 
-        private static string Str(BinaryReader r) => Encoding.UTF8.GetString(r.ReadBytes(r.ReadByte()));
+        // Names are byte-length-prefixed UTF-8, as ErBake writes them and ErExtract reads its own.
+        private static string Str(BinaryReader r) => IxleVik.ErPort.ErExtract.Str(r);
         private static Vector3 V3(BinaryReader r) => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
     }
 }
