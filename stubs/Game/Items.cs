@@ -118,9 +118,42 @@ public class Attack
     public string m_attackAnimation = "";
     public Humanoid m_character;
     public AttackType m_attackType;
+    public float m_attackRange = 2f;
+    public float m_attackAngle = 90f;
+    public float m_damageMultiplier = 1f;
+    public ItemDrop.ItemData m_weapon;
 
     public Attack Clone() => (Attack)MemberwiseClone();
     public float GetAttackStamina() => m_attackStamina;
+
+    // The swing's hit, where the game's animation event calls it: every foe within reach in the swing's arc takes
+    // the weapon's damage once.
+    public void OnAttackTrigger()
+    {
+        if (m_character == null || m_weapon == null || m_attackType == AttackType.Projectile) return;
+        DoMeleeAttack();
+    }
+
+    private void DoMeleeAttack()
+    {
+        Transform t = m_character.transform;
+        foreach (Character c in Character.GetAllCharacters().ToArray())
+        {
+            Vector3 to = c.transform.position - t.position;
+            to.y = 0f;
+            if (c.IsDead() || !BaseAI.IsEnemy(m_character, c) || to.magnitude > m_attackRange + c.GetRadius() ||
+                Vector3.Angle(t.forward, to) > m_attackAngle / 2f) continue;
+            var hit = new HitData
+            {
+                m_damage = m_weapon.m_shared.m_damages.Clone(), m_skill = m_weapon.m_shared.m_skillType, m_point = c.GetCenterPoint(),
+                m_dir = to.normalized, m_blockable = true, m_dodgeable = true,
+                m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit
+            };
+            hit.m_damage.Modify(m_damageMultiplier);
+            hit.SetAttacker(m_character);
+            c.Damage(hit);
+        }
+    }
 
     public void Stop()
     {
@@ -256,6 +289,7 @@ public class ObjectDB : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        Vanilla.Load(this);
         foreach (var custom in Jotunn.Managers.ItemManager.Instance.Items)
             if (custom.ItemPrefab != null && !m_items.Contains(custom.ItemPrefab)) m_items.Add(custom.ItemPrefab);
         foreach (var custom in Jotunn.Managers.ItemManager.Instance.StatusEffects)

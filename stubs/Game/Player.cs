@@ -45,6 +45,7 @@ public class Player : Humanoid
 
     private float m_staminaRegenTimer;
     private float m_attackEnd;
+    private float m_attackHit = -1f;         // when the current swing lands; -1 once it has
 
     protected override void Awake()
     {
@@ -109,6 +110,11 @@ public class Player : Humanoid
         UpdateDodge(dt);
         if (IsCrouching() && m_moveDir.magnitude > 0.1f) OnSneaking(dt);
         if (m_blocking) m_blockTimer += dt;
+        if (m_currentAttack != null && m_attackHit >= 0f && Time.time >= m_attackHit)
+        {
+            m_attackHit = -1f;
+            m_currentAttack.OnAttackTrigger();
+        }
         if (m_currentAttack != null && Time.time >= m_attackEnd) m_currentAttack.Stop();
     }
 
@@ -174,13 +180,14 @@ public class Player : Humanoid
             var weapon = GetCurrentWeapon();
             var source = weapon == null ? null : secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
             var swing = source?.Clone();
-            if (swing != null) swing.m_character = this;
+            if (swing != null) { swing.m_character = this; swing.m_weapon = weapon; }
             if (swing != null && HaveStamina(swing.GetAttackStamina()))
             {
                 UseStamina(swing.GetAttackStamina());
                 m_currentAttack = swing;
                 m_currentAttackIsSecondary = secondaryAttack;
-                m_attackEnd = Time.time + 1f;   // a swing lasts a second in the stand-in
+                m_attackEnd = Time.time + 1f;   // a swing lasts a second in the stand-in, and lands halfway
+                m_attackHit = Time.time + 0.5f;
             }
         }
         bool blocking = (block || blockHold) && m_currentAttack == null;

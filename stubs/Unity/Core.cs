@@ -41,6 +41,66 @@ namespace UnityEngine
             else obj.m_destroyed = true;
         }
 
+        /// <summary>A copy of a prefab (or of an object in the world) with its children and components, in the world
+        /// and awake: the game's prefabs are assets whose components never woke, the copy's do.</summary>
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        {
+            T copy = Instantiate(original);
+            Transform t = copy is GameObject go ? go.transform : (copy as Component)?.transform;
+            if (t != null) { t.position = position; t.rotation = rotation; }
+            return copy;
+        }
+
+        public static T Instantiate<T>(T original) where T : Object
+        {
+            GameObject source = original is GameObject g ? g : (original as Component)?.gameObject;
+            if (source == null) throw new ArgumentException("Only game objects and components are copied");
+            var map = new Dictionary<Object, Object>();
+            GameObject copy = source.CopyTree(null, map);
+            foreach (Object o in map.Values) if (o is Component c && !(c is Transform)) Remap(c, map);
+            copy.m_active = true;
+            if (copy.activeInHierarchy) copy.Wake();
+            return (T)map[original];
+        }
+
+        // As Unity does: references to objects inside the copied tree point at their copies, and the component's
+        // own data (lists, arrays, nested classes) is copied deep; what has a Clone of its own (an item's data) uses it.
+        static void Remap(Component c, Dictionary<Object, Object> map)
+        {
+            for (Type t = c.GetType(); t != null && t != typeof(Component); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!f.FieldType.IsValueType) f.SetValue(c, Copy(f.GetValue(c), map, 0));
+        }
+
+        static object Copy(object v, Dictionary<Object, Object> map, int depth)
+        {
+            if (v == null || v is string || v is Delegate || v.GetType().IsValueType || depth > 6) return v;
+            if (v is Object o) return map.TryGetValue(o, out Object mine) ? mine : o;
+            if (v is Array a)
+            {
+                var arr = (Array)a.Clone();
+                for (int i = 0; i < arr.Length; i++) arr.SetValue(Copy(arr.GetValue(i), map, depth + 1), i);
+                return arr;
+            }
+            Type type = v.GetType();
+            if (v is System.Collections.IList list)
+            {
+                var copy = (System.Collections.IList)Activator.CreateInstance(type);
+                foreach (object e in list) copy.Add(Copy(e, map, depth + 1));
+                return copy;
+            }
+            if (v is System.Collections.IDictionary dict) return Activator.CreateInstance(type, dict);
+            if (type.GetMethod("Clone", Type.EmptyTypes) is MethodInfo clone && type.IsAssignableFrom(clone.ReturnType)) return clone.Invoke(v, null);
+            object mineData = MemberwiseCopyOf(v);
+            for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!f.FieldType.IsValueType) f.SetValue(mineData, Copy(f.GetValue(mineData), map, depth + 1));
+            return mineData;
+        }
+
+        static readonly MethodInfo s_memberwise = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+        internal static object MemberwiseCopyOf(object v) => s_memberwise.Invoke(v, null);
+
         // Most-derived parameterless instance method of that name, any access.
         internal static MethodInfo FindMessage(Type type, string name)
         {
@@ -113,7 +173,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> s_live = new List<GameObject>();
         internal readonly List<Component> m_components = new List<Component>();
-        bool m_active = true;
+        internal bool m_active = true;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
@@ -192,6 +252,29 @@ namespace UnityEngine
             if (!includeInactive && !activeInHierarchy) return;
             list.AddRange(GetComponents<T>());
             for (int i = 0; i < transform.childCount; i++) transform.GetChild(i).gameObject.Collect(list, includeInactive);
+        }
+
+        // A copy of this object and its children, not yet awake; map takes every original to its copy.
+        internal GameObject CopyTree(Transform parent, Dictionary<Object, Object> map)
+        {
+            var copy = new GameObject(parent == null ? name + "(Clone)" : name) { layer = layer, m_active = parent == null || m_active };
+            map[this] = copy;
+            map[transform] = copy.transform;
+            copy.transform.localPosition = transform.localPosition;
+            copy.transform.localRotation = transform.localRotation;
+            if (parent != null) { copy.transform.m_parent = parent; parent.m_children.Add(copy.transform); }
+            foreach (Component c in m_components)
+            {
+                if (c is Transform || c.m_destroyed) continue;
+                var mine = (Component)MemberwiseCopyOf(c);
+                mine.m_go = copy;
+                mine.m_awoken = false;
+                if (mine is MonoBehaviour mb) mb.m_started = false;
+                copy.m_components.Add(mine);
+                map[c] = mine;
+            }
+            foreach (Transform child in transform.m_children.ToArray()) child.gameObject.CopyTree(copy.transform, map);
+            return copy;
         }
 
         internal void DestroyTree()

@@ -1,0 +1,69 @@
+// Stand-in for the game's own content (the game can't be had here): the vanilla prefabs the plug-in acts on, made as
+// the game loads them when a world starts. Prefabs are inactive: only their copies (Object.Instantiate) wake.
+using UnityEngine;
+
+public static class Vanilla
+{
+    // Called by ObjectDB.Awake, before the plug-ins' own items are taken in.
+    public static void Load(ObjectDB db)
+    {
+        var scene = ZNetScene.instance;
+        Weapon(db, "SwordIron", "$item_sword_iron", Skills.SkillType.Swords, slash: 55f);
+        Weapon(db, "SwordBronze", "$item_sword_bronze", Skills.SkillType.Swords, slash: 35f);
+        Weapon(db, "KnifeFlint", "$item_knife_flint", Skills.SkillType.Knives, slash: 12f);
+        Weapon(db, "SpearFlint", "$item_spear_flint", Skills.SkillType.Spears, pierce: 20f);
+        Weapon(db, "AxeBronze", "$item_axe_bronze", Skills.SkillType.Axes, slash: 30f, chop: 35f);
+        Weapon(db, "Club", "$item_club", Skills.SkillType.Clubs, blunt: 12f);
+        Weapon(db, "MaceIron", "$item_mace_iron", Skills.SkillType.Clubs, blunt: 55f);
+
+        Creature<Character>(scene, "Boar", "$enemy_boar", 10f, Character.Faction.AnimalsVeg);
+        Creature<Character>(scene, "Deer", "$enemy_deer", 10f, Character.Faction.AnimalsVeg);
+        Creature<Humanoid>(scene, "Greydwarf", "$enemy_greydwarf", 40f, Character.Faction.ForestMonsters);
+        Creature<Character>(scene, "Wolf", "$enemy_wolf", 80f, Character.Faction.MountainMonsters);
+        Creature<Character>(scene, "Eikthyr", "$enemy_eikthyr", 500f, Character.Faction.Boss).m_boss = true;
+    }
+
+    /// <summary>An item prefab: an inactive object with its ItemDrop, in the item database.</summary>
+    public static ItemDrop Item(ObjectDB db, string prefab, string name, ItemDrop.ItemData.ItemType type, float weight = 1f, int stack = 1)
+    {
+        var go = new GameObject(prefab);
+        go.SetActive(false);
+        var drop = go.AddComponent<ItemDrop>();
+        var s = drop.m_itemData.m_shared;
+        s.m_name = name;
+        s.m_itemType = type;
+        s.m_weight = weight;
+        s.m_maxStackSize = stack;
+        drop.m_itemData.m_dropPrefab = go;
+        db.m_items.Add(go);
+        return drop;
+    }
+
+    /// <summary>A one-handed weapon (the type can be changed after) with its damage by type.</summary>
+    public static ItemDrop Weapon(ObjectDB db, string prefab, string name, Skills.SkillType skill,
+        float slash = 0f, float pierce = 0f, float blunt = 0f, float chop = 0f)
+    {
+        var drop = Item(db, prefab, name, ItemDrop.ItemData.ItemType.OneHandedWeapon, 2f);
+        var s = drop.m_itemData.m_shared;
+        s.m_skillType = skill;
+        s.m_maxQuality = 4;
+        s.m_blockPower = 10f;
+        s.m_damages = new HitData.DamageTypes { m_slash = slash, m_pierce = pierce, m_blunt = blunt, m_chop = chop };
+        return drop;
+    }
+
+    /// <summary>A creature prefab in the scene's prefabs: its network view, body and AI.</summary>
+    public static T Creature<T>(ZNetScene scene, string prefab, string name, float health, Character.Faction faction) where T : Character
+    {
+        var go = new GameObject(prefab);
+        go.SetActive(false);
+        go.AddComponent<ZNetView>();
+        var c = go.AddComponent<T>();
+        c.m_name = name;
+        c.m_health = health;
+        c.m_faction = faction;
+        go.AddComponent<MonsterAI>();
+        scene.m_prefabs.Add(go);
+        return c;
+    }
+}
