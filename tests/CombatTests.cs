@@ -63,7 +63,7 @@ namespace IxleVik.Tests
             return w;
         }
 
-        static bool Use(Player p, string prefab)
+        internal static bool Use(Player p, string prefab)
         {
             var item = p.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == prefab);
             int before = item.m_stack;
@@ -165,8 +165,8 @@ namespace IxleVik.Tests
             Assert.Equal(SoulsItems.RuneArc, arcs.m_dropPrefab.name);
         }
 
-        static List<ItemDrop> dropped;
-        static void Dropped(ItemDrop __result) => dropped?.Add(__result);
+        internal static List<ItemDrop> dropped;
+        internal static void Dropped(ItemDrop __result) => dropped?.Add(__result);
 
         [Fact]
         public void TalismanCommandGivesForgetsAndLists()

@@ -45,6 +45,7 @@ namespace IxleVik.Tests
             CommandManager.Instance.CustomCommands.Clear();
             ItemManager.Instance.Items.Clear();
             ItemManager.Instance.StatusEffects.Clear();
+            ItemManager.Instance.Recipes.Clear();
             RuneheimCore.RhSettings.Pages.Clear();
             foreach (var name in new[] { "combatTypes", "overlapTypes" })
                 ((List<Type>)typeof(Plugin).GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();

@@ -89,6 +89,7 @@ namespace IxleVik
                 Array.Clear(pg.Pending, 0, pg.Pending.Length);
             }
             Array.Clear(instance.pendingTal, 0, instance.pendingTal.Length);
+            instance.pendingSpirit = null;
             var rt = (RectTransform)instance.panel.transform;
             // 0.74 puts the window right of centre. Resetting anchoredPosition also drops any
             // offset left from dragging the panel.
@@ -388,10 +389,10 @@ namespace IxleVik
         public static List<string> ChoiceOptions(Player p, int slot)
         {
             var list = new List<string> { "" };
-            // The slot's current talisman goes in right after "nothing", so CycleTalisman always
-            // finds it in the list.
+            // A slot's talisman that is no longer owned goes in right after "nothing", so
+            // CycleTalisman still finds it; owned ones keep their place in the order below.
             string now = ShownInSlot(slot);
-            if (now != "")
+            if (now != "" && !Talismans.Owns(now))
             {
                 list.Add(now);
             }
@@ -533,9 +534,9 @@ namespace IxleVik
                 }
                 shown++;
             }
-            // && binds tighter than ||, so this leaves a tab that has just been hidden for Level
-            // Up.
-            if (!flasks && mode == Mode.Flask || !pouches && mode == Mode.Travel)
+            // && binds tighter than ||, so this leaves a page that has just been hidden (the
+            // Spirits page too, with spirits off) for Level Up.
+            if (!flasks && mode == Mode.Flask || !pouches && mode == Mode.Travel || !Spirits.On && mode == Mode.Spirit)
             {
                 SetMode(Mode.Combat);
             }

@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace IxleVik
 {
-    /// <summary>IxleVik's own items: Rune Arc, Golden Seed, Sacred Tear and the talisman scrolls.</summary>
+    /// <summary>IxleVik's own items: Rune Arc, Golden Seed, Sacred Tear, the talisman scrolls and the Talisman Pouch.</summary>
     public static class SoulsItems
     {
         public const string RuneArc = "RS_RuneArc";
@@ -45,10 +45,34 @@ namespace IxleVik
                 AddItem(TalismanScrolls.IdFor(d), TalismanScrolls.NameFor(d), "Teaches " + d.Name + ".",
                     p => Read(p, TalismanScrolls.ReadNamed(p, id, out _, out _, out _)));
             }
+            var pouch = AddItem("RS_TalismanPouch", "Talisman Pouch", "Opens one more talisman slot, up to four.", OpenSlot);
+            foreach (var trader in new[] { "Haldor", "Hildir", "BogWitch" })
+            {
+                Sell(trader, pouch, 1000);
+            }
         }
 
-        public static void Give(Player p, string prefabName, int amount) =>
-            p.GetInventory().AddItem(prefabName, amount, 1, 0, 0L, "");
+        /// <summary>Gives the local player our items; what doesn't fit lands at their feet, as a full inventory's
+        /// pickups do.</summary>
+        public static void Give(Player p, string prefabName, int amount)
+        {
+            for (int i = 0; i < amount; i++)
+            {
+                if (p.GetInventory().AddItem(prefabName, 1, 1, 0, 0L, "") != null) continue;
+                var drop = ObjectDB.instance.GetItemPrefab(prefabName).GetComponent<ItemDrop>();
+                ItemDrop.DropItem(drop.m_itemData, amount - i, p.transform.position, Quaternion.identity);
+                return;
+            }
+        }
+
+        /// <summary>Puts one of our items in a trader's stock; key is the world key it waits for ("" for none).
+        /// Combat Only keeps no character data, so nothing of ours is sold there.</summary>
+        internal static void Sell(string trader, ItemDrop item, int price, string key = "")
+        {
+            var store = ZNetScene.instance.GetPrefab(trader)?.GetComponent<Trader>();
+            if (store == null || CombatOnly.Active) return;
+            store.m_items.Add(new Trader.TradeItem { m_prefab = item, m_price = price, m_requiredGlobalKey = key });
+        }
 
         internal static ItemDrop MakeItem(string prefab, string name, string description, int stack)
         {
@@ -64,10 +88,12 @@ namespace IxleVik
             return drop;
         }
 
-        internal static void AddItem(string prefab, string name, string description, Func<Player, bool> use)
+        internal static ItemDrop AddItem(string prefab, string name, string description, Func<Player, bool> use)
         {
-            MakeItem(prefab, name, description, 20).m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+            var drop = MakeItem(prefab, name, description, 20);
+            drop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
             uses[prefab] = use;
+            return drop;
         }
 
         private static bool Read(Player p, string text)
@@ -83,6 +109,19 @@ namespace IxleVik
             if (n >= max) { p.Message(MessageHud.MessageType.Center, full); return false; }
             SoulsData.SetInt(key, n + 1);
             p.Message(MessageHud.MessageType.Center, done);
+            return true;
+        }
+
+        /// <summary>A Talisman Pouch: one more talisman slot, kept at the maximum.</summary>
+        private static bool OpenSlot(Player p)
+        {
+            if (Talismans.Slots >= Talismans.MaxSlots)
+            {
+                p.Message(MessageHud.MessageType.Center, "All four talisman slots are open");
+                return false;
+            }
+            Talismans.Slots++;
+            p.Message(MessageHud.MessageType.Center, "Talisman slot " + Talismans.Slots + " opened");
             return true;
         }
 

@@ -30,8 +30,19 @@ public class BaseAI : MonoBehaviour
 public class MonsterAI : BaseAI
 {
     public Character m_targetCreature;
+    public GameObject m_follow;
 
     public override Character GetTargetCreature() => m_targetCreature;
+    public void SetFollowTarget(GameObject go) => m_follow = go;
+
+    // A follower walks after the one it follows at its speed, stopping a few metres off.
+    private void Update()
+    {
+        if (m_follow == null || m_character == null || m_character.IsDead()) return;
+        Vector3 to = m_follow.transform.position - transform.position;
+        float gap = to.magnitude - 3f;
+        if (gap > 0f) transform.position += to.normalized * Mathf.Min(gap, m_character.m_speed * Time.deltaTime);
+    }
 }
 
 public class Projectile : MonoBehaviour

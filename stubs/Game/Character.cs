@@ -93,6 +93,7 @@ public class Character : MonoBehaviour
     public virtual bool IsPlayer() => false;
     public bool IsBoss() => m_boss;
     public bool IsTamed() => m_tamed;
+    public void SetTamed(bool tamed) => m_tamed = tamed;
     public bool IsStaggering() => Time.time < m_staggerUntil;
     public bool IsOnGround() => m_onGround;
     public virtual bool InAttack() => false;

@@ -294,6 +294,8 @@ public class ObjectDB : MonoBehaviour
             if (custom.ItemPrefab != null && !m_items.Contains(custom.ItemPrefab)) m_items.Add(custom.ItemPrefab);
         foreach (var custom in Jotunn.Managers.ItemManager.Instance.StatusEffects)
             if (custom.StatusEffect != null && !m_StatusEffects.Contains(custom.StatusEffect)) m_StatusEffects.Add(custom.StatusEffect);
+        foreach (var custom in Jotunn.Managers.ItemManager.Instance.Recipes)
+            if (custom.Recipe != null && !m_recipes.Contains(custom.Recipe)) m_recipes.Add(custom.Recipe);
         Jotunn.Managers.ItemManager.InvokeOnItemsRegistered();
     }
 
@@ -310,6 +312,8 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
+    public CraftingStation m_craftingStation;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
 public class DropTable

@@ -21,6 +21,33 @@ public static class Vanilla
         Creature<Humanoid>(scene, "Greydwarf", "$enemy_greydwarf", 40f, Character.Faction.ForestMonsters);
         Creature<Character>(scene, "Wolf", "$enemy_wolf", 80f, Character.Faction.MountainMonsters);
         Creature<Character>(scene, "Eikthyr", "$enemy_eikthyr", 500f, Character.Faction.Boss).m_boss = true;
+
+        // Coins and the traders (Haldor, Hildir, the Bog Witch); what the plug-ins sell goes beside their own stock
+        Item(db, "Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 0.01f, 999);
+        TraderPrefab(scene, "Haldor", "$npc_haldor").m_items.Add(new Trader.TradeItem
+            { m_prefab = Item(db, "YmirRemains", "$item_ymirremains", ItemDrop.ItemData.ItemType.Material, 0.3f, 50), m_price = 120 });
+        TraderPrefab(scene, "Hildir", "$npc_hildir");
+        TraderPrefab(scene, "BogWitch", "$npc_bogwitch");
+
+        // The forge, and the bronze and core wood its recipes take
+        var forge = new GameObject("forge");
+        forge.SetActive(false);
+        forge.AddComponent<CraftingStation>().m_name = "$piece_forge";
+        scene.m_prefabs.Add(forge);
+        Item(db, "Bronze", "$item_bronze", ItemDrop.ItemData.ItemType.Material, 1f, 30);
+        Item(db, "RoundLog", "$item_roundlog", ItemDrop.ItemData.ItemType.Material, 2f, 50);
+    }
+
+    /// <summary>A trader in the scene's prefabs: its network view and its store.</summary>
+    public static Trader TraderPrefab(ZNetScene scene, string prefab, string name)
+    {
+        var go = new GameObject(prefab);
+        go.SetActive(false);
+        go.AddComponent<ZNetView>();
+        var trader = go.AddComponent<Trader>();
+        trader.m_name = name;
+        scene.m_prefabs.Add(go);
+        return trader;
     }
 
     /// <summary>An item prefab: an inactive object with its ItemDrop, in the item database.</summary>

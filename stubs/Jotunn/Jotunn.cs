@@ -59,6 +59,20 @@ namespace Jotunn.Entities
         }
     }
 
+    public class CustomRecipe
+    {
+        public Recipe Recipe { get; }
+        public bool FixReference { get; }
+        public bool FixRequirementReferences { get; }
+
+        public CustomRecipe(Recipe recipe, bool fixReference, bool fixRequirementReferences)
+        {
+            Recipe = recipe;
+            FixReference = fixReference;
+            FixRequirementReferences = fixRequirementReferences;
+        }
+    }
+
     // A console command; the game console runs it by Name with the words after it.
     public abstract class ConsoleCommand
     {

@@ -1,4 +1,4 @@
-// Stand-in for Jotunn.Managers (the modding library can't be had here): prefab, item and console-command registries.
+// Stand-in for Jotunn.Managers (the modding library can't be had here): prefab, item, recipe and console-command registries.
 using System;
 using System.Collections.Generic;
 using Jotunn.Entities;
@@ -45,6 +45,7 @@ namespace Jotunn.Managers
         // Everything added so far; ObjectDB.Awake takes these in when the database is made later.
         public List<CustomItem> Items { get; } = new List<CustomItem>();
         public List<CustomStatusEffect> StatusEffects { get; } = new List<CustomStatusEffect>();
+        public List<CustomRecipe> Recipes { get; } = new List<CustomRecipe>();
 
         public bool AddStatusEffect(CustomStatusEffect statusEffect)
         {
@@ -52,6 +53,15 @@ namespace Jotunn.Managers
             StatusEffects.Add(statusEffect);
             if (ObjectDB.instance != null && !ObjectDB.instance.m_StatusEffects.Contains(statusEffect.StatusEffect))
                 ObjectDB.instance.m_StatusEffects.Add(statusEffect.StatusEffect);
+            return true;
+        }
+
+        public bool AddRecipe(CustomRecipe recipe)
+        {
+            if (recipe?.Recipe == null || Recipes.Contains(recipe)) return false;
+            Recipes.Add(recipe);
+            if (ObjectDB.instance != null && !ObjectDB.instance.m_recipes.Contains(recipe.Recipe))
+                ObjectDB.instance.m_recipes.Add(recipe.Recipe);
             return true;
         }
 
