@@ -87,6 +87,21 @@ namespace IxleVik.Tests
         }
 
         [Fact]
+        public void TradersHoldTheMimicBackUntilHildirsChestsAndSpiritsWhileSummonsAreOff()
+        {
+            Start();
+            bool Sells(string trader, string prefab) => Object.Instantiate(ZNetScene.instance.GetPrefab(trader)).GetComponent<Trader>()
+                .GetAvailableItems().Any(t => t.m_prefab.name == prefab);
+            Assert.True(Sells("Haldor", "RS_Spirit_wolves"));
+            Assert.False(Sells("Hildir", "RS_Spirit_mimic"));
+            ZoneSystem.instance.SetGlobalKey("hildir3");
+            Assert.True(Sells("Hildir", "RS_Spirit_mimic"));
+            Host.Set("Spirits", "Summons", "false");
+            Assert.False(Sells("Haldor", "RS_Spirit_wolves") || Sells("Hildir", "RS_Spirit_mimic"));
+            Assert.True(Sells("Hildir", "RS_TalismanPouch"));
+        }
+
+        [Fact]
         public void PouchesOpenSlotsTwoToFourThatTakeTalismans()
         {
             var p = Start(5000);

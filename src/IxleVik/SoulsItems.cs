@@ -52,7 +52,7 @@ namespace IxleVik
             }
         }
 
-        /// <summary>Gives the local player our items; what doesn't fit lands at their feet, as a full inventory's
+        /// <summary>Gives the player our items; what doesn't fit lands at their feet, as a full inventory's
         /// pickups do.</summary>
         public static void Give(Player p, string prefabName, int amount)
         {

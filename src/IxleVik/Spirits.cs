@@ -17,6 +17,7 @@ namespace IxleVik
             public float Eitr, Life, Cooldown;
         }
 
+        /// <summary>The Calling Bell's prefab.</summary>
         public const string Bell = "RS_CallingBell";
         private const string ItemPrefix = "RS_Spirit_";
 
