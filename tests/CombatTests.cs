@@ -439,7 +439,7 @@ namespace IxleVik.Tests
             var p = Start();
             Weapon(p);
             Console.instance.TryRunCommand("affinity blood");
-            var foe = Foe<Character>(BlackForest, 1000f);
+            var foe = Foe<Character>(new Vector3(0f, 30f, 5f), 1000f);   // near: it stays loaded through the ticks
             float plain = Taken(foe, Hit(p, 1f));
             var m = StatusBuildup.Meters[foe];
             Assert.Equal(25f / 180f, m.Value[StatusBuildup.Bleed], 3);   // 100 + 1000 x 0.08
@@ -463,7 +463,7 @@ namespace IxleVik.Tests
         public void FrostbiteWeakensPoisonTicksAndTheBogWitchShrugsOff()
         {
             var p = Start();
-            var foe = Foe<Character>(BlackForest, 1000f);
+            var foe = Foe<Character>(new Vector3(0f, 30f, 5f), 1000f);   // near: it stays loaded through the ticks
             float plain = Taken(foe, Hit(p, 10f));
             for (int i = 0; i < 3; i++) foe.Damage(Hit(p, frost: 100f));   // 60 of 180 each
             Assert.Equal(plain * 1.2f, Taken(foe, Hit(p, 10f)), 3);

@@ -10,7 +10,7 @@ namespace IxleVik.Tests
     /// <summary>Issue 4: Sites of Grace, the world rules and the settings pages.</summary>
     public class WorldTests
     {
-        private static Player Start(bool eldenRing = true)
+        internal static Player Start(bool eldenRing = true)
         {
             Host.Boot();
             var p = Host.World();
@@ -18,13 +18,23 @@ namespace IxleVik.Tests
             return p;
         }
 
-        // A grace as the hammer places it: the registered piece's parts, awake in the world.
-        private static SiteOfGrace.Grace Build(Vector3 pos)
+        // The hammer in hand, with stone for five graces.
+        internal static PieceTable Hammer(Player p)
         {
-            var go = new GameObject(SiteOfGrace.PrefabName + "(Clone)");
-            go.transform.position = pos;
-            go.AddComponent<Piece>();
-            return go.AddComponent<SiteOfGrace.Grace>();
+            p.GetInventory().AddItem("Stone", 50, 1, 0, 0L, "");
+            var hammer = p.GetInventory().AddItem("Hammer", 1, 1, 0, 0L, "");
+            p.EquipItem(hammer);
+            return hammer.m_shared.m_buildPieces;
+        }
+
+        // Picks the grace from the hammer's menu and places it in front of the player.
+        internal static SiteOfGrace.Grace Place(PieceTable hammer)
+        {
+            hammer.SetSelected(hammer.GetAvailablePieces().Single(x => x.name == SiteOfGrace.PrefabName));
+            Input.Press(KeyCode.Mouse0);
+            Host.Tick();
+            Input.Release(KeyCode.Mouse0);
+            return Piece.s_allPieces.Last().GetComponent<SiteOfGrace.Grace>();
         }
 
         private static Piece GracePiece => PrefabManager.Instance.GetPrefab(SiteOfGrace.PrefabName).GetComponent<Piece>();
@@ -44,11 +54,12 @@ namespace IxleVik.Tests
         private static string LastMessage => MessageHud.instance.m_lastMessage;
 
         [Fact]
-        public void RestingAtABuiltGraceRefillsDiscoversAndOpensTheScreen()
+        public void TheHammerBuildsAGraceAndRestingThereRefillsDiscoversPinsAndOpensTheScreen()
         {
             var p = Start();
             SoulsData.SetInt("FlaskLeft", 0);
-            var grace = Build(new Vector3(10f, 30f, 0f));
+            var grace = Place(Hammer(p));
+            Assert.Equal(40, p.GetInventory().CountItems("$item_stone"));
 
             Assert.True(grace.Interact(p, false, false));
 
@@ -65,13 +76,18 @@ namespace IxleVik.Tests
 
             LevelScreen.Close();
             Assert.False(p.IsSitting());
+            Host.Tick();
+            Assert.Equal("Site of Grace", Minimap.instance.m_pins.Single().m_name);
+            Host.Set("Site of Grace", "Map names", "HoverOnly");
+            Host.Tick();
+            Assert.Equal("Site of Grace, Meadows", Minimap.instance.m_pins.Single().m_name);
         }
 
         [Fact]
         public void RestingOutsideEldenRingModeKeepsTheBedRespawn()
         {
             var p = Start(false);
-            Build(new Vector3(10f, 30f, 0f)).Interact(p, false, false);
+            Place(Hammer(p)).Interact(p, false, false);
             Assert.True(LevelScreen.IsOpen);
             Assert.False(Game.instance.GetPlayerProfile().HaveCustomSpawnPoint());
         }
@@ -126,42 +142,31 @@ namespace IxleVik.Tests
         public void EldenRingModeSwitchesGracesFlasksPortalsAndTheBuildLimit()
         {
             var p = Start(false);
-            var portalPrefab = new GameObject("portal_wood");
-            portalPrefab.SetActive(false);
-            portalPrefab.AddComponent<Piece>();
-            portalPrefab.AddComponent<TeleportWorld>();
-            ZNetScene.instance.m_prefabs.Add(portalPrefab);
-            var portal = new GameObject("portal").AddComponent<TeleportWorld>();
-            portal.m_target = new GameObject("other").AddComponent<TeleportWorld>();
-            portal.m_target.transform.position = new Vector3(500f, 30f, 0f);
-            Build(new Vector3(10f, 30f, 0f));
+            var hammer = Hammer(p);
+            Place(hammer);
+            var portalPrefab = ZNetScene.instance.GetPrefab("portal_wood");
+            var portal = Object.Instantiate(portalPrefab).GetComponent<TeleportWorld>();
+            portal.m_target = Object.Instantiate(portalPrefab, new Vector3(100f, 30f, 0f), Quaternion.identity).GetComponent<TeleportWorld>();
             var seed = ObjectDB.instance.GetItemPrefab("RS_GoldenSeed");
             p.GetInventory().AddItem("RS_GoldenSeed", 2, 1, 0, 0L, "");
-            Assert.True(GracePiece.m_enabled);
+            Assert.Equal(2, hammer.GetAvailablePieces().Count);
 
             Host.Set("Systems", "Elden Ring mode", "true");
             Assert.True(Plugin.GraceSystem.Value);
             Assert.True(Flask.Enabled);
-            Assert.False(portalPrefab.GetComponent<Piece>().m_enabled);
-            Assert.False(GracePiece.m_enabled);
+            Assert.Empty(hammer.GetAvailablePieces());   // no portal, and the one grace allowed is built
             portal.Teleport(p);
             Assert.Equal(new Vector3(0f, 30f, 0f), p.transform.position);
             Assert.StartsWith("Portals don't work", LastMessage);
-
-            Host.Set("Systems", "Built graces per world", "2");
-            Assert.True(GracePiece.m_enabled);
-            Build(new Vector3(50f, 30f, 0f));
-            Assert.False(GracePiece.m_enabled);
             Assert.Equal(2, p.GetInventory().CountItems(seed.GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
 
             Host.Set("Systems", "Elden Ring mode", "false");
             Assert.False(Plugin.GraceSystem.Value);
             Assert.False(Flask.Enabled);
-            Assert.True(portalPrefab.GetComponent<Piece>().m_enabled);
-            Assert.True(GracePiece.m_enabled);
+            Assert.Equal(2, hammer.GetAvailablePieces().Count);
             Assert.Equal(0, p.GetInventory().CountItems(seed.GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
             portal.Teleport(p);
-            Assert.True(Vector3.Distance(p.transform.position, new Vector3(500f, 30f, 0f)) < 2f);
+            Assert.True(Vector3.Distance(p.transform.position, new Vector3(100f, 30f, 0f)) < 2f);
         }
 
         [Theory]
@@ -289,11 +294,12 @@ namespace IxleVik.Tests
             Host.Set("Enemy scaling", "Bosses defeated", bosses.ToString());
             Host.Set("Enemy scaling", "Level bonus cap %", cap.ToString(System.Globalization.CultureInfo.InvariantCulture));
             SoulsData.SetStats(new[] { 30, 10, 10, 10, 10, 10, 10 });   // level 21: +20 levels
-            ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+            var kill = new HitData();
+            kill.m_damage.m_damage = 1e6f;
+            Object.Instantiate(ZNetScene.instance.GetPrefab("Eikthyr")).GetComponent<Character>().Damage(kill);
             var other = new GameObject("Friend").AddComponent<Player>();
             other.transform.position = new Vector3(0f, 30f, 50f);
-            var foe = new GameObject("Greydwarf").AddComponent<Character>();
-            foe.transform.position = new Vector3(5f, 30f, 0f);
+            var foe = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), new Vector3(5f, 30f, 0f), Quaternion.identity).GetComponent<Character>();
             foe.SetMaxHealth(1000f);
             foe.SetHealth(1000f);
 
@@ -338,25 +344,19 @@ namespace IxleVik.Tests
         [Fact]
         public void RemovedMeadsCantBeMadeOrDrunk()
         {
-            var p = Start();
-            var mead = new GameObject("MeadHealthMinor").AddComponent<ItemDrop>();
-            mead.m_itemData.m_shared.m_name = "$item_mead_hp_minor";
-            mead.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
-            var recipe = ScriptableObject.CreateInstance<Recipe>();
-            recipe.m_item = mead;
-            ObjectDB.instance.m_recipes.Add(recipe);
-            var inv = p.GetInventory();
-            inv.AddItem(mead.m_itemData.Clone());
+            Host.Boot("[Systems]\nElden Ring mode = true\nMode revision = 1\n");
+            var inv = Host.World().GetInventory();
+            var mead = inv.AddItem("MeadHealthMinor", 1, 1, 0, 0L, "");
+            var recipe = ObjectDB.instance.GetRecipe(mead);
 
-            ItemManager.InvokeOnItemsRegistered();
             Assert.False(recipe.m_enabled);
-            Assert.False(p.ConsumeItem(inv, inv.GetAllItems().Last()));
+            Assert.False(Player.m_localPlayer.ConsumeItem(inv, mead));
             Assert.Equal(1, inv.CountItems("$item_mead_hp_minor"));
 
             Host.Set("Difficulty", "Difficulty", "Story");
-            ItemManager.InvokeOnItemsRegistered();
+            ItemManager.InvokeOnItemsRegistered();   // the next world load
             Assert.True(recipe.m_enabled);
-            Assert.True(p.ConsumeItem(inv, inv.GetAllItems().Last()));
+            Assert.True(Player.m_localPlayer.ConsumeItem(inv, mead));
             Assert.Equal(0, inv.CountItems("$item_mead_hp_minor"));
         }
     }

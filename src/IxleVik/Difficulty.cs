@@ -1,4 +1,5 @@
 using BepInEx.Configuration;
+using HarmonyLib;
 
 namespace IxleVik
 {
@@ -35,7 +36,7 @@ namespace IxleVik
             new[] { false, false, false },
         };
 
-        /// <summary>The world's own rates, kept from before a preset first wrote over them, for Off.</summary>
+        /// <summary>The world's own rates, read when a world loads, for Off.</summary>
         private static float[] own;
 
         private static bool Preset => Setting.Value < Tier.Custom;
@@ -71,7 +72,7 @@ namespace IxleVik
 
         private static void Apply()
         {
-            own ??= new[] { Game.m_enemyDamageRate, Game.m_playerDamageRate, Game.m_enemySpeedSize, Game.m_enemyLevelUpRate };
+            own ??= WorldRates();
             var r = Setting.Value == Tier.Off ? new[] { 1f, own[0], own[1], own[2], own[3] } : Current();
             Game.m_enemyDamageRate = r[1];
             Game.m_playerDamageRate = r[2];
@@ -79,6 +80,20 @@ namespace IxleVik
             Game.m_enemyLevelUpRate = r[4];
             // Nightmare allows no built graces.
             SiteOfGrace.UpdateBuildable();
+        }
+
+        private static float[] WorldRates() => new[] { Game.m_enemyDamageRate, Game.m_playerDamageRate, Game.m_enemySpeedSize, Game.m_enemyLevelUpRate };
+
+        /// <summary>A world load sets the game's rates from the world's own modifiers: they are kept for Off and
+        /// the tier goes back over them.</summary>
+        [HarmonyPatch(typeof(Game), nameof(Game.UpdateWorldRates))]
+        private static class WorldLoadPatch
+        {
+            private static void Postfix()
+            {
+                own = WorldRates();
+                Apply();
+            }
         }
     }
 }

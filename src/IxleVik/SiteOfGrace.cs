@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using Jotunn.Configs;
+using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
 
@@ -15,11 +17,18 @@ namespace IxleVik
             prefab = new GameObject(PrefabName);
             // A prefab, not a grace standing in the world: its components stay asleep.
             prefab.SetActive(false);
+            // The world keeps each grace as a saved object. The view comes first, so a grace's ZDO is there by its
+            // Awake and gone by its OnDestroy when they count the world's graces.
+            prefab.AddComponent<ZNetView>();
             var piece = prefab.AddComponent<Piece>();
             piece.m_name = "Site of Grace";
             piece.m_description = "Rest here to refill your flasks, level up and travel between graces.";
             prefab.AddComponent<Grace>();
-            PrefabManager.Instance.AddPrefab(prefab);
+            PieceManager.Instance.AddPiece(new CustomPiece(prefab, false, new PieceConfig
+            {
+                PieceTable = "Hammer",
+                Requirements = new[] { new RequirementConfig { Item = "Stone", Amount = 10 } }
+            }));
             Plugin.GraceBuildLimit.SettingChanged += (s, e) => UpdateBuildable();
             UpdateBuildable();
         }
@@ -38,20 +47,21 @@ namespace IxleVik
         /// <summary>A grace standing in the world.</summary>
         public class Grace : MonoBehaviour, Interactable
         {
-            private static readonly List<Grace> built = new List<Grace>();
-            internal static int Built => built.Count;
-
-            private void Awake()
+            /// <summary>Every grace the world holds, near a player or far away and unloaded.</summary>
+            internal static int Built
             {
-                built.Add(this);
-                UpdateBuildable();
+                get
+                {
+                    var all = new List<ZDO>();
+                    int index = 0;
+                    while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(PrefabName, all, ref index)) { }
+                    return all.Count;
+                }
             }
 
-            private void OnDestroy()
-            {
-                built.Remove(this);
-                UpdateBuildable();
-            }
+            private void Awake() => UpdateBuildable();
+
+            private void OnDestroy() => UpdateBuildable();
 
             public bool Interact(Humanoid user, bool hold, bool alt)
             {

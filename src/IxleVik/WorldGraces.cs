@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Jotunn.Entities;
@@ -8,10 +9,28 @@ namespace IxleVik
     /// <summary>
     /// Graces across the world. The spawner is a plain stand-in: placing graces on every island, every
     /// Spacing metres and beside each trader needs the game's whole world generation, which isn't here, so
-    /// this component spawns nothing. NameFor is real.
+    /// this component spawns nothing. NameFor and the graces' map pins are real.
     /// </summary>
     public class WorldGraces : MonoBehaviour
     {
+        private readonly List<Minimap.PinData> pins = new List<Minimap.PinData>();
+        private Minimap pinnedOn;
+        private string pinnedFor;
+
+        /// <summary>Each discovered grace has a pin on the big map named as Map names says: made again when a grace
+        /// is discovered, the setting changes or another character or world comes.</summary>
+        private void Update()
+        {
+            var map = Minimap.instance;
+            string now = SoulsData.GetString("Graces") + "|" + Plugin.MapNames.Value;
+            if (map == null || map == pinnedOn && now == pinnedFor) return;
+            if (map == pinnedOn) foreach (var pin in pins) map.RemovePin(pin);
+            pins.Clear();
+            foreach (var g in SoulsData.DiscoveredGraces()) pins.Add(map.AddPin(g, Minimap.PinType.Icon4, NameFor(g), false, false));
+            pinnedOn = map;
+            pinnedFor = now;
+        }
+
         /// <summary>A grace's shown name: its land, unless Map names hides names (graces can't be renamed
         /// here, so RenamedOnly shows none).</summary>
         public static string NameFor(Vector3 gracePos)

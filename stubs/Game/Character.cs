@@ -11,6 +11,7 @@ public class Character : MonoBehaviour
     public string m_name = "";
     public float m_health = 10f;             // base max health; players work theirs out from food
     public bool m_boss;
+    public string m_defeatSetGlobalKey = "";  // a boss's: set in the world when it dies
     public bool m_tamed;
     public Faction m_faction = Faction.ForestMonsters;
     public int m_level = 1;                  // 1 = no star
@@ -177,6 +178,7 @@ public class Character : MonoBehaviour
     private void OnDeath()
     {
         m_dead = true;
+        if (m_defeatSetGlobalKey != "") ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
         if (this is Player player) { if (Game.instance != null) Game.instance.OnPlayerDeath(player); }
         else Destroy(gameObject);
     }

@@ -39,7 +39,6 @@ public static class InventoryGui { public static bool s_visible; public static b
 public static class StoreGui { public static bool s_visible; public static bool IsVisible() => s_visible; }
 public static class Menu { public static bool s_visible; public static bool IsVisible() => s_visible; }
 public static class TextInput { public static bool s_visible; public static bool IsVisible() => s_visible; }
-public static class Minimap { public static bool s_open; public static bool IsOpen() => s_open; }
 
 // Replaces $tokens it knows; unknown ones stay as they are.
 public class Localization

@@ -37,6 +37,7 @@ public class ItemDrop : MonoBehaviour
             public float m_foodRegen;
             public Sprite[] m_icons = new Sprite[0];
             public float m_movementModifier;
+            public PieceTable m_buildPieces;  // a building tool's pieces
         }
 
         public SharedData m_shared = new SharedData();

@@ -7,7 +7,11 @@ public class ZNet : MonoBehaviour
     public static ZNet instance;
     public bool m_isServer = true;           // a local game is its own server
 
-    private void Awake() => instance = this;
+    private void Awake()
+    {
+        instance = this;
+        ZDOMan.instance = new ZDOMan();
+    }
 
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => false;
@@ -37,6 +41,9 @@ public struct ZDOID
 public class ZDO
 {
     public ZDOID m_uid;
+    public int m_prefab;                     // the prefab name's stable hash
+    public Vector3 m_position;
+    public Quaternion m_rotation = Quaternion.identity;
     private readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
 
     public ZDO(ZDOID uid) => m_uid = uid;
@@ -58,11 +65,30 @@ public class ZDO
 
 public class ZNetView : MonoBehaviour
 {
+    public static ZDO m_initZDO;             // set by ZNetScene while it makes an object again for its saved ZDO
     private static uint s_lastID;
     private ZDO m_zdo;
 
-    private void Awake() => m_zdo = new ZDO(new ZDOID(1L, ++s_lastID));
+    // A new object gets its ZDO in the world's store; an object made before any world, a loose one.
+    private void Awake()
+    {
+        if (m_initZDO != null) m_zdo = m_initZDO;
+        else if (ZDOMan.instance != null) m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, gameObject.name.Replace("(Clone)", "").GetStableHashCode());
+        else m_zdo = new ZDO(new ZDOID(1L, ++s_lastID));
+        m_initZDO = null;
+        if (ZNetScene.instance != null) ZNetScene.instance.m_instances[m_zdo] = this;
+    }
 
+    // Unloading resets the ZDO first, so the world keeps it; any other end of the object (a kill, a pick-up, a
+    // removal) ends its ZDO too, as the game's ZNetScene.Destroy does.
+    private void OnDestroy()
+    {
+        if (m_zdo == null) return;
+        if (ZNetScene.instance != null) ZNetScene.instance.m_instances.Remove(m_zdo);
+        if (ZDOMan.instance != null) ZDOMan.instance.DestroyZDO(m_zdo);
+    }
+
+    public void ResetZDO() => m_zdo = null;
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => true;
@@ -73,11 +99,42 @@ public class ZNetScene : MonoBehaviour
     public static ZNetScene instance;
 
     public List<GameObject> m_prefabs = new List<GameObject>();   // the world's non-item prefabs (pieces)
+    public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();   // the loaded objects
+    public float m_activeRange = 200f;       // metres around the local player within which the world's objects are loaded
 
     private void Awake() => instance = this;
 
     public GameObject GetPrefab(string name) =>
         m_prefabs.Find(p => p != null && p.name == name) ?? (ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null);
+
+    public GameObject GetPrefab(int hash) =>
+        m_prefabs.Find(p => p != null && p.name.GetStableHashCode() == hash) ?? (ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(hash) : null);
+
+    // Objects farther than the active range from the local player are unloaded (their ZDOs stay in the world); saved
+    // ones within it are made again from their prefabs.
+    private void Update()
+    {
+        var player = Player.m_localPlayer;
+        if (player == null || ZDOMan.instance == null) return;
+        Vector3 here = player.transform.position;
+        foreach (var loaded in new List<KeyValuePair<ZDO, ZNetView>>(m_instances))
+        {
+            ZDO zdo = loaded.Key;
+            zdo.m_position = loaded.Value.transform.position;   // as the game's ZSyncTransform keeps it
+            zdo.m_rotation = loaded.Value.transform.rotation;
+            if (Vector3.Distance(zdo.m_position, here) <= m_activeRange) continue;
+            m_instances.Remove(zdo);
+            loaded.Value.ResetZDO();
+            Destroy(loaded.Value.gameObject);
+        }
+        foreach (ZDO zdo in ZDOMan.instance.GetZDOs())
+        {
+            GameObject prefab = GetPrefab(zdo.m_prefab);
+            if (m_instances.ContainsKey(zdo) || prefab == null || Vector3.Distance(zdo.m_position, here) > m_activeRange) continue;
+            ZNetView.m_initZDO = zdo;
+            Instantiate(prefab, zdo.m_position, zdo.m_rotation);
+        }
+    }
 }
 
 // Animator parameters as the game syncs them; kept here and handed on to an Animator when there is one.
@@ -136,7 +193,9 @@ public static class ZInput
     {
         ["Attack"] = KeyCode.Mouse0, ["SecondaryAttack"] = KeyCode.Mouse2, ["Block"] = KeyCode.Mouse1, ["Jump"] = KeyCode.Space,
         ["Run"] = KeyCode.LeftShift, ["Crouch"] = KeyCode.LeftControl, ["ToggleWalk"] = KeyCode.C, ["Use"] = KeyCode.E,
+        ["Remove"] = KeyCode.Mouse2,
     };
 
     public static bool GetButton(string name) => !s_gamepad && s_buttons.TryGetValue(name, out KeyCode k) && Input.GetKey(k);
+    public static bool GetButtonDown(string name) => !s_gamepad && s_buttons.TryGetValue(name, out KeyCode k) && Input.GetKeyDown(k);
 }

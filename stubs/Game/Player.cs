@@ -116,6 +116,45 @@ public class Player : Humanoid
             m_currentAttack.OnAttackTrigger();
         }
         if (m_currentAttack != null && Time.time >= m_attackEnd) m_currentAttack.Stop();
+        UpdatePlacement();
+    }
+
+    // With a building tool in hand (the hammer) the attack key places the piece picked from its menu and the remove
+    // key takes down the nearest piece within reach.
+    private void UpdatePlacement()
+    {
+        var pieces = m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null;
+        if (pieces == null) return;
+        if (ZInput.GetButtonDown("Attack")) PlacePiece(pieces.GetSelectedPiece());
+        else if (ZInput.GetButtonDown("Remove")) RemovePiece();
+    }
+
+    // Two metres ahead, paid from the inventory; without the materials nothing is placed.
+    private bool PlacePiece(Piece piece)
+    {
+        if (piece == null) return false;
+        foreach (var r in piece.m_resources)
+            if (m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount)
+            {
+                Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+                return false;
+            }
+        foreach (var r in piece.m_resources) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
+        Instantiate(piece.gameObject, transform.position + transform.forward * 2f, transform.rotation);
+        return true;
+    }
+
+    private bool RemovePiece()
+    {
+        Piece nearest = null;
+        foreach (var piece in Piece.s_allPieces)
+        {
+            float d = Vector3.Distance(piece.transform.position, transform.position);
+            if (d < 5f && (nearest == null || d < Vector3.Distance(nearest.transform.position, transform.position))) nearest = piece;
+        }
+        if (nearest == null) return false;
+        Destroy(nearest.gameObject);
+        return true;
     }
 
     public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)

@@ -20,7 +20,30 @@ public static class Vanilla
         Creature<Character>(scene, "Deer", "$enemy_deer", 10f, Character.Faction.AnimalsVeg);
         Creature<Humanoid>(scene, "Greydwarf", "$enemy_greydwarf", 40f, Character.Faction.ForestMonsters);
         Creature<Character>(scene, "Wolf", "$enemy_wolf", 80f, Character.Faction.MountainMonsters);
-        Creature<Character>(scene, "Eikthyr", "$enemy_eikthyr", 500f, Character.Faction.Boss).m_boss = true;
+        var eikthyr = Creature<Character>(scene, "Eikthyr", "$enemy_eikthyr", 500f, Character.Faction.Boss);
+        eikthyr.m_boss = true;
+        eikthyr.m_defeatSetGlobalKey = "defeated_eikthyr";
+
+        // The hammer, its stone and the portal it builds.
+        Item(db, "Stone", "$item_stone", ItemDrop.ItemData.ItemType.Material, 2f, 50);
+        var hammer = Item(db, "Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 2f);
+        var table = new GameObject("_HammerPieceTable");
+        table.SetActive(false);
+        hammer.m_itemData.m_shared.m_buildPieces = table.AddComponent<PieceTable>();
+        BuildPiece(scene, hammer.m_itemData.m_shared.m_buildPieces, "portal_wood", "$piece_portal",
+            (Item(db, "FineWood", "$item_finewood", ItemDrop.ItemData.ItemType.Material, 1f, 50), 20),
+            (Item(db, "GreydwarfEye", "$item_greydwarfeye", ItemDrop.ItemData.ItemType.Material, 0.1f, 50), 10),
+            (Item(db, "SurtlingCore", "$item_surtlingcore", ItemDrop.ItemData.ItemType.Material, 1f, 50), 2))
+            .gameObject.AddComponent<TeleportWorld>();
+
+        // The meads and their recipes.
+        foreach (var (prefab, name) in new[] { ("MeadHealthMinor", "$item_mead_hp_minor"), ("MeadEitrMinor", "$item_mead_eitr_minor") })
+        {
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.name = "Recipe_" + prefab;
+            recipe.m_item = Item(db, prefab, name, ItemDrop.ItemData.ItemType.Consumable, 1f, 10);
+            db.m_recipes.Add(recipe);
+        }
     }
 
     /// <summary>An item prefab: an inactive object with its ItemDrop, in the item database.</summary>
@@ -50,6 +73,20 @@ public static class Vanilla
         s.m_blockPower = 10f;
         s.m_damages = new HitData.DamageTypes { m_slash = slash, m_pierce = pierce, m_blunt = blunt, m_chop = chop };
         return drop;
+    }
+
+    /// <summary>A building piece prefab in the scene's prefabs and on its tool's table, with its cost.</summary>
+    public static Piece BuildPiece(ZNetScene scene, PieceTable table, string prefab, string name, params (ItemDrop item, int amount)[] cost)
+    {
+        var go = new GameObject(prefab);
+        go.SetActive(false);
+        go.AddComponent<ZNetView>();
+        var piece = go.AddComponent<Piece>();
+        piece.m_name = name;
+        piece.m_resources = System.Array.ConvertAll(cost, c => new Piece.Requirement { m_resItem = c.item, m_amount = c.amount });
+        scene.m_prefabs.Add(go);
+        table.m_pieces.Add(go);
+        return piece;
     }
 
     /// <summary>A creature prefab in the scene's prefabs: its network view, body and AI.</summary>

@@ -1,5 +1,6 @@
 // Stand-in for the game's world and session classes (the game can't be had here): biomes, day/night, the game object and the saved profile.
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using UnityEngine;
@@ -50,7 +51,8 @@ public class Game : MonoBehaviour
 
     private void Awake() => instance = this;
 
-    // Stand-in start: the session's singletons and the profile from that file (a new one if there is none).
+    // Stand-in start: the session's singletons, the world from worlds/world.json beside the characters folder and the
+    // profile from that file (a new one where there is none).
     public static Game Create(string profilePath)
     {
         var go = new GameObject("_GameMain");
@@ -60,11 +62,30 @@ public class Game : MonoBehaviour
         go.AddComponent<ZoneSystem>();
         go.AddComponent<MessageHud>();
         go.AddComponent<DamageText>();
+        go.AddComponent<Minimap>();
         var game = go.AddComponent<Game>();
         game.m_playerProfile = new PlayerProfile(profilePath);
         game.m_playerProfile.Load();
         WorldGenerator.instance = new WorldGenerator();
+        ZoneSystem.instance.Load(World.Load(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(profilePath)), "worlds", "world.json")));
         return game;
+    }
+
+    // The rates follow the world's own modifiers, kept as global keys such as "enemydamage 200" (percent).
+    public static void UpdateWorldRates()
+    {
+        m_enemyDamageRate = WorldRate("enemydamage");
+        m_playerDamageRate = WorldRate("playerdamage");
+        m_enemySpeedSize = WorldRate("enemyspeedsize");
+        m_enemyLevelUpRate = WorldRate("enemyleveluprate");
+    }
+
+    private static float WorldRate(string key)
+    {
+        foreach (var k in ZoneSystem.instance.GetGlobalKeys())
+            if (k.StartsWith(key + " ") && float.TryParse(k.Substring(key.Length + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out float v))
+                return v / 100f;
+        return 1f;
     }
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
@@ -111,6 +132,14 @@ public class ZoneSystem : MonoBehaviour
     private readonly List<string> m_globalKeys = new List<string>();
 
     private void Awake() => instance = this;
+
+    // A world load: its keys, and the rates they set.
+    public void Load(World world)
+    {
+        m_globalKeys.Clear();
+        m_globalKeys.AddRange(world.GlobalKeys);
+        Game.UpdateWorldRates();
+    }
 
     public void SetGlobalKey(string name) { if (!m_globalKeys.Contains(name)) m_globalKeys.Add(name); }
     public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);

@@ -1,4 +1,4 @@
-// Stand-in for Jotunn (the modding library can't be had here): its GUID, the network-compatibility tag and the entity wrappers.
+// Stand-in for Jotunn (the modding library can't be had here): its GUID, the network-compatibility tag, the piece configs and the entity wrappers.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -31,6 +31,22 @@ namespace Jotunn.Utils
     }
 }
 
+namespace Jotunn.Configs
+{
+    // Where a piece is built (a tool's table: "Hammer") and what it costs, by item prefab names.
+    public class PieceConfig
+    {
+        public string PieceTable { get; set; }
+        public RequirementConfig[] Requirements { get; set; } = new RequirementConfig[0];
+    }
+
+    public class RequirementConfig
+    {
+        public string Item { get; set; }
+        public int Amount { get; set; } = 1;
+    }
+}
+
 namespace Jotunn.Entities
 {
     public class CustomStatusEffect
@@ -42,6 +58,20 @@ namespace Jotunn.Entities
         {
             StatusEffect = statusEffect;
             FixReference = fixReference;
+        }
+    }
+
+    public class CustomPiece
+    {
+        public GameObject PiecePrefab { get; }
+        public Piece Piece { get; }
+        internal Jotunn.Configs.PieceConfig PieceConfig { get; }
+
+        public CustomPiece(GameObject piecePrefab, bool fixReference, Jotunn.Configs.PieceConfig pieceConfig)
+        {
+            PiecePrefab = piecePrefab;
+            Piece = piecePrefab.GetComponent<Piece>();
+            PieceConfig = pieceConfig;
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for Jotunn.Managers (the modding library can't be had here): prefab, item and console-command registries.
+// Stand-in for Jotunn.Managers (the modding library can't be had here): prefab, piece, item and console-command registries.
 using System;
 using System.Collections.Generic;
 using Jotunn.Entities;
@@ -18,9 +18,11 @@ namespace Jotunn.Managers
 
         public List<GameObject> Prefabs { get; } = new List<GameObject>();
 
+        // Stand-in: added once the game's scene is there, so the prefab joins it now.
         public void AddPrefab(GameObject prefab)
         {
             if (!Prefabs.Contains(prefab)) Prefabs.Add(prefab);
+            if (!ZNetScene.instance.m_prefabs.Contains(prefab)) ZNetScene.instance.m_prefabs.Add(prefab);
         }
 
         // Own prefabs first, then the game's items.
@@ -29,6 +31,40 @@ namespace Jotunn.Managers
             foreach (GameObject p in Prefabs) if (p != null && p.name == name) return p;
             if (ObjectDB.instance != null)
                 foreach (GameObject p in ObjectDB.instance.m_items) if (p != null && p.name == name) return p;
+            return null;
+        }
+    }
+
+    public class PieceManager
+    {
+        static PieceManager instance;
+        public static PieceManager Instance => instance ??= new PieceManager();
+
+        public List<CustomPiece> Pieces { get; } = new List<CustomPiece>();
+
+        // Stand-in: added once the game's items and tools are there, so the piece gets its cost from the item prefabs
+        // and joins its tool's table now.
+        public bool AddPiece(CustomPiece customPiece)
+        {
+            if (customPiece?.PiecePrefab == null || Pieces.Contains(customPiece)) return false;
+            Pieces.Add(customPiece);
+            PrefabManager.Instance.AddPrefab(customPiece.PiecePrefab);
+            var requirements = new List<Piece.Requirement>();
+            foreach (var r in customPiece.PieceConfig.Requirements)
+                requirements.Add(new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab(r.Item).GetComponent<ItemDrop>(), m_amount = r.Amount });
+            customPiece.Piece.m_resources = requirements.ToArray();
+            GetPieceTable(customPiece.PieceConfig.PieceTable).m_pieces.Add(customPiece.PiecePrefab);
+            return true;
+        }
+
+        // A table by its prefab's name or its short one ("Hammer" for _HammerPieceTable), as the game's tools hold it.
+        private static PieceTable GetPieceTable(string name)
+        {
+            foreach (GameObject item in ObjectDB.instance.m_items)
+            {
+                var table = item.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces;
+                if (table != null && (table.name == name || table.name == "_" + name + "PieceTable")) return table;
+            }
             return null;
         }
     }
