@@ -54,6 +54,7 @@ namespace IxleVik
                 {
                     var all = new List<ZDO>();
                     int index = 0;
+                    // The game hands the world's objects over a few sectors a call.
                     while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(PrefabName, all, ref index)) { }
                     return all.Count;
                 }

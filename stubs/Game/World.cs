@@ -1,4 +1,4 @@
-// Stand-in for the game's world and session classes (the game can't be had here): biomes, day/night, the game object and the saved profile.
+// Stand-in for the game's world and session classes (the game can't be had here): biomes, day/night, the game object, the world's keys and rates, and the saved profile.
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
