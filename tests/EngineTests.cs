@@ -48,16 +48,19 @@ namespace IxleVik.Tests
                     for (int i = 0; i < Skel.Length; i++) { Str(w, Skel[i].n); w.Write(Skel[i].p); if (i == 0) T(w, 0, 0, 0, S, S); else T(w, Skel[i].x, Skel[i].y, Skel[i].z); }
                 }),
                 ["a000_020100.hkx"] = Clip(), // the run, which the bake wants
+                ["a000_004000.hkx"] = Clip(), // wanted under both "a00" and "a000": one clip
+                ["a125_032500.hkx"] = Clip(), // the Claymore's light attack
                 ["a000_999999.hkx"] = Clip(), // a clip nothing fetches
             };
             return Bytes(w => { w.Write(files.Count); foreach (var f in files) { Str(w, f.Key); w.Write(f.Value.Length); w.Write(f.Value); } });
         }
 
-        static void WriteData()
+        internal static void WriteData()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(ErBuild.DataFile));
+            var src = new ErExtract.Source(new Dictionary<string, byte[]> { ["c0000.anibnd"] = Anibnd() });
             using (var s = File.Create(ErBuild.DataFile))
-                ErBake.WriteLean(new ErExtract.Source(new Dictionary<string, byte[]> { ["c0000.anibnd"] = Anibnd() }), new[] { "a000_020100" }, s);
+                ErBake.WriteLean(src, ErBake.ClipNames(src, (new List<ErExtract.WeaponInfo>(), new List<ErExtract.Attack>(), new List<ErExtract.Air>())), s);
         }
 
         // ---- a Data0.bhd/.bdt pair under the test's own RSA key ----
@@ -139,13 +142,13 @@ namespace IxleVik.Tests
                 PressBuild();
             }
             finally { ErArchives.Keys["Data0"] = own; }
-            Assert.Equal("Elden Ring data: built (1 animations).", ErBuild.StatusLine());
+            Assert.Equal("Elden Ring data: built (3 animations).", ErBuild.StatusLine());
             Assert.True(ErBuild.Ready);
 
             var clips = new ErEngine.Anim.Clips(ErBuild.DataFile);
             Assert.Equal(new[] { "RootPos", "Pelvis", "Head", "L_Hand", "R_Hand", "L_Foot", "R_Foot", "L_Weapon", "R_Weapon" }, clips.Bones);
             Assert.Equal(new[] { 0, 1, 7, 8, 5, 6, 3, 4, 2 }, clips.Positioned);
-            Assert.Equal(new[] { "a000_020100" }, clips.ByName.Keys);
+            Assert.Equal(new[] { "a000_020100", "a000_004000", "a125_032500" }, clips.ByName.Keys);
             var run = clips.ByName["a000_020100"];
             Assert.Equal((3f, 5), (run.Blend, run.Frames));
             // Master's quarter turn carries the foot's offset round (real QRot), then the file turns it 180 degrees
@@ -318,6 +321,8 @@ namespace IxleVik.Tests
         [Theory]
         [InlineData("slope", 3f, 4.2f, 1f, 2.5f)]    // 30 degrees up: slower than the flat 4.4 m
         [InlineData("wall", 1.2f, 1.75f, -0.01f, 0.01f)] // 1.5 m high at z = 2
+        [InlineData("high wall", 1.2f, 1.75f, -0.01f, 0.01f)] // 4 m: higher than the ground casts begin
+        [InlineData("ledge", 3.5f, 4.5f, 0.29f, 0.31f)] // 0.3 m high from z = 2: stepped onto
         [InlineData("ladder", 1f, 5f, 1.4f, 5f)]  // 0.5 m rungs: climbed
         [InlineData("stairs", 0f, 0.75f, -0.01f, 0.01f)] // the same as plain steps: too high
         [InlineData("steep", 0f, 2.8f, -0.01f, 2.3f)] // standing on 50 degrees: slides down
@@ -327,6 +332,8 @@ namespace IxleVik.Tests
             if (ground == "slope") Ramp(30, 1);
             if (ground == "steep") { Ramp(50, 1); player.transform.position = new Vector3(0, 2.5f, 3f); }
             if (ground == "wall") Box(new Vector3(0, 0.75f, 2.5f), new Vector3(4, 1.5f, 1));
+            if (ground == "high wall") Box(new Vector3(0, 2f, 2.5f), new Vector3(4, 4f, 1));
+            if (ground == "ledge") Box(new Vector3(0, 0.15f, 4f), new Vector3(4, 0.3f, 4));
             if (ground == "ladder" || ground == "stairs")
             {
                 var go = new GameObject(ground);

@@ -7,7 +7,8 @@ using UnityEngine;
 namespace ErEngine
 {
     /// <summary>The local player's engine: owns the sim over the game's colliders, ticks it at 60 Hz from the
-    /// game's input and puts the player where it stands. It joins the local player while the engine runs (ErBuild.Runs).</summary>
+    /// game's input with the held weapon's moveset, puts the player where it stands and lands its swings through the
+    /// game's own attack. It joins the local player while the engine runs (ErBuild.Runs).</summary>
     public class Controller : MonoBehaviour
     {
         public static Controller Local;
@@ -24,6 +25,8 @@ namespace ErEngine
         private readonly HashSet<string> _held = new HashSet<string>();
         private float _acc, _phase, _dodgeFor;
         private Vector3 _placed; // where the last tick put the player: anywhere else, the game moved it
+        private ItemDrop.ItemData _weapon; // the held weapon the sim's moveset is for
+        private int _version; // the moveset lists' version it was taken at
 
         private void Awake()
         {
@@ -45,13 +48,26 @@ namespace ErEngine
             if (!Active) { Sim = null; return; }
             if (Sim == null || transform.position != _placed)
             {
-                Sim = Sim ?? new Sim.Player();
+                Sim = Sim ?? new Sim.Player { Data = _clips };
                 Sim.Pos = Space.ToSim(transform.position);
                 Sim.Yaw = Space.YawToSim(transform.eulerAngles.y);
+            }
+            // The held weapon's moveset: again on each equip and whenever a moveset list or setting changes.
+            ItemDrop.ItemData weapon = _vp.GetCurrentWeapon();
+            if (Sim.Moveset == null || weapon != _weapon || _version != Settings.MovesetVersion)
+            {
+                _weapon = weapon;
+                _version = Settings.MovesetVersion;
+                Sim.Moveset = WeaponMovesets.For(weapon, TypeOf(weapon));
             }
             if (_vp.IsDead()) Sim.State = global::ErEngine.Sim.StateKind.Dead;
             _steps.Silence();
             for (_acc += Time.deltaTime; _acc >= Tick; _acc -= Tick) Step();
+            Place();
+        }
+
+        private void Place()
+        {
             transform.position = _placed = Space.ToUnity(Sim.Pos);
             transform.rotation = Quaternion.Euler(0f, Space.YawToUnityDeg(Sim.Yaw), 0f);
         }
@@ -63,6 +79,7 @@ namespace ErEngine
             _level.Slide(ref Sim.Pos, Sim.Tick(Read()));
             Sim.Settle(_level);
             if (Sim.Stamina < before) _vp.UseStamina(before - Sim.Stamina);
+            if (Sim.Struck) Strike();
             _steps.AfterTick(Sim);
             if (Sim.State != global::ErEngine.Sim.StateKind.Ground || Sim.Speed <= 0f) return;
             // The gait's clip, played at 30 fps: its feet time the steps.
@@ -70,14 +87,49 @@ namespace ErEngine
             if (_clips.Sample(clip, _phase += 0.5f, true, _pose)) _steps.Feet(Sim, _pose, Sim.Speed);
         }
 
-        // The engine joins the local player on its first frame while it runs.
+        /// <summary>The swing's hit: the held weapon's attack (a heavy, its secondary) hits through the game's own path,
+        /// from where the sim stands and the way it faces.</summary>
+        private void Strike()
+        {
+            ItemDrop.ItemData weapon = _vp.GetCurrentWeapon();
+            if (weapon == null) return;
+            Place();
+            Attack swing = (Sim.Act.Id.Kind == global::ErEngine.Sim.AttackKind.Heavy ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack).Clone();
+            AttackOwner(swing) = _vp;
+            AttackWeapon(swing) = weapon;
+            swing.OnAttackTrigger();
+        }
+
+        private static readonly AccessTools.FieldRef<Attack, Humanoid> AttackOwner = AccessTools.FieldRefAccess<Attack, Humanoid>("m_character");
+        private static readonly AccessTools.FieldRef<Attack, ItemDrop.ItemData> AttackWeapon = AccessTools.FieldRefAccess<Attack, ItemDrop.ItemData>("m_weapon");
+
+        /// <summary>The moveset type a weapon counts as (the keys of Settings.Moveset): by its skill and hands; null for none.</summary>
+        private static string TypeOf(ItemDrop.ItemData weapon)
+        {
+            if (weapon == null) return "BareHands";
+            bool two = weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+            switch (weapon.m_shared.m_skillType)
+            {
+                case Skills.SkillType.Swords: return two ? "TwoHandedSwords" : "OneHandedSwords";
+                case Skills.SkillType.Knives: return "Knives";
+                case Skills.SkillType.Clubs: return two ? "TwoHandedClubs" : "OneHandedClubs";
+                case Skills.SkillType.Axes: return two ? "TwoHandedAxes" : "OneHandedAxes";
+                case Skills.SkillType.Polearms: return "Polearms";
+                case Skills.SkillType.Spears: return "Spears";
+                case Skills.SkillType.Unarmed: return "Knuckles";
+                default: return null;
+            }
+        }
+
+        // The ToggleKey flips the master switch; the engine joins the local player on its first frame while it runs.
         [HarmonyPatch(typeof(Player), "Update")]
         internal static class JoinPatch
         {
             static void Postfix(Player __instance)
             {
-                if (__instance == Player.m_localPlayer && IxleVik.ErBuild.Runs && __instance.GetComponent<Controller>() == null)
-                    __instance.gameObject.AddComponent<Controller>();
+                if (__instance != Player.m_localPlayer) return;
+                if (Settings.ToggleKey.Value.IsDown()) Settings.Enabled.Value = !Settings.Enabled.Value;
+                if (IxleVik.ErBuild.Runs && __instance.GetComponent<Controller>() == null) __instance.gameObject.AddComponent<Controller>();
             }
         }
 

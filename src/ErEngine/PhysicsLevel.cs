@@ -36,6 +36,7 @@ namespace ErEngine
         private float _slippage;
         private const float SlideFade = 4f;
         private const float MaxClimb = 3.13f;
+        private const float BodyHeight = 1.2f; // the wall test's height over the feet: clear of a rung's step and the radius
 
         public float Slippage => _slippage;
 
@@ -169,12 +170,13 @@ namespace ErEngine
         }
 
         /// <summary>
-        /// Whether the body may move to (x, z). In the air: a rise of at most 0.35m, or what the
+        /// Whether the body may move to (x, z). Never into a wall. In the air: a rise of at most 0.35m, or what the
         /// steepness test allows. On foot: no rise at all, a ladder's rung, or a rise of at most 0.35m
         /// whose top is no steeper than the body can climb.
         /// </summary>
         private bool CanEnter(Sim.Vec3 pos, float x, float z, bool onFoot)
         {
+            if (Wall(pos, x, z)) return false;
             // h is how far the target ground lies above the feet; negative is a drop.
             float h = Ground(x, z, out _, out Collider co) - pos.Y;
             if (!onFoot) return h <= 0.35f || Steep(pos, x, z);
@@ -183,6 +185,20 @@ namespace ErEngine
             // The body-wide normal at the target must be no steeper than 70 degrees.
             Cast(x, z, BodyRadius, out Vector3 top, out _);
             return h <= 0.35f && top.y >= ClimbY;
+        }
+
+        /// <summary>
+        /// Something across the way at the body's height, above any step or rung it takes: the ground casts begin
+        /// at CastFrom, so a wall higher than that is only seen here.
+        /// </summary>
+        private bool Wall(Sim.Vec3 pos, float x, float z)
+        {
+            Vector3 from = Space.ToUnity(pos), way = Space.DirToUnity(new Sim.Vec3(x - pos.X, 0, z - pos.Z));
+            from.y += BodyHeight;
+            int n = Physics.SphereCastNonAlloc(from, Radius, way.normalized, _hits, way.magnitude, CastMask, QueryTriggerInteraction.Ignore);
+            for (int i = 0; i < n; i++)
+                if (_hits[i].distance > 0 && (Self == null || _hits[i].rigidbody != Self)) return true;
+            return false;
         }
 
         /// <summary>Speed on a slope, the game's rule: with the slope b = -(n.d)/n.y and

@@ -25,16 +25,20 @@ namespace IxleVik
             InstallPath = c.Bind("Elden Ring", "Install folder", "",
                 "Your Elden Ring folder (the one holding Game), read by Build Elden Ring data. Empty: the usual Steam places are searched.");
             ErEngine.Settings.Bind(c);
-            // The patch sweeps leave the engine out, and Combat Only runs it too: it joins the game here, in both modes.
-            var engine = new Harmony(Plugin.Guid + ".engine");
-            engine.CreateClassProcessor(typeof(ErEngine.Controller.JoinPatch)).Patch();
-            engine.CreateClassProcessor(typeof(ErEngine.Controller.HitPatch)).Patch();
             Ready = File.Exists(DataFile);
             status = null;
         }
 
-        /// <summary>The Elden Ring engine runs: its style is chosen, Eldenheim doesn't run the combat, and its data is built.</summary>
-        public static bool Runs => Plugin.CombatNow == CombatStyle.EldenRing && !EldenheimCompat.Active && Ready;
+        /// <summary>The patch sweeps leave the engine out, and Combat Only runs it too: both modes patch it here, with the others.</summary>
+        public static void Patch(Harmony harmony)
+        {
+            harmony.CreateClassProcessor(typeof(ErEngine.Controller.JoinPatch)).Patch();
+            harmony.CreateClassProcessor(typeof(ErEngine.Controller.HitPatch)).Patch();
+        }
+
+        /// <summary>The Elden Ring engine runs: its master switch is on, its style is chosen, Eldenheim doesn't run the
+        /// combat, and its data is built.</summary>
+        public static bool Runs => ErEngine.Settings.Enabled.Value && Plugin.CombatNow == CombatStyle.EldenRing && !EldenheimCompat.Active && Ready;
 
         public static string StatusLine() => status ?? (Ready ? "Elden Ring data: built." : "Elden Ring data: not built. Press Build with Elden Ring installed.");
         public static bool CanBuild => !building;

@@ -262,6 +262,7 @@ namespace IxleVik
             EldenheimTwoHand.Init(main, Config);
             EldenheimDefaults.Apply(Config);
             EldenheimCompat.PatchEmotes(main);
+            ErBuild.Patch(main);
             EldenheimLoad.Init(gameObject);
             // the Elden Ring weapon slots run under either combat style
             gameObject.AddComponent<WeaponSlots.Input>();
@@ -316,6 +317,7 @@ namespace IxleVik
             EldenheimTwoHand.Init(main, Config);
             EldenheimDefaults.Apply(Config);
             EldenheimCompat.PatchEmotes(main);
+            ErBuild.Patch(main);
             gameObject.AddComponent<WeaponSlots.Input>();
             // a later switch of who owns the weapon details (Eldenheim turning on)
             // must put the dual-wield patch on the right path

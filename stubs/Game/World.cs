@@ -1,4 +1,4 @@
-// Stand-in for the game's world and session classes (the game can't be had here): biomes, day/night, the game object and the saved profile.
+// Stand-in for the game's world and session classes (the game can't be had here): biomes, day/night, the terrain, the game object and the saved profile.
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
@@ -64,7 +64,19 @@ public class Game : MonoBehaviour
         game.m_playerProfile = new PlayerProfile(profilePath);
         game.m_playerProfile.Load();
         WorldGenerator.instance = new WorldGenerator();
+        Ground(WorldGenerator.instance.GetHeight(0f, 0f));
         return game;
+    }
+
+    // The terrain under the land, a slab whose top is the height the world reports there.
+    private static void Ground(float height)
+    {
+        var terrain = new GameObject("Terrain");
+        terrain.layer = LayerMask.NameToLayer("terrain");
+        terrain.AddComponent<Heightmap>();
+        var box = terrain.AddComponent<BoxCollider>();
+        box.size = new Vector3(20000f, 2f, 20000f);
+        box.center = new Vector3(0f, height - 1f, 0f);
     }
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;

@@ -1,10 +1,13 @@
+using System.Collections.Generic;
 using IxleVik;
+using IxleVik.ErPort;
 using UnityEngine;
 
 // Plain stand-in for the engine's simulated character: Elden Ring's moves come from its extracted tables and
 // would outgrow every caller. It keeps the fields the plug-in reads and a tick that walks over ILevel, starts
-// rolls, backsteps, jumps and attacks with frame counters, and calls the talisman hooks where it spends stamina,
-// dodges, charges and takes knockdown. Its numbers (ErData) are plain stand-in values.
+// rolls, backsteps, jumps and attacks with frame counters (an attack lasts its moveset's clip where the data holds
+// it, and lands halfway), and calls the talisman hooks where it spends stamina, dodges, charges and takes
+// knockdown. Its numbers (ErData) are plain stand-in values.
 namespace ErEngine.Sim
 {
     public enum StateKind { Ground, Act, Air, Dead }
@@ -61,6 +64,16 @@ namespace ErEngine.Sim
         public const float DODGE_STAMINA = 10f, LIGHT_STAMINA = 10f, HEAVY_STAMINA = 16f, SPRINT_STAMINA = 8f;
         public const float ROLL_FRAMES = 24f, BACKSTEP_FRAMES = 18f, ROLL_IFRAMES = 13f, BACKSTEP_IFRAMES = 7f;
         public const float ATTACK_FRAMES = 30f, HURT_FRAMES = 40f, TAKEOFF_FRAMES = 4f, CHARGE_MAX = 1.2f;
+
+        /// <summary>The anim file of a moveset's attacks, for the classes whose style the moveset settings name (by the
+        /// name WeaponMovesets.For gives).</summary>
+        public static readonly Dictionary<string, string> Styles = new Dictionary<string, string>
+        {
+            ["Claymore"] = "a125", ["Inseparable Sword"] = "a128", ["Hand Axe"] = "a170", ["Banished Knight's Halberd"] = "a210", ["Raptor Talons"] = "a227",
+        };
+
+        /// <summary>The clip of each attack the sim swings, in its style's file.</summary>
+        public static int AttackClip(AttackKind kind) => kind == AttackKind.Light1 ? 32500 : kind == AttackKind.RunLight ? 32505 : 32510;
     }
 
     public class ActionDef
@@ -88,6 +101,9 @@ namespace ErEngine.Sim
         public Vec3 Pos;
         public float Yaw, VelY, Stamina;
         public float Speed; // the gait's speed this tick (m/s)
+        public string Moveset; // the held weapon's Elden Ring class (WeaponMovesets.For); null for none
+        public Anim.Clips Data; // the baked clips: a moveset's attacks last as long as its clips
+        public bool Struck; // this tick the attack's hit came
         private Vec3 _carry; // horizontal velocity kept in the air
 
         public bool Airborne() => State == StateKind.Air;
@@ -99,7 +115,7 @@ namespace ErEngine.Sim
         /// <summary>One tick of actions and gait; returns the horizontal move it asks of the level.</summary>
         public Vec3 Tick(Controls c)
         {
-            Sprinting = false;
+            Sprinting = Struck = false;
             if (State == StateKind.Dead) return default;
             if (State == StateKind.Air) return _carry * DT;
             if (State == StateKind.Act)
@@ -192,7 +208,18 @@ namespace ErEngine.Sim
                 Act.Id.Kind = AttackKind.Heavy;
                 Act.F = 0f;
             }
-            return Act.F < ErData.ATTACK_FRAMES;
+            float frames = AttackFrames();
+            // It lands once, halfway through, as the game's own swing does.
+            Struck = Act.F >= frames / 2f && Act.F - 0.5f < frames / 2f;
+            return Act.F < frames;
+        }
+
+        /// <summary>The attack's length: its moveset's clip where the data holds it.</summary>
+        private float AttackFrames()
+        {
+            if (Data == null || Moveset == null || !ErData.Styles.TryGetValue(Moveset, out string style)) return ErData.ATTACK_FRAMES;
+            return Data.ByName.TryGetValue(ErExtract.ClipName(style, ErData.AttackClip(Act.Id.Kind)), out Anim.Clips.Clip clip) && clip.Frames > 1
+                ? clip.Frames - 1 : ErData.ATTACK_FRAMES;
         }
 
         private Vec3 ActMove()

@@ -71,9 +71,10 @@ namespace IxleVik.ErPort
             wanted = wanted.Where(x => src.HkxName(x.Item1, x.Item2) != null).ToList(); // only the clips the source holds
             foreach (var atk in g.attacks) wanted.Add((atk.File, atk.Id));
             foreach (var air in g.air) wanted.Add((air.File, air.Id));
-            var seen = new HashSet<(string, long)>();
-            // HashSet.Add is false on a repeat, so the first occurrence and its order are kept.
-            return wanted.Where(x => seen.Add(x)).ToList();
+            var seen = new HashSet<string>();
+            // HashSet.Add is false on a repeat, so the first occurrence and its order are kept. Keyed by the clip's
+            // name: ("a00", 4000) and ("a000", 4000) are one clip.
+            return wanted.Where(x => seen.Add(ErExtract.ClipName(x.Item1, x.Item2))).ToList();
         }
 
         /// <summary>
