@@ -92,6 +92,7 @@ public class Humanoid : Character
         float blockable = hit.GetTotalBlockableDamage();
         float drain = this is Player player ? player.m_blockStaminaDrain : 0f;
         UseStamina(drain * Mathf.Clamp01(blockPower > 0f ? blockable / blockPower : 1f));
+        if (!HaveStamina()) return true;   // no stamina left: the guard holds nothing and the hit gets through
         hit.BlockDamage(blockPower);
         return true;
     }

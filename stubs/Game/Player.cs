@@ -183,9 +183,9 @@ public class Player : Humanoid
             if (swing != null) { swing.m_character = this; swing.m_weapon = weapon; }
             if (swing != null && HaveStamina(swing.GetAttackStamina()))
             {
-                UseStamina(swing.GetAttackStamina());
                 m_currentAttack = swing;
                 m_currentAttackIsSecondary = secondaryAttack;
+                UseStamina(swing.GetAttackStamina());   // spent once the swing is under way
                 m_attackEnd = Time.time + 1f;   // a swing lasts a second in the stand-in, and lands halfway
                 m_attackHit = Time.time + 0.5f;
             }
