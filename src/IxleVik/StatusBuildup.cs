@@ -23,12 +23,16 @@ namespace IxleVik
             internal readonly int[] Procs = new int[6];
             internal readonly float[] Dot = new float[6], DotUntil = new float[6];
             internal float LastHit = -100f, LastProc = -100f, FrostUntil = -100f, NextTick;
+            internal Character By;   // the local player, once its hits build this meter: a proc kill is its kill
         }
 
         public static Meter PlayerMeter = new Meter();
         public static readonly Dictionary<Character, Meter> Meters = new Dictionary<Character, Meter>();
         public static ConfigEntry<float> PoisonTime, RotTime;
         [System.ThreadStatic] private static bool procHit;
+
+        /// <summary>True while a proc's damage is being dealt.</summary>
+        internal static bool ProcHit => procHit;
 
         public static void BindNew(ConfigFile c)
         {
@@ -97,13 +101,15 @@ namespace IxleVik
             return add;
         }
 
-        public static void Add(Character c, float[] add)
+        /// <summary>Fills the meters; by is the local player when its hit builds them.</summary>
+        public static void Add(Character c, float[] add, Character by = null)
         {
             Meter m = null;
             for (int i = 0; i < add.Length; i++)
             {
                 if (add[i] <= 0f || i == Bleed && BleedImmune(c)) continue;
                 m = m ?? Of(c, true);
+                if (by != null) m.By = by;
                 m.LastHit = Time.time;
                 m.Value[i] += add[i] / Size(c, m, i);
                 if (m.Value[i] >= 1f) Proc(c, m, i);
@@ -137,7 +143,8 @@ namespace IxleVik
             }
         }
 
-        /// <summary>Proc damage: a plain hit of no type and no attacker, so armour, the curve and the meters leave it be.</summary>
+        /// <summary>Proc damage: a plain hit of no type and no attacker, so armour, the curve, enemy scaling and the meters
+        /// leave it be (KillPatch credits the kill).</summary>
         private static void Hurt(Character c, float amount)
         {
             var hit = new HitData { m_point = c.GetCenterPoint() };
@@ -157,7 +164,8 @@ namespace IxleVik
                 {
                     var m = Of(__instance, false);
                     if (m != null && Time.time < m.FrostUntil) hit.m_damage.Modify(1f + Plugin.FrostbiteDamageTaken.Value / 100f);
-                    Add(__instance, BuildupOf(hit, hit.GetAttacker()));
+                    var attacker = hit.GetAttacker();
+                    Add(__instance, BuildupOf(hit, attacker), attacker == Player.m_localPlayer ? attacker : null);
                 }
                 catch (System.Exception e) { Plugin.Log.LogWarning("Status buildup: " + e.Message); }
             }
@@ -181,6 +189,17 @@ namespace IxleVik
                 float dot = 0f;
                 for (int i = 0; i < m.Dot.Length; i++) if (now < m.DotUntil[i]) dot += m.Dot[i];
                 if (dot > 0f) Hurt(__instance, dot);
+            }
+        }
+
+        /// <summary>A creature dying of a proc the local player's hits built is the player's kill: runes and all.</summary>
+        [HarmonyPatch(typeof(Character), "OnDeath")]
+        private static class KillPatch
+        {
+            [HarmonyPriority(Priority.First)]
+            private static void Prefix(Character __instance, HitData ___m_lastHit)
+            {
+                if (procHit && ___m_lastHit != null && Of(__instance, false)?.By is Character by) ___m_lastHit.SetAttacker(by);
             }
         }
 

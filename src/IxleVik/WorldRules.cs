@@ -174,6 +174,7 @@ namespace IxleVik
         {
             private static void Prefix(Character __instance, HitData hit)
             {
+                if (StatusBuildup.ProcHit) return;   // a proc is a share of max health, as it is
                 var attacker = hit.GetAttacker();
                 if (!__instance.IsPlayer())
                     hit.m_damage.Modify(1f / (Difficulty.EnemyHealth + Bonus(__instance, PlayerHealth.Value, LevelHealth.Value, BossHealth.Value)));
