@@ -22,13 +22,15 @@ namespace IxleVik
 
         public static void Register()
         {
-            AddItem(RuneArc, "Rune Arc", "Grants the Rune Blessing: +10% max health and +25% runes from kills until you die.", p =>
+            var arc = AddItem(RuneArc, "Rune Arc", "Grants the Rune Blessing: +10% max health and +25% runes from kills until you die.", p =>
             {
                 RuneBlessing.Set(true);
                 RuneBlessing.SyncIcon(p);
                 p.Message(MessageHud.MessageType.Center, "The Rune Blessing is upon you");
                 return true;
             });
+            // The blessing wears the Rune Arc's picture.
+            RuneBlessing.SetIcon(Icon(arc, Talismans.Png("rune_arc")));
             AddItem("RS_GoldenSeed", "Golden Seed", "Adds a flask charge.", p => Raise(p, "GoldenSeeds",
                 Plugin.FlaskMaxCharges.Value - Plugin.FlaskBaseCharges.Value, "Flask charges +1", "Your flasks hold all the charges they can"));
             AddItem("RS_SacredTear", "Sacred Tear", "Makes your flasks restore more.", p => Raise(p, "FlaskPotencyUps",
@@ -42,8 +44,10 @@ namespace IxleVik
             foreach (var d in Talismans.All.Where(d => d.Pool != Heightmap.Biome.None))
             {
                 var id = d.Id;
-                AddItem(TalismanScrolls.IdFor(d), TalismanScrolls.NameFor(d), "Teaches " + d.Name + ".",
+                var scroll = AddItem(TalismanScrolls.IdFor(d), TalismanScrolls.NameFor(d), "Teaches " + d.Name + ".",
                     p => Read(p, TalismanScrolls.ReadNamed(p, id, out _, out _, out _)));
+                // A talisman's scroll shows the talisman, or without its picture its tier's scroll.
+                Icon(scroll, Talismans.Icon(id) ?? Talismans.TierScrollIcon(d.Tier));
             }
         }
 
@@ -64,10 +68,19 @@ namespace IxleVik
             return drop;
         }
 
-        internal static void AddItem(string prefab, string name, string description, Func<Player, bool> use)
+        internal static ItemDrop AddItem(string prefab, string name, string description, Func<Player, bool> use)
         {
-            MakeItem(prefab, name, description, 20).m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+            var d = MakeItem(prefab, name, description, 20);
+            d.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
             uses[prefab] = use;
+            return d;
+        }
+
+        /// <summary>An item's picture from the icons folder; missing art leaves the item's blank placeholder.</summary>
+        private static Sprite Icon(ItemDrop d, Sprite icon)
+        {
+            if (icon != null) d.m_itemData.m_shared.m_icons = new[] { icon };
+            return icon;
         }
 
         private static bool Read(Player p, string text)
