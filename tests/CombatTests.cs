@@ -36,7 +36,7 @@ namespace IxleVik.Tests
             return c;
         }
 
-        static HitData Hit(Character attacker, float slash = 0f, float frost = 0f, Skills.SkillType skill = Skills.SkillType.Swords)
+        internal static HitData Hit(Character attacker, float slash = 0f, float frost = 0f, Skills.SkillType skill = Skills.SkillType.Swords)
         {
             var hit = new HitData { m_skill = skill, m_dir = Vector3.forward };
             hit.m_damage.m_slash = slash;
@@ -45,7 +45,7 @@ namespace IxleVik.Tests
             return hit;
         }
 
-        static float Taken(Character c, HitData hit)
+        internal static float Taken(Character c, HitData hit)
         {
             float before = c.GetHealth();
             c.Damage(hit);

@@ -117,10 +117,12 @@ namespace ErEngine
             return now && !was;
         }
 
+        /// <summary>The action's button is down, by its binding in Settings (the gamepad's while one is the input).</summary>
+        internal static bool Held(string action) => HeldPath((ZInput.IsGamepadActive() ? Settings.Gamepad : Settings.Keyboard)[action].Value);
+
         /// <summary>'Valheim:Name' follows the game's own button; otherwise an input path such as &lt;Keyboard&gt;/leftShift.</summary>
-        private static bool Held(string action)
+        internal static bool HeldPath(string b)
         {
-            string b = (ZInput.IsGamepadActive() ? Settings.Gamepad : Settings.Keyboard)[action].Value;
             if (b.StartsWith("Valheim:")) return ZInput.GetButton(b.Substring(8));
             return Enum.TryParse(InputDrawer.KeyName(b), true, out KeyCode k) && k != KeyCode.None && Input.GetKey(k);
         }

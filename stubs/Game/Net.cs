@@ -139,4 +139,5 @@ public static class ZInput
     };
 
     public static bool GetButton(string name) => !s_gamepad && s_buttons.TryGetValue(name, out KeyCode k) && Input.GetKey(k);
+    public static Vector2 GetMouseDelta() => Input.s_mouseDelta;
 }

@@ -417,7 +417,10 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode k) => s_up.Contains(k);
         public static void Press(KeyCode k) { if (s_held.Add(k)) s_down.Add(k); }
         public static void Release(KeyCode k) { if (s_held.Remove(k)) s_up.Add(k); }
-        internal static void EndFrame() { s_down.Clear(); s_up.Clear(); }
+        // The mouse's movement this frame, in pixels: a driver moves it, the game reads it through ZInput.
+        internal static Vector2 s_mouseDelta;
+        public static void MoveMouse(Vector2 delta) => s_mouseDelta += delta;
+        internal static void EndFrame() { s_down.Clear(); s_up.Clear(); s_mouseDelta = Vector2.zero; }
         internal static void Clear() { s_held.Clear(); EndFrame(); }
     }
 
