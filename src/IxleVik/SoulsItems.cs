@@ -70,10 +70,10 @@ namespace IxleVik
 
         internal static ItemDrop AddItem(string prefab, string name, string description, Func<Player, bool> use)
         {
-            var d = MakeItem(prefab, name, description, 20);
-            d.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+            var drop = MakeItem(prefab, name, description, 20);
+            drop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
             uses[prefab] = use;
-            return d;
+            return drop;
         }
 
         /// <summary>An item's picture from the icons folder; missing art leaves the item's blank placeholder.</summary>
