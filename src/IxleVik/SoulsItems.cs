@@ -76,17 +76,17 @@ namespace IxleVik
             return drop;
         }
 
+        private static bool Read(Player p, string text)
+        {
+            p.Message(MessageHud.MessageType.Center, text);
+            return true;
+        }
+
         /// <summary>An item's picture from the icons folder; missing art leaves the item's blank placeholder.</summary>
         private static Sprite Icon(ItemDrop d, Sprite icon)
         {
             if (icon != null) d.m_itemData.m_shared.m_icons = new[] { icon };
             return icon;
-        }
-
-        private static bool Read(Player p, string text)
-        {
-            p.Message(MessageHud.MessageType.Center, text);
-            return true;
         }
 
         /// <summary>One more of a counter in the character data, up to its maximum (then the item is kept).</summary>

@@ -130,6 +130,7 @@ public static class ZInput
     public static bool s_gamepad;            // stand-in: true while a gamepad is the input
 
     public static bool IsGamepadActive() => s_gamepad;
+    public static Vector2 GetMouseDelta() => Input.s_mouseDelta;   // the mouse's movement this frame, in pixels
 
     // The game's buttons on their default keys.
     static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>
@@ -139,5 +140,4 @@ public static class ZInput
     };
 
     public static bool GetButton(string name) => !s_gamepad && s_buttons.TryGetValue(name, out KeyCode k) && Input.GetKey(k);
-    public static Vector2 GetMouseDelta() => Input.s_mouseDelta;
 }
