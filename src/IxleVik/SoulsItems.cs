@@ -22,13 +22,15 @@ namespace IxleVik
 
         public static void Register()
         {
-            AddItem(RuneArc, "Rune Arc", "Grants the Rune Blessing: +10% max health and +25% runes from kills until you die.", p =>
+            var arc = AddItem(RuneArc, "Rune Arc", "Grants the Rune Blessing: +10% max health and +25% runes from kills until you die.", p =>
             {
                 RuneBlessing.Set(true);
                 RuneBlessing.SyncIcon(p);
                 p.Message(MessageHud.MessageType.Center, "The Rune Blessing is upon you");
                 return true;
             });
+            // The blessing wears the Rune Arc's picture.
+            RuneBlessing.SetIcon(Icon(arc, Talismans.Png("rune_arc")));
             AddItem("RS_GoldenSeed", "Golden Seed", "Adds a flask charge.", p => Raise(p, "GoldenSeeds",
                 Plugin.FlaskMaxCharges.Value - Plugin.FlaskBaseCharges.Value, "Flask charges +1", "Your flasks hold all the charges they can"));
             AddItem("RS_SacredTear", "Sacred Tear", "Makes your flasks restore more.", p => Raise(p, "FlaskPotencyUps",
@@ -42,8 +44,10 @@ namespace IxleVik
             foreach (var d in Talismans.All.Where(d => d.Pool != Heightmap.Biome.None))
             {
                 var id = d.Id;
-                AddItem(TalismanScrolls.IdFor(d), TalismanScrolls.NameFor(d), "Teaches " + d.Name + ".",
+                var scroll = AddItem(TalismanScrolls.IdFor(d), TalismanScrolls.NameFor(d), "Teaches " + d.Name + ".",
                     p => Read(p, TalismanScrolls.ReadNamed(p, id, out _, out _, out _)));
+                // A talisman's scroll shows the talisman, or without its picture its tier's scroll.
+                Icon(scroll, Talismans.Icon(id) ?? Talismans.TierScrollIcon(d.Tier));
             }
             var pouch = AddItem("RS_TalismanPouch", "Talisman Pouch", "Opens one more talisman slot, up to four.", OpenSlot);
             foreach (var trader in new[] { "Haldor", "Hildir", "BogWitch" })
@@ -100,6 +104,13 @@ namespace IxleVik
         {
             p.Message(MessageHud.MessageType.Center, text);
             return true;
+        }
+
+        /// <summary>An item's picture from the icons folder; missing art leaves the item's blank placeholder.</summary>
+        private static Sprite Icon(ItemDrop d, Sprite icon)
+        {
+            if (icon != null) d.m_itemData.m_shared.m_icons = new[] { icon };
+            return icon;
         }
 
         /// <summary>One more of a counter in the character data, up to its maximum (then the item is kept).</summary>
