@@ -21,10 +21,10 @@ namespace IxleVik.Tests
         private static GameObject Screen => GUIManager.CustomGUIFront.transform.Find("IxleVik_LevelScreen").gameObject;
         private static Button Find(string label, int nth = 0, bool inactive = false) => Screen.GetComponentsInChildren<Button>(inactive)
             .Where(b => b.GetComponentInChildren<Text>(true).text == label).ElementAt(nth);
-        private static void Click(string label, int nth = 0) => Find(label, nth).onClick.Invoke();
-        private static bool Shows(string s) => Screen.GetComponentsInChildren<Text>().Any(t => t.text.Contains(s));
-        private static string Hint => MessageHud.instance.m_lastMessage;
-        private static string Run(string line)
+        internal static void Click(string label, int nth = 0) => Find(label, nth).onClick.Invoke();
+        internal static bool Shows(string s) => Screen.GetComponentsInChildren<Text>().Any(t => t.text.Contains(s));
+        internal static string Hint => MessageHud.instance.m_lastMessage;
+        internal static string Run(string line)
         {
             Console.instance.TryRunCommand(line);
             return Console.instance.m_lines.Last();

@@ -143,6 +143,10 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
+        public int m_amountPerLevel = 1;
+
+        // A craft takes the amount; an upgrade to a quality takes the per-level amount for each level above the first.
+        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
     public static List<Piece> s_allPieces = new List<Piece>();

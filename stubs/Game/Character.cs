@@ -178,6 +178,11 @@ public class Character : MonoBehaviour
     {
         m_dead = true;
         if (this is Player player) { if (Game.instance != null) Game.instance.OnPlayerDeath(player); }
-        else Destroy(gameObject);
+        else
+        {
+            var drop = GetComponent<CharacterDrop>();
+            if (drop != null) drop.OnDeath();
+            Destroy(gameObject);
+        }
     }
 }

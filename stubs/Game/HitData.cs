@@ -57,6 +57,7 @@ public class HitData
     public Vector3 m_point;
     public Vector3 m_dir;
     public Skills.SkillType m_skill;
+    public short m_toolTier;
     public HitType m_hitType;
     public ZDOID m_attacker;
     private Character m_attackerCharacter;

@@ -35,11 +35,9 @@ public class DamageText : MonoBehaviour
 }
 
 // The menus only say whether they are open; a driver sets that.
-public static class InventoryGui { public static bool s_visible; public static bool IsVisible() => s_visible; }
 public static class StoreGui { public static bool s_visible; public static bool IsVisible() => s_visible; }
 public static class Menu { public static bool s_visible; public static bool IsVisible() => s_visible; }
 public static class TextInput { public static bool s_visible; public static bool IsVisible() => s_visible; }
-public static class Minimap { public static bool s_open; public static bool IsOpen() => s_open; }
 
 // Replaces $tokens it knows; unknown ones stay as they are.
 public class Localization

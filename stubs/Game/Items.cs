@@ -37,6 +37,8 @@ public class ItemDrop : MonoBehaviour
             public float m_foodRegen;
             public Sprite[] m_icons = new Sprite[0];
             public float m_movementModifier;
+            public int m_toolTier;
+            public PieceTable m_buildPieces;     // build tools: what they place
         }
 
         public SharedData m_shared = new SharedData();
@@ -152,6 +154,20 @@ public class Attack
             hit.m_damage.Modify(m_damageMultiplier);
             hit.SetAttacker(m_character);
             c.Damage(hit);
+        }
+        // Trees and rocks in reach take the tool's hit too.
+        foreach (MonoBehaviour target in Object.FindObjectsOfType<MonoBehaviour>())
+        {
+            Vector3 to = target.transform.position - t.position;
+            to.y = 0f;
+            if (!(target is IDestructible destructible) || to.magnitude > m_attackRange + 0.5f || Vector3.Angle(t.forward, to) > m_attackAngle / 2f) continue;
+            var hit = new HitData
+            {
+                m_damage = m_weapon.m_shared.m_damages.Clone(), m_toolTier = (short)m_weapon.m_shared.m_toolTier, m_point = target.transform.position,
+                m_dir = to.normalized, m_skill = m_weapon.m_shared.m_skillType
+            };
+            hit.SetAttacker(m_character);
+            destructible.Damage(hit);
         }
     }
 
@@ -310,6 +326,8 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
+    public CraftingStation m_craftingStation;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
 public class DropTable
@@ -347,7 +365,7 @@ public class DropTable
     }
 }
 
-public class Container : MonoBehaviour
+public class Container : MonoBehaviour, Interactable
 {
     public string m_name = "Chest";
     public int m_width = 4;
@@ -355,9 +373,24 @@ public class Container : MonoBehaviour
     public Inventory m_inventory;
     public DropTable m_defaultItems = new DropTable();
 
-    private void Awake() => m_inventory = new Inventory(m_name, null, m_width, m_height);
+    // A chest the world placed with contents fills itself when it first appears.
+    private void Awake()
+    {
+        m_inventory = new Inventory(m_name, null, m_width, m_height);
+        if (m_defaultItems.m_drops.Count > 0) AddDefaultItems();
+    }
 
     public Inventory GetInventory() => m_inventory;
+
+    // Opening the chest shows what it holds.
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold) return false;
+        if (InventoryGui.instance != null) InventoryGui.instance.Show(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     public void AddDefaultItems()
     {

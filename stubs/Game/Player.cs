@@ -43,6 +43,7 @@ public class Player : Humanoid
     public long m_playerID;
     public string m_playerName = "Stranger";
 
+    private CraftingStation m_currentStation;
     private float m_staminaRegenTimer;
     private float m_attackEnd;
     private float m_attackHit = -1f;         // when the current swing lands; -1 once it has
@@ -221,6 +222,38 @@ public class Player : Humanoid
     private float GetDodgeStaminaUse() => m_dodgeStaminaUsage;
 
     public float GetMaxCarryWeight() => m_maxCarryWeight;
+
+    public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+
+    public bool HaveRequirements(Piece.Requirement[] resources, int qualityLevel)
+    {
+        foreach (var req in resources)
+            if (req.m_resItem != null && m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.GetAmount(qualityLevel)) return false;
+        return true;
+    }
+
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1)
+    {
+        foreach (var req in requirements)
+            if (req.m_resItem != null) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.GetAmount(qualityLevel), itemQuality);
+    }
+
+    // The build tool in hand places one of its pieces: the resources are paid and the swing spends the tool's stamina.
+    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
+    {
+        var tool = m_rightItem;
+        if (piece == null || tool == null || tool.m_shared.m_buildPieces == null || !tool.m_shared.m_buildPieces.m_pieces.Contains(piece.gameObject)) return false;
+        if (!HaveRequirements(piece.m_resources, 0))
+        {
+            Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            return false;
+        }
+        Object.Instantiate(piece.gameObject, pos, rot);
+        ConsumeResources(piece.m_resources, 0);
+        if (doAttack) UseStamina(tool.m_shared.m_attack.m_attackStamina);
+        return true;
+    }
 
     private void OnSneaking(float dt) => UseStamina(dt * m_sneakStaminaDrain);
 

@@ -2,7 +2,7 @@
 // the game loads them when a world starts. Prefabs are inactive: only their copies (Object.Instantiate) wake.
 using UnityEngine;
 
-public static class Vanilla
+public static partial class Vanilla
 {
     // Called by ObjectDB.Awake, before the plug-ins' own items are taken in.
     public static void Load(ObjectDB db)
@@ -21,6 +21,66 @@ public static class Vanilla
         Creature<Humanoid>(scene, "Greydwarf", "$enemy_greydwarf", 40f, Character.Faction.ForestMonsters);
         Creature<Character>(scene, "Wolf", "$enemy_wolf", 80f, Character.Faction.MountainMonsters);
         Creature<Character>(scene, "Eikthyr", "$enemy_eikthyr", 500f, Character.Faction.Boss).m_boss = true;
+
+        // Materials, crops, foods and fish
+        foreach (var (prefab, name) in new[] { ("Wood", "$item_wood"), ("Stone", "$item_stone"), ("Resin", "$item_resin"), ("LeatherScraps", "$item_leatherscraps"),
+            ("DeerHide", "$item_deerhide"), ("RawMeat", "$item_boar_meat"), ("CopperOre", "$item_copperore"), ("Copper", "$item_copper"), ("TinOre", "$item_tinore"),
+            ("Tin", "$item_tin"), ("Bronze", "$item_bronze"), ("Coal", "$item_coal"), ("Barley", "$item_barley"), ("Flax", "$item_flax"), ("Coins", "$item_coins") })
+            Stack(db, prefab, name);
+        Stack(db, "Raspberry", "$item_raspberries", 7f, 20f, 600f);
+        Stack(db, "Blueberries", "$item_blueberries", 8f, 25f, 600f);
+        Stack(db, "CookedMeat", "$item_boar_meat_cooked", 30f, 10f, 1200f);
+        Stack(db, "QueensJam", "$item_queensjam", 14f, 40f, 1200f);
+        foreach (var (prefab, name) in new[] { ("Fish1", "$animal_perch"), ("Fish2", "$animal_pike") })
+            Stack(db, prefab, name, type: ItemDrop.ItemData.ItemType.Fish).gameObject.AddComponent<Fish>();
+        // Stations, recipes and build tools
+        Prefab<CraftingStation>(scene, "forge").m_name = "$piece_forge";
+        Prefab<CraftingStation>(scene, "piece_cauldron").m_name = "$piece_cauldron";
+        var cooking = Prefab<CookingStation>(scene, "piece_cookingstation");
+        cooking.m_name = "$piece_cookingstation";
+        cooking.m_conversion.Add(new CookingStation.ItemConversion { m_from = Find(db, "RawMeat"), m_to = Find(db, "CookedMeat"), m_cookTime = 25f });
+        foreach (var (prefab, name, from, to) in new[] { ("smelter", "$piece_smelter", "CopperOre", "Copper"), ("smelter", "", "TinOre", "Tin"), ("charcoal_kiln", "$piece_charcoalkiln", "Wood", "Coal") })
+        {
+            var smelter = scene.GetPrefab(prefab)?.GetComponent<Smelter>();
+            if (smelter == null)
+            {
+                smelter = Prefab<Smelter>(scene, prefab);
+                smelter.m_name = name;
+                var add = new GameObject("add_ore");
+                add.transform.SetParent(smelter.transform, false);
+                smelter.m_addOreSwitch = add.AddComponent<Switch>();
+            }
+            smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = Find(db, from), m_to = Find(db, to) });
+        }
+        Recipe(db, scene, "SwordBronze", "forge", 1, ("Bronze", 8), ("Wood", 2));
+        Recipe(db, scene, "QueensJam", "piece_cauldron", 4, ("Raspberry", 8), ("Blueberries", 6));
+        Tool(db, scene, "Hammer", "$item_hammer", 5f, ("woodwall", "$piece_woodwall", new[] { ("Wood", 2) }));
+        Tool(db, scene, "Hoe", "$item_hoe", 5f, ("path", "$piece_path", new (string, int)[0]));
+        db.GetItemPrefab("AxeBronze").GetComponent<ItemDrop>().m_itemData.m_shared.m_toolTier = 2;
+        var pickaxe = Weapon(db, "PickaxeAntler", "$item_pickaxe_antler", Skills.SkillType.Pickaxes, pierce: 5f);
+        pickaxe.m_itemData.m_shared.m_damages.m_pickaxe = 20f;
+        pickaxe.m_itemData.m_shared.m_toolTier = 2;
+        // Trees, rocks, pickables and chests
+        var beech = Prefab<TreeBase>(scene, "Beech1");
+        beech.m_health = 60f;
+        beech.m_dropWhenDestroyed = Drops(db, "Wood", 10);
+        var copper = Prefab<MineRock>(scene, "rock4_copper");
+        copper.m_minToolTier = 2;
+        copper.m_health = 40f;
+        copper.m_dropItems = Drops(db, "CopperOre", 5);
+        foreach (var (prefab, item, amount) in new[] { ("RaspberryBush", "Raspberry", 1), ("BlueberryBush", "Blueberries", 1), ("Pickable_Barley", "Barley", 2) })
+        {
+            var pick = Prefab<Pickable>(scene, prefab);
+            pick.m_itemPrefab = db.GetItemPrefab(item);
+            pick.m_amount = amount;
+        }
+        var chest = Prefab<Container>(scene, "TreasureChest_meadows");
+        chest.m_name = "$piece_chesttreasure";
+        chest.m_defaultItems = Drops(db, "Coins", 10);
+        // Animals' and monsters' loot
+        Loot(db, scene, "Boar", ("RawMeat", 1), ("LeatherScraps", 1));
+        Loot(db, scene, "Deer", ("DeerHide", 1));
+        Loot(db, scene, "Greydwarf", ("Resin", 1));
     }
 
     /// <summary>An item prefab: an inactive object with its ItemDrop, in the item database.</summary>

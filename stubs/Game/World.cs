@@ -60,6 +60,8 @@ public class Game : MonoBehaviour
         go.AddComponent<ZoneSystem>();
         go.AddComponent<MessageHud>();
         go.AddComponent<DamageText>();
+        go.AddComponent<InventoryGui>();
+        go.AddComponent<Minimap>();
         var game = go.AddComponent<Game>();
         game.m_playerProfile = new PlayerProfile(profilePath);
         game.m_playerProfile.Load();

@@ -28,6 +28,15 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Object x && this == x;
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
 
+        /// <summary>Every live component of that type on an active object.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object
+        {
+            var list = new List<T>();
+            foreach (GameObject go in GameObject.s_live.ToArray())
+                if (go.activeInHierarchy) list.AddRange(go.GetComponents<T>());
+            return list.ToArray();
+        }
+
         public static void Destroy(Object obj)
         {
             if (Dead(obj)) return;
