@@ -36,6 +36,17 @@ namespace IxleVik.Tests
             Host.Tick(105);
         }
 
+        /// <summary>The tool in hand, its piece picked from the menu, the attack key.</summary>
+        internal static void Place(Player p, string tool, string piece)
+        {
+            var item = Give(p, tool);
+            p.EquipItem(item);
+            item.m_shared.m_buildPieces.SetSelected(ZNetScene.instance.GetPrefab(piece).GetComponent<Piece>());
+            Input.Press(KeyCode.Mouse0);
+            Host.Tick();
+            Input.Release(KeyCode.Mouse0);
+        }
+
         internal static void Swing(Player p)
         {
             p.SetControls(Vector3.zero, true, true, false, false, false, false, false, false, false, false, false);
@@ -58,9 +69,7 @@ namespace IxleVik.Tests
             cooking.Interact(p, false, false);
             Host.Tick(1260);
             Assert.Equal(6, Earned(() => cooking.Interact(p, false, false)));   // cooked meat: 40 / 40, x1
-            p.EquipItem(Give(p, "Hammer"));
-            var wall = ZNetScene.instance.GetPrefab("woodwall").GetComponent<Piece>();
-            Assert.Equal(3, Earned(() => p.PlacePiece(wall, Vector3.one, Quaternion.identity, true)));
+            Assert.Equal(3, Earned(() => Place(p, "Hammer", "woodwall")));
             Assert.Equal(6, Earned(() => Spawn<Smelter>("smelter", 5f).m_addOreSwitch.Interact(p, false, false)));   // 3 x (1 + copper's tier 1)
 
             LevelScreen.Open();

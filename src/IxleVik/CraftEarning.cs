@@ -12,7 +12,7 @@ namespace IxleVik
     /// upgrading, cooking, building, smelting, harvesting, fishing, chopping and mining, treasure, hunting and exploring.</summary>
     public static class CraftEarning
     {
-        public const string TiersFile = "IxleVik.MaterialTiers.txt";
+        private const string TiersFile = "IxleVik.MaterialTiers.txt";
         private const string FoundKey = "IxleVik.TreasureFound";
         private static Dictionary<string, int> tiers;
 
@@ -69,6 +69,7 @@ namespace IxleVik
         public static float MaterialBonus(Piece.Requirement[] resources) =>
             1f + Plugin.EarnMaterialTier.Value * resources.Where(r => r.m_resItem != null).Select(r => Tier(r.m_resItem.name)).DefaultIfEmpty(0).Max();
 
+        /// <summary>True for anything eaten for health, stamina or eitr.</summary>
         public static bool IsFood(ItemDrop.ItemData.SharedData s) => s.m_food + s.m_foodStamina + s.m_foodEitr > 0f;
 
         /// <summary>Cooking: x (health + stamina + eitr) / the reference, never below x1; a reference of 0 doesn't scale.</summary>
@@ -105,7 +106,8 @@ namespace IxleVik
         public static bool IsFarmTool(ItemDrop.ItemData tool) =>
             tool != null && (tool.m_shared.m_name == "$item_hoe" || tool.m_shared.m_name == "$item_cultivator");
 
-        private static bool IsHarvest(GameObject item)
+        /// <summary>A crop, berry, mushroom or vine item, as a pickable gives it.</summary>
+        public static bool IsHarvest(GameObject item)
         {
             var drop = item != null ? item.GetComponent<ItemDrop>() : null;
             return drop != null && (IsFood(drop.m_itemData.m_shared) || FieldCrops.Contains(item.name));
@@ -122,7 +124,11 @@ namespace IxleVik
             {
                 if (!Local(player) || Made(player, ___m_craftRecipe, ___m_craftUpgradeItem) <= __state) return;
                 var made = ___m_craftRecipe.m_item.m_itemData.m_shared;
-                if (IsFood(made)) Pay(Plugin.EarnCook.Value * FoodScale(made));
+                if (IsFood(made))
+                {
+                    Pay(Plugin.EarnCook.Value * FoodScale(made));
+                    if (CraftEffects.CookTwice()) player.GetInventory().AddItem(___m_craftRecipe.m_item.gameObject.name, ___m_craftRecipe.m_amount, 1, 0, 0L, "");
+                }
                 else Pay((___m_craftUpgradeItem != null ? Plugin.EarnUpgrade.Value : Plugin.EarnCraft.Value) * MaterialBonus(___m_craftRecipe.m_resources));
             }
 
@@ -140,7 +146,7 @@ namespace IxleVik
             }
         }
 
-        [HarmonyPatch(typeof(Player), nameof(Player.PlacePiece))]
+        [HarmonyPatch(typeof(Player), "PlacePiece")]
         private static class BuildPatch
         {
             private static void Postfix(Player __instance, Piece piece, bool __result)
@@ -182,11 +188,17 @@ namespace IxleVik
             }
         }
 
-        private static float Health(ZNetView nview, float max) => nview.GetZDO().GetFloat("health", max);
+        /// <summary>The health before a hit; a local hitter's drops count as gathered.</summary>
+        private static float Hitting(HitData hit, ZNetView nview, float max)
+        {
+            Acting.Begin(hit.GetAttacker(), Acting.Kind.Gather);
+            return nview.GetZDO().GetFloat("health", max);
+        }
 
         /// <summary>A local hit that took health off pays per hit, and once more when the tree or rock is done.</summary>
-        private static void Gathered(HitData hit, float before, float after, int toolTier)
+        private static void Gathered(HitData hit, float before, ZNetView nview, float max, int toolTier)
         {
+            float after = nview.GetZDO().GetFloat("health", max);
             if (!Local(hit.GetAttacker()) || after >= before) return;
             float mult = 1f + Plugin.EarnGatherTier.Value * toolTier;
             Pay(Plugin.EarnGatherHit.Value * mult);
@@ -196,17 +208,17 @@ namespace IxleVik
         [HarmonyPatch(typeof(TreeBase), "RPC_Damage")]
         private static class TreePatch
         {
-            private static void Prefix(TreeBase __instance, ZNetView ___m_nview, out float __state) => __state = Health(___m_nview, __instance.m_health);
-            private static void Postfix(TreeBase __instance, HitData hit, ZNetView ___m_nview, float __state) =>
-                Gathered(hit, __state, Health(___m_nview, __instance.m_health), __instance.m_minToolTier);
+            private static void Prefix(TreeBase __instance, HitData hit, ZNetView ___m_nview, out float __state) => __state = Hitting(hit, ___m_nview, __instance.m_health);
+            private static void Postfix(TreeBase __instance, HitData hit, ZNetView ___m_nview, float __state) => Gathered(hit, __state, ___m_nview, __instance.m_health, __instance.m_minToolTier);
+            private static void Finalizer() => Acting.End();
         }
 
         [HarmonyPatch(typeof(MineRock), "RPC_Damage")]
         private static class RockPatch
         {
-            private static void Prefix(MineRock __instance, ZNetView ___m_nview, out float __state) => __state = Health(___m_nview, __instance.m_health);
-            private static void Postfix(MineRock __instance, HitData hit, ZNetView ___m_nview, float __state) =>
-                Gathered(hit, __state, Health(___m_nview, __instance.m_health), __instance.m_minToolTier);
+            private static void Prefix(MineRock __instance, HitData hit, ZNetView ___m_nview, out float __state) => __state = Hitting(hit, ___m_nview, __instance.m_health);
+            private static void Postfix(MineRock __instance, HitData hit, ZNetView ___m_nview, float __state) => Gathered(hit, __state, ___m_nview, __instance.m_health, __instance.m_minToolTier);
+            private static void Finalizer() => Acting.End();
         }
 
         // A chest the world filled pays the first time it is opened; the chest remembers it was found.
@@ -219,6 +231,8 @@ namespace IxleVik
                 if (!__result || !Local(character) || zdo == null || __instance.m_defaultItems.m_drops.Count == 0 || zdo.GetBool(FoundKey)) return;
                 zdo.Set(FoundKey, true);
                 Pay(Plugin.EarnTreasure.Value * (1f + Plugin.EarnTreasureBiome.Value * BiomeTier(__instance.transform.position)));
+                foreach (var item in __instance.GetInventory().GetAllItems().ToArray())
+                    if (CraftEffects.Lucky()) __instance.GetInventory().AddItem(item.Clone());
             }
         }
 
@@ -249,10 +263,11 @@ namespace IxleVik
     /// <summary>What the local player is doing, for the game methods inside it that don't say who acts.</summary>
     internal static class Acting
     {
-        public enum Kind { None, Cook }
+        public enum Kind { None, Cook, Craft, Build, Farm, Pick, Gather }
 
         [ThreadStatic] public static Kind Now;
 
+        /// <summary>The kind of act, while the one acting is the local player.</summary>
         public static void Begin(Character who, Kind kind)
         {
             if (who != null && who == Player.m_localPlayer) Now = kind;
@@ -264,6 +279,28 @@ namespace IxleVik
         private static class CookScope
         {
             private static void Prefix(Humanoid user) => Begin(user, Kind.Cook);
+            private static void Finalizer() => End();
+        }
+
+        [HarmonyPatch(typeof(InventoryGui), "DoCrafting")]
+        private static class CraftScope
+        {
+            private static void Prefix(Player player) => Begin(player, Kind.Craft);
+            private static void Finalizer() => End();
+        }
+
+        // The hammer builds; the hoe and cultivator farm.
+        [HarmonyPatch(typeof(Player), "PlacePiece")]
+        private static class PlaceScope
+        {
+            private static void Prefix(Player __instance) => Begin(__instance, CraftEarning.IsFarmTool(__instance.GetCurrentWeapon()) ? Kind.Farm : Kind.Build);
+            private static void Finalizer() => End();
+        }
+
+        [HarmonyPatch(typeof(Pickable), nameof(Pickable.Interact))]
+        private static class PickScope
+        {
+            private static void Prefix(Humanoid character) => Begin(character, Kind.Pick);
             private static void Finalizer() => End();
         }
     }

@@ -1,4 +1,5 @@
 using HarmonyLib;
+using UnityEngine;
 
 namespace IxleVik
 {
@@ -18,6 +19,12 @@ namespace IxleVik
             Flask.Tick(p, dt);
             HardDeath.Tick(p);
             RuneBlessing.SyncIcon(p);
+        }
+
+        // The player moves at the drink speed's share while a flask is being drunk.
+        public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir)
+        {
+            if (Flask.Drinking) speed *= Plugin.FlaskDrinkSpeed.Value;
         }
 
         // The game has no hook for putting an effect on a new character, so the local player gets it on its first frame.

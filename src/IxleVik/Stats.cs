@@ -59,6 +59,13 @@ namespace IxleVik
             }
         }
 
+        /// <summary>Dexterity's attack speed share, for a weapon that scales with Dexterity; 0 for any other.</summary>
+        public static float AttackSpeedBonus(ItemDrop.ItemData w, int[] stats) =>
+            Array.Exists(ScalingOf(w), s => s.Stat == Stat.Dexterity) ? Points(stats, Stat.Dexterity) * Plugin.AttackSpeedPerPoint.Value / 100f : 0f;
+
+        /// <summary>Arcane's chance (1 = certain) that each drop stack of the player's kills gives one more.</summary>
+        public static float LootChance(int[] stats) => Points(stats, Stat.Arcane) * Plugin.LootPerPoint.Value / 100f;
+
         public static float DamageBonus(ItemDrop.ItemData w, int[] stats)
         {
             float sum = 0f;

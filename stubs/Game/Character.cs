@@ -27,6 +27,9 @@ public class Character : MonoBehaviour
     public float m_jumpStaminaUsage = 10f;
     public bool m_crouchToggled;
     public float m_speed = 10f;
+    public float m_runSpeed = 15f;
+    public bool m_swimming;                  // stand-in flag a driver sets: deep in water
+    public float m_noiseRange;
     public float m_radius = 0.5f;
     public bool m_onGround = true;
     public bool m_sitting;                   // stand-in flags a driver sets
@@ -60,7 +63,24 @@ public class Character : MonoBehaviour
     {
         m_seman.Update(Time.deltaTime);
         if (m_animEvent != null) m_animEvent.CustomFixedUpdate(Time.deltaTime);
+        UpdateWalking(Time.deltaTime);
     }
+
+    // The velocity the body takes: toward the move direction at the walk or run speed with the status effects' factors.
+    // Moving makes noise, which fades when it stops.
+    private void UpdateWalking(float dt)
+    {
+        float speed = m_running ? m_runSpeed : m_speed;
+        m_seman.ApplyStatusEffectSpeedMods(ref speed, m_moveDir);
+        m_currentVel = m_moveDir * speed;
+        m_noiseRange = Mathf.Max(0f, m_noiseRange - dt * 4f);
+        if (m_moveDir.magnitude > 0.1f) AddNoise(m_running ? 30f : IsCrouching() ? 5f : 15f);
+    }
+
+    public float GetNoiseRange() => m_noiseRange;
+    public void AddNoise(float range) => m_noiseRange = Mathf.Max(m_noiseRange, range);
+    public bool IsSwimming() => m_swimming;
+    public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f) { }
 
     public static List<Character> GetAllCharacters()
     {
@@ -177,7 +197,12 @@ public class Character : MonoBehaviour
     private void OnDeath()
     {
         m_dead = true;
-        if (this is Player player) { if (Game.instance != null) Game.instance.OnPlayerDeath(player); }
+        if (this is Player player)
+        {
+            var skills = player.GetSkills();
+            if (skills != null) skills.OnDeath();
+            if (Game.instance != null) Game.instance.OnPlayerDeath(player);
+        }
         else
         {
             var drop = GetComponent<CharacterDrop>();

@@ -1,6 +1,6 @@
-// Stand-in for the game's inventory window, build tools' piece tables, smelters and cooking stations (the game can't be
-// had here): the window crafts the chosen recipe of the station in use once its time has run, a smelter takes ore
-// through its switch and a cooking station cooks raw food in its slots.
+// Stand-in for the game's inventory window, smelters and cooking stations (the game can't be had here): the window
+// crafts the chosen recipe of the station in use once its time has run, a smelter takes ore through its switch and a
+// cooking station cooks raw food in its slots.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -34,12 +34,6 @@ public class InventoryGui : MonoBehaviour
         m_visible = true;
         m_upgradeTab = false;
         m_skillsButton.gameObject.SetActive(true);
-        UpdateCraftingPanel();
-    }
-
-    public void OnTabCraftPressed()
-    {
-        m_upgradeTab = false;
         UpdateCraftingPanel();
     }
 
@@ -110,19 +104,12 @@ public class InventoryGui : MonoBehaviour
         {
             if (!player.GetInventory().ContainsItem(m_craftUpgradeItem)) return;
             m_craftUpgradeItem.m_quality = quality;
-            m_craftUpgradeItem.m_durability = 100f;
         }
         else if (player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject.name, m_craftRecipe.m_amount, 1, 0,
                      player.GetPlayerID(), player.GetPlayerName()) == null) return;
         player.ConsumeResources(m_craftRecipe.m_resources, quality);
         UpdateCraftingPanel();
     }
-}
-
-// A build tool's pieces.
-public class PieceTable
-{
-    public List<GameObject> m_pieces = new List<GameObject>();
 }
 
 // A button on a piece: hands its use to whoever listens.
@@ -145,7 +132,6 @@ public class Smelter : MonoBehaviour
         public ItemDrop m_to;
     }
 
-    public string m_name = "";
     public Switch m_addOreSwitch;
     public int m_maxOre = 10;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
@@ -188,7 +174,6 @@ public class CookingStation : MonoBehaviour, Interactable
         public float m_cookTime = 10f;
     }
 
-    public string m_name = "";
     public int m_slots = 4;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     private string[] m_slotItem;

@@ -10,6 +10,8 @@ public class Humanoid : Character
     public ItemDrop.ItemData m_leftItem;
     public ItemDrop.ItemData m_rightItem;
     public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    protected float m_attackEnd;
+    protected float m_attackHit = -1f;       // when the current swing lands; -1 once it has
 
     public Inventory GetInventory() => m_inventory;
 
@@ -22,6 +24,26 @@ public class Humanoid : Character
     private ItemDrop.ItemData GetCurrentBlocker() => m_leftItem ?? m_rightItem;
 
     public override bool InAttack() => m_currentAttack != null;
+
+    // A swing of the weapon in hand lasts a second at the animation's speed, and lands halfway.
+    public bool StartAttack(Character target, bool secondaryAttack)
+    {
+        if (m_currentAttack != null || InDodge() || IsStaggering()) return false;
+        var weapon = GetCurrentWeapon();
+        var source = weapon == null ? null : secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
+        var swing = source?.Clone();
+        if (swing == null) return false;
+        swing.m_character = this;
+        swing.m_weapon = weapon;
+        if (!HaveStamina(swing.GetAttackStamina())) return false;
+        UseStamina(swing.GetAttackStamina());
+        m_currentAttack = swing;
+        m_currentAttackIsSecondary = secondaryAttack;
+        float speed = m_zanim != null ? m_zanim.m_speed : 1f;
+        m_attackEnd = Time.time + 1f / speed;
+        m_attackHit = Time.time + 0.5f / speed;
+        return true;
+    }
     public override bool IsBlocking() => m_blocking;
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem || item.m_equipped);
 

@@ -28,6 +28,7 @@ public class ItemDrop : MonoBehaviour
             public float m_weight = 1f;
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
+            public int m_toolTier;
             public bool m_teleportable = true;
             public StatusEffect m_consumeStatusEffect;
             public float m_food;
@@ -37,8 +38,7 @@ public class ItemDrop : MonoBehaviour
             public float m_foodRegen;
             public Sprite[] m_icons = new Sprite[0];
             public float m_movementModifier;
-            public int m_toolTier;
-            public PieceTable m_buildPieces;     // build tools: what they place
+            public PieceTable m_buildPieces;  // a building tool's pieces
         }
 
         public SharedData m_shared = new SharedData();
@@ -123,6 +123,7 @@ public class Attack
     public float m_attackRange = 2f;
     public float m_attackAngle = 90f;
     public float m_damageMultiplier = 1f;
+    public float m_raiseSkillAmount = 1f;
     public ItemDrop.ItemData m_weapon;
 
     public Attack Clone() => (Attack)MemberwiseClone();
@@ -139,6 +140,7 @@ public class Attack
     private void DoMeleeAttack()
     {
         Transform t = m_character.transform;
+        bool landed = false;
         foreach (Character c in Character.GetAllCharacters().ToArray())
         {
             Vector3 to = c.transform.position - t.position;
@@ -154,7 +156,9 @@ public class Attack
             hit.m_damage.Modify(m_damageMultiplier);
             hit.SetAttacker(m_character);
             c.Damage(hit);
+            landed = true;
         }
+        if (landed) m_character.RaiseSkill(m_weapon.m_shared.m_skillType, m_raiseSkillAmount);
         // Trees and rocks in reach take the tool's hit too.
         foreach (MonoBehaviour target in Object.FindObjectsOfType<MonoBehaviour>())
         {
@@ -177,8 +181,49 @@ public class Attack
     }
 }
 
-public class Skills
+// A character's skills: each rises with use, a level at a time, and loses a share on death.
+public class Skills : MonoBehaviour
 {
+    public class Skill
+    {
+        public float m_level;
+        public float m_accumulator;
+
+        public float GetNextLevelRequirement() => Mathf.Pow(m_level + 1f, 1.5f) * 0.5f + 0.5f;
+    }
+
+    public float m_DeathLowerFactor = 0.25f;
+    private readonly Dictionary<SkillType, Skill> m_skillData = new Dictionary<SkillType, Skill>();
+
+    private Skill GetSkill(SkillType skillType)
+    {
+        if (!m_skillData.TryGetValue(skillType, out var skill)) m_skillData[skillType] = skill = new Skill();
+        return skill;
+    }
+
+    public float GetSkillLevel(SkillType skillType) => GetSkill(skillType).m_level;
+
+    public void RaiseSkill(SkillType skillType, float factor = 1f)
+    {
+        var skill = GetSkill(skillType);
+        if (skill.m_level >= 100f) return;
+        skill.m_accumulator += factor;
+        if (skill.m_accumulator < skill.GetNextLevelRequirement()) return;
+        skill.m_level += 1f;
+        skill.m_accumulator = 0f;
+    }
+
+    public void OnDeath() => LowerAllSkills(m_DeathLowerFactor);
+
+    private void LowerAllSkills(float factor)
+    {
+        foreach (var skill in m_skillData.Values)
+        {
+            skill.m_level -= skill.m_level * factor;
+            skill.m_accumulator = 0f;
+        }
+    }
+
     public enum SkillType
     {
         None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8,

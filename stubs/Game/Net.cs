@@ -139,4 +139,5 @@ public static class ZInput
     };
 
     public static bool GetButton(string name) => !s_gamepad && s_buttons.TryGetValue(name, out KeyCode k) && Input.GetKey(k);
+    public static bool GetButtonDown(string name) => !s_gamepad && s_buttons.TryGetValue(name, out KeyCode k) && Input.GetKeyDown(k);
 }

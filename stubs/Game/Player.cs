@@ -34,6 +34,8 @@ public class Player : Humanoid
     public float m_dodgeStaminaUsage = 10f;
     public float m_sneakStaminaDrain = 5f;
     public float m_maxCarryWeight = 300f;
+    public float m_runStaminaDrain = 10f;
+    public float m_swimStaminaDrain = 5f;
     public float m_queuedDodgeTimer;
     public Vector3 m_queuedDodgeDir;
     public bool m_inDodge;
@@ -45,8 +47,6 @@ public class Player : Humanoid
 
     private CraftingStation m_currentStation;
     private float m_staminaRegenTimer;
-    private float m_attackEnd;
-    private float m_attackHit = -1f;         // when the current swing lands; -1 once it has
 
     protected override void Awake()
     {
@@ -110,6 +110,8 @@ public class Player : Humanoid
         UpdateStats(dt);
         UpdateDodge(dt);
         if (IsCrouching() && m_moveDir.magnitude > 0.1f) OnSneaking(dt);
+        CheckRun(m_moveDir, dt);
+        if (IsSwimming()) OnSwimming(m_moveDir, dt);
         if (m_blocking) m_blockTimer += dt;
         if (m_currentAttack != null && m_attackHit >= 0f && Time.time >= m_attackHit)
         {
@@ -117,6 +119,31 @@ public class Player : Humanoid
             m_currentAttack.OnAttackTrigger();
         }
         if (m_currentAttack != null && Time.time >= m_attackEnd) m_currentAttack.Stop();
+        UpdatePlacement();
+    }
+
+    // With a building tool in hand (the hammer, the hoe) the attack key places the piece picked from its menu.
+    private void UpdatePlacement()
+    {
+        var pieces = m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null;
+        if (pieces == null) return;
+        if (ZInput.GetButtonDown("Attack")) PlacePiece(pieces.GetSelectedPiece());
+    }
+
+    // Two metres ahead, paid from the inventory, a swing of the tool's stamina; without the materials nothing is placed.
+    private bool PlacePiece(Piece piece)
+    {
+        if (piece == null) return false;
+        foreach (var r in piece.m_resources)
+            if (m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount)
+            {
+                Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+                return false;
+            }
+        ConsumeResources(piece.m_resources, 0);
+        Instantiate(piece.gameObject, transform.position + transform.forward * 2f, transform.rotation);
+        UseStamina(m_rightItem.m_shared.m_attack.m_attackStamina);
+        return true;
     }
 
     public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
@@ -176,21 +203,7 @@ public class Player : Humanoid
         m_moveDir = movedir;
         m_running = run;
         if (crouch) m_crouchToggled = !m_crouchToggled;
-        if ((attack || secondaryAttack) && m_currentAttack == null && !InDodge() && !IsStaggering())
-        {
-            var weapon = GetCurrentWeapon();
-            var source = weapon == null ? null : secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
-            var swing = source?.Clone();
-            if (swing != null) { swing.m_character = this; swing.m_weapon = weapon; }
-            if (swing != null && HaveStamina(swing.GetAttackStamina()))
-            {
-                UseStamina(swing.GetAttackStamina());
-                m_currentAttack = swing;
-                m_currentAttackIsSecondary = secondaryAttack;
-                m_attackEnd = Time.time + 1f;   // a swing lasts a second in the stand-in, and lands halfway
-                m_attackHit = Time.time + 0.5f;
-            }
-        }
+        if (attack || secondaryAttack) StartAttack(null, secondaryAttack);
         bool blocking = (block || blockHold) && m_currentAttack == null;
         if (blocking && !m_blocking) m_blockTimer = 0f;
         m_blocking = blocking;
@@ -239,39 +252,49 @@ public class Player : Humanoid
             if (req.m_resItem != null) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.GetAmount(qualityLevel), itemQuality);
     }
 
-    // The build tool in hand places one of its pieces: the resources are paid and the swing spends the tool's stamina.
-    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
+    private void OnSneaking(float dt) => UseStamina(dt * m_sneakStaminaDrain);
+
+    // Running spends stamina while moving; with none left the run stops.
+    private bool CheckRun(Vector3 moveDir, float dt)
     {
-        var tool = m_rightItem;
-        if (piece == null || tool == null || tool.m_shared.m_buildPieces == null || !tool.m_shared.m_buildPieces.m_pieces.Contains(piece.gameObject)) return false;
-        if (!HaveRequirements(piece.m_resources, 0))
-        {
-            Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
-            return false;
-        }
-        Object.Instantiate(piece.gameObject, pos, rot);
-        ConsumeResources(piece.m_resources, 0);
-        if (doAttack) UseStamina(tool.m_shared.m_attack.m_attackStamina);
+        if (!m_running || moveDir.magnitude < 0.1f || IsSwimming()) return false;
+        if (!HaveStamina()) { m_running = false; return false; }
+        UseStamina(dt * m_runStaminaDrain);
         return true;
     }
 
-    private void OnSneaking(float dt) => UseStamina(dt * m_sneakStaminaDrain);
+    private void OnSwimming(Vector3 targetVel, float dt)
+    {
+        if (targetVel.magnitude > 0.1f) UseStamina(dt * m_swimStaminaDrain);
+    }
+
+    public Skills GetSkills() => GetComponent<Skills>();
+
+    public override void RaiseSkill(Skills.SkillType skill, float value = 1f)
+    {
+        var skills = GetSkills();
+        if (skills != null) skills.RaiseSkill(skill, value);
+    }
 
     public bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
     {
         if (item == null) return false;
         var shared = item.m_shared;
-        if (shared.m_food > 0f || shared.m_foodStamina > 0f || shared.m_foodEitr > 0f)
-        {
-            var eaten = m_foods.Find(f => f.m_name == shared.m_name);
-            if (eaten == null && m_foods.Count >= 3) { Message(MessageHud.MessageType.Center, "You can't eat more"); return false; }
-            if (eaten != null) eaten.m_time = shared.m_foodBurnTime;   // eating it again only refreshes it
-            else m_foods.Add(new Food { m_name = shared.m_name, m_health = shared.m_food, m_stamina = shared.m_foodStamina,
-                m_eitr = shared.m_foodEitr, m_regen = shared.m_foodRegen, m_time = shared.m_foodBurnTime });
-            UpdateFood(0f, true);
-        }
+        if ((shared.m_food > 0f || shared.m_foodStamina > 0f || shared.m_foodEitr > 0f) && !EatFood(item)) return false;
         if (shared.m_consumeStatusEffect != null) m_seman.AddStatusEffect(shared.m_consumeStatusEffect, true);
         inventory?.RemoveOneItem(item);
+        return true;
+    }
+
+    private bool EatFood(ItemDrop.ItemData item)
+    {
+        var shared = item.m_shared;
+        var eaten = m_foods.Find(f => f.m_name == shared.m_name);
+        if (eaten == null && m_foods.Count >= 3) { Message(MessageHud.MessageType.Center, "You can't eat more"); return false; }
+        if (eaten != null) eaten.m_time = shared.m_foodBurnTime;   // eating it again only refreshes it
+        else m_foods.Add(new Food { m_name = shared.m_name, m_health = shared.m_food, m_stamina = shared.m_foodStamina,
+            m_eitr = shared.m_foodEitr, m_regen = shared.m_foodRegen, m_time = shared.m_foodBurnTime });
+        UpdateFood(0f, true);
         return true;
     }
 }

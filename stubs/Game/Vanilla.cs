@@ -36,16 +36,14 @@ public static partial class Vanilla
         // Stations, recipes and build tools
         Prefab<CraftingStation>(scene, "forge").m_name = "$piece_forge";
         Prefab<CraftingStation>(scene, "piece_cauldron").m_name = "$piece_cauldron";
-        var cooking = Prefab<CookingStation>(scene, "piece_cookingstation");
-        cooking.m_name = "$piece_cookingstation";
-        cooking.m_conversion.Add(new CookingStation.ItemConversion { m_from = Find(db, "RawMeat"), m_to = Find(db, "CookedMeat"), m_cookTime = 25f });
-        foreach (var (prefab, name, from, to) in new[] { ("smelter", "$piece_smelter", "CopperOre", "Copper"), ("smelter", "", "TinOre", "Tin"), ("charcoal_kiln", "$piece_charcoalkiln", "Wood", "Coal") })
+        Prefab<CookingStation>(scene, "piece_cookingstation").m_conversion.Add(
+            new CookingStation.ItemConversion { m_from = Find(db, "RawMeat"), m_to = Find(db, "CookedMeat"), m_cookTime = 25f });
+        foreach (var (prefab, from, to) in new[] { ("smelter", "CopperOre", "Copper"), ("smelter", "TinOre", "Tin"), ("charcoal_kiln", "Wood", "Coal") })
         {
             var smelter = scene.GetPrefab(prefab)?.GetComponent<Smelter>();
             if (smelter == null)
             {
                 smelter = Prefab<Smelter>(scene, prefab);
-                smelter.m_name = name;
                 var add = new GameObject("add_ore");
                 add.transform.SetParent(smelter.transform, false);
                 smelter.m_addOreSwitch = add.AddComponent<Switch>();

@@ -24,7 +24,9 @@ public static partial class Vanilla
     {
         var s = Item(db, prefab, name, ItemDrop.ItemData.ItemType.Tool, 2f).m_itemData.m_shared;
         s.m_attack.m_attackStamina = stamina;
-        s.m_buildPieces = new PieceTable();
+        var table = new GameObject("_" + prefab + "PieceTable");
+        table.SetActive(false);
+        s.m_buildPieces = table.AddComponent<PieceTable>();
         foreach (var p in pieces)
         {
             var piece = Prefab<Piece>(scene, p.piece);

@@ -54,13 +54,13 @@ public class Game : MonoBehaviour
     public static Game Create(string profilePath)
     {
         var go = new GameObject("_GameMain");
+        go.AddComponent<InventoryGui>();
         go.AddComponent<ZNet>();
         go.AddComponent<ZNetScene>();
         go.AddComponent<ObjectDB>();
         go.AddComponent<ZoneSystem>();
         go.AddComponent<MessageHud>();
         go.AddComponent<DamageText>();
-        go.AddComponent<InventoryGui>();
         go.AddComponent<Minimap>();
         var game = go.AddComponent<Game>();
         game.m_playerProfile = new PlayerProfile(profilePath);
@@ -75,7 +75,9 @@ public class Game : MonoBehaviour
     {
         var go = new GameObject("Player");
         go.AddComponent<ZNetView>();
+        go.AddComponent<ZSyncAnimation>();
         var player = go.AddComponent<Player>();
+        go.AddComponent<Skills>();
         var footStep = go.AddComponent<FootStep>();
         footStep.m_feet = new[] { Foot(go, "LeftFoot", -0.15f), Foot(go, "RightFoot", 0.15f) };
         Player.m_localPlayer = player;
