@@ -149,12 +149,12 @@ namespace IxleVik.Tests
             portal.m_target = Object.Instantiate(portalPrefab, new Vector3(100f, 30f, 0f), Quaternion.identity).GetComponent<TeleportWorld>();
             var seed = ObjectDB.instance.GetItemPrefab("RS_GoldenSeed");
             p.GetInventory().AddItem("RS_GoldenSeed", 2, 1, 0, 0L, "");
-            Assert.Equal(2, hammer.GetAvailablePieces().Count);
+            Assert.Equal(3, hammer.GetAvailablePieces().Count);
 
             Host.Set("Systems", "Elden Ring mode", "true");
             Assert.True(Plugin.GraceSystem.Value);
             Assert.True(Flask.Enabled);
-            Assert.Empty(hammer.GetAvailablePieces());   // no portal, and the one grace allowed is built
+            Assert.Equal("woodwall", hammer.GetAvailablePieces().Single().name);   // no portal, and the one grace allowed is built
             portal.Teleport(p);
             Assert.Equal(new Vector3(0f, 30f, 0f), p.transform.position);
             Assert.StartsWith("Portals don't work", LastMessage);
@@ -163,7 +163,7 @@ namespace IxleVik.Tests
             Host.Set("Systems", "Elden Ring mode", "false");
             Assert.False(Plugin.GraceSystem.Value);
             Assert.False(Flask.Enabled);
-            Assert.Equal(2, hammer.GetAvailablePieces().Count);
+            Assert.Equal(3, hammer.GetAvailablePieces().Count);
             Assert.Equal(0, p.GetInventory().CountItems(seed.GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
             portal.Teleport(p);
             Assert.True(Vector3.Distance(p.transform.position, new Vector3(100f, 30f, 0f)) < 2f);

@@ -35,7 +35,6 @@ public class DamageText : MonoBehaviour
 }
 
 // The menus only say whether they are open; a driver sets that.
-public static class InventoryGui { public static bool s_visible; public static bool IsVisible() => s_visible; }
 public static class StoreGui { public static bool s_visible; public static bool IsVisible() => s_visible; }
 public static class Menu { public static bool s_visible; public static bool IsVisible() => s_visible; }
 public static class TextInput { public static bool s_visible; public static bool IsVisible() => s_visible; }

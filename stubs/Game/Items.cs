@@ -28,6 +28,7 @@ public class ItemDrop : MonoBehaviour
             public float m_weight = 1f;
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
+            public int m_toolTier;
             public bool m_teleportable = true;
             public StatusEffect m_consumeStatusEffect;
             public float m_food;
@@ -122,6 +123,7 @@ public class Attack
     public float m_attackRange = 2f;
     public float m_attackAngle = 90f;
     public float m_damageMultiplier = 1f;
+    public float m_raiseSkillAmount = 1f;
     public ItemDrop.ItemData m_weapon;
 
     public Attack Clone() => (Attack)MemberwiseClone();
@@ -138,6 +140,7 @@ public class Attack
     private void DoMeleeAttack()
     {
         Transform t = m_character.transform;
+        bool landed = false;
         foreach (Character c in Character.GetAllCharacters().ToArray())
         {
             Vector3 to = c.transform.position - t.position;
@@ -153,6 +156,22 @@ public class Attack
             hit.m_damage.Modify(m_damageMultiplier);
             hit.SetAttacker(m_character);
             c.Damage(hit);
+            landed = true;
+        }
+        if (landed) m_character.RaiseSkill(m_weapon.m_shared.m_skillType, m_raiseSkillAmount);
+        // Trees and rocks in reach take the tool's hit too.
+        foreach (MonoBehaviour target in Object.FindObjectsOfType<MonoBehaviour>())
+        {
+            Vector3 to = target.transform.position - t.position;
+            to.y = 0f;
+            if (!(target is IDestructible destructible) || to.magnitude > m_attackRange + 0.5f || Vector3.Angle(t.forward, to) > m_attackAngle / 2f) continue;
+            var hit = new HitData
+            {
+                m_damage = m_weapon.m_shared.m_damages.Clone(), m_toolTier = (short)m_weapon.m_shared.m_toolTier, m_point = target.transform.position,
+                m_dir = to.normalized, m_skill = m_weapon.m_shared.m_skillType
+            };
+            hit.SetAttacker(m_character);
+            destructible.Damage(hit);
         }
     }
 
@@ -162,8 +181,49 @@ public class Attack
     }
 }
 
-public class Skills
+// A character's skills: each rises with use, a level at a time, and loses a share on death.
+public class Skills : MonoBehaviour
 {
+    public class Skill
+    {
+        public float m_level;
+        public float m_accumulator;
+
+        public float GetNextLevelRequirement() => Mathf.Pow(m_level + 1f, 1.5f) * 0.5f + 0.5f;
+    }
+
+    public float m_DeathLowerFactor = 0.25f;
+    private readonly Dictionary<SkillType, Skill> m_skillData = new Dictionary<SkillType, Skill>();
+
+    private Skill GetSkill(SkillType skillType)
+    {
+        if (!m_skillData.TryGetValue(skillType, out var skill)) m_skillData[skillType] = skill = new Skill();
+        return skill;
+    }
+
+    public float GetSkillLevel(SkillType skillType) => GetSkill(skillType).m_level;
+
+    public void RaiseSkill(SkillType skillType, float factor = 1f)
+    {
+        var skill = GetSkill(skillType);
+        if (skill.m_level >= 100f) return;
+        skill.m_accumulator += factor;
+        if (skill.m_accumulator < skill.GetNextLevelRequirement()) return;
+        skill.m_level += 1f;
+        skill.m_accumulator = 0f;
+    }
+
+    public void OnDeath() => LowerAllSkills(m_DeathLowerFactor);
+
+    private void LowerAllSkills(float factor)
+    {
+        foreach (var skill in m_skillData.Values)
+        {
+            skill.m_level -= skill.m_level * factor;
+            skill.m_accumulator = 0f;
+        }
+    }
+
     public enum SkillType
     {
         None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8,
@@ -352,7 +412,7 @@ public class DropTable
     }
 }
 
-public class Container : MonoBehaviour
+public class Container : MonoBehaviour, Interactable
 {
     public string m_name = "Chest";
     public int m_width = 4;
@@ -360,9 +420,24 @@ public class Container : MonoBehaviour
     public Inventory m_inventory;
     public DropTable m_defaultItems = new DropTable();
 
-    private void Awake() => m_inventory = new Inventory(m_name, null, m_width, m_height);
+    // A chest the world placed with contents fills itself when it first appears.
+    private void Awake()
+    {
+        m_inventory = new Inventory(m_name, null, m_width, m_height);
+        if (m_defaultItems.m_drops.Count > 0) AddDefaultItems();
+    }
 
     public Inventory GetInventory() => m_inventory;
+
+    // Opening the chest shows what it holds.
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold) return false;
+        if (InventoryGui.instance != null) InventoryGui.instance.Show(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     public void AddDefaultItems()
     {

@@ -2,7 +2,7 @@
 // the game loads them when a world starts. Prefabs are inactive: only their copies (Object.Instantiate) wake.
 using UnityEngine;
 
-public static class Vanilla
+public static partial class Vanilla
 {
     // Called by ObjectDB.Awake, before the plug-ins' own items are taken in.
     public static void Load(ObjectDB db)
@@ -24,17 +24,67 @@ public static class Vanilla
         eikthyr.m_boss = true;
         eikthyr.m_defeatSetGlobalKey = "defeated_eikthyr";
 
-        // The hammer, its stone and the portal it builds.
-        Item(db, "Stone", "$item_stone", ItemDrop.ItemData.ItemType.Material, 2f, 50);
-        var hammer = Item(db, "Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 2f);
-        var table = new GameObject("_HammerPieceTable");
-        table.SetActive(false);
-        hammer.m_itemData.m_shared.m_buildPieces = table.AddComponent<PieceTable>();
-        BuildPiece(scene, hammer.m_itemData.m_shared.m_buildPieces, "portal_wood", "$piece_portal",
-            (Item(db, "FineWood", "$item_finewood", ItemDrop.ItemData.ItemType.Material, 1f, 50), 20),
-            (Item(db, "GreydwarfEye", "$item_greydwarfeye", ItemDrop.ItemData.ItemType.Material, 0.1f, 50), 10),
-            (Item(db, "SurtlingCore", "$item_surtlingcore", ItemDrop.ItemData.ItemType.Material, 1f, 50), 2))
-            .gameObject.AddComponent<TeleportWorld>();
+        // Materials, crops, foods and fish.
+        foreach (var (prefab, name) in new[] { ("Wood", "$item_wood"), ("Stone", "$item_stone"), ("Resin", "$item_resin"), ("LeatherScraps", "$item_leatherscraps"),
+            ("DeerHide", "$item_deerhide"), ("RawMeat", "$item_boar_meat"), ("CopperOre", "$item_copperore"), ("Copper", "$item_copper"), ("TinOre", "$item_tinore"),
+            ("Tin", "$item_tin"), ("Bronze", "$item_bronze"), ("Coal", "$item_coal"), ("Barley", "$item_barley"), ("Flax", "$item_flax"),
+            ("RoundLog", "$item_roundlog"), ("FineWood", "$item_finewood"), ("GreydwarfEye", "$item_greydwarfeye"), ("SurtlingCore", "$item_surtlingcore") })
+            Stack(db, prefab, name);
+        Item(db, "Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 0.01f, 999);
+        Stack(db, "Raspberry", "$item_raspberries", 7f, 20f, 600f);
+        Stack(db, "Blueberries", "$item_blueberries", 8f, 25f, 600f);
+        Stack(db, "CookedMeat", "$item_boar_meat_cooked", 30f, 10f, 1200f);
+        Stack(db, "QueensJam", "$item_queensjam", 14f, 40f, 1200f);
+        foreach (var (prefab, name) in new[] { ("Fish1", "$animal_perch"), ("Fish2", "$animal_pike") })
+            Stack(db, prefab, name, type: ItemDrop.ItemData.ItemType.Fish).gameObject.AddComponent<Fish>();
+        // Stations, recipes and build tools (the hammer builds the portal).
+        Prefab<CraftingStation>(scene, "forge").m_name = "$piece_forge";
+        Prefab<CraftingStation>(scene, "piece_cauldron").m_name = "$piece_cauldron";
+        Prefab<CookingStation>(scene, "piece_cookingstation").m_conversion.Add(
+            new CookingStation.ItemConversion { m_from = Find(db, "RawMeat"), m_to = Find(db, "CookedMeat"), m_cookTime = 25f });
+        foreach (var (prefab, from, to) in new[] { ("smelter", "CopperOre", "Copper"), ("smelter", "TinOre", "Tin"), ("charcoal_kiln", "Wood", "Coal") })
+        {
+            var smelter = scene.GetPrefab(prefab)?.GetComponent<Smelter>();
+            if (smelter == null)
+            {
+                smelter = Prefab<Smelter>(scene, prefab);
+                var add = new GameObject("add_ore");
+                add.transform.SetParent(smelter.transform, false);
+                smelter.m_addOreSwitch = add.AddComponent<Switch>();
+            }
+            smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = Find(db, from), m_to = Find(db, to) });
+        }
+        Recipe(db, scene, "SwordBronze", "forge", 1, ("Bronze", 8), ("Wood", 2));
+        Recipe(db, scene, "QueensJam", "piece_cauldron", 4, ("Raspberry", 8), ("Blueberries", 6));
+        Tool(db, scene, "Hammer", "$item_hammer", 5f, ("woodwall", "$piece_woodwall", new[] { ("Wood", 2) }),
+            ("portal_wood", "$piece_portal", new[] { ("FineWood", 20), ("GreydwarfEye", 10), ("SurtlingCore", 2) }));
+        scene.GetPrefab("portal_wood").AddComponent<TeleportWorld>();
+        Tool(db, scene, "Hoe", "$item_hoe", 5f, ("path", "$piece_path", new (string, int)[0]));
+        db.GetItemPrefab("AxeBronze").GetComponent<ItemDrop>().m_itemData.m_shared.m_toolTier = 2;
+        var pickaxe = Weapon(db, "PickaxeAntler", "$item_pickaxe_antler", Skills.SkillType.Pickaxes, pierce: 5f);
+        pickaxe.m_itemData.m_shared.m_damages.m_pickaxe = 20f;
+        pickaxe.m_itemData.m_shared.m_toolTier = 2;
+        // Trees, rocks, pickables and chests.
+        var beech = Prefab<TreeBase>(scene, "Beech1");
+        beech.m_health = 60f;
+        beech.m_dropWhenDestroyed = Drops(db, "Wood", 10);
+        var copper = Prefab<MineRock>(scene, "rock4_copper");
+        copper.m_minToolTier = 2;
+        copper.m_health = 40f;
+        copper.m_dropItems = Drops(db, "CopperOre", 5);
+        foreach (var (prefab, item, amount) in new[] { ("RaspberryBush", "Raspberry", 1), ("BlueberryBush", "Blueberries", 1), ("Pickable_Barley", "Barley", 2) })
+        {
+            var pick = Prefab<Pickable>(scene, prefab);
+            pick.m_itemPrefab = db.GetItemPrefab(item);
+            pick.m_amount = amount;
+        }
+        var chest = Prefab<Container>(scene, "TreasureChest_meadows");
+        chest.m_name = "$piece_chesttreasure";
+        chest.m_defaultItems = Drops(db, "Coins", 10);
+        // Animals' and monsters' loot.
+        Loot(db, scene, "Boar", ("RawMeat", 1), ("LeatherScraps", 1));
+        Loot(db, scene, "Deer", ("DeerHide", 1));
+        Loot(db, scene, "Greydwarf", ("Resin", 1));
 
         // The meads and their recipes.
         foreach (var (prefab, name) in new[] { ("MeadHealthMinor", "$item_mead_hp_minor"), ("MeadEitrMinor", "$item_mead_eitr_minor") })
@@ -45,32 +95,13 @@ public static class Vanilla
             db.m_recipes.Add(recipe);
         }
 
-        // Coins and the traders (Haldor, Hildir, the Bog Witch); what the plug-ins sell goes beside their own stock.
-        Item(db, "Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 0.01f, 999);
-        TraderPrefab(scene, "Haldor", "$npc_haldor").m_items.Add(new Trader.TradeItem
+        // The traders (Haldor, Hildir, the Bog Witch); what the plug-ins sell goes beside their own stock.
+        var haldor = Prefab<Trader>(scene, "Haldor");
+        haldor.m_name = "$npc_haldor";
+        haldor.m_items.Add(new Trader.TradeItem
             { m_prefab = Item(db, "YmirRemains", "$item_ymirremains", ItemDrop.ItemData.ItemType.Material, 0.3f, 50), m_price = 120 });
-        TraderPrefab(scene, "Hildir", "$npc_hildir");
-        TraderPrefab(scene, "BogWitch", "$npc_bogwitch");
-
-        // The forge, and the bronze and core wood its recipes take.
-        var forge = new GameObject("forge");
-        forge.SetActive(false);
-        forge.AddComponent<CraftingStation>().m_name = "$piece_forge";
-        scene.m_prefabs.Add(forge);
-        Item(db, "Bronze", "$item_bronze", ItemDrop.ItemData.ItemType.Material, 1f, 30);
-        Item(db, "RoundLog", "$item_roundlog", ItemDrop.ItemData.ItemType.Material, 2f, 50);
-    }
-
-    /// <summary>A trader in the scene's prefabs: its network view and its store.</summary>
-    public static Trader TraderPrefab(ZNetScene scene, string prefab, string name)
-    {
-        var go = new GameObject(prefab);
-        go.SetActive(false);
-        go.AddComponent<ZNetView>();
-        var trader = go.AddComponent<Trader>();
-        trader.m_name = name;
-        scene.m_prefabs.Add(go);
-        return trader;
+        Prefab<Trader>(scene, "Hildir").m_name = "$npc_hildir";
+        Prefab<Trader>(scene, "BogWitch").m_name = "$npc_bogwitch";
     }
 
     /// <summary>An item prefab: an inactive object with its ItemDrop, in the item database.</summary>
@@ -102,32 +133,14 @@ public static class Vanilla
         return drop;
     }
 
-    /// <summary>A building piece prefab in the scene's prefabs and on its tool's table, with its cost.</summary>
-    public static Piece BuildPiece(ZNetScene scene, PieceTable table, string prefab, string name, params (ItemDrop item, int amount)[] cost)
-    {
-        var go = new GameObject(prefab);
-        go.SetActive(false);
-        go.AddComponent<ZNetView>();
-        var piece = go.AddComponent<Piece>();
-        piece.m_name = name;
-        piece.m_resources = System.Array.ConvertAll(cost, c => new Piece.Requirement { m_resItem = c.item, m_amount = c.amount });
-        scene.m_prefabs.Add(go);
-        table.m_pieces.Add(go);
-        return piece;
-    }
-
     /// <summary>A creature prefab in the scene's prefabs: its network view, body and AI.</summary>
     public static T Creature<T>(ZNetScene scene, string prefab, string name, float health, Character.Faction faction) where T : Character
     {
-        var go = new GameObject(prefab);
-        go.SetActive(false);
-        go.AddComponent<ZNetView>();
-        var c = go.AddComponent<T>();
+        var c = Prefab<T>(scene, prefab);
         c.m_name = name;
         c.m_health = health;
         c.m_faction = faction;
-        go.AddComponent<MonsterAI>();
-        scene.m_prefabs.Add(go);
+        c.gameObject.AddComponent<MonsterAI>();
         return c;
     }
 }
