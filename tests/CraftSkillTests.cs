@@ -91,7 +91,7 @@ namespace IxleVik.Tests
             Kill(Spawn<Character>("Greydwarf", 3f), Spawn<Character>("Wolf", 5f));
             Assert.Equal(2 + 1, Dropped("Resin"));
         }
-    
+
         [Fact]
         public void DisabledVanillaSkillsStayLockedThroughHitsAndDeath()
         {
