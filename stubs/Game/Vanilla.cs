@@ -86,13 +86,11 @@ public static partial class Vanilla
         Loot(db, scene, "Deer", ("DeerHide", 1));
         Loot(db, scene, "Greydwarf", ("Resin", 1));
 
-        // The meads and their recipes.
+        // The meads and their recipes at the cauldron.
         foreach (var (prefab, name) in new[] { ("MeadHealthMinor", "$item_mead_hp_minor"), ("MeadEitrMinor", "$item_mead_eitr_minor") })
         {
-            var recipe = ScriptableObject.CreateInstance<Recipe>();
-            recipe.name = "Recipe_" + prefab;
-            recipe.m_item = Item(db, prefab, name, ItemDrop.ItemData.ItemType.Consumable, 1f, 10);
-            db.m_recipes.Add(recipe);
+            Item(db, prefab, name, ItemDrop.ItemData.ItemType.Consumable, 1f, 10);
+            Recipe(db, scene, prefab, "piece_cauldron", 6, ("Raspberry", 10), ("Blueberries", 10));
         }
 
         // The traders (Haldor, Hildir, the Bog Witch); what the plug-ins sell goes beside their own stock.
