@@ -58,7 +58,7 @@ namespace IxleVik
     {
         private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> Left =
             AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_leftItem");
-        private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> Right =
+        internal static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> Right =
             AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_rightItem");
         private static readonly AccessTools.FieldRef<Humanoid, Attack> Current =
             AccessTools.FieldRefAccess<Humanoid, Attack>("m_currentAttack");
@@ -380,8 +380,6 @@ namespace IxleVik
     public static class WeaponSlots
     {
         private const string Key = "<Keyboard>/y";   // the Y toggle, an input path as the bindings are
-        private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> Right =
-            AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_rightItem");
         // The other weapon, kept on each character.
         private static readonly ConditionalWeakTable<Humanoid, ItemDrop.ItemData> other = new ConditionalWeakTable<Humanoid, ItemDrop.ItemData>();
 
@@ -402,7 +400,7 @@ namespace IxleVik
         {
             private static void Prefix(Humanoid __instance, ItemDrop.ItemData item)
             {
-                if (item != null && item == Right(__instance) && item.IsWeapon()) other.AddOrUpdate(__instance, item);
+                if (item != null && item == DualWield.Right(__instance) && item.IsWeapon()) other.AddOrUpdate(__instance, item);
             }
         }
 

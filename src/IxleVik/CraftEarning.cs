@@ -100,7 +100,8 @@ namespace IxleVik
             if (runes > 0f) SoulsData.AddCraftRunes(Mathf.RoundToInt(runes));
         }
 
-        private static bool Local(Character c) => c != null && c == Player.m_localPlayer && SoulsData.Ensure();
+        /// <summary>The local player, with its character data there.</summary>
+        internal static bool Local(Character c) => c != null && c == Player.m_localPlayer && SoulsData.Ensure();
 
         /// <summary>Hoes and cultivators place farm work, not build pieces.</summary>
         public static bool IsFarmTool(ItemDrop.ItemData tool) =>

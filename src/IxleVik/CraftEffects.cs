@@ -11,8 +11,6 @@ namespace IxleVik
     {
         private static readonly AccessTools.FieldRef<Character, HitData> LastHit = AccessTools.FieldRefAccess<Character, HitData>("m_lastHit");
 
-        private static bool Local(Character c) => c != null && c == Player.m_localPlayer && SoulsData.Ensure();
-
         private static int Points(CraftSkill skill) => SoulsData.CraftValues[(int)skill];
 
         /// <summary>The skill's points times its per-point setting, as a share (1 = 100%).</summary>
@@ -46,7 +44,7 @@ namespace IxleVik
         {
             private static void Prefix(Player player, ref float dt)
             {
-                if (Local(player)) dt *= 1f + Share(CraftSkill.Crafting, Plugin.CraftingSpeedPerPoint);
+                if (CraftEarning.Local(player)) dt *= 1f + Share(CraftSkill.Crafting, Plugin.CraftingSpeedPerPoint);
             }
         }
 
@@ -67,7 +65,7 @@ namespace IxleVik
         {
             private static void Prefix(Player __instance, ref float dt)
             {
-                if (Local(__instance)) dt = Less(dt, CraftSkill.Exploring, Plugin.ExploringStaminaPerPoint);
+                if (CraftEarning.Local(__instance)) dt = Less(dt, CraftSkill.Exploring, Plugin.ExploringStaminaPerPoint);
             }
         }
 
@@ -76,7 +74,7 @@ namespace IxleVik
         {
             private static void Prefix(Player __instance, ref float dt)
             {
-                if (Local(__instance)) dt = Less(dt, CraftSkill.Exploring, Plugin.ExploringStaminaPerPoint);
+                if (CraftEarning.Local(__instance)) dt = Less(dt, CraftSkill.Exploring, Plugin.ExploringStaminaPerPoint);
             }
         }
 
@@ -85,7 +83,7 @@ namespace IxleVik
         {
             private static void Prefix(Character __instance, ref float range)
             {
-                if (Local(__instance)) range = Less(range, CraftSkill.Hunting, Plugin.HuntingNoisePerPoint);
+                if (CraftEarning.Local(__instance)) range = Less(range, CraftSkill.Hunting, Plugin.HuntingNoisePerPoint);
             }
         }
 
@@ -94,7 +92,7 @@ namespace IxleVik
         {
             private static void Postfix(Player __instance, ItemDrop.ItemData item, bool __result)
             {
-                var food = __result && Local(__instance) ? __instance.m_foods.Find(f => f.m_name == item.m_shared.m_name) : null;
+                var food = __result && CraftEarning.Local(__instance) ? __instance.m_foods.Find(f => f.m_name == item.m_shared.m_name) : null;
                 if (food != null) food.m_time *= 1f + Share(CraftSkill.Cooking, Plugin.CookingDurationPerPoint);
             }
         }
@@ -104,7 +102,7 @@ namespace IxleVik
         {
             private static void Postfix(Player __instance, ref float __result)
             {
-                if (Local(__instance)) __result += Points(CraftSkill.Exploring) * Plugin.ExploringCarryPerPoint.Value;
+                if (CraftEarning.Local(__instance)) __result += Points(CraftSkill.Exploring) * Plugin.ExploringCarryPerPoint.Value;
             }
         }
 
@@ -149,7 +147,7 @@ namespace IxleVik
             private static void Postfix(Character ___m_character, List<KeyValuePair<GameObject, int>> __result)
             {
                 var hit = ___m_character != null ? LastHit(___m_character) : null;
-                if (hit == null || !Local(hit.GetAttacker())) return;
+                if (hit == null || !CraftEarning.Local(hit.GetAttacker())) return;
                 float hunt = CraftEarning.IsAnimal(___m_character) ? Share(CraftSkill.Hunting, Plugin.HuntingLootPerPoint) : 0f;
                 float arcane = Stats.LootChance(SoulsData.StatValues);
                 for (int i = 0; i < __result.Count; i++)
@@ -167,7 +165,7 @@ namespace IxleVik
             private static void Prefix(Humanoid __instance, ZSyncAnimation ___m_zanim)
             {
                 var w = __instance.GetCurrentWeapon();
-                if (Local(__instance) && ___m_zanim != null && w != null) ___m_zanim.SetSpeed(1f + Stats.AttackSpeedBonus(w, SoulsData.StatValues));
+                if (CraftEarning.Local(__instance) && ___m_zanim != null && w != null) ___m_zanim.SetSpeed(1f + Stats.AttackSpeedBonus(w, SoulsData.StatValues));
             }
         }
 
@@ -176,12 +174,12 @@ namespace IxleVik
         {
             private static void Postfix(Humanoid ___m_character)
             {
-                if (Local(___m_character) && ___m_character.m_zanim != null) ___m_character.m_zanim.SetSpeed(1f);
+                if (CraftEarning.Local(___m_character) && ___m_character.m_zanim != null) ___m_character.m_zanim.SetSpeed(1f);
             }
         }
 
         /// <summary>Vanilla skills of the local player, while disabled: the locked level, no XP, no loss on death.</summary>
-        private static bool Locked(Skills skills) => Plugin.DisableVanillaSkills.Value && Local(skills.GetComponent<Player>());
+        private static bool Locked(Skills skills) => Plugin.DisableVanillaSkills.Value && CraftEarning.Local(skills.GetComponent<Player>());
 
         [HarmonyPatch(typeof(Skills), nameof(Skills.GetSkillLevel))]
         private static class LevelPatch

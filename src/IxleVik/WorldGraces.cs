@@ -15,20 +15,22 @@ namespace IxleVik
     {
         private readonly List<Minimap.PinData> pins = new List<Minimap.PinData>();
         private Minimap pinnedOn;
-        private string pinnedFor;
+        private string pinnedGraces;
+        private GraceMapNames pinnedNames;
 
         /// <summary>Each discovered grace has a pin on the big map named as Map names says: made again when a grace
         /// is discovered, the setting changes or another character or world comes.</summary>
         private void Update()
         {
             var map = Minimap.instance;
-            string now = SoulsData.GetString("Graces") + "|" + Plugin.MapNames.Value;
-            if (map == null || map == pinnedOn && now == pinnedFor) return;
+            string graces = SoulsData.GetString("Graces");
+            if (map == null || map == pinnedOn && graces == pinnedGraces && Plugin.MapNames.Value == pinnedNames) return;
             if (map == pinnedOn) foreach (var pin in pins) map.RemovePin(pin);
             pins.Clear();
             foreach (var g in SoulsData.DiscoveredGraces()) pins.Add(map.AddPin(g, Minimap.PinType.Icon4, NameFor(g), false, false));
             pinnedOn = map;
-            pinnedFor = now;
+            pinnedGraces = graces;
+            pinnedNames = Plugin.MapNames.Value;
         }
 
         /// <summary>A grace's shown name: its land, unless Map names hides names (graces can't be renamed
