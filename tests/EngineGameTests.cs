@@ -1,3 +1,4 @@
+using System.Linq;
 using ErEngine;
 using UnityEngine;
 using Xunit;
@@ -87,6 +88,43 @@ namespace IxleVik.Tests
             Tap(KeyCode.LeftShift);
             Assert.Equal(ErEngine.Sim.ActionTag.Backstep, player.GetComponent<Controller>().Sim.Act.Id.Tag);
             Assert.Equal(88f, boar.GetHealth(), 3);
+        }
+
+        [Fact]
+        public void TheHammerIsTheGamesOwnAndAWeaponTakesOver()
+        {
+            var player = Start();
+            var c = player.GetComponent<Controller>();
+            player.m_staminaRegen = 0f;
+            CraftRuneTests.Give(player, "Wood", 2);
+            float stamina = player.GetStamina();
+            CraftRuneTests.Place(player, "Hammer", "woodwall");
+            Host.Tick(60);
+            Assert.False(c.Active);
+            Assert.Equal("woodwall(Clone)", Piece.s_allPieces.Single().name);
+            Assert.Equal(5f, stamina - player.GetStamina(), 3);            // the Hammer's, and no engine swing
+            Hold(player, "KnifeFlint");
+            Assert.True(c.Active);
+        }
+
+        [Fact]
+        public void EmptyHandsMoveAsTheGamesOrSwingTheEnginesFists()
+        {
+            var player = Start("[2 - Controls]\nValheimEmptyHanded = true\n");
+            var c = player.GetComponent<Controller>();
+            player.m_moveDir = Vector3.forward;
+            Host.Tick(10);
+            Assert.False(c.Active);
+            Assert.Equal((0f, 10f), (player.transform.position.z, player.GetVelocity().magnitude));
+
+            player.m_moveDir = Vector3.zero;
+            Host.Set(Settings.CONTROLS, "ValheimEmptyHanded", "false");
+            var boar = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(0f, 30f, 1f), Quaternion.identity).GetComponent<Character>();
+            boar.SetMaxHealth(100f);
+            boar.SetHealth(100f);
+            Tap(KeyCode.Mouse0);
+            Assert.True(c.Active);
+            Assert.Equal(94f, boar.GetHealth(), 3);                         // the unarmed weapon's 6, once
         }
     }
 }

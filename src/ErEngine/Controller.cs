@@ -8,7 +8,8 @@ namespace ErEngine
 {
     /// <summary>The local player's engine: owns the sim over the game's colliders, ticks it at 60 Hz from the
     /// game's input with the held weapon's moveset, puts the player where it stands and lands its swings through the
-    /// game's own attack. It joins the local player while the engine runs (ErBuild.Runs).</summary>
+    /// game's own attack. It joins the local player while the engine runs (ErBuild.Runs), and stands down while the
+    /// hands hold what the game uses itself.</summary>
     public class Controller : MonoBehaviour
     {
         public static Controller Local;
@@ -44,7 +45,7 @@ namespace ErEngine
 
         private void Update()
         {
-            Active = IxleVik.ErBuild.Runs;
+            Active = IxleVik.ErBuild.Runs && !GamesHands();
             if (!Active) { Sim = null; return; }
             if (Sim == null || transform.position != _placed)
             {
@@ -64,6 +65,16 @@ namespace ErEngine
             _steps.Silence();
             for (_acc += Time.deltaTime; _acc >= Tick; _acc -= Tick) Step();
             Place();
+        }
+
+        /// <summary>A tool or a bow in hand, or empty hands while ValheimEmptyHanded is on: the game's own movement and
+        /// input act.</summary>
+        private bool GamesHands()
+        {
+            ItemDrop.ItemData held = _vp.GetCurrentWeapon();
+            if (held == null) return Settings.ValheimEmptyHanded.Value && LeftItem(_vp) == null;
+            ItemDrop.ItemData.ItemType type = held.m_shared.m_itemType;
+            return type == ItemDrop.ItemData.ItemType.Tool || type == ItemDrop.ItemData.ItemType.Bow;
         }
 
         private void Place()
@@ -88,10 +99,10 @@ namespace ErEngine
         }
 
         /// <summary>The swing's hit: the held weapon's attack (a heavy, its secondary) hits through the game's own path,
-        /// from where the sim stands and the way it faces.</summary>
+        /// from where the sim stands and the way it faces; with no weapon in hand, the game's unarmed weapon's.</summary>
         private void Strike()
         {
-            ItemDrop.ItemData weapon = _vp.GetCurrentWeapon();
+            ItemDrop.ItemData weapon = _vp.GetCurrentWeapon() ?? (_vp.m_unarmedWeapon != null ? _vp.m_unarmedWeapon.m_itemData : null);
             if (weapon == null) return;
             Place();
             Attack swing = (Sim.Act.Id.Kind == global::ErEngine.Sim.AttackKind.Heavy ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack).Clone();
@@ -102,6 +113,7 @@ namespace ErEngine
 
         private static readonly AccessTools.FieldRef<Attack, Humanoid> AttackOwner = AccessTools.FieldRefAccess<Attack, Humanoid>("m_character");
         private static readonly AccessTools.FieldRef<Attack, ItemDrop.ItemData> AttackWeapon = AccessTools.FieldRefAccess<Attack, ItemDrop.ItemData>("m_weapon");
+        private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> LeftItem = AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_leftItem");
 
         /// <summary>The moveset type a weapon counts as (the keys of Settings.Moveset): by its skill and hands; null for none.</summary>
         private static string TypeOf(ItemDrop.ItemData weapon)

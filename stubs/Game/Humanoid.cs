@@ -9,6 +9,7 @@ public class Humanoid : Character
     public bool m_blocking;
     public ItemDrop.ItemData m_leftItem;
     public ItemDrop.ItemData m_rightItem;
+    public ItemDrop m_unarmedWeapon;         // what swings with no weapon in hand
     public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     protected float m_attackEnd;
     protected float m_attackHit = -1f;       // when the current swing lands; -1 once it has
@@ -25,11 +26,11 @@ public class Humanoid : Character
 
     public override bool InAttack() => m_currentAttack != null;
 
-    // A swing of the weapon in hand lasts a second at the animation's speed, and lands halfway.
+    // A swing of the weapon in hand (with none, the unarmed weapon's) lasts a second at the animation's speed, and lands halfway.
     public bool StartAttack(Character target, bool secondaryAttack)
     {
         if (m_currentAttack != null || InDodge() || IsStaggering()) return false;
-        var weapon = GetCurrentWeapon();
+        var weapon = GetCurrentWeapon() ?? (m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null);
         var source = weapon == null ? null : secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
         var swing = source?.Clone();
         if (swing == null) return false;

@@ -64,6 +64,8 @@ public static partial class Vanilla
         var pickaxe = Weapon(db, "PickaxeAntler", "$item_pickaxe_antler", Skills.SkillType.Pickaxes, pierce: 5f);
         pickaxe.m_itemData.m_shared.m_damages.m_pickaxe = 20f;
         pickaxe.m_itemData.m_shared.m_toolTier = 2;
+        // The player's fists: the weapon swung with empty hands.
+        Weapon(db, "PlayerUnarmed", "$item_unarmed", Skills.SkillType.Unarmed, blunt: 6f);
         // Trees, rocks, pickables and chests.
         var beech = Prefab<TreeBase>(scene, "Beech1");
         beech.m_health = 60f;

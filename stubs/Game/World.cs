@@ -109,6 +109,7 @@ public class Game : MonoBehaviour
         go.AddComponent<ZNetView>();
         go.AddComponent<ZSyncAnimation>();
         var player = go.AddComponent<Player>();
+        player.m_unarmedWeapon = ObjectDB.instance.GetItemPrefab("PlayerUnarmed").GetComponent<ItemDrop>();
         go.AddComponent<Skills>();
         var footStep = go.AddComponent<FootStep>();
         footStep.m_feet = new[] { Foot(go, "LeftFoot", -0.15f), Foot(go, "RightFoot", 0.15f) };
