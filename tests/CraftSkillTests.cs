@@ -93,6 +93,18 @@ namespace IxleVik.Tests
         }
 
         [Fact]
+        public void ASwingRefusedForWantOfStaminaLeavesTheAnimationAt1()
+        {
+            var p = Start();
+            Buy("runes 1000", null, 4);
+            p.EquipItem(Give(p, "SwordBronze"));
+            p.UseStamina(p.GetStamina());
+            p.SetControls(Vector3.zero, true, true, false, false, false, false, false, false, false, false, false);
+            Assert.False(p.InAttack());
+            Assert.Equal(1f, p.m_zanim.m_speed);
+        }
+
+        [Fact]
         public void DisabledVanillaSkillsStayLockedThroughHitsAndDeath()
         {
             var p = Start();

@@ -167,6 +167,12 @@ namespace IxleVik
                 var w = __instance.GetCurrentWeapon();
                 if (CraftEarning.Local(__instance) && ___m_zanim != null && w != null) ___m_zanim.SetSpeed(1f + Stats.AttackSpeedBonus(w, SoulsData.StatValues));
             }
+
+            // A swing the game refused (no stamina, dodging, staggered) leaves the animation at 1; one under way keeps its speed.
+            private static void Postfix(Humanoid __instance, ZSyncAnimation ___m_zanim, bool __result)
+            {
+                if (!__result && !__instance.InAttack() && CraftEarning.Local(__instance) && ___m_zanim != null) ___m_zanim.SetSpeed(1f);
+            }
         }
 
         [HarmonyPatch(typeof(Attack), nameof(Attack.Stop))]
