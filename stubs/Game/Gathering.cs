@@ -1,6 +1,7 @@
-// Stand-in for the game's trees, rocks, pickables, fish and creature drops (the game can't be had here): a
-// tree or rock takes the chop or pickaxe damage of a hard enough tool and drops its table when it is done, a
-// pickable gives its item once, a fish goes into the hands that take it, a creature drops its loot where it dies.
+// Stand-in for the game's trees, logs, rocks, pickables, fish and creature drops (the game can't be had here): a
+// tree, log or rock takes the chop or pickaxe damage of a hard enough tool and drops its table when it is done (a
+// felled tree leaves its log), a pickable gives its item once, a fish goes into the hands that take it, a creature
+// drops its loot where it dies.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -9,30 +10,52 @@ public interface IDestructible
     void Damage(HitData hit);
 }
 
-// What trees and rocks share: health kept in the object's data, the tool tier rule, and the drops when it is done.
+// What trees, logs and rocks share: health kept in the object's data, the tool tier rule, and the drops when it is done.
 public static class Destructibles
 {
-    public static void Hit(Component target, ZNetView nview, float maxHealth, int minToolTier, float damage, HitData hit, DropTable drops)
+    // True when this hit is the one that finishes it.
+    public static bool Hit(Component target, ZNetView nview, float maxHealth, int minToolTier, float damage, HitData hit, DropTable drops)
     {
         float health = nview.GetZDO().GetFloat("health", maxHealth);
-        if (health <= 0f || damage <= 0f) return;
+        if (health <= 0f || damage <= 0f) return false;
         if (hit.m_toolTier < minToolTier)
         {
             if (DamageText.instance != null) DamageText.instance.ShowText(DamageText.TextType.TooHard, hit.m_point, "$msg_toohard");
-            return;
+            return false;
         }
         nview.GetZDO().Set("health", health - damage);
-        if (health - damage > 0f) return;
+        if (health - damage > 0f) return false;
         foreach (GameObject prefab in drops.GetDropList())
             Object.Instantiate(prefab, target.transform.position + new Vector3(Random.Range(-0.5f, 0.5f), 0.5f, Random.Range(-0.5f, 0.5f)), Quaternion.identity);
         Object.Destroy(target.gameObject);
+        return true;
     }
 }
 
-// A tree: chop from a hard enough axe fells it, and it drops its wood.
+// A tree: chop from a hard enough axe fells it, and it leaves its trunk, a log, where it stood.
 public class TreeBase : MonoBehaviour, IDestructible
 {
     public float m_health = 100f;
+    public int m_minToolTier;
+    public DropTable m_dropWhenDestroyed = new DropTable();
+    public GameObject m_trunkPrefab;
+    private ZNetView m_nview;
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    public void Damage(HitData hit) => RPC_Damage(0L, hit);
+
+    private void RPC_Damage(long sender, HitData hit)
+    {
+        if (Destructibles.Hit(this, m_nview, m_health, m_minToolTier, hit.m_damage.m_chop, hit, m_dropWhenDestroyed) && m_trunkPrefab != null)
+            Object.Instantiate(m_trunkPrefab, transform.position, transform.rotation);
+    }
+}
+
+// A felled tree's log: chop splits it into its wood.
+public class TreeLog : MonoBehaviour, IDestructible
+{
+    public float m_health = 60f;
     public int m_minToolTier;
     public DropTable m_dropWhenDestroyed = new DropTable();
     private ZNetView m_nview;

@@ -67,7 +67,9 @@ public static partial class Vanilla
         // Trees, rocks, pickables and chests.
         var beech = Prefab<TreeBase>(scene, "Beech1");
         beech.m_health = 60f;
-        beech.m_dropWhenDestroyed = Drops(db, "Wood", 10);
+        var log = Prefab<TreeLog>(scene, "Beech_log");
+        log.m_dropWhenDestroyed = Drops(db, "Wood", 10);
+        beech.m_trunkPrefab = log.gameObject;
         var copper = Prefab<MineRock>(scene, "rock4_copper");
         copper.m_minToolTier = 2;
         copper.m_health = 40f;
@@ -85,6 +87,10 @@ public static partial class Vanilla
         Loot(db, scene, "Boar", ("RawMeat", 1), ("LeatherScraps", 1));
         Loot(db, scene, "Deer", ("DeerHide", 1));
         Loot(db, scene, "Greydwarf", ("Resin", 1));
+
+        // The beehive and the sap collector, and the honey and sap they make.
+        Prefab<Beehive>(scene, "Beehive").m_honeyItem = Stack(db, "Honey", "$item_honey", 8f, 35f, 900f);
+        Prefab<SapCollector>(scene, "piece_sapcollector").m_spawnItem = Stack(db, "Sap", "$item_sap");
 
         // The meads and their recipes at the cauldron.
         foreach (var (prefab, name) in new[] { ("MeadHealthMinor", "$item_mead_hp_minor"), ("MeadEitrMinor", "$item_mead_eitr_minor") })
