@@ -64,20 +64,25 @@ namespace IxleVik.Tests
             Assert.Equal(30, Earned(() => Craft(0)));                       // 15 x 2
             Assert.Equal(2, p.GetInventory().GetItem("$item_sword_bronze").m_quality);
             Spawn<CraftingStation>("piece_cauldron").Interact(p, false, false);
-            Assert.Equal(8, Earned(() => Craft(0)));                        // queen's jam: 6 x 54 / 40
+            Assert.Equal(32, Earned(() => Craft(0)));                       // four queen's jams: 4 x 6 x 54 / 40
             var cooking = Spawn<CookingStation>("piece_cookingstation", 3f);
             cooking.Interact(p, false, false);
             Host.Tick(1260);
             Assert.Equal(6, Earned(() => cooking.Interact(p, false, false)));   // cooked meat: 40 / 40, x1
             Assert.Equal(3, Earned(() => Place(p, "Hammer", "woodwall")));
+            foreach (var (item, n) in new[] { ("FineWood", 40), ("GreydwarfEye", 20), ("SurtlingCore", 4) }) Give(p, item, n);
+            Assert.Equal(6, Earned(() => Place(p, "Hammer", "portal_wood")));     // its materials' tier 1, in the Meadows
+            p.transform.position = new Vector3(0f, 30f, 1500f);
+            Assert.Equal(6, Earned(() => Place(p, "Hammer", "portal_wood")));     // and in the Black Forest
+            p.transform.position = Vector3.zero;
             Assert.Equal(6, Earned(() => Spawn<Smelter>("smelter", 5f).m_addOreSwitch.Interact(p, false, false)));   // 3 x (1 + copper's tier 1)
 
             LevelScreen.Open();
             CharacterTests.Click("Craft Skills");
-            Assert.True(CharacterTests.Shows("Craft runes held   71"));
+            Assert.True(CharacterTests.Shows("Craft runes held   107"));
             CharacterTests.Click("+", 0);
             CharacterTests.Click("Confirm");
-            Assert.Equal(21, SoulsData.CraftRunes);
+            Assert.Equal(57, SoulsData.CraftRunes);
         }
 
         [Fact]
@@ -92,7 +97,9 @@ namespace IxleVik.Tests
             p.EquipItem(Give(p, "AxeBronze"));
             Spawn<TreeBase>("Beech1");
             Assert.Equal(3, Earned(() => Swing(p)));
-            Assert.Equal(3 + 15, Earned(() => Swing(p)));                   // it falls
+            Assert.Equal(3 + 15, Earned(() => Swing(p)));                   // it falls and leaves its log
+            Assert.Equal(3, Earned(() => Swing(p)));
+            Assert.Equal(3 + 15, Earned(() => Swing(p)));                   // the log splits
             Spawn<Character>("Boar");
             Assert.Equal(6, Earned(() => Swing(p)));                        // 10 health x 0.6
             Spawn<Character>("Greydwarf").SetHealth(1f);
@@ -110,6 +117,15 @@ namespace IxleVik.Tests
             var chest = Spawn<Container>("TreasureChest_meadows");
             Assert.Equal(30, Earned(() => chest.Interact(p, false, false)));
             Assert.Equal(0, Earned(() => chest.Interact(p, false, false)));
+
+            var hive = Spawn<Beehive>("Beehive");
+            Assert.Equal(0, Earned(() => hive.Interact(p, false, false)));  // no honey yet
+            Time.time += 2400f;
+            Assert.Equal(3, Earned(() => hive.Interact(p, false, false)));
+            p.transform.position = new Vector3(0f, 30f, 1500f);
+            var sap = Spawn<SapCollector>("piece_sapcollector");
+            Time.time += 2400f;
+            Assert.Equal(6, Earned(() => sap.Interact(p, false, false)));   // in the Black Forest: 3 x 2
         }
 
         [Fact]

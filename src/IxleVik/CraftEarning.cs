@@ -114,7 +114,7 @@ namespace IxleVik
             return drop != null && (IsFood(drop.m_itemData.m_shared) || FieldCrops.Contains(item.name));
         }
 
-        // Crafting or upgrading pays by the richest material; a food, as at the cauldron, pays as cooking.
+        // Crafting or upgrading pays by the richest material; a food, as at the cauldron, pays as cooking, per food made.
         [HarmonyPatch(typeof(InventoryGui), "DoCrafting")]
         private static class CraftPatch
         {
@@ -127,7 +127,7 @@ namespace IxleVik
                 var made = ___m_craftRecipe.m_item.m_itemData.m_shared;
                 if (IsFood(made))
                 {
-                    Pay(Plugin.EarnCook.Value * FoodScale(made));
+                    Pay(Plugin.EarnCook.Value * FoodScale(made) * ___m_craftRecipe.m_amount);
                     if (CraftEffects.CookTwice()) player.GetInventory().AddItem(___m_craftRecipe.m_item.gameObject.name, ___m_craftRecipe.m_amount, 1, 0, 0L, "");
                 }
                 else Pay((___m_craftUpgradeItem != null ? Plugin.EarnUpgrade.Value : Plugin.EarnCraft.Value) * MaterialBonus(___m_craftRecipe.m_resources));
@@ -177,6 +177,24 @@ namespace IxleVik
             }
         }
 
+        /// <summary>Honey or sap taken out pays as a harvest of the biome where the player is.</summary>
+        private static void TookOut(Humanoid character, bool taken)
+        {
+            if (taken && Local(character)) Pay(Plugin.EarnHarvest.Value * (1f + Plugin.EarnForageBiome.Value * BiomeTier(character.transform.position)));
+        }
+
+        [HarmonyPatch(typeof(Beehive), nameof(Beehive.Interact))]
+        private static class HoneyPatch
+        {
+            private static void Postfix(Humanoid character, bool __result) => TookOut(character, __result);
+        }
+
+        [HarmonyPatch(typeof(SapCollector), nameof(SapCollector.Interact))]
+        private static class SapPatch
+        {
+            private static void Postfix(Humanoid character, bool __result) => TookOut(character, __result);
+        }
+
         [HarmonyPatch(typeof(Fish), nameof(Fish.Interact))]
         private static class FishPatch
         {
@@ -196,7 +214,7 @@ namespace IxleVik
             return nview.GetZDO().GetFloat("health", max);
         }
 
-        /// <summary>A local hit that took health off pays per hit, and once more when the tree or rock is done.</summary>
+        /// <summary>A local hit that took health off pays per hit, and once more when the tree, log or rock is done.</summary>
         private static void Gathered(HitData hit, float before, ZNetView nview, float max, int toolTier)
         {
             float after = nview.GetZDO().GetFloat("health", max);
@@ -211,6 +229,15 @@ namespace IxleVik
         {
             private static void Prefix(TreeBase __instance, HitData hit, ZNetView ___m_nview, out float __state) => __state = Hitting(hit, ___m_nview, __instance.m_health);
             private static void Postfix(TreeBase __instance, HitData hit, ZNetView ___m_nview, float __state) => Gathered(hit, __state, ___m_nview, __instance.m_health, __instance.m_minToolTier);
+            private static void Finalizer() => Acting.End();
+        }
+
+        // A felled tree's log pays as the tree: per hit, and when it splits.
+        [HarmonyPatch(typeof(TreeLog), "RPC_Damage")]
+        private static class LogPatch
+        {
+            private static void Prefix(TreeLog __instance, HitData hit, ZNetView ___m_nview, out float __state) => __state = Hitting(hit, ___m_nview, __instance.m_health);
+            private static void Postfix(TreeLog __instance, HitData hit, ZNetView ___m_nview, float __state) => Gathered(hit, __state, ___m_nview, __instance.m_health, __instance.m_minToolTier);
             private static void Finalizer() => Acting.End();
         }
 
