@@ -53,10 +53,9 @@ namespace IxleVik.Tests
             return before - target.GetHealth();
         }
 
-        private static ItemDrop.ItemData Weapon(Skills.SkillType skill, float damage, string name = "Iron sword")
+        private static ItemDrop.ItemData Weapon(Skills.SkillType skill, float damage)
         {
             var w = new ItemDrop.ItemData();
-            w.m_shared.m_name = name;
             w.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
             w.m_shared.m_skillType = skill;
             w.m_shared.m_damages.m_slash = damage;
@@ -191,13 +190,13 @@ namespace IxleVik.Tests
         public void FooterAndHitsFollowTheWeaponsBonusLessItsPenalty()
         {
             var p = Start();
-            SoulsData.SetStats(new[] { 10, 10, 10, 10, 16, 10, 10 });
+            SoulsData.SetStats(new[] { 10, 10, 10, 10, 12, 10, 10 });
             float bare = Hit(Creature(new Vector3(10f, 30f, 0f), 1000f), p, 100f);
-            // Dexterity C: 6 x 2% x 0.45 = 5.4%; needs 10 + (60 - 20) / 4 = 20, 4 short: -16%
-            p.EquipItem(Weapon(Skills.SkillType.Swords, 60f));
+            // Dexterity C: 2 x 2% x 0.45 = 1.8%; needs 10 + (35 - 20) / 4, rounded up 14: 2 short, -8%
+            p.EquipItem(p.GetInventory().AddItem("SwordBronze", 1, 1, 0, 0L, ""));
             LevelScreen.Open();
-            Assert.True(Shows("Iron sword: damage -11%"));
-            Assert.Equal(bare * (1f + 0.054f - 0.16f), Hit(Creature(new Vector3(10f, 30f, 0f), 1000f), p, 100f), 3);
+            Assert.True(Shows("Bronze Sword: damage -6%"));
+            Assert.Equal(bare * (1f + 0.018f - 0.08f), Hit(Creature(new Vector3(10f, 30f, 0f), 1000f), p, 100f), 3);
         }
 
         [Fact]
@@ -278,13 +277,12 @@ namespace IxleVik.Tests
         [Theory]
         [InlineData(Skills.SkillType.Swords, 60f, null, 10, 30, 0.18f, 0f)]              // Dex C, requirement met
         [InlineData(Skills.SkillType.Clubs, 60f, null, 15, 30, 0.045f, 0.20f)]           // Str C, 5 short
-        [InlineData(Skills.SkillType.Clubs, 60f, SoulsWeapons.GraftedGreatsword, 20, 20, 0.18f, 0.40f)] // Str B + Dex D, 20 short of 40: capped
+        [InlineData(Skills.SkillType.None, 0f, SoulsWeapons.GraftedGreatsword, 20, 20, 0.18f, 0.40f)] // Str B + Dex D, 20 short of 40: capped
         [InlineData(Skills.SkillType.Pickaxes, 60f, null, 30, 30, 0f, 0f)]              // no scaling
         public void GradesAndRequirements(Skills.SkillType skill, float damage, string prefab, int str, int dex, float bonus, float penalty)
         {
-            Host.Boot();
-            var w = Weapon(skill, damage);
-            if (prefab != null) w.m_dropPrefab = new GameObject(prefab);
+            Start();
+            var w = prefab == null ? Weapon(skill, damage) : ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData;
             var stats = new[] { 10, 10, 10, str, dex, 10, 10 };
             Assert.Equal(bonus, Stats.DamageBonus(w, stats), 4);
             Assert.Equal(penalty, Stats.RequirementPenalty(w, stats), 4);

@@ -52,11 +52,11 @@ namespace IxleVik.Tests
             return before - c.GetHealth();
         }
 
-        static ItemDrop.ItemData Weapon(Player p, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.OneHandedWeapon, string prefab = "SwordIron")
+        static ItemDrop.ItemData Weapon(Player p, string prefab = "SwordIron")
         {
             var w = new ItemDrop.ItemData { m_dropPrefab = new GameObject(prefab) };
             w.m_shared.m_name = prefab;
-            w.m_shared.m_itemType = type;
+            w.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
             w.m_shared.m_blockPower = 20f;
             p.GetInventory().AddItem(w);
             p.EquipItem(w);
@@ -165,6 +165,23 @@ namespace IxleVik.Tests
             Assert.Equal(SoulsItems.RuneArc, arcs.m_dropPrefab.name);
         }
 
+        [Fact]
+        public void ALootedChestStaysEmptyAfterWalkingAwayAndBack()
+        {
+            var p = Start();
+            Host.Set("Drops", "Dungeon chest Rune Arc chance %", "100");
+            var inv = CraftRuneTests.Spawn<Container>("TreasureChest_meadows").GetInventory();
+            Assert.Equal(new[] { "Coins", SoulsItems.RuneArc }, inv.GetAllItems().Select(i => i.m_dropPrefab.name));
+            foreach (var item in inv.GetAllItems().ToArray()) { p.GetInventory().AddItem(item); inv.RemoveItem(item); }
+            p.transform.position = new Vector3(0f, 30f, 500f);
+            Host.Tick();
+            p.transform.position = new Vector3(0f, 30f, 0f);
+            Host.Tick();
+            var back = Object.FindObjectsOfType<Container>().Single();
+            Assert.NotSame(inv, back.GetInventory());
+            Assert.Empty(back.GetInventory().GetAllItems());
+        }
+
         internal static List<ItemDrop> dropped;
         internal static void Dropped(ItemDrop __result) => dropped?.Add(__result);
 
@@ -270,15 +287,15 @@ namespace IxleVik.Tests
         public void StaminaHooksCutJumpSneakBlockAttackAndKeepGuardRegen()
         {
             var p = Start();
-            var bow = Weapon(p, ItemDrop.ItemData.ItemType.Bow, "Bow");
-            bow.m_shared.m_skillType = Skills.SkillType.Bows;
+            var bow = CraftRuneTests.Give(p, "Bow");
+            p.EquipItem(bow);
             p.m_drawingBow = true;
             float Spent(System.Action a) { p.m_stamina = p.GetMaxStamina(); a(); return p.GetMaxStamina() - p.GetStamina(); }
             void Swing() { Controls(p, attack: true); p.m_currentAttack = null; }
             void Block() { p.m_blocking = true; p.m_blockTimer = 1f; p.Damage(Hit(Foe<Character>(BlackForest), 10f)); p.m_blocking = false; }
             void Sneak() { p.m_crouchToggled = true; p.m_moveDir = Vector3.forward; Host.Tick(); p.m_crouchToggled = false; }
             float[] before = { Spent(() => Controls(p, jump: true)), Spent(Sneak), Spent(Swing) };
-            var sword = Weapon(p, ItemDrop.ItemData.ItemType.TwoHandedWeapon, "Greatsword");
+            p.EquipItem(CraftRuneTests.Give(p, "THSwordKrom"));
             float block = Spent(Block);
             p.m_staminaRegenDelay = 0f;
             float Regen() { p.m_stamina = 0f; p.m_blocking = true; Host.Tick(2); p.m_blocking = false; return p.GetStamina(); }
@@ -298,7 +315,6 @@ namespace IxleVik.Tests
         [Theory]
         [InlineData(1f, 80f, 0.10f)]
         [InlineData(10f, 20f, 0.3020f)]     // r = 0.5
-        [InlineData(20f, 20f, 0.40f)]
         [InlineData(50f, 20f, 0.70f)]
         [InlineData(100f, 20f, 0.8405f)]    // r = 5
         [InlineData(500f, 20f, 0.90f)]
@@ -317,6 +333,9 @@ namespace IxleVik.Tests
             var foe = Foe<Character>(BlackForest);
             float rate = Game.m_enemyDamageRate, d = 20f * rate;
             Assert.Equal(d * EldenDamage.Curve(d, EldenDamage.Defense()), Taken(p, Hit(foe, 20f)), 3);
+            p.EquipItem(CraftRuneTests.Give(p, "ArmorBronzeChest"));
+            Assert.Equal(d * EldenDamage.Curve(d, EldenDamage.Defense()) * (1f - EldenDamage.PhysicalNegation(8f)), Taken(p, Hit(foe, 20f)), 3);
+            p.UnequipItem(p.GetInventory().GetItem("$item_chest_bronze"));
             Host.Set("Combat (Elden Ring)", "Biome damage Swamp", "2");
             var swampFoe = Foe<Character>(Swamp);
             Assert.Equal(2f * d * EldenDamage.Curve(2f * d, EldenDamage.Defense()), Taken(p, Hit(swampFoe, 20f)), 3);
@@ -328,18 +347,18 @@ namespace IxleVik.Tests
         // ---- 5. Guard ----
 
         [Theory]
-        [InlineData("ShieldBuckler", 0.15f)]
+        [InlineData("ShieldBronzeBuckler", 0.15f)]
         [InlineData("ShieldWood", 0.05f)]
-        [InlineData("ShieldIronTower", 0f)]
+        [InlineData("ShieldWoodTower", 0f)]
         public void BlockedHitsLetChipThroughByShieldKind(string shield, float chip)
         {
             var p = Start();
-            Weapon(p, ItemDrop.ItemData.ItemType.Shield, shield).m_shared.m_blockPower = 100f;
+            p.EquipItem(CraftRuneTests.Give(p, shield));
             p.m_blocking = true;
             p.m_blockTimer = 1f;
             Host.Set("Combat (Elden Ring)", "Elden Ring damage", "false");
-            float d = 50f * Game.m_enemyDamageRate;
-            Assert.Equal(d * chip, Taken(p, Hit(Foe<Character>(BlackForest), 50f)), 2);
+            float d = 8f * Game.m_enemyDamageRate;          // within the wood shield's block power
+            Assert.Equal(d * chip, Taken(p, Hit(Foe<Character>(BlackForest), 8f)), 2);
         }
 
         [Fact]

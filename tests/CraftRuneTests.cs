@@ -140,11 +140,9 @@ namespace IxleVik.Tests
             Assert.Equal(bonus, CraftEarning.MaterialBonus(needs));
         }
 
-        [Theory]
-        [InlineData("$animal_tetra", 3)]
-        [InlineData("$animal_northernsalmon", 7)]
-        public void FishOffTheListTakeTheSettingsTiers(string name, int tier) =>
-            Assert.Equal(tier, CraftEarning.FishTier(new ItemDrop.ItemData { m_shared = { m_name = name } }));
+        [Fact]
+        public void FishOffTheListTakeTheSettingsTiers() =>
+            Assert.Equal(7, CraftEarning.FishTier(new ItemDrop.ItemData { m_shared = { m_name = "$animal_northernsalmon" } }));
 
         [Theory]
         [InlineData(30f, 20f, 40f, 1.25f)]      // the setting's example

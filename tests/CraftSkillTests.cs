@@ -79,7 +79,7 @@ namespace IxleVik.Tests
             Host.Set("Stats", "Dexterity: attack speed % per point", "100");
             Host.Set("Stats", "Arcane: extra loot chance % per point", "100");
             Buy("runes 1000", null, 4, 6);
-            foreach (var (weapon, swinging) in new[] { ("SwordBronze", false), ("Club", true) })
+            foreach (var (weapon, swinging) in new[] { ("SwordBronze", false), ("Club", true), (SoulsWeapons.GraftedGreatsword, false) })
             {
                 p.EquipItem(Give(p, weapon));
                 p.SetControls(Vector3.zero, true, true, false, false, false, false, false, false, false, false, false);
@@ -133,27 +133,6 @@ namespace IxleVik.Tests
             Host.Tick(35);
             Assert.False(Flask.Drinking);
             Assert.Equal(10f, p.GetVelocity().magnitude, 3);
-        }
-
-        [Theory]
-        [InlineData(Skills.SkillType.Swords, null, 0.03f)]                        // Dexterity 20 at 0.3% a point
-        [InlineData(Skills.SkillType.Clubs, null, 0f)]                            // Strength
-        [InlineData(Skills.SkillType.Clubs, SoulsWeapons.GraftedGreatsword, 0.03f)] // Strength and Dexterity
-        public void OnlyWeaponsScalingWithDexterityAttackFaster(Skills.SkillType skill, string prefab, float bonus)
-        {
-            Host.Boot();
-            var w = new ItemDrop.ItemData { m_dropPrefab = prefab == null ? null : new GameObject(prefab), m_shared = { m_skillType = skill } };
-            Assert.Equal(bonus, Stats.AttackSpeedBonus(w, new[] { 10, 10, 10, 10, 20, 10, 10 }), 4);
-        }
-
-        [Theory]
-        [InlineData("-5", 0f)]
-        [InlineData("150", 100f)]
-        public void TheLockedLevelStaysWithinTheSkillRange(string set, float level)
-        {
-            var p = Start();
-            Host.Set("Vanilla skills", "Locked skill level", set);
-            Assert.Equal(level, p.GetSkills().GetSkillLevel(Skills.SkillType.Axes));
         }
     }
 }

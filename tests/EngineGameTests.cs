@@ -58,6 +58,8 @@ namespace IxleVik.Tests
         {
             var player = Start();
             var c = player.GetComponent<Controller>();
+            Hold(player, "THSwordKrom");
+            Assert.Equal("Inseparable Sword", c.Sim.Moveset); // the list's own Knight's Greatsword
             Host.Set(WeaponMovesets.SECTION, "WeaponMovesets", "SpearFlint=Cross-Naginata");
             Hold(player, "SpearFlint");
             Assert.Equal("Cross-Naginata", c.Sim.Moveset);

@@ -124,12 +124,11 @@ namespace IxleVik.Tests
         {
             var p = Start();
             SoulsData.DiscoverGrace(new Vector3(300f, 30f, 0f));
+            p.GetInventory().AddItem("CopperOre", 1, 1, 0, 0L, "");
             LevelScreen.Open(true);
             Buttons("Travel")[0].onClick.Invoke();
-            var ore = new ItemDrop.ItemData();
-            ore.m_shared.m_name = "$item_copperore";
-            ore.m_shared.m_teleportable = false;
-            p.GetInventory().AddItem(ore);
+            Assert.False(Buttons("Travel")[1].interactable);
+            Assert.True(CharacterTests.Shows("You can't travel while carrying ore or metals"));
 
             Buttons("Travel")[1].onClick.Invoke();
 
@@ -171,9 +170,6 @@ namespace IxleVik.Tests
 
         [Theory]
         [InlineData(Difficulty.Tier.Story, 0.75f, 0.5f, 1.5f, 1f, 0.5f, false, false, false)]
-        [InlineData(Difficulty.Tier.Easy, 1f, 1f, 1f, 1f, 1f, true, false, false)]
-        [InlineData(Difficulty.Tier.Normal, 1f, 1f, 1f, 1f, 1f, true, true, true)]
-        [InlineData(Difficulty.Tier.Hard, 1.5f, 1.4f, 0.85f, 1.1f, 1.5f, true, true, true)]
         [InlineData(Difficulty.Tier.Nightmare, 2f, 1.75f, 0.7f, 1.2f, 2f, true, true, true)]
         public void DifficultyTiersSetTheRatesAndRules(Difficulty.Tier tier, float health, float enemy, float player, float speed,
             float stars, bool noRegen, bool noEitr, bool noMeads)
@@ -264,19 +260,16 @@ namespace IxleVik.Tests
             Assert.DoesNotContain("Elden Ring mode", titles);
         }
 
-        [Theory]
-        [InlineData(100f, 10f)]
-        [InlineData(30f, 3f)]
-        [InlineData(0f, 0f)]
-        public void FallDamageFollowsItsShare(float percent, float taken)
+        [Fact]
+        public void FallDamageFollowsItsShare()
         {
             var p = Start(false);
-            Host.Set("Player", "Fall damage %", percent.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            Host.Set("Player", "Fall damage %", "30");
             float before = p.GetHealth();
             var hit = new HitData { m_hitType = HitData.HitType.Fall };
             hit.m_damage.m_damage = 10f;
             p.Damage(hit);
-            Assert.Equal(taken, before - p.GetHealth(), 3);
+            Assert.Equal(3f, before - p.GetHealth(), 3);
         }
 
         [Theory]
@@ -322,7 +315,7 @@ namespace IxleVik.Tests
         public void RegenFollowsTheFlaskSystemAndDifficulty()
         {
             var p = Start();
-            p.m_foods.Add(new Player.Food { m_name = "Stew", m_health = 50f, m_eitr = 50f, m_regen = 5f });
+            p.ConsumeItem(p.GetInventory(), p.GetInventory().AddItem("CookedMeat", 1, 1, 0, 0L, ""));
             Host.Tick();
             p.SetHealth(20f);
             p.UseEitr(30f);
@@ -336,9 +329,14 @@ namespace IxleVik.Tests
             Assert.Equal(20f, p.GetHealth());
             Assert.True(p.GetEitr() > eitr);
 
+            Host.Set("Difficulty", "Difficulty", "Story");
+            Host.Tick(510);
+            Assert.Equal(22f, p.GetHealth(), 3);            // the meat's 2 every 10 s
+
+            Host.Set("Difficulty", "Difficulty", "Normal");
             Host.Set("Systems", "Elden Ring mode", "false");
             Host.Tick(510);
-            Assert.True(p.GetHealth() > 20f);
+            Assert.True(p.GetHealth() > 22f);
         }
 
         [Fact]

@@ -9,7 +9,8 @@ using UnityEngine;
 
 namespace IxleVik
 {
-    /// <summary>IxleVik's own items: Rune Arc, Golden Seed, Sacred Tear, the talisman scrolls and the Talisman Pouch.</summary>
+    /// <summary>IxleVik's own items: Rune Arc, Golden Seed, Sacred Tear, the talisman scrolls, the Talisman Pouch and the
+    /// Grafted Greatsword.</summary>
     public static class SoulsItems
     {
         public const string RuneArc = "RS_RuneArc";
@@ -54,6 +55,12 @@ namespace IxleVik
             {
                 Sell(trader, pouch, 1000);
             }
+            // A two-handed sword; its scaling and requirement are SoulsWeapons'.
+            var s = MakeItem(SoulsWeapons.GraftedGreatsword, "Grafted Greatsword", "A heavy greatsword that scales with Strength (B) and Dexterity (D).", 1).m_itemData.m_shared;
+            s.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+            s.m_skillType = Skills.SkillType.Swords;
+            s.m_damages.m_slash = 110f;
+            s.m_weight = 4f;
         }
 
         /// <summary>Gives the player our items; what doesn't fit lands at their feet, as a full inventory's

@@ -39,8 +39,8 @@ public static class StoreGui { public static bool s_visible; public static bool 
 public static class Menu { public static bool s_visible; public static bool IsVisible() => s_visible; }
 public static class TextInput { public static bool s_visible; public static bool IsVisible() => s_visible; }
 
-// Replaces $tokens it knows; unknown ones stay as they are.
-public class Localization
+// Replaces $tokens it knows (the game's English words, English.cs); unknown ones stay as they are.
+public partial class Localization
 {
     private static Localization s_instance;
     public static Localization instance => s_instance ??= new Localization();

@@ -420,11 +420,16 @@ public class Container : MonoBehaviour, Interactable
     public Inventory m_inventory;
     public DropTable m_defaultItems = new DropTable();
 
-    // A chest the world placed with contents fills itself when it first appears.
+    // A chest the world placed with contents fills itself when it first appears, once: the mark on its saved object
+    // keeps it from filling again each time it is loaded.
     private void Awake()
     {
         m_inventory = new Inventory(m_name, null, m_width, m_height);
-        if (m_defaultItems.m_drops.Count > 0) AddDefaultItems();
+        if (m_defaultItems.m_drops.Count == 0) return;
+        ZDO zdo = GetComponent<ZNetView>().GetZDO();
+        if (zdo.GetBool("addedDefaultItems")) return;
+        AddDefaultItems();
+        zdo.Set("addedDefaultItems", true);
     }
 
     public Inventory GetInventory() => m_inventory;

@@ -15,6 +15,25 @@ public static partial class Vanilla
         Weapon(db, "AxeBronze", "$item_axe_bronze", Skills.SkillType.Axes, slash: 30f, chop: 35f);
         Weapon(db, "Club", "$item_club", Skills.SkillType.Clubs, blunt: 12f);
         Weapon(db, "MaceIron", "$item_mace_iron", Skills.SkillType.Clubs, blunt: 55f);
+        // The weapons held in both hands: a greatsword, a battleaxe, a sledge, an atgeir and claws.
+        foreach (var w in new[] { Weapon(db, "THSwordKrom", "$item_thswordkrom", Skills.SkillType.Swords, slash: 120f),
+            Weapon(db, "Battleaxe", "$item_battleaxe", Skills.SkillType.Axes, slash: 70f, chop: 40f),
+            Weapon(db, "SledgeStagbreaker", "$item_sledge_stagbreaker", Skills.SkillType.Clubs, blunt: 20f),
+            Weapon(db, "AtgeirBronze", "$item_atgeir_bronze", Skills.SkillType.Polearms, pierce: 55f),
+            Weapon(db, "FistFenrirClaw", "$item_fist_fenrirclaw", Skills.SkillType.Unarmed, slash: 85f) })
+            w.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+        // The bow shoots: its attack is no swing.
+        var bow = Weapon(db, "Bow", "$item_bow", Skills.SkillType.Bows, pierce: 22f).m_itemData.m_shared;
+        bow.m_itemType = ItemDrop.ItemData.ItemType.Bow;
+        bow.m_attack.m_attackType = Attack.AttackType.Projectile;
+        Item(db, "ArrowWood", "$item_arrow_wood", ItemDrop.ItemData.ItemType.Ammo, 0.1f, 100).m_itemData.m_shared.m_damages.m_pierce = 22f;
+        // Shields by their block power, and the bronze armour by its armour and weight.
+        foreach (var (prefab, name, block, weight) in new[] { ("ShieldWood", "$item_shield_wood", 10f, 4f),
+            ("ShieldBronzeBuckler", "$item_shield_bronzebuckler", 28f, 3f), ("ShieldWoodTower", "$item_shield_woodtower", 23f, 10f) })
+            Item(db, prefab, name, ItemDrop.ItemData.ItemType.Shield, weight).m_itemData.m_shared.m_blockPower = block;
+        foreach (var (prefab, name, type, weight) in new[] { ("HelmetBronze", "$item_helmet_bronze", ItemDrop.ItemData.ItemType.Helmet, 10f),
+            ("ArmorBronzeChest", "$item_chest_bronze", ItemDrop.ItemData.ItemType.Chest, 15f), ("ArmorBronzeLegs", "$item_legs_bronze", ItemDrop.ItemData.ItemType.Legs, 15f) })
+            Item(db, prefab, name, type, weight).m_itemData.m_shared.m_armor = 8f;
 
         Creature<Character>(scene, "Boar", "$enemy_boar", 10f, Character.Faction.AnimalsVeg);
         Creature<Character>(scene, "Deer", "$enemy_deer", 10f, Character.Faction.AnimalsVeg);
@@ -30,11 +49,14 @@ public static partial class Vanilla
             ("Tin", "$item_tin"), ("Bronze", "$item_bronze"), ("Coal", "$item_coal"), ("Barley", "$item_barley"), ("Flax", "$item_flax"),
             ("RoundLog", "$item_roundlog"), ("FineWood", "$item_finewood"), ("GreydwarfEye", "$item_greydwarfeye"), ("SurtlingCore", "$item_surtlingcore") })
             Stack(db, prefab, name);
+        // Ores and metals stay behind when you travel.
+        foreach (var metal in new[] { "CopperOre", "TinOre", "Copper", "Tin", "Bronze" })
+            Find(db, metal).m_itemData.m_shared.m_teleportable = false;
         Item(db, "Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 0.01f, 999);
-        Stack(db, "Raspberry", "$item_raspberries", 7f, 20f, 600f);
-        Stack(db, "Blueberries", "$item_blueberries", 8f, 25f, 600f);
-        Stack(db, "CookedMeat", "$item_boar_meat_cooked", 30f, 10f, 1200f);
-        Stack(db, "QueensJam", "$item_queensjam", 14f, 40f, 1200f);
+        Stack(db, "Raspberry", "$item_raspberries", 7f, 20f, 600f, 1f);
+        Stack(db, "Blueberries", "$item_blueberries", 8f, 25f, 600f, 1f);
+        Stack(db, "CookedMeat", "$item_boar_meat_cooked", 30f, 10f, 1200f, 2f);
+        Stack(db, "QueensJam", "$item_queensjam", 14f, 40f, 1200f, 2f);
         foreach (var (prefab, name) in new[] { ("Fish1", "$animal_perch"), ("Fish2", "$animal_pike") })
             Stack(db, prefab, name, type: ItemDrop.ItemData.ItemType.Fish).gameObject.AddComponent<Fish>();
         // Stations, recipes and build tools (the hammer builds the portal).

@@ -5,15 +5,16 @@ using UnityEngine;
 
 public static partial class Vanilla
 {
-    /// <summary>A stackable item: a material, or with food values a food.</summary>
+    /// <summary>A stackable item: a material, or with food values a food (regen: the health it heals every 10 s).</summary>
     public static ItemDrop Stack(ObjectDB db, string prefab, string name, float hp = 0f, float stamina = 0f, float burn = 0f,
-        ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material)
+        float regen = 0f, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material)
     {
         var drop = Item(db, prefab, name, hp > 0f ? ItemDrop.ItemData.ItemType.Consumable : type, 0.5f, 50);
         var s = drop.m_itemData.m_shared;
         s.m_food = hp;
         s.m_foodStamina = stamina;
         s.m_foodBurnTime = burn;
+        s.m_foodRegen = regen;
         return drop;
     }
 
