@@ -59,6 +59,8 @@ namespace IxleVik.Tests
         {
             var player = Start();
             var c = player.GetComponent<Controller>();
+            Hold(player, "THSwordKrom");
+            Assert.Equal("Inseparable Sword", c.Sim.Moveset); // the list's own Knight's Greatsword
             Host.Set(WeaponMovesets.SECTION, "WeaponMovesets", "SpearFlint=Cross-Naginata");
             Hold(player, "SpearFlint");
             Assert.Equal("Cross-Naginata", c.Sim.Moveset);
@@ -105,6 +107,8 @@ namespace IxleVik.Tests
             Assert.Equal(5f, stamina - player.GetStamina(), 3);            // the Hammer's, and no engine swing
             Hold(player, "KnifeFlint");
             Assert.True(c.Active);
+            Hold(player, "Bow");
+            Assert.False(c.Active);
         }
 
         [Fact]

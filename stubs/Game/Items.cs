@@ -419,12 +419,36 @@ public class Container : MonoBehaviour, Interactable
     public int m_height = 2;
     public Inventory m_inventory;
     public DropTable m_defaultItems = new DropTable();
+    private ZDO m_zdo;
 
-    // A chest the world placed with contents fills itself when it first appears.
+    // A chest the world placed with contents fills itself when it first appears, once: the mark on its saved object
+    // keeps it from filling again each time it is loaded. What it holds is taken back from its saved object.
     private void Awake()
     {
         m_inventory = new Inventory(m_name, null, m_width, m_height);
-        if (m_defaultItems.m_drops.Count > 0) AddDefaultItems();
+        var view = GetComponent<ZNetView>();
+        m_zdo = view != null ? view.GetZDO() : null;
+        if (m_zdo == null) return;
+        foreach (var saved in m_zdo.GetString("items").Split(';', System.StringSplitOptions.RemoveEmptyEntries))
+        {
+            var f = saved.Split(':');
+            m_inventory.AddItem(f[0], int.Parse(f[1]), int.Parse(f[2]), 0, 0L, "");
+        }
+        if (m_defaultItems.m_drops.Count == 0 || m_zdo.GetBool("addedDefaultItems")) return;
+        AddDefaultItems();
+        m_zdo.Set("addedDefaultItems", true);
+    }
+
+    // What it holds stays on its saved object when it is unloaded (the game saves it there on each change).
+    private void OnDestroy()
+    {
+        if (m_zdo == null) return;
+        var items = new List<string>();
+        foreach (var item in m_inventory.GetAllItems())
+        {
+            if (item.m_dropPrefab != null) items.Add(item.m_dropPrefab.name + ":" + item.m_stack + ":" + item.m_quality);
+        }
+        m_zdo.Set("items", string.Join(";", items));
     }
 
     public Inventory GetInventory() => m_inventory;
