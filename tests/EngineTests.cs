@@ -38,14 +38,15 @@ namespace IxleVik.Tests
 
         static byte[] Clip() => Bytes(w => { w.Write(3f); w.Write(Lift.Length - 1); w.Write(1); w.Write(8); foreach (float l in Lift) T(w, 0.1f, -0.9f + l, 0); });
 
-        static byte[] Anibnd()
+        static byte[] Anibnd(string without = null)
         {
+            var skel = Skel.Where(b => b.n != without).ToArray();
             var files = new Dictionary<string, byte[]>
             {
                 ["skeleton.hkx"] = Bytes(w =>
                 {
-                    w.Write(Skel.Length);
-                    for (int i = 0; i < Skel.Length; i++) { Str(w, Skel[i].n); w.Write(Skel[i].p); if (i == 0) T(w, 0, 0, 0, S, S); else T(w, Skel[i].x, Skel[i].y, Skel[i].z); }
+                    w.Write(skel.Length);
+                    for (int i = 0; i < skel.Length; i++) { Str(w, skel[i].n); w.Write(skel[i].p); if (i == 0) T(w, 0, 0, 0, S, S); else T(w, skel[i].x, skel[i].y, skel[i].z); }
                 }),
                 ["a000_020100.hkx"] = Clip(), // the run, which the bake wants
                 ["a000_004000.hkx"] = Clip(), // wanted under both "a00" and "a000": one clip
@@ -162,6 +163,12 @@ namespace IxleVik.Tests
                 Near(new Vector3(0, 0.1f + Lift[f], 0.1f), pose.Pos[foot]);
             }
             Assert.False(clips.Sample("a000_020000", 0, false, pose));
+
+            // a skeleton without a weapon bone bakes without it
+            string bare = Path.Combine(Host.Dir, "bare.ehan");
+            using (var s = File.Create(bare))
+                ErBake.WriteLean(new ErExtract.Source(new Dictionary<string, byte[]> { ["c0000.anibnd"] = Anibnd("R_Weapon") }), new[] { "a000_020100" }, s);
+            Assert.Equal(new[] { 0, 1, 7, 5, 6, 3, 4, 2 }, new ErEngine.Anim.Clips(bare).Positioned);
         }
 
         static void Near(Vector3 a, Vector3 b) => Assert.True((a - b).magnitude < 1e-4f, a + " != " + b);

@@ -92,10 +92,9 @@ namespace IxleVik
         {
             // Keyed by the Unity instance id. StaggerPatch compares the stored time with the
             // moment of the stagger.
+            // The cap keeps the map bounded. Clearing comes first, so the hit just made stays.
+            if (lastHitByMe.Count >= 200) lastHitByMe.Clear();
             lastHitByMe[target.GetInstanceID()] = Time.time;
-            // The cap keeps the map bounded. Clearing drops every entry, including the one just
-            // written.
-            if (lastHitByMe.Count > 200) lastHitByMe.Clear();
         }
         private static readonly System.Collections.Generic.Dictionary<int, float> lastHitByMe =
             new System.Collections.Generic.Dictionary<int, float>();

@@ -75,7 +75,7 @@ namespace IxleVik
                     }
                 },
                 IsDefault = () => !Setting.Value && pending == null,
-                Reset = () => { if (Setting.Value) pending = false; },
+                Reset = () => pending = Setting.Value ? false : (bool?)null,
             });
             // Text shown: the off or on warning while a change is staged, otherwise a restart
             // reminder if the saved value differs, otherwise nothing.

@@ -85,7 +85,7 @@ namespace IxleVik
         {
             // A biome outside Order gives -1 here, and so an empty list.
             var i = System.Array.IndexOf(Order, b);
-            while (i > 0) { var l = Pool(Order[i]).ToList(); if (l.Count > 0) return l; i--; }
+            while (i >= 0) { var l = Pool(Order[i]).ToList(); if (l.Count > 0) return l; i--; }
             return new List<Talismans.Def>();
         }
         /// <summary>

@@ -91,10 +91,10 @@ namespace IxleVik.ErPort
         /// </summary>
         public static void WriteLean(ErExtract.Source src, IList<string> namesWanted, Stream outStream, Action<string> log = null) {
             var (names, parents, bind) = src.Skeleton();
-            // Lean bones absent from the skeleton are dropped; the order still follows Lean.
+            // Lean bones absent from the skeleton are dropped, from the positioned ones too; the order still follows Lean.
             var lean = Lean.Where(names.Contains).ToList();
             var index = lean.Select(n => names.IndexOf(n)).ToArray();
-            var positioned = Positioned.Select(n => lean.IndexOf(n)).ToArray();
+            var positioned = Positioned.Where(lean.Contains).Select(n => lean.IndexOf(n)).ToArray();
             var needed = new bool[names.Count];
             // Marks each output bone and all its ancestors. It stops at an already-marked bone,
             // whose ancestors are already marked.
