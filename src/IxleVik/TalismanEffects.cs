@@ -17,7 +17,8 @@ namespace IxleVik
         static readonly AccessTools.FieldRef<Humanoid, bool> SecondaryAttack = AccessTools.FieldRefAccess<Humanoid, bool>("m_currentAttackIsSecondary");
 
         static Player Me => Player.m_localPlayer;
-        static bool Has(string id) => Talismans.Has(id);
+        // No talisman counts while CombatOnly is active, so every hook that checks one is a no-op then.
+        static bool Has(string id) => !CombatOnly.Active && Talismans.Has(id);
 
         static Skills.SkillType WeaponSkill(Player p)
         {
@@ -339,7 +340,7 @@ namespace IxleVik
         public static void AttackStamina(ref float use)
         {
             Player p = Me;
-            if (p == null || CombatOnly.Active) return;
+            if (p == null) return;
             if (WeaponSkill(p) == Skills.SkillType.Bows && p.IsDrawingBow() && Has("RS_Tal_Fletcher")) use *= 0.85f;
             // The discount applies only while a vanilla attack is in progress.
             if (p.InAttack()) use *= LowStaminaDiscount();
@@ -350,7 +351,7 @@ namespace IxleVik
         public static float OnStanceBreak(Character target) => 0f;
 
         public static float HolyMult =>
-            !CombatOnly.Active && Has("RS_Tal_SurtlingEmber") && Time.time - emberLast < 10f ? 1f + 0.05f * emberStacks : 1f;
+            Has("RS_Tal_SurtlingEmber") && Time.time - emberLast < 10f ? 1f + 0.05f * emberStacks : 1f;
 
         public static void OnSpellCast()
         {
@@ -362,22 +363,22 @@ namespace IxleVik
 
         public static void JumpStamina(ref float use)
         {
-            if (!CombatOnly.Active && Has("RS_Tal_GuckSac")) use *= 0.85f;
+            if (Has("RS_Tal_GuckSac")) use *= 0.85f;
         }
 
         public static void SneakStamina(ref float use)
         {
-            if (!CombatOnly.Active && Has("RS_Tal_TurnipSeed")) use *= RollLength;
+            if (Has("RS_Tal_TurnipSeed")) use *= RollLength;
         }
 
         public static void BlockStamina(ref float use)
         {
-            if (!CombatOnly.Active && Has("RS_Tal_AbominationGrip") && PowerStance(Me)) use *= RollLength;
+            if (Has("RS_Tal_AbominationGrip") && PowerStance(Me)) use *= RollLength;
         }
 
         public static void Buildup(float[] add)
         {
-            if (!CombatOnly.Active && Has("RS_Tal_Ooze") && add.Length > 2) add[2] *= 1.15f;
+            if (Has("RS_Tal_Ooze") && add.Length > 2) add[2] *= 1.15f;
         }
 
         // ---- State tracking ----
@@ -662,7 +663,7 @@ namespace IxleVik
         {
             static bool Prefix(BaseAI __instance, Character target, ref bool __result)
             {
-                if (target == null || target != Me || CombatOnly.Active) return true;
+                if (target == null || target != Me) return true;
                 bool blind = Time.time < blindUntil;
                 if (!blind && Has("RS_Tal_WraithVeil") && Crouching(Me) &&
                     Vector3.Distance(__instance.transform.position, target.transform.position) > 10f)
@@ -859,7 +860,7 @@ namespace IxleVik
         /// <summary>
         /// With BURIAL CANDLE, the cost is 0 within 1.7s of the roll starting, and 2 otherwise.
         /// </summary>
-        public static float SealEitr => !CombatOnly.Active && Has("RS_Tal_BurialCandle") && Time.time - rollStart < 1.7f ? 0f : 2f;
+        public static float SealEitr => Has("RS_Tal_BurialCandle") && Time.time - rollStart < 1.7f ? 0f : 2f;
         public static float SealRange => 20f;
     }
 }
