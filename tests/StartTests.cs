@@ -90,7 +90,7 @@ namespace IxleVik.Tests
             Host.Boot("[Combat]\nRuneheim combat = false\n\n[Combat (Elden Ring) 2]\nChip damage: shields = 0.07\n\n" +
                       "[Input - Keyboard & Mouse]\nJump = <Keyboard>/space\n\n[8 - Visuals]\nSprintLean = 0.5\n");
             Assert.Equal(CombatStyle.GoosCombatOverhaul, Plugin.Combat.Value);
-            Assert.Equal(0.05f, CombatConfig3.ShieldChip.Value);
+            Assert.Equal(0.05f, CombatConfig.ShieldChip.Value);
             Assert.Equal("<Keyboard>/space", ErEngine.Settings.Keyboard["Jump"].Value);
             Assert.Equal(50, ErEngine.Settings.SprintLean.Value);
             // the revisions are written: a second start leaves values the user sets afterwards alone
@@ -98,7 +98,7 @@ namespace IxleVik.Tests
             Host.Set("Combat (Elden Ring) 2", "Chip damage: shields", "0.07");
             Host.Boot(keep: true);
             Assert.Equal(CombatStyle.IxleVik, Plugin.Combat.Value);
-            Assert.Equal(0.07f, CombatConfig3.ShieldChip.Value);
+            Assert.Equal(0.07f, CombatConfig.ShieldChip.Value);
         }
     }
 }

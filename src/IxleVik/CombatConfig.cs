@@ -3,18 +3,15 @@ using BepInEx.Configuration;
 namespace IxleVik
 {
     /// <summary>The combat settings: Elden Ring damage and defence, biome weights, stagger and backstabs
-    /// (CombatConfig2), then the guard, feint and roll rules (CombatConfig3).</summary>
-    public static class CombatConfig
+    /// (here), then the guard, feint and roll rules (CombatConfig.Guard.cs).</summary>
+    public static partial class CombatConfig
     {
         public static void Bind(ConfigFile c)
         {
-            CombatConfig2.Bind(c);
-            CombatConfig3.Bind(c);
+            BindDamage(c);
+            BindGuard(c);
         }
-    }
 
-    public static class CombatConfig2
-    {
         private const string Section = "Combat (Elden Ring)";
         public static ConfigEntry<bool> EldenDamageModel, BiomeDamage, BiomeDamageBosses;
         public static ConfigEntry<float> DefenseBase, DefensePerLevel, MinThrough, PhysicalNegationK, ElementalNegationFactor,
@@ -22,7 +19,7 @@ namespace IxleVik
         public static ConfigEntry<float> DmgMeadows, DmgBlackForest, DmgSwamp, DmgMountain, DmgPlains, DmgMistlands,
             DmgAshLands, DmgDeepNorth, DmgOcean;
 
-        public static void Bind(ConfigFile c)
+        private static void BindDamage(ConfigFile c)
         {
             EldenDamageModel = c.Bind(Section, "Elden Ring damage", true,
                 "Hits on you go through Elden Ring's attack/defence curve and armour negation instead of Valheim's armour.");

@@ -23,14 +23,14 @@ namespace IxleVik
             int level = SoulsData.Ensure() ? SoulsData.Level : 0;
             // Level 0, or no souls data, still adds one step. Defence is DefenseBase + (level + 1)
             // × DefensePerLevel.
-            return CombatConfig2.DefenseBase.Value + (level + 1) * CombatConfig2.DefensePerLevel.Value;
+            return CombatConfig.DefenseBase.Value + (level + 1) * CombatConfig.DefensePerLevel.Value;
         }
 
         /// <summary>
         /// MinThrough sets the lowest share that gets through, whatever the curve gives.
         /// </summary>
         public static float Curve(float attack, float defense) =>
-            Mathf.Max(RawCurve(attack, defense), CombatConfig2.MinThrough.Value);
+            Mathf.Max(RawCurve(attack, defense), CombatConfig.MinThrough.Value);
 
         /// <summary>
         /// Piecewise curve on r = attack / defence. It gives 0.10 for r ≤ 0.125, 0.40 at r = 1,
@@ -53,13 +53,13 @@ namespace IxleVik
         /// reaches it. Zero or negative armour negates nothing.
         /// </summary>
         public static float PhysicalNegation(float armor) =>
-            armor <= 0f ? 0f : armor / (armor + CombatConfig2.PhysicalNegationK.Value);
+            armor <= 0f ? 0f : armor / (armor + CombatConfig.PhysicalNegationK.Value);
 
         /// <summary>
         /// Elemental hits use the same curve on armour scaled by ElementalNegationFactor.
         /// </summary>
         public static float ElementalNegation(float armor) =>
-            PhysicalNegation(armor * CombatConfig2.ElementalNegationFactor.Value);
+            PhysicalNegation(armor * CombatConfig.ElementalNegationFactor.Value);
 
         /// <summary>Damage weight of the biome at a position, from the settings.</summary>
         public static float BiomeMultiplier(Vector3 pos)
@@ -68,15 +68,15 @@ namespace IxleVik
             if (wg == null) return 1f;
             switch (wg.GetBiome(pos.x, pos.z, 0.02f))
             {
-                case Heightmap.Biome.Meadows: return CombatConfig2.DmgMeadows.Value;
-                case Heightmap.Biome.BlackForest: return CombatConfig2.DmgBlackForest.Value;
-                case Heightmap.Biome.Swamp: return CombatConfig2.DmgSwamp.Value;
-                case Heightmap.Biome.Mountain: return CombatConfig2.DmgMountain.Value;
-                case Heightmap.Biome.Plains: return CombatConfig2.DmgPlains.Value;
-                case Heightmap.Biome.Mistlands: return CombatConfig2.DmgMistlands.Value;
-                case Heightmap.Biome.AshLands: return CombatConfig2.DmgAshLands.Value;
-                case Heightmap.Biome.DeepNorth: return CombatConfig2.DmgDeepNorth.Value;
-                case Heightmap.Biome.Ocean: return CombatConfig2.DmgOcean.Value;
+                case Heightmap.Biome.Meadows: return CombatConfig.DmgMeadows.Value;
+                case Heightmap.Biome.BlackForest: return CombatConfig.DmgBlackForest.Value;
+                case Heightmap.Biome.Swamp: return CombatConfig.DmgSwamp.Value;
+                case Heightmap.Biome.Mountain: return CombatConfig.DmgMountain.Value;
+                case Heightmap.Biome.Plains: return CombatConfig.DmgPlains.Value;
+                case Heightmap.Biome.Mistlands: return CombatConfig.DmgMistlands.Value;
+                case Heightmap.Biome.AshLands: return CombatConfig.DmgAshLands.Value;
+                case Heightmap.Biome.DeepNorth: return CombatConfig.DmgDeepNorth.Value;
+                case Heightmap.Biome.Ocean: return CombatConfig.DmgOcean.Value;
                 default: return 1f;
             }
         }
@@ -93,7 +93,7 @@ namespace IxleVik
             /// is on.
             /// </summary>
             private static void Prefix(Character __instance) =>
-                takingDamage = __instance == Player.m_localPlayer && CombatConfig2.EldenDamageModel.Value;
+                takingDamage = __instance == Player.m_localPlayer && CombatConfig.EldenDamageModel.Value;
 
             private static void Finalizer() => takingDamage = false;
         }
@@ -106,9 +106,9 @@ namespace IxleVik
             {
                 try
                 {
-                    if (!CombatConfig2.BiomeDamage.Value || hit == null || __instance != Player.m_localPlayer) return;
+                    if (!CombatConfig.BiomeDamage.Value || hit == null || __instance != Player.m_localPlayer) return;
                     var att = hit.GetAttacker();
-                    if (att == null || att.IsPlayer() || att.IsTamed() || att.IsBoss() && !CombatConfig2.BiomeDamageBosses.Value) return;
+                    if (att == null || att.IsPlayer() || att.IsTamed() || att.IsBoss() && !CombatConfig.BiomeDamageBosses.Value) return;
                     float w = BiomeMultiplier(att.transform.position);
                     // A weight of 1 changes nothing, so the hit is left as it is.
                     if (Mathf.Approximately(w, 1f)) return;

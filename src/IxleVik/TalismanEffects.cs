@@ -250,7 +250,7 @@ namespace IxleVik
             forward.y = 0f;
             // For example, a BackstabAngle of 60 means the attacker must be more than 120° from
             // the target's flattened facing.
-            return toAttacker.sqrMagnitude > 0.01f && Vector3.Angle(forward, toAttacker) > 180f - CombatConfig2.BackstabAngle.Value;
+            return toAttacker.sqrMagnitude > 0.01f && Vector3.Angle(forward, toAttacker) > 180f - CombatConfig.BackstabAngle.Value;
         }
 
         // ---- Sim hooks ----

@@ -32,7 +32,7 @@ namespace IxleVik
                 if (!__result || __instance != Player.m_localPlayer || hit == null) return;
                 var p = (Player)__instance;
                 // Guard break: out of stamina, the block staggers you.
-                if (CombatConfig3.GuardBreak.Value && !EldenheimCompat.Active && !p.HaveStamina() && !p.IsStaggering())
+                if (CombatConfig.GuardBreak.Value && !EldenheimCompat.Active && !p.HaveStamina() && !p.IsStaggering())
                 {
                     // The !IsStaggering check above keeps a stagger from being restarted.
                     // Returning here skips the chip step for a broken guard.
@@ -46,9 +46,9 @@ namespace IxleVik
                 string name = shield != null && shield.m_dropPrefab != null ? shield.m_dropPrefab.name : "";
                 // Matched on the prefab name, with "Tower" tested before "Buckler". Weapons and
                 // other shields take ShieldChip.
-                float chip = name.Contains("Tower") ? CombatConfig3.TowerChip.Value
-                           : name.Contains("Buckler") ? CombatConfig3.BucklerChip.Value
-                           : CombatConfig3.ShieldChip.Value;
+                float chip = name.Contains("Tower") ? CombatConfig.TowerChip.Value
+                           : name.Contains("Buckler") ? CombatConfig.BucklerChip.Value
+                           : CombatConfig.ShieldChip.Value;
                 if (chip <= 0f) return;                      // blocked in full
                 float before = __state.GetTotalDamage();
                 float after = hit.m_damage.GetTotalDamage();
@@ -82,7 +82,7 @@ namespace IxleVik
                     t != ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft) return;
                 // Clamped at 1, so a setting below 1 never weakens a guard. Example: 60 × 1.5 =
                 // 90.
-                __result *= Mathf.Max(1f, CombatConfig3.WeaponGuard.Value);
+                __result *= Mathf.Max(1f, CombatConfig.WeaponGuard.Value);
             }
         }
     }
@@ -98,13 +98,13 @@ namespace IxleVik
             try
             {
                 // Returns before the feint check, so a charge cannot be cancelled while drinking.
-                if (CombatConfig3.FlaskLock.Value && Flask.Drinking)
+                if (CombatConfig.FlaskLock.Value && Flask.Drinking)
                 {
                     // Only attack, block and roll inputs are cleared; movement input is untouched.
                     attack = attackHold = secondaryAttack = secondaryAttackHold = block = blockHold = dodge = false;
                     return;
                 }
-                if (CombatConfig3.Feint.Value && AttackState.Charging && (block || dodge))
+                if (CombatConfig.Feint.Value && AttackState.Charging && (block || dodge))
                     CancelCharge(__instance);
             }
             catch (Exception e) { Plugin.Log.LogWarning("Controls: " + e.Message); }
@@ -196,7 +196,7 @@ namespace IxleVik
 
         private static void Prefix(Player __instance, ref Vector3 dodgeDir)
         {
-            if (__instance != Player.m_localPlayer || !CombatConfig3.Backstep.Value) return;
+            if (__instance != Player.m_localPlayer || !CombatConfig.Backstep.Value) return;
             // Any movement input keeps the vanilla roll direction.
             if (MoveDir(__instance).magnitude >= 0.1f) return; // vanilla direction rules apply
             var back = -LookDir(__instance);
@@ -216,7 +216,7 @@ namespace IxleVik
                 // Any stamina query within 0.6 s of a backstep is scaled. Example: 0.6 × the roll
                 // cost.
                 if (__instance == Player.m_localPlayer && Time.time < Until)
-                    __result *= CombatConfig3.BackstepStamina.Value;
+                    __result *= CombatConfig.BackstepStamina.Value;
             }
         }
     }
@@ -277,7 +277,7 @@ namespace IxleVik
 
         private static void Prefix(Player __instance)
         {
-            if (__instance != Player.m_localPlayer || !CombatConfig3.DodgeCancel.Value) return;
+            if (__instance != Player.m_localPlayer || !CombatConfig.DodgeCancel.Value) return;
             try
             {
                 var anim = Anim(__instance);
@@ -296,7 +296,7 @@ namespace IxleVik
                 if (anim.IsInTransition(0) && anim.GetNextAnimatorStateInfo(0).tagHash == AttackTag) return; // going into the next swing
                 if (state.tagHash != AttackTag) return;
                 float end = swingEnd.TryGetValue(state.fullPathHash, out float learned) ? learned : AssumedEnd;
-                if (state.normalizedTime % 1f < end * CombatConfig3.DodgeCancelFrom.Value) return;
+                if (state.normalizedTime % 1f < end * CombatConfig.DodgeCancelFrom.Value) return;
                 // Marks the swing as cut so Learn does not record its cut point as its end.
                 cut = true;
                 var attack = CurrentAttack(__instance);
