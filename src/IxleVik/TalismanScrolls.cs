@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using UnityEngine;
 
 namespace IxleVik
@@ -80,7 +79,7 @@ namespace IxleVik
             var b = WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(pos.x, pos.z) : Heightmap.Biome.Meadows;
             return b == Heightmap.Biome.DeepNorth ? Heightmap.Biome.AshLands : b;
         }
-        // pool цепляется к ближайшему биому по Order (ниже по цепочке)
+        // A biome with no talismans of its own takes the pool of the nearest biome before it in Order.
         public static List<Talismans.Def> PoolFor(Heightmap.Biome b)
         {
             // A biome outside Order gives -1 here, and so an empty list.
@@ -104,7 +103,7 @@ namespace IxleVik
             if (Owned(p, d.Id, Found()))
             {
                 var arcs = Talismans.TierArcs[(int)d.Tier];
-                for (var k = 0; k < arcs; k++) SoulsItems.Give(p, "RS_RuneArc", 1);
+                for (var k = 0; k < arcs; k++) SoulsItems.Give(p, SoulsItems.RuneArc, 1);
                 Plugin.Log.LogInfo($"Talisman Scroll: {d.Name} already owned, gave {arcs} Rune Arc(s)");
                 var what = arcs == 1 ? "a Rune Arc" : $"{arcs} Rune Arcs";
                 caption = "Talisman already owned"; name = d.ColoredName; effect = $"The scroll crumbles into {what}.";
@@ -160,7 +159,7 @@ namespace IxleVik
                 caption = "Talisman learned"; name = pick.ColoredName; effect = pick.Full;
                 return $"You learned {pick.ColoredName}\n<size=70%>{pick.Full}</size>";
             }
-            SoulsItems.Give(p, "RS_RuneArc", 1);
+            SoulsItems.Give(p, SoulsItems.RuneArc, 1);
             Plugin.Log.LogInfo($"Talisman Scroll ({BiomeName(b)}): every talisman found, gave a Rune Arc");
             caption = "Every talisman found"; name = "Rune Arc"; effect = "The scroll crumbles into a Rune Arc.";
             return "You've found every talisman this scroll could hold.\nIt crumbles into a Rune Arc.";

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace IxleVik
 {
     /// <summary>
-    /// Брошенное своё копьё = то же копьё в мире: ZDO-метка владельца + автосбор только им.
+    /// A thrown spear of your own stays the same spear in the world: its ZDO carries the thrower, and only the thrower picks it up by itself.
     /// </summary>
     public static class ThrownSpears
     {
@@ -14,7 +14,7 @@ namespace IxleVik
         /// Nonzero only between the Prefix and Postfix of SpawnOnHit, so only drops spawned by that
         /// hit get tagged. 0 means no tag.
         /// </summary>
-        private static long pendingThrower; // thrower на время SpawnOnHit
+        private static long pendingThrower; // the thrower while SpawnOnHit runs
 
         [HarmonyPatch(typeof(Projectile), "SpawnOnHit")]
         private static class SpawnPatch
@@ -26,7 +26,7 @@ namespace IxleVik
             {
                 var p = Player.m_localPlayer;
                 // Set only for the local player's own projectile that carries a spawn item.
-                pendingThrower = p != null && __instance.m_spawnItem != null && Owner(__instance) == (Character)p ? p.GetPlayerID() : 0L;
+                pendingThrower = p != null && __instance.m_spawnItem != null && Owner(__instance) == p ? p.GetPlayerID() : 0L;
             }
 
             /// <summary>
@@ -40,7 +40,7 @@ namespace IxleVik
         {
             private static void Postfix(ItemDrop __result)
             {
-                if (pendingThrower == 0L || __result == null) return; // не бросок своего оружия
+                if (pendingThrower == 0L || __result == null) return; // not a throw of your own weapon
                 var zn = __result.GetComponent<ZNetView>();
                 // The tag lives on the item's ZDO, so other clients that load it read the same
                 // thrower id.
@@ -57,13 +57,13 @@ namespace IxleVik
                 {
                     var zn = __instance.GetComponent<ZNetView>();
                     if (zn == null || !zn.IsValid()) return;
-                    var owner = zn.GetZDO().GetLong(Key, 0L); // co-op: owner != local ⇒ автосбор запрещён
+                    var owner = zn.GetZDO().GetLong(Key, 0L); // co-op: another player's throw is not picked up by itself
                     // Untagged items and the local player's own keep auto-pickup. Exceptions are
                     // swallowed so a failure here never breaks item loading.
                     if (owner != 0L && Player.m_localPlayer != null && owner != Player.m_localPlayer.GetPlayerID())
                         __instance.m_autoPickup = false;
                 }
-                catch { /* pickup-путь: fail-soft */ }
+                catch { /* the pickup path fails soft */ }
             }
         }
     }
