@@ -25,8 +25,8 @@ namespace IxleVik
         /// <summary>What the skill's points give, from the per-point settings.</summary>
         public static string Effect(CraftSkill skill, int[] values)
         {
-            int v = values[(int)skill];
-            string P(BepInEx.Configuration.ConfigEntry<float> e) => (v * e.Value).ToString("0.#", CultureInfo.InvariantCulture);
+            int points = values[(int)skill];
+            string P(BepInEx.Configuration.ConfigEntry<float> e) => (points * e.Value).ToString("0.#", CultureInfo.InvariantCulture);
             switch (skill)
             {
                 case CraftSkill.Crafting: return $"+{P(Plugin.CraftingRefundPerPoint)}% refund chance, +{P(Plugin.CraftingSpeedPerPoint)}% crafting speed";

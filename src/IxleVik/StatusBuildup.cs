@@ -34,19 +34,19 @@ namespace IxleVik
         /// <summary>True while a proc's damage is being dealt.</summary>
         internal static bool ProcHit => procHit;
 
-        public static void BindNew(ConfigFile c)
+        public static void Bind(ConfigFile c)
         {
             PoisonTime = c.Bind("Status buildup", "Poison duration", 10f, "Seconds the poison proc's damage is spread over.");
             RotTime = c.Bind("Status buildup", "Scarlet Rot duration", 20f, "Seconds the scarlet rot proc's damage is spread over.");
         }
 
         public static int Affinity(ItemDrop.ItemData w) =>
-            w != null && w.m_customData.TryGetValue(AffinityKey, out var a) ? System.Array.IndexOf(Affinities, a) : -1;
+            w != null && w.m_customData.TryGetValue(AffinityKey, out var name) ? System.Array.IndexOf(Affinities, name) : -1;
 
         /// <summary>"none" (or any other name) takes the affinity off.</summary>
-        public static void SetAffinity(ItemDrop.ItemData w, string a)
+        public static void SetAffinity(ItemDrop.ItemData w, string name)
         {
-            if (System.Array.IndexOf(Affinities, a) >= 0) w.m_customData[AffinityKey] = a;
+            if (System.Array.IndexOf(Affinities, name) >= 0) w.m_customData[AffinityKey] = name;
             else w.m_customData.Remove(AffinityKey);
         }
 
@@ -64,8 +64,8 @@ namespace IxleVik
             float size;
             if (c.IsPlayer())
             {
-                var v = SoulsData.Ensure() ? SoulsData.StatValues : new[] { 10, 10, 10, 10, 10, 10, 10 };
-                size = Plugin.PlayerResist.Value + 2f * v[(int)(slot <= Rot ? Stat.Endurance : Stat.Mind)];
+                var stats = SoulsData.Ensure() ? SoulsData.StatValues : new[] { 10, 10, 10, 10, 10, 10, 10 };
+                size = Plugin.PlayerResist.Value + 2f * stats[(int)(slot <= Rot ? Stat.Endurance : Stat.Mind)];
             }
             else size = (Plugin.ResistBase.Value + c.GetMaxHealth() * Plugin.ResistPerHealth.Value) * (c.IsBoss() ? Plugin.BossResistMult.Value : 1f);
             return size * Mathf.Pow(Plugin.ResistGrowth.Value, m.Procs[slot]);
@@ -87,16 +87,16 @@ namespace IxleVik
             var add = new float[6];
             var h = attacker as Humanoid;
             var w = h?.GetCurrentWeapon();
-            int a = Affinity(w);
-            if (a >= 0) add[a] = Plugin.AffinityBuildup.Value * (h.InAttack() && AttackState.Secondary(h) ? Plugin.PowerAttackBuildup.Value : 1f);
+            int affinity = Affinity(w);
+            if (affinity >= 0) add[affinity] = Plugin.AffinityBuildup.Value * (h.InAttack() && AttackState.Secondary(h) ? Plugin.PowerAttackBuildup.Value : 1f);
             add[Frost] += hit.m_damage.m_frost * Plugin.FrostPerDamage.Value;
             add[Poison] += hit.m_damage.m_poison * Plugin.PoisonPerDamage.Value;
             if (attacker == null || attacker != Player.m_localPlayer) return add;
             int arcane = SoulsData.Ensure() ? SoulsData.StatValues[(int)Stat.Arcane] : 10;
-            float arc = 1f + Mathf.Max(0, arcane - 10) * Plugin.ArcaneBuildupPerPoint.Value / 100f;
-            add[Bleed] *= arc * TalismanEffects.BleedMult(w);
-            add[Poison] *= arc;
-            add[Rot] *= arc;
+            float arcaneMult = 1f + Mathf.Max(0, arcane - 10) * Plugin.ArcaneBuildupPerPoint.Value / 100f;
+            add[Bleed] *= arcaneMult * TalismanEffects.BleedMult(w);
+            add[Poison] *= arcaneMult;
+            add[Rot] *= arcaneMult;
             TalismanEffects.Buildup(add);
             return add;
         }

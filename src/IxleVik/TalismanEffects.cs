@@ -77,7 +77,7 @@ namespace IxleVik
         {
             // Either the player's third buildup meter past half (the slot Buildup raises for
             // RS_Tal_Ooze) or the vanilla poison effect counts.
-            return StatusBuildup.PlayerMeter.Value[2] > 0.5f ||
+            return StatusBuildup.PlayerMeter.Value[StatusBuildup.Poison] > 0.5f ||
                 (p.GetSEMan() != null && p.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectPoison));
         }
         static bool Crouching(Player p)
@@ -112,7 +112,7 @@ namespace IxleVik
             return p != null && p.InDodge();
         }
 
-        const float RollLength = 0.7f;
+        const float Discount = 0.7f;
         /// <summary>
         /// Timestamps start at -10 so that every "within N seconds" window starts closed.
         /// </summary>
@@ -141,8 +141,8 @@ namespace IxleVik
         static bool veilAttack;
         static float scaleLast = -10f;
         static int scaleStacks;
-        static float clawHitLast = -10f;
-        static int wolfClawHits;
+        static float fenringClawLast = -10f;
+        static int fenringClawHits;
         static float hurtAt = -10f;
         /// <summary>
         /// Starting true keeps CULTIST HAND from firing before any hit is taken.
@@ -185,9 +185,9 @@ namespace IxleVik
             blindUntil = Time.time + 2f;
             foreach (Character c in Character.GetAllCharacters())
             {
-                MonsterAI a = c != null ? c.GetBaseAI() as MonsterAI : null;
-                if (a == null || Vector3.Distance(c.transform.position, p.transform.position) > 20f) continue;
-                if (TargetCreature(a) == p) TargetCreature(a) = null;
+                MonsterAI ai = c != null ? c.GetBaseAI() as MonsterAI : null;
+                if (ai == null || Vector3.Distance(c.transform.position, p.transform.position) > 20f) continue;
+                if (TargetCreature(ai) == p) TargetCreature(ai) = null;
             }
         }
         static bool Side(Character target, Character attacker)
@@ -225,21 +225,21 @@ namespace IxleVik
         /// <summary>CULTIST HOOD: a spell hit that leaves its target dead restores 1 eitr.</summary>
         public static void OnSpellHit(Player p, Character target)
         {
-            if (p == null || p != Me || target == null || CombatOnly.Active || !Has("RS_Tal_CultistHood")) return;
+            if (p == null || p != Me || target == null || !Has("RS_Tal_CultistHood")) return;
             if (target.IsDead() || target.GetHealth() <= 0f) p.AddEitr(1f);
         }
 
         /// <summary>CAVE BAT: guard regeneration never falls below 0.5.</summary>
         public static float GuardRegen(float regen)
         {
-            return CombatOnly.Active || !Has("RS_Tal_CaveBat") ? regen : Mathf.Max(regen, 0.5f);
+            return !Has("RS_Tal_CaveBat") ? regen : Mathf.Max(regen, 0.5f);
         }
 
         /// <summary>FROZEN DRAKE HEART: below 30% stamina, attacks cost 30% less.</summary>
         static float LowStaminaDiscount()
         {
-            // RollLength is 0.7, so a 10-stamina attack costs 7 here.
-            return Me != null && Has("RS_Tal_FrozenDrakeHeart") && Me.GetStaminaPercentage() < 0.3f ? RollLength : 1f;
+            // Discount is 0.7, so a 10-stamina attack costs 7 here.
+            return Me != null && Has("RS_Tal_FrozenDrakeHeart") && Me.GetStaminaPercentage() < 0.3f ? Discount : 1f;
         }
 
         static bool Behind(Character target, Character attacker)
@@ -256,7 +256,7 @@ namespace IxleVik
         // ---- Sim hooks ----
         public static float DodgeCost(float cost)
         {
-            if (!CombatOnly.Active && Has("RS_Tal_DeerHide")) cost *= 0.88f;
+            if (Has("RS_Tal_DeerHide")) cost *= 0.88f;
             // This records the cost actually charged, after the DEER HIDE cut, so WRAITH STEP
             // refunds exactly that.
             lastDodgeCost = cost;
@@ -368,17 +368,17 @@ namespace IxleVik
 
         public static void SneakStamina(ref float use)
         {
-            if (Has("RS_Tal_TurnipSeed")) use *= RollLength;
+            if (Has("RS_Tal_TurnipSeed")) use *= Discount;
         }
 
         public static void BlockStamina(ref float use)
         {
-            if (Has("RS_Tal_AbominationGrip") && PowerStance(Me)) use *= RollLength;
+            if (Has("RS_Tal_AbominationGrip") && PowerStance(Me)) use *= Discount;
         }
 
         public static void Buildup(float[] add)
         {
-            if (Has("RS_Tal_Ooze") && add.Length > 2) add[2] *= 1.15f;
+            if (Has("RS_Tal_Ooze") && add.Length > StatusBuildup.Poison) add[StatusBuildup.Poison] *= 1.15f;
         }
 
         // ---- State tracking ----
@@ -456,7 +456,7 @@ namespace IxleVik
                     // GREYDWARF BRUTE: paired attacks.
                     if (attack && Paired(k) && Has("RS_Tal_GreydwarfBrute")) dmg += 0.10f;
                     // GHOST LIGHT: for 3s after a dodge.
-                    if (UnityEngine.Time.time < ghostUntil) dmg += 0.10f;
+                    if (Time.time < ghostUntil) dmg += 0.10f;
                     if (skill == Skills.SkillType.Unarmed && Has("RS_Tal_BjornClaw"))
                     {
                         // Each stack is read before it is raised. Successive hits get +0, 3, 6, 9,
@@ -473,12 +473,12 @@ namespace IxleVik
                     if (skill == Skills.SkillType.Knives && (staggering || behind) && Has("RS_Tal_RancidRemains"))
                     {
                         dmg += 0.15f;
-                        int v = __instance.GetInstanceID();
+                        int targetId = __instance.GetInstanceID();
                         // Stamina is refunded at most once per second per target, keyed by
                         // instance ID.
-                        if (!refunded.TryGetValue(v, out float at) || Time.time - at > 1f)
+                        if (!refunded.TryGetValue(targetId, out float at) || Time.time - at > 1f)
                         {
-                            refunded[v] = Time.time;
+                            refunded[targetId] = Time.time;
                             // The table is cleared after inserting once it passes 100 entries,
                             // which keeps it bounded.
                             if (refunded.Count > 100) refunded.Clear();
@@ -514,14 +514,14 @@ namespace IxleVik
                     if (skill == Skills.SkillType.Clubs && Jumping(s) && Has("RS_Tal_IronMaul")) stag += 0.20f;
                     if (Has("RS_Tal_SunkenCrypt"))
                     {
-                        BaseAI sb = __instance.GetBaseAI();
-                        if (sb != null && !sb.IsAlerted()) dmg += 0.20f;
+                        BaseAI ai = __instance.GetBaseAI();
+                        if (ai != null && !ai.IsAlerted()) dmg += 0.20f;
                     }
                     // ABOMINATION ROOT: a heavy polearm attack roots whoever it hits.
                     if (skill == Skills.SkillType.Polearms && Has("RS_Tal_AbominationRoot") && HeavyAttack(p, s, attack, k)) Slow.Apply(__instance, 0.6f, 1.5f, "Rooted");
 
                     // BLOODBAG: a hit on a target whose first meter is past half heals 1%, once a second.
-                    if (Has("RS_Tal_Bloodbag") && now - bloodbagAt >= 1f && StatusBuildup.Meters.TryGetValue(__instance, out StatusBuildup.Meter tm) && tm.Value[0] > 0.5f)
+                    if (Has("RS_Tal_Bloodbag") && now - bloodbagAt >= 1f && StatusBuildup.Meters.TryGetValue(__instance, out StatusBuildup.Meter meter) && meter.Value[StatusBuildup.Bleed] > 0.5f)
                     {
                         bloodbagAt = now;
                         p.Heal(p.GetMaxHealth() * 0.01f, true);
@@ -562,15 +562,15 @@ namespace IxleVik
                     if (Has("RS_Tal_WolfPelt") && !behind && Side(__instance, p)) dmg += 0.12f;
                     if (attack && k == ErEngine.Sim.AttackKind.GuardCounter && Has("RS_Tal_SilverOre")) stag += 0.20f;
                     // With +1.50, a charged club hit on a blocking humanoid staggers at 2.5×.
-                    if (skill == Skills.SkillType.Clubs && Charged(s) && Has("RS_Tal_GolemKnuckle") && __instance is Humanoid gh && gh.IsBlocking()) stag += 1.50f;
+                    if (skill == Skills.SkillType.Clubs && Charged(s) && Has("RS_Tal_GolemKnuckle") && __instance is Humanoid humanoid && humanoid.IsBlocking()) stag += 1.50f;
 
                     if (skill == Skills.SkillType.Unarmed && Has("RS_Tal_FenringClaw"))
                     {
-                        wolfClawHits = now - clawHitLast < 3f ? wolfClawHits + 1 : 1;
-                        clawHitLast = now;
+                        fenringClawHits = now - fenringClawLast < 3f ? fenringClawHits + 1 : 1;
+                        fenringClawLast = now;
                         // Every fifth unarmed hit, with less than 3s between hits, heals 2% of max
                         // health.
-                        if (wolfClawHits % 5 == 0) p.Heal(p.GetMaxHealth() * 0.02f, true);
+                        if (fenringClawHits % 5 == 0) p.Heal(p.GetMaxHealth() * 0.02f, true);
                     }
 
                     // CULTIST HAND: the strike within 2s of being hit lands 20% harder.
@@ -778,7 +778,7 @@ namespace IxleVik
             static readonly AccessTools.FieldRef<Humanoid, float> BlockTimer = AccessTools.FieldRefAccess<Humanoid, float>("m_blockTimer");
             static readonly AccessTools.FieldRef<Character, float> Stagger = AccessTools.FieldRefAccess<Character, float>("m_staggerDamage");
             static readonly MethodInfo AddStagger = AccessTools.Method(typeof(Character), "AddStaggerDamage");
-            static readonly MethodInfo Treshold = AccessTools.Method(typeof(Character), "GetStaggerTreshold");
+            static readonly MethodInfo StaggerThreshold = AccessTools.Method(typeof(Character), "GetStaggerTreshold");
 
             /// <summary>
             /// Low priority makes this prefix run after the others, just before the original.
@@ -818,11 +818,11 @@ namespace IxleVik
                     Me.AddStamina(Me.m_blockStaminaDrain);
                     try
                     {
-                        if (attacker != null && !attacker.IsDead() && AddStagger != null && Treshold != null)
+                        if (attacker != null && !attacker.IsDead() && AddStagger != null && StaggerThreshold != null)
                         {
                             // Reflection calls add 30% of the attacker's stagger threshold, pushed
                             // away from the player.
-                            float threshold = (float)Treshold.Invoke(attacker, null);
+                            float threshold = (float)StaggerThreshold.Invoke(attacker, null);
                             AddStagger.Invoke(attacker, new object[] { threshold * 0.3f, (attacker.transform.position - Me.transform.position).normalized, hit });
                         }
                     }
@@ -853,7 +853,7 @@ namespace IxleVik
         // ---- BOG WITCH: one shrug every 30s ----
         public static bool ShrugOff()
         {
-            if (CombatOnly.Active || !Has("RS_Tal_BogWitch") || Time.time < shrugReady) return false;
+            if (!Has("RS_Tal_BogWitch") || Time.time < shrugReady) return false;
             shrugReady = Time.time + 30f;
             return true;
         }
