@@ -131,7 +131,7 @@ namespace IxleVik
                 // and the registered systems read these entries.
                 BindConfig();
                 CombatConfig.Bind(Config);
-                StatusBuildup.BindNew(Config);
+                StatusBuildup.Bind(Config);
                 SoulsSettings.RegisterCombatOnly();
                 // Combat Only registers the same prefab sets as the full mode, except
                 // `Portals.Apply`.
@@ -149,12 +149,12 @@ namespace IxleVik
             SoulsSave.Create();
             BindConfig();
             CombatConfig.Bind(Config);
-            StatusBuildup.BindNew(Config);
+            StatusBuildup.Bind(Config);
 
             // The status effect's object name is set before it is handed to Jotunn, so it is
             // registered under that name.
             var se = ScriptableObject.CreateInstance<SE_Souls>();
-            se.name = "SE_IxleVik";
+            se.name = SE_Souls.SEName;
             se.m_name = ModName;
             ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(se, false));
 

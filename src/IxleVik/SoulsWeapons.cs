@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace IxleVik
 {
-    // IxleVik' own items.
+    // IxleVik's own items.
     public static class SoulsWeapons
     {
         /// <summary>
@@ -14,14 +14,14 @@ namespace IxleVik
         public static readonly Dictionary<string, Stats.Scale[]> ScalingOverride = new Dictionary<string, Stats.Scale[]>
         {
             { GraftedGreatsword, new[] { new Stats.Scale(Stat.Strength, Stats.Grade.B), new Stats.Scale(Stat.Dexterity, Stats.Grade.D) } },
-            { "RS_WoodenCross", new[] { new Stats.Scale(Stat.Faith, Stats.Grade.D) } }
+            { SacredSeals.Seal, new[] { new Stats.Scale(Stat.Faith, Stats.Grade.D) } }
         };
 
         // Authored requirements.
         public static readonly Dictionary<string, int> RequirementOverride = new Dictionary<string, int>
         {
             { GraftedGreatsword, 40 },
-            { "RS_WoodenCross", 10 }
+            { SacredSeals.Seal, 10 }
         };
     }
 }
