@@ -66,7 +66,7 @@ namespace IxleVik
             AccessTools.FieldRefAccess<Attack, ItemDrop.ItemData>("m_weapon");
         // On a gamepad the modifier is the Use button that equips, so it counts only once held this long.
         private const float PadHold = 0.3f;
-        private static float held;
+        private static float modifierHeldFor;
         [System.ThreadStatic] private static bool leftSwing;
 
         /// <summary>A one-handed weapon in the left hand; shields and bows are the game's own left items.</summary>
@@ -78,14 +78,14 @@ namespace IxleVik
 
         private static bool OneHanded(ItemDrop.ItemData i) => i != null && i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon;
 
-        private static bool Modifier() => ErEngine.Controller.Held("TwoHandModifier") && (!ZInput.IsGamepadActive() || held >= PadHold);
+        private static bool Modifier() => ErEngine.Controller.Held("TwoHandModifier") && (!ZInput.IsGamepadActive() || modifierHeldFor >= PadHold);
 
         [HarmonyPatch(typeof(Player), "Update")]
         private static class HoldPatch
         {
             private static void Postfix(Player __instance)
             {
-                if (__instance == Player.m_localPlayer) held = ErEngine.Controller.Held("TwoHandModifier") ? held + Time.deltaTime : 0f;
+                if (__instance == Player.m_localPlayer) modifierHeldFor = ErEngine.Controller.Held("TwoHandModifier") ? modifierHeldFor + Time.deltaTime : 0f;
             }
         }
 
@@ -164,7 +164,7 @@ namespace IxleVik
     {
         public const string Seal = "RS_WoodenCross";
 
-        private class Strike { public Player P; public Character Target; public float At; public HitData.DamageTypes Damage; }
+        private class Strike { public Player Caster; public Character Target; public float At; public HitData.DamageTypes Damage; }
         private static readonly List<Strike> pending = new List<Strike>();
         internal static readonly AccessTools.FieldRef<Character, Vector3> LookDir =
             AccessTools.FieldRefAccess<Character, Vector3>("m_lookDir");
@@ -209,18 +209,18 @@ namespace IxleVik
             // The holy bonus is the one in force when the seal is raised, before this cast counts.
             var dmg = p.GetCurrentWeapon().m_shared.m_damages.Clone();
             dmg.Modify(TalismanEffects.HolyMult);
-            pending.Add(new Strike { P = p, Target = target, At = Time.time + Plugin.SealFireTime.Value, Damage = dmg });
+            pending.Add(new Strike { Caster = p, Target = target, At = Time.time + Plugin.SealFireTime.Value, Damage = dmg });
             TalismanEffects.OnSpellCast();
         }
 
         private static void Land(Strike s)
         {
-            if (s.Target == null || s.Target.IsDead() || s.P == null) return;
+            if (s.Target == null || s.Target.IsDead() || s.Caster == null) return;
             var hit = new HitData { m_damage = s.Damage, m_skill = Skills.SkillType.ElementalMagic, m_point = s.Target.GetCenterPoint() };
-            hit.m_dir = (s.Target.transform.position - s.P.transform.position).normalized;
-            hit.SetAttacker(s.P);
+            hit.m_dir = (s.Target.transform.position - s.Caster.transform.position).normalized;
+            hit.SetAttacker(s.Caster);
             s.Target.Damage(hit);
-            TalismanEffects.OnSpellHit(s.P, s.Target);
+            TalismanEffects.OnSpellHit(s.Caster, s.Target);
         }
 
         private static bool Held(Player p) => p.GetCurrentWeapon()?.m_dropPrefab?.name == Seal;
@@ -314,8 +314,8 @@ namespace IxleVik
             float bestAngle = 90f;
             foreach (var c in Foes(p, Range))
             {
-                float a = Vector3.Angle(Flat(SacredSeals.LookDir(p)), Flat(c.transform.position - p.transform.position));
-                if (a < bestAngle) { best = c; bestAngle = a; }
+                float angle = Vector3.Angle(Flat(SacredSeals.LookDir(p)), Flat(c.transform.position - p.transform.position));
+                if (angle < bestAngle) { best = c; bestAngle = angle; }
             }
             return best;
         }

@@ -36,7 +36,7 @@ namespace IxleVik
                 new ConfigDescription("Internal: don't change.", null, new ConfigurationManagerAttributes { Browsable = false }));
             // Runs once. After povApplied is set, later loads leave Setting alone, so the user can
             // turn the mode off for good.
-            if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(PovGuid) && !povApplied.Value)
+            if (Chainloader.PluginInfos.ContainsKey(PovGuid) && !povApplied.Value)
             {
                 Setting.Value = true; // a default, not a lock: the menu still asks for confirmation to turn the mode off
                 povApplied.Value = true;
@@ -50,7 +50,7 @@ namespace IxleVik
         /// <summary>
         /// True when the saved value differs from the mode this session runs in.
         /// </summary>
-        static bool Restart => Setting.Value != Active;
+        static bool RestartNeeded => Setting.Value != Active;
 
         /// <summary>The settings page's Souls Combat Only block: a staged switch and its warning.</summary>
         public static void Rows(RuneheimCore.RhSettings.Page p)
@@ -86,7 +86,7 @@ namespace IxleVik
                 Indent = true,
                 DynamicTitle = () => pending == false ? "<color=#e05a4a>" + OffWarning + "</color>" : pending == true ?
                     "<color=#e05a4a>" + OnWarning + "</color>" :
-                    Restart ? "<color=#e0b04a>Restart the game to " + (Setting.Value ? "turn Souls Combat Only on." : "bring every IxleVik system back.") + "</color>" : "",
+RestartNeeded ? "<color=#e0b04a>Restart the game to " + (Setting.Value ? "turn Souls Combat Only on." : "bring every IxleVik system back.") + "</color>" : "",
             });
             var confirm = p.Button("Confirm", "Applies the change above (on the next game start). Read the warning first.",
                 "Confirm", () =>

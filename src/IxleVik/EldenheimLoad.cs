@@ -48,19 +48,19 @@ internal class EldenheimLoad : MonoBehaviour
         {
             var p = Player.m_localPlayer;
             if (p == null || !EldenheimCompat.Active || !Plugin.RuneheimCombat) return;
-            var weight = local.GetValue(null);
-            var sched = weight != null ? sim.GetValue(weight) : null;
-            if (sched == null) return;
-            var heavy = EquipLoad.Class(p);
+            var localController = local.GetValue(null);
+            var playerSim = localController != null ? sim.GetValue(localController) : null;
+            if (playerSim == null) return;
+            var loadClass = EquipLoad.Class(p);
             // Assumes Eldenheim's load enum runs 0 light, 1 medium, 2 heavy.
-            int want = heavy == LoadClass.Light ? 0 : heavy == LoadClass.Medium ? 1 : 2;
+            int want = loadClass == LoadClass.Light ? 0 : loadClass == LoadClass.Medium ? 1 : 2;
             // Written only when it differs, not every frame.
-            if (Convert.ToInt32(load.GetValue(sched)) != want)
-                load.SetValue(sched, Enum.ToObject(loadEnum, want));
+            if (Convert.ToInt32(load.GetValue(playerSim)) != want)
+                load.SetValue(playerSim, Enum.ToObject(loadEnum, want));
             if (want != last)
             {
                 last = want;
-                Plugin.Log.LogInfo("Eldenheim roll load: " + EquipLoad.Name(heavy));
+                Plugin.Log.LogInfo("Eldenheim roll load: " + EquipLoad.Name(loadClass));
             }
         }
         catch { }

@@ -42,8 +42,8 @@ namespace IxleVik
                 }
                 // Called through reflection. With no blocker the name is empty and the shield chip
                 // applies.
-                var shield = Blocker.Invoke(__instance, null) as ItemDrop.ItemData;
-                string name = shield != null && shield.m_dropPrefab != null ? shield.m_dropPrefab.name : "";
+                var blocker = Blocker.Invoke(__instance, null) as ItemDrop.ItemData;
+                string name = blocker != null && blocker.m_dropPrefab != null ? blocker.m_dropPrefab.name : "";
                 // Matched on the prefab name, with "Tower" tested before "Buckler". Weapons and
                 // other shields take ShieldChip.
                 float chip = name.Contains("Tower") ? CombatConfig.TowerChip.Value
@@ -53,12 +53,12 @@ namespace IxleVik
                 float before = __state.GetTotalDamage();
                 float after = hit.m_damage.GetTotalDamage();
                 // Example: 100 before, 20 after and chip 0.05 give 80 × 0.05 = 4 extra.
-                float mitigated = (before - after) * chip; // damage still dealt through the guard
-                if (mitigated <= 0.01f) return;              // nothing to add
-                // Scaling by (after + mitigated) / after keeps the mix of types that is left: 24 /
+                float chipDamage = (before - after) * chip; // damage still dealt through the guard
+                if (chipDamage <= 0.01f) return;              // nothing to add
+                // Scaling by (after + chipDamage) / after keeps the mix of types that is left: 24 /
                 // 20 = 1.2. If the block left nothing, the pre-block damage is restored and scaled
                 // by chip, e.g. 100 × 0.05 = 5.
-                if (after > 0.01f) hit.m_damage.Modify((after + mitigated) / after);
+                if (after > 0.01f) hit.m_damage.Modify((after + chipDamage) / after);
                 else { hit.m_damage = __state; hit.m_damage.Modify(chip); }
             }
             catch (Exception e) { Plugin.Log.LogWarning("Guard: " + e.Message); }
@@ -153,7 +153,7 @@ namespace IxleVik
 
         private static readonly AccessTools.FieldRef<CharacterAnimEvent, Character> Char =
             AccessTools.FieldRefAccess<CharacterAnimEvent, Character>("m_character");
-        private static readonly AccessTools.FieldRef<CharacterAnimEvent, Animator> A =
+        private static readonly AccessTools.FieldRef<CharacterAnimEvent, Animator> Anim =
             AccessTools.FieldRefAccess<CharacterAnimEvent, Animator>("m_animator");
 
         [HarmonyPatch(typeof(CharacterAnimEvent), "CustomFixedUpdate")]
@@ -164,7 +164,7 @@ namespace IxleVik
                 // Only plain ground walking or running is recorded, so a cancel never returns into
                 // an attack, roll, stagger, crouch or seat.
                 if (!(Char(__instance) is Player p) || p != Player.m_localPlayer) return;
-                var anim = A(__instance);
+                var anim = Anim(__instance);
                 if (anim == null || p.InAttack() || p.InDodge() || p.IsStaggering() ||
                     !p.IsOnGround() || p.IsCrouching() || p.IsSitting() || p.IsAttached()) return;
                 if (anim.IsInTransition(0)) return; // the walk-run state that is leaving is not the one the body keeps

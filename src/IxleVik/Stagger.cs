@@ -42,10 +42,10 @@ namespace IxleVik
             private static void Prefix(Character __instance, ref float damage)
             {
                 if (__instance == null || __instance.IsPlayer()) return;
-                float k = CombatConfig.EnemyStaggerResist.Value;
+                float resist = CombatConfig.EnemyStaggerResist.Value;
                 // A factor of 2 halves the buildup. Zero or negative leaves vanilla buildup and
                 // avoids dividing by zero.
-                if (k > 0f) damage /= k;
+                if (resist > 0f) damage /= resist;
             }
         }
 
