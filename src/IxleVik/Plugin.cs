@@ -80,15 +80,15 @@ namespace IxleVik
         public static ConfigEntry<bool> GraceSystem;
         public static ConfigEntry<bool> SmithingStones;
         public static ConfigEntry<CombatStyle> Combat;
-        private static ConfigEntry<bool> CombatOverhaul; // old: migrated to Combat style
-        private static ConfigEntry<bool> EldenRingCombat; // old: migrated to Combat style
+        private static ConfigEntry<bool> OldRuneheimCombat; // old: migrated to Combat style
+        private static ConfigEntry<bool> OldEldenRingCombat; // old: migrated to Combat style
         public static ConfigEntry<bool> FlaskSystem;
         public static ConfigEntry<bool> EldenRingMode;
         public static ConfigEntry<int> GraceBuildLimit;
         public static ConfigEntry<GraceMapNames> MapNames;
         public static ConfigEntry<float> MinIslandSize, GraceSpacing, TraderGraceDistance, BridgeWater;
         public static ConfigEntry<float> SitDistance, CameraDistance, CameraHeight, GraceModelSize, GraceSink,
-            GraceHeartHeight, GraceGuideRange, GraceGuideStrength, GraceGuideLifetime;
+            GraceHeartHeight, GraceGuideRange, GraceGuideSpeed, GraceGuideLifetime;
 
         public static ConfigEntry<float> CostBase, CostExponent;
         public static ConfigEntry<int> SoftCap1, SoftCap2;
@@ -364,10 +364,10 @@ namespace IxleVik
             try
             {
                 combat.UnpatchSelf();
-                // `elden` is true when Eldenheim is not active. Lock-on, and the overlap patches
-                // below, depend on it.
-                var elden = !EldenheimCompat.Active;
-                LockOn.Allowed = elden;
+                // Lock-on, and the overlap patches below, run only while Eldenheim is not
+                // active.
+                var noEldenheim = !EldenheimCompat.Active;
+                LockOn.Allowed = noEldenheim;
                 // Both Elden Ring and IxleVik count as Runeheim combat. Only Goo's Combat
                 // Overhaul skips this block.
                 if (RuneheimCombat)
@@ -376,15 +376,15 @@ namespace IxleVik
                     // exactly once, by the loop at the end.
                     foreach (var t in combatTypes) combat.CreateClassProcessor(t).Patch();
                     // the overlapping patches yield to Eldenheim while it's active
-                    if (elden)
+                    if (noEldenheim)
                         foreach (var t in overlapTypes)
                             if (!IsLockOn(t)) combat.CreateClassProcessor(t).Patch();
                     // With Eldenheim absent, the Elden Ring style reports "waiting for its data"
                     // and the IxleVik style reports "off".
-                    Log.LogInfo("Combat style: " + (elden ? "IxleVik (Elden Ring engine " + (Combat.Value == CombatStyle.EldenRing ? "waiting for its data" : "off") + ")" : "Elden Ring (plus the Runeheim combat it does not cover)"));
+                    Log.LogInfo("Combat style: " + (noEldenheim ? "IxleVik (Elden Ring engine " + (Combat.Value == CombatStyle.EldenRing ? "waiting for its data" : "off") + ")" : "Elden Ring (plus the Runeheim combat it does not cover)"));
                 }
                 else Log.LogInfo("Combat style: Goo's Combat Overhaul (Runeheim combat and the Elden Ring engine off)");
-                if (elden) // kept patched even with the Runeheim combat off
+                if (noEldenheim) // kept patched even with the Runeheim combat off
                     foreach (var t in overlapTypes)
                         if (IsLockOn(t)) combat.CreateClassProcessor(t).Patch();
             }
@@ -556,9 +556,9 @@ namespace IxleVik
             var hidden = new ConfigurationManagerAttributes { Browsable = false };
             // The old entries stay bound, hidden, only so their saved values can be read by the
             // migration below.
-            CombatOverhaul = Config.Bind("Combat", "Runeheim combat", true,
+            OldRuneheimCombat = Config.Bind("Combat", "Runeheim combat", true,
                 new ConfigDescription("Old setting: replaced by Combat style.", null, hidden));
-            EldenRingCombat = Config.Bind("Elden Ring", "Elden Ring combat", true,
+            OldEldenRingCombat = Config.Bind("Elden Ring", "Elden Ring combat", true,
                 new ConfigDescription("Old setting: replaced by Combat / Combat style.", null, hidden));
             var combatRevision = Config.Bind("Combat", "Style revision", 0,
                 new ConfigDescription("Internal: don't change.", null, hidden));
@@ -568,8 +568,8 @@ namespace IxleVik
                 // whatever the other one says. Both on means Elden Ring. Runeheim combat alone
                 // means IxleVik. Both old defaults are true, so a fresh file ends up with
                 // Elden Ring, the same as the default.
-                Combat.Value = CombatOverhaul.Value
-                    ? (EldenRingCombat.Value ? CombatStyle.EldenRing : CombatStyle.IxleVik)
+                Combat.Value = OldRuneheimCombat.Value
+                    ? (OldEldenRingCombat.Value ? CombatStyle.EldenRing : CombatStyle.IxleVik)
                     : CombatStyle.GoosCombatOverhaul;
                 combatRevision.Value = 1;
             }
@@ -595,7 +595,7 @@ namespace IxleVik
             CameraDistance = Config.Bind("Site of Grace", "Camera distance", 4.5f, "How far the resting camera pulls out (meters).");
             GraceHeartHeight = Config.Bind("Site of Grace", "Light height", 0.5f, "Where the heart light and rising motes sit, as a fraction of the model's height (restart to apply).");
             GraceGuideRange = Config.Bind("Site of Grace", "Guidance range", 500f, "Within this many meters, the grace's light motes drift toward you.");
-            GraceGuideStrength = Config.Bind("Site of Grace", "Guidance speed", 5f, "How fast (m/s) the motes glide toward you.");
+            GraceGuideSpeed = Config.Bind("Site of Grace", "Guidance speed", 5f, "How fast (m/s) the motes glide toward you.");
             GraceGuideLifetime = Config.Bind("Site of Grace", "Guidance mote lifetime", 16f,
                 "How long (s) guiding motes live; with the speed this sets how far they stream (16 s x 5 m/s = about 60-90 m).");
             GraceModelSize = Config.Bind("Site of Grace", "Model size", 1.44f, "Scale of the custom Site of Grace model (restart to apply).");

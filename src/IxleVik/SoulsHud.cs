@@ -17,10 +17,10 @@ namespace IxleVik
             {
                 if (!show) return;
                 var corner = new Vector2(1f, 0f);
-                var obj = GUIManager.Instance.CreateText("", GUIManager.CustomGUIFront.transform, corner, corner, Vector2.zero,
+                var label = GUIManager.Instance.CreateText("", GUIManager.CustomGUIFront.transform, corner, corner, Vector2.zero,
                     GUIManager.Instance.AveriaSerifBold, 20, Color.white, true, new Color(0f, 0f, 0f, 0.8f), 360f, 32f, false);
-                obj.name = "IxleVik_Runes";
-                text = obj.GetComponent<Text>();
+                label.name = "IxleVik_Runes";
+                text = label.GetComponent<Text>();
                 text.alignment = TextAnchor.LowerRight;
             }
             text.gameObject.SetActive(show);

@@ -36,11 +36,10 @@ namespace IxleVik
                 Plugin.FlaskMaxCharges.Value - Plugin.FlaskBaseCharges.Value, "Flask charges +1", "Your flasks hold all the charges they can"));
             AddItem("RS_SacredTear", "Sacred Tear", "Makes your flasks restore more.", p => Raise(p, "FlaskPotencyUps",
                 Plugin.FlaskPotencyMax.Value, "Flask potency +1", "Your flasks are as potent as they get"));
-            foreach (var b in TalismanScrolls.Order)
+            foreach (var biome in TalismanScrolls.Order)
             {
-                var biome = b;
-                AddItem(TalismanScrolls.IdFor(b), TalismanScrolls.BiomeName(b) + " Talisman Scroll",
-                    "Teaches a talisman of the " + TalismanScrolls.BiomeName(b) + " or an earlier land.", p => Read(p, TalismanScrolls.Read(p, biome)));
+                AddItem(TalismanScrolls.IdFor(biome), TalismanScrolls.BiomeName(biome) + " Talisman Scroll",
+                    "Teaches a talisman of the " + TalismanScrolls.BiomeName(biome) + " or an earlier land.", p => Read(p, TalismanScrolls.Read(p, biome)));
             }
             foreach (var d in Talismans.All.Where(d => d.Pool != Heightmap.Biome.None))
             {
@@ -217,12 +216,12 @@ namespace IxleVik
 
         public override void Run(string[] args)
         {
-            string a = args.Length > 0 ? args[0].ToLowerInvariant() : "";
-            var w = Player.m_localPlayer?.GetCurrentWeapon();
-            if (a != "none" && Array.IndexOf(StatusBuildup.Affinities, a) < 0) { Console.instance.Print(Help); return; }
-            if (w == null) { Console.instance.Print("Hold a weapon first"); return; }
-            StatusBuildup.SetAffinity(w, a);
-            Console.instance.Print(w.m_shared.m_name + ": affinity " + a);
+            string affinity = args.Length > 0 ? args[0].ToLowerInvariant() : "";
+            var weapon = Player.m_localPlayer?.GetCurrentWeapon();
+            if (affinity != "none" && Array.IndexOf(StatusBuildup.Affinities, affinity) < 0) { Console.instance.Print(Help); return; }
+            if (weapon == null) { Console.instance.Print("Hold a weapon first"); return; }
+            StatusBuildup.SetAffinity(weapon, affinity);
+            Console.instance.Print(weapon.m_shared.m_name + ": affinity " + affinity);
         }
     }
 }

@@ -58,9 +58,8 @@ namespace IxleVik
             recipe.m_resources = new[] { Needs("Bronze", 2), Needs("RoundLog", 4) };
             ItemManager.Instance.AddRecipe(new CustomRecipe(recipe, false, false));
 
-            foreach (var d in All)
+            foreach (var def in All)
             {
-                var def = d;
                 var item = SoulsItems.AddItem(ItemPrefix + def.Id, def.Name, def.Blurb + " Use it to unlock the spirit on this character.", p => Learn(p, def));
                 if (def.Id == "wolves")
                 {
