@@ -33,7 +33,7 @@ namespace IxleVik
             public int[] Pending;
         }
 
-        private static readonly System.Globalization.CultureInfo Ci = System.Globalization.CultureInfo.InvariantCulture;
+        private static readonly CultureInfo Ci = CultureInfo.InvariantCulture;
         private static readonly Color Soft = new Color(0.9f, 0.85f, 0.7f);
         private static readonly Color Dim = new Color(0.75f, 0.72f, 0.65f);
         private static readonly string[] FlaskNames = { "Health flask charges", "Eitr flask charges" };
@@ -43,7 +43,7 @@ namespace IxleVik
         private static readonly string[] SlotBlurbs = { "", "", "", "" };
 
         // Talisman slots: what's worn here, waiting for Confirm, one entry per slot.
-        private readonly string[] pendingTal = new string[4];
+        private readonly string[] pendingTal = new string[Talismans.MaxSlots];
 
         private Text titleText, levelText, heldText, costText, footer1, footer2;
         private Button confirmButton;
@@ -84,9 +84,9 @@ namespace IxleVik
             }
 
             // Start each visit with nothing pending.
-            foreach (var pg in new[] { instance.combat, instance.craft, instance.flask, instance.talisman })
+            foreach (var page in new[] { instance.combat, instance.craft, instance.flask, instance.talisman })
             {
-                Array.Clear(pg.Pending, 0, pg.Pending.Length);
+                Array.Clear(page.Pending, 0, page.Pending.Length);
             }
             Array.Clear(instance.pendingTal, 0, instance.pendingTal.Length);
             instance.pendingSpirit = null;
@@ -98,11 +98,11 @@ namespace IxleVik
 
             // Input is blocked only when the window goes from hidden to shown. Repeated Open calls
             // therefore don't stack blocks that one Close or Hide must lift.
-            bool was = instance.panel.activeSelf;
+            bool wasShown = instance.panel.activeSelf;
             instance.panel.SetActive(true);
             // Draws above anything added under the same GUI parent since.
             instance.panel.transform.SetAsLastSibling();
-            if (!was)
+            if (!wasShown)
             {
                 GUIManager.BlockInput(true);
             }
@@ -379,9 +379,9 @@ namespace IxleVik
         /// replaced by what you've picked here and not yet confirmed.</summary>
         public static string ShownInSlot(int slot)
         {
-            string p = instance != null && slot >= 0 && slot < instance.pendingTal.Length
+            string pending = instance != null && slot >= 0 && slot < instance.pendingTal.Length
                 ? instance.pendingTal[slot] : null;
-            return p ?? Talismans.InSlot(slot);
+            return pending ?? Talismans.InSlot(slot);
         }
 
         /// <summary>The talismans worth offering for a slot: nothing, the ones you own
@@ -497,24 +497,24 @@ namespace IxleVik
 
         /// <summary>The Flasks tab goes if the flasks do, and the Travel tab goes without
         /// Elden Ring mode; the tabs left are centred again.</summary>
-        private void FlaskTab()
+        private void UpdateTabs()
         {
             if (tabs == null || tabs.Length < 5)
             {
                 return;
             }
             bool flasks = Flask.Enabled;
-            bool pouches = Plugin.EldenRingMode.Value;
+            bool travel = Plugin.EldenRingMode.Value;
             if (tabs[2].gameObject.activeSelf != flasks)
             {
                 tabs[2].gameObject.SetActive(flasks);
             }
-            if (tabs[4].gameObject.activeSelf != pouches)
+            if (tabs[4].gameObject.activeSelf != travel)
             {
-                tabs[4].gameObject.SetActive(pouches);
+                tabs[4].gameObject.SetActive(travel);
             }
             // Three tabs are always shown; Flasks and Travel are optional.
-            int visible = 3 + (flasks ? 1 : 0) + (pouches ? 1 : 0);
+            int visible = 3 + (flasks ? 1 : 0) + (travel ? 1 : 0);
             int shown = 0;
             for (int i = 0; i < tabs.Length; i++)
             {
@@ -522,21 +522,21 @@ namespace IxleVik
                 {
                     continue;
                 }
-                var trt = (RectTransform)tabs[i].transform;
+                var tabRect = (RectTransform)tabs[i].transform;
                 // Spreads the shown tabs 134 apart around the centre, so four tabs land at -201,
                 // -67, 67 and 201.
-                var pos = new Vector2((shown - (visible - 1) / 2f) * 134, trt.anchoredPosition.y);
+                var pos = new Vector2((shown - (visible - 1) / 2f) * 134, tabRect.anchoredPosition.y);
                 // Moves a tab only when it is more than half a unit off, so an unchanged layout
                 // isn't rewritten on each refresh.
-                if ((trt.anchoredPosition - pos).sqrMagnitude > 0.25f)
+                if ((tabRect.anchoredPosition - pos).sqrMagnitude > 0.25f)
                 {
-                    trt.anchoredPosition = pos;
+                    tabRect.anchoredPosition = pos;
                 }
                 shown++;
             }
             // && binds tighter than ||, so this leaves a page that has just been hidden (the
             // Spirits page too, with spirits off) for Level Up.
-            if (!flasks && mode == Mode.Flask || !pouches && mode == Mode.Travel || !Spirits.On && mode == Mode.Spirit)
+            if (!flasks && mode == Mode.Flask || !travel && mode == Mode.Travel || !Spirits.On && mode == Mode.Spirit)
             {
                 SetMode(Mode.Combat);
             }
@@ -567,10 +567,10 @@ namespace IxleVik
                 tabs[i].interactable = (int)tab != i;
             }
             // The sub-tabs show on the equipment pages, and only while spirits are on.
-            bool area = m == Mode.Talisman || m == Mode.Spirit;
-            bool sub = Spirits.On;
-            subTabs[0].gameObject.SetActive(area && sub);
-            subTabs[1].gameObject.SetActive(area && sub);
+            bool equipment = m == Mode.Talisman || m == Mode.Spirit;
+            bool spiritsOn = Spirits.On;
+            subTabs[0].gameObject.SetActive(equipment && spiritsOn);
+            subTabs[1].gameObject.SetActive(equipment && spiritsOn);
             subTabs[0].interactable = m != Mode.Talisman;
             subTabs[1].interactable = m != Mode.Spirit;
             Refresh();
@@ -584,7 +584,7 @@ namespace IxleVik
         /// </summary>
         private int[] Owned(Page p) => p == craft ? SoulsData.CraftValues
             : p == flask ? new[] { Flask.MaxCharges, Flask.EitrShare }
-            : p == talisman ? new int[4] : p == spirit ? new int[1] : SoulsData.StatValues;
+            : p == talisman ? new int[Talismans.MaxSlots] : p == spirit ? new int[1] : SoulsData.StatValues;
         private int Max(Page p, int row) => p == craft ? CraftSkills.Max : p == flask ? Flask.TotalCharges : 99;
         private long Wallet(Page p) => p == craft ? SoulsData.CraftRunes : SoulsData.Runes;
 
@@ -784,7 +784,7 @@ namespace IxleVik
                 return;
             }
             // Runs first because it may switch the mode; Current is read afterwards.
-            FlaskTab();
+            UpdateTabs();
             var cur = Current;
             string rune = cur == craft ? "Craft runes" : "Runes";
 
@@ -892,9 +892,9 @@ namespace IxleVik
 
         /// <summary>The Travel page: one row per discovered grace, nearest first,
         /// eight to a page.</summary>
-        private readonly Text[] travelNames = new Text[8];
-        private readonly Text[] travelInfo = new Text[8];
-        private readonly Button[] travelButtons = new Button[8];
+        private readonly Text[] travelNames = new Text[TravelRows];
+        private readonly Text[] travelInfo = new Text[TravelRows];
+        private readonly Button[] travelButtons = new Button[TravelRows];
         private List<Vector3> travelList = new List<Vector3>();
         private const int TravelRows = 8;
 
@@ -911,7 +911,7 @@ namespace IxleVik
             page.anchorMin = page.anchorMax = new Vector2(0.5f, 0.5f);
             page.sizeDelta = Vector2.zero;
 
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < TravelRows; i++)
             {
                 int row = i;
                 float y = 152 - i * 46;
@@ -934,7 +934,7 @@ namespace IxleVik
             {
                 // Moves on only while the next page would have a row; with 16 graces, Next stops
                 // on the second page.
-                if ((travelPage + 1) * 8 < travelList.Count)
+                if ((travelPage + 1) * TravelRows < travelList.Count)
                 {
                     travelPage++;
                     Refresh();
@@ -960,9 +960,9 @@ namespace IxleVik
 
             titleText.text = "TRAVEL";
             levelText.text = $"{travelList.Count} grace{(travelList.Count == 1 ? "" : "s")} discovered";
-            bool can = local != null && local.IsTeleportable();
+            bool canTravel = local != null && local.IsTeleportable();
             heldText.text = "Travel to any Site of Grace you have discovered";
-            costText.text = can ? "" : "<color=#e06050>You can't travel while carrying ore or metals</color>";
+            costText.text = canTravel ? "" : "<color=#e06050>You can't travel while carrying ore or metals</color>";
             for (int i = 0; i < TravelRows; i++)
             {
                 int index = travelPage * TravelRows + i;
@@ -981,7 +981,7 @@ namespace IxleVik
                 travelNames[i].text = WorldGraces.NameFor(g);
                 travelInfo[i].text = thisOne ? "You are here"
                     : dist < 1000 ? $"{dist:0} m away" : $"{dist / 1000f:0.0} km away";
-                travelButtons[i].interactable = can && !thisOne;
+                travelButtons[i].interactable = canTravel && !thisOne;
             }
             travelPageText.text = $"Page {travelPage + 1} / {pageCount}";
             footer1.text = "Discover graces by touching them. Each one you find is marked on your map.";
@@ -1026,7 +1026,7 @@ namespace IxleVik
                 ? "Press Confirm to equip your picks"
                 : "Pick talismans from your inventory with - / +, then Confirm";
             costText.text = "More slots: Talisman Pouches (Haldor, Hildir, the Bog Witch)";
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Talismans.MaxSlots; i++)
             {
                 talisman.Values[i].text = "";
                 if (i >= open)

@@ -84,7 +84,7 @@ namespace IxleVik
         {
             // A biome outside Order gives -1 here, and so an empty list.
             var i = System.Array.IndexOf(Order, b);
-            while (i >= 0) { var l = Pool(Order[i]).ToList(); if (l.Count > 0) return l; i--; }
+            while (i >= 0) { var pool = Pool(Order[i]).ToList(); if (pool.Count > 0) return pool; i--; }
             return new List<Talismans.Def>();
         }
         /// <summary>
@@ -127,15 +127,15 @@ namespace IxleVik
         public static bool HasPool(Vector3 pos) => PoolFor(BiomeAt(pos)).Count > 0;
         public static HashSet<string> Found()
         {
-            var s = SoulsData.GetString(FoundKey);
+            var stored = SoulsData.GetString(FoundKey);
             // Empty or missing data yields an empty set rather than a set holding one empty id.
-            return new HashSet<string>(string.IsNullOrEmpty(s) ? new string[0] : s.Split(','));
+            return new HashSet<string>(string.IsNullOrEmpty(stored) ? new string[0] : stored.Split(','));
         }
         public static void MarkFound(string id)
         {
-            var s = Found();
+            var found = Found();
             // Saves only when the id is new.
-            if (s.Add(id)) SoulsData.SetString(FoundKey, string.Join(",", s));
+            if (found.Add(id)) SoulsData.SetString(FoundKey, string.Join(",", found));
         }
         private static bool Owned(Player p, string id, HashSet<string> found)
             => found.Contains(id) || Talismans.Has(id);

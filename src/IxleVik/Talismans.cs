@@ -146,7 +146,7 @@ namespace IxleVik
         /// <summary>
         /// Linear scan over All. An unknown, null or empty id yields null.
         /// </summary>
-        public static Def Find(string id) { foreach (Def c in All) { if (c.Id == id) return c; } return null; }
+        public static Def Find(string id) { foreach (Def d in All) { if (d.Id == id) return d; } return null; }
         /// <summary>
         /// Ids must be unique because Find returns the first match. Options lists owned talismans
         /// in this array's order, so reordering entries reorders the equip menu.
@@ -229,7 +229,7 @@ namespace IxleVik
         {
             // An unset stored value reads as 0 and becomes one slot. Anything stored outside 1..4
             // is pulled back into range.
-            get { return Mathf.Clamp(Mathf.Max(1, SoulsData.GetInt("TalismanSlots")), 1, MaxSlots); }
+            get { return Mathf.Clamp(SoulsData.GetInt("TalismanSlots"), 1, MaxSlots); }
             // Writes are clamped too, so the stored count never leaves 1..MaxSlots.
             set { SoulsData.SetInt("TalismanSlots", Mathf.Clamp(value, 1, MaxSlots)); }
         }
