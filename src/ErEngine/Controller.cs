@@ -185,10 +185,10 @@ namespace ErEngine
         internal static bool Held(string action) => HeldPath((ZInput.IsGamepadActive() ? Settings.Gamepad : Settings.Keyboard)[action].Value);
 
         /// <summary>'Valheim:Name' follows the game's own button; otherwise an input path such as &lt;Keyboard&gt;/leftShift.</summary>
-        internal static bool HeldPath(string b)
+        internal static bool HeldPath(string binding)
         {
-            if (b.StartsWith("Valheim:")) return ZInput.GetButton(b.Substring(8));
-            return Enum.TryParse(InputDrawer.KeyName(b), true, out KeyCode k) && k != KeyCode.None && Input.GetKey(k);
+            if (binding.StartsWith("Valheim:")) return ZInput.GetButton(binding.Substring(8));
+            return Enum.TryParse(InputDrawer.KeyName(binding), true, out KeyCode k) && k != KeyCode.None && Input.GetKey(k);
         }
     }
 

@@ -68,7 +68,7 @@ namespace ErEngine
             }
             if (best >= 0) { normal = _hits[best].normal; collider = _hits[best].collider; return _hits[best].point.y; }
             // -1000 means no ground. CanEnter then sees a large drop, which always passes, and
-            // Slide never counts it as flat.
+            // Slide never counts it as standing.
             normal = Vector3.up; collider = null; return -1000f;
         }
 
@@ -79,23 +79,23 @@ namespace ErEngine
             if (c == null) return false;
             // The cache is static, so one table is shared by every PhysicsLevel and keyed by
             // Collider.
-            if (!LadderOf.TryGetValue(c, out bool l))
+            if (!LadderOf.TryGetValue(c, out bool ladder))
             {
                 var piece = c.GetComponentInParent<Piece>();
                 // A piece counts as a ladder if its name contains "ladder" in any case, or it
                 // holds an AutoJumpLedge, inactive children included.
-                l = piece != null && (piece.name.IndexOf("ladder", System.StringComparison.OrdinalIgnoreCase) >= 0
+                ladder = piece != null && (piece.name.IndexOf("ladder", System.StringComparison.OrdinalIgnoreCase) >= 0
                     || piece.GetComponentInChildren<AutoJumpLedge>(true) != null);
-                LadderOf[c] = l;
+                LadderOf[c] = ladder;
             }
-            return l;
+            return ladder;
         }
 
         /// <summary>
         /// The steepness test: two thin casts, here and ahead. The ground ahead may rise no more than
         /// 0.35m over the ground here, and no more than 0.35m over the body.
         /// </summary>
-        private bool Steep(Sim.Vec3 pos, float x, float z)
+        private bool NotTooSteep(Sim.Vec3 pos, float x, float z)
         {
             float floor = Cast(pos.X, pos.Z, 0.05f, out _, out _);
             float ahead = Cast(x, z, 0.05f, out _, out _);
@@ -108,22 +108,22 @@ namespace ErEngine
             float h = Ground(pos.X, pos.Z, out Vector3 normal, out Collider collider);
             // Standing means the feet are no more than 5cm above the ground. Only then are slope
             // speed, sliding and climb limits applied.
-            bool flat = pos.Y - h <= 0.05f;
+            bool standing = pos.Y - h <= 0.05f;
             // The body-wide normal drives the steep test and sliding. The narrow one sets
             // GroundNormal and the climb limit.
-            Cast(pos.X, pos.Z, BodyRadius, out Vector3 coreNormal, out _);
+            Cast(pos.X, pos.Z, BodyRadius, out Vector3 wideNormal, out _);
             GroundBody = null;
-            if (flat)
+            if (standing)
             {
-                var b = collider != null ? collider.attachedRigidbody : null;
+                var body = collider != null ? collider.attachedRigidbody : null;
                 // Only a moving (non-kinematic) rigidbody is reported as GroundBody. A kinematic
                 // one leaves it null.
-                GroundBody = b != null && !b.isKinematic ? b : null;
+                GroundBody = body != null && !body.isKinematic ? body : null;
                 GroundCollider = collider;
                 GroundNormal = normal;
                 GroundPoint = Space.ToUnity(new Sim.Vec3(pos.X, h, pos.Z));
-                OnSteep = coreNormal.y < SlideY;
-                float slope = SlopeFactor(coreNormal, delta);
+                OnSteep = wideNormal.y < SlideY;
+                float slope = SlopeFactor(wideNormal, delta);
                 // An uphill slowdown from the wide normal takes priority. Otherwise the narrow
                 // normal's factor applies, so a narrow downhill can still speed the move up.
                 delta *= slope < 1f ? slope : SlopeFactor(normal, delta);
@@ -132,13 +132,13 @@ namespace ErEngine
                 // calls. Elsewhere it falls by 4/60, gone after 15. NoSlide while moving zeroes it
                 // at once.
                 _slippage = NoSlide && moving ? 0f
-                    : coreNormal.y < SlideY ? Mathf.MoveTowards(_slippage, 1f, 1f / 60f)
+                    : wideNormal.y < SlideY ? Mathf.MoveTowards(_slippage, 1f, 1f / 60f)
                     : Mathf.MoveTowards(_slippage, 0f, SlideFade / 60f);
                 if (_slippage > 0f)
                 {
                     // n × (n × up) equals n·n.y − up. It points downhill with length sin(slope),
                     // so at 38° this is 5 × 0.616 ≈ 3.1 m/s, taken per 1/60s tick.
-                    Sim.Vec3 slide = Space.ToSim(Vector3.Cross(coreNormal, Vector3.Cross(coreNormal, Vector3.up)) * (5f / 60f));
+                    Sim.Vec3 slide = Space.ToSim(Vector3.Cross(wideNormal, Vector3.Cross(wideNormal, Vector3.up)) * (5f / 60f));
                     // This blends toward the slide by slippage: at 1 the player's own move is
                     // fully replaced.
                     delta.X += (slide.X - delta.X) * _slippage;
@@ -147,7 +147,7 @@ namespace ErEngine
             }
 
             float nx = pos.X + delta.X, nz = pos.Z + delta.Z;
-            if (flat)
+            if (standing)
             {
                 // Too far up a ramp to take: scale the move down to the most the ground allows.
                 Vector3 into = Space.DirToUnity(delta);
@@ -155,18 +155,18 @@ namespace ErEngine
                 float speed = into.magnitude;
                 // This is the same gradient as b in SlopeFactor, the rise per metre of horizontal
                 // move. Max(n.y, 0.1) keeps a wall normal from dividing by near zero.
-                float cos = speed > 1e-5f ? -(normal.x * into.x + normal.z * into.z) / (speed * Mathf.Max(normal.y, 0.1f)) : 0f; // how steeply the move climbs
-                float climb = speed * cos / (1f / 60f); // the rise per second this move asks of the ground
+                float gradient = speed > 1e-5f ? -(normal.x * into.x + normal.z * into.z) / (speed * Mathf.Max(normal.y, 0.1f)) : 0f; // how steeply the move climbs
+                float climb = speed * gradient / Sim.Player.DT; // the rise per second this move asks of the ground
                 // Example: 0.1m per tick up a gradient of 1 asks 6 m/s, so f = 3.13/6 ≈ 0.52 and
                 // the move is roughly halved.
                 if (climb > MaxClimb) { float f = MaxClimb / climb; nx = pos.X + delta.X * f; nz = pos.Z + delta.Z * f; }
             }
             // The full move is tried first, then X alone, then Z alone. If all three fail, pos
             // stays put.
-            if (CanEnter(pos, nx, nz, flat)) { pos.X = nx; pos.Z = nz; return; }
+            if (CanEnter(pos, nx, nz, standing)) { pos.X = nx; pos.Z = nz; return; }
             // The game slides rather than stops: try each axis alone when the diagonal is blocked.
-            if (CanEnter(pos, nx, pos.Z, flat)) { pos.X = nx; return; }
-            if (CanEnter(pos, pos.X, nz, flat)) pos.Z = nz;
+            if (CanEnter(pos, nx, pos.Z, standing)) { pos.X = nx; return; }
+            if (CanEnter(pos, pos.X, nz, standing)) pos.Z = nz;
         }
 
         /// <summary>
@@ -178,13 +178,13 @@ namespace ErEngine
         {
             if (Wall(pos, x, z)) return false;
             // h is how far the target ground lies above the feet; negative is a drop.
-            float h = Ground(x, z, out _, out Collider co) - pos.Y;
-            if (!onFoot) return h <= 0.35f || Steep(pos, x, z);
+            float h = Ground(x, z, out _, out Collider collider) - pos.Y;
+            if (!onFoot) return h <= 0.35f || NotTooSteep(pos, x, z);
             if (h <= 0.02f) return true; // on the ground you are on: no climbing
-            if (Ladder(co)) return h <= LadderStep; // between the rungs: Valheim's hop-up
+            if (Ladder(collider)) return h <= LadderStep; // between the rungs: Valheim's hop-up
             // The body-wide normal at the target must be no steeper than 70 degrees.
-            Cast(x, z, BodyRadius, out Vector3 top, out _);
-            return h <= 0.35f && top.y >= ClimbY;
+            Cast(x, z, BodyRadius, out Vector3 targetNormal, out _);
+            return h <= 0.35f && targetNormal.y >= ClimbY;
         }
 
         /// <summary>
@@ -208,11 +208,11 @@ namespace ErEngine
         {
             Vector3 d = Space.DirToUnity(delta);
             d.y = 0f;
-            float p = d.magnitude;
-            if (p < 1e-5f) return 1f;
+            float length = d.magnitude;
+            if (length < 1e-5f) return 1f;
             // b is the gradient along the move. Example: b = 1 (45° uphill) gives 0.707, and b =
             // -1 gives t = -0.707 and a factor of about 1.18.
-            float b = -(n.x * d.x + n.z * d.z) / (p * Mathf.Max(n.y, 0.1f));
+            float b = -(n.x * d.x + n.z * d.z) / (length * Mathf.Max(n.y, 0.1f));
             float t = b / Mathf.Sqrt(1f + b * b);
             return t <= 0f ? 1f - 0.25f * t : 1f / Mathf.Sqrt(1f + b * b);
         }

@@ -241,42 +241,42 @@ namespace ErEngine
             Enabled = Bind(c, GENERAL, "Enabled", true, "Master switch. Off, Valheim's own combat is untouched.", "General");
             ToggleKey = Bind(c, GENERAL, "ToggleKey", new KeyboardShortcut(), "Optional key that flips Enabled. Unbound by default.", "General");
             // ConfigurationManager lists a higher Order higher, so counting down from 100 keeps
-            // the controls in the order they are bound here. tw reads and lowers this counter on
+            // the controls in the order they are bound here. controlsDesc reads and lowers this counter on
             // each call.
             int order = 100;          // all the descriptions of the ordering group below count down together
-            SeparateSprint = Bind(c, CONTROLS, "SeparateSprint", false, tw("Off: one button, tap to dodge and hold to sprint (Elden Ring). On: Dodge only dodges and Sprint sprints.", null), "Input - Behaviour");
-            Dodge = Bind(c, CONTROLS, "DodgeTrigger", DodgeTrigger.Release, tw("Release (Elden Ring): the dodge comes out when the button is let go. Press: as soon as it goes down. With SeparateSprint on, the dodge always comes out on press. With SeparateSprint off, Press leaves no way to sprint on that button.", null), "Input - Behaviour");
-            EmptyHandGuard = Bind(c, CONTROLS, "EmptyHandGuard", true, tw("On (default): with nothing in the left hand, the guard button guards with the right-hand weapon, held in both hands. Off (Elden Ring): it throws a left punch instead.", null), "Input - Behaviour");
+            SeparateSprint = Bind(c, CONTROLS, "SeparateSprint", false, controlsDesc("Off: one button, tap to dodge and hold to sprint (Elden Ring). On: Dodge only dodges and Sprint sprints.", null), "Input - Behaviour");
+            Dodge = Bind(c, CONTROLS, "DodgeTrigger", DodgeTrigger.Release, controlsDesc("Release (Elden Ring): the dodge comes out when the button is let go. Press: as soon as it goes down. With SeparateSprint on, the dodge always comes out on press. With SeparateSprint off, Press leaves no way to sprint on that button.", null), "Input - Behaviour");
+            EmptyHandGuard = Bind(c, CONTROLS, "EmptyHandGuard", true, controlsDesc("On (default): with nothing in the left hand, the guard button guards with the right-hand weapon, held in both hands. Off (Elden Ring): it throws a left punch instead.", null), "Input - Behaviour");
             // Switches EmptyHandGuard on once per install.
-            var egc = c.Bind<int>("Z - Internal", "EmptyHandGuard revision", 0, new ConfigDescription("Internal: don't change.", null, new ConfigurationManagerAttributes { Browsable = false }));
+            var guardRevision = c.Bind<int>("Z - Internal", "EmptyHandGuard revision", 0, new ConfigDescription("Internal: don't change.", null, new ConfigurationManagerAttributes { Browsable = false }));
             // The hidden revision entry starts at 0. The first run that sees it forces
             // EmptyHandGuard on and records 1; after that the player's own choice is kept.
-            if (egc.Value < 1)
+            if (guardRevision.Value < 1)
             {
                 EmptyHandGuard.Value = true;
-                egc.Value = 1;
+                guardRevision.Value = 1;
             }
-            ValheimEmptyHanded = Bind(c, CONTROLS, "ValheimEmptyHanded", false, tw("On: with nothing in either hand, Valheim's own movement, jumping, physics and animations take over (as with a tool or a bow). Off: bare hands are Elden Ring's fists (the BareHands moveset)."));
-            GuardTowardCamera = Bind(c, CONTROLS, "GuardTowardCamera", false, tw("Off (Elden Ring): guarding unlocked, the player turns the way it moves. On (Valheim-like): while guarding it faces the crosshair (the camera's way) and moves sideways and back as when locked on. Also for EmptyHandGuard's guard."));
-            FreeAimVertical = Bind(c, CONTROLS, "FreeAimVertical", 10, tw("Unlocked, attacks aim up or down the way the camera looks, as in Elden Ring, by up to this many degrees either way (the swing's reach and the upper body tilt about the hips). 0 = off.", new AcceptableValueRange<int>(0, 30)));
-            InstantJump = Bind(c, CONTROLS, "InstantJump", true, tw("Off (Elden Ring): a jump crouches before it leaves the ground. On (Valheim-like): it leaves the ground at once.", null));
-            LockOnRange = Bind(c, CONTROLS, "LockOnRange", 30, tw("How far away (metres) an enemy can be locked on to; a lock breaks at half as far again. Elden Ring's sandbox used 15.", new AcceptableValueRange<int>(10, 60)));
-            NoLockOnRecentre = Bind(c, CONTROLS, "NoLockOnRecentre", true, tw("On: the lock-on button does nothing when there is nothing to lock onto. Off (Elden Ring): it recentres the camera behind the player.", null));
-            CameraAutoRotation = Bind(c, CONTROLS, "CameraAutoRotation", true, tw("On (Elden Ring): with a gamepad and no lock-on, the camera gently turns to follow the way the player moves (not while the right stick turns it, nor for 3 seconds after). Off: the camera turns only by the right stick.", null));
-            LockSwitchFlick = Bind(c, CONTROLS, "LockOnSwitchFlick", 45, tw("Locked on, flick the mouse this far (pixels, within about a fifth of a second) left or right to switch to the next target that way; the right stick switches when pushed over. Higher: a bigger flick.", new AcceptableValueRange<int>(10, 400)), "Input - Behaviour");
+            ValheimEmptyHanded = Bind(c, CONTROLS, "ValheimEmptyHanded", false, controlsDesc("On: with nothing in either hand, Valheim's own movement, jumping, physics and animations take over (as with a tool or a bow). Off: bare hands are Elden Ring's fists (the BareHands moveset)."));
+            GuardTowardCamera = Bind(c, CONTROLS, "GuardTowardCamera", false, controlsDesc("Off (Elden Ring): guarding unlocked, the player turns the way it moves. On (Valheim-like): while guarding it faces the crosshair (the camera's way) and moves sideways and back as when locked on. Also for EmptyHandGuard's guard."));
+            FreeAimVertical = Bind(c, CONTROLS, "FreeAimVertical", 10, controlsDesc("Unlocked, attacks aim up or down the way the camera looks, as in Elden Ring, by up to this many degrees either way (the swing's reach and the upper body tilt about the hips). 0 = off.", new AcceptableValueRange<int>(0, 30)));
+            InstantJump = Bind(c, CONTROLS, "InstantJump", true, controlsDesc("Off (Elden Ring): a jump crouches before it leaves the ground. On (Valheim-like): it leaves the ground at once.", null));
+            LockOnRange = Bind(c, CONTROLS, "LockOnRange", 30, controlsDesc("How far away (metres) an enemy can be locked on to; a lock breaks at half as far again. Elden Ring's sandbox used 15.", new AcceptableValueRange<int>(10, 60)));
+            NoLockOnRecentre = Bind(c, CONTROLS, "NoLockOnRecentre", true, controlsDesc("On: the lock-on button does nothing when there is nothing to lock onto. Off (Elden Ring): it recentres the camera behind the player.", null));
+            CameraAutoRotation = Bind(c, CONTROLS, "CameraAutoRotation", true, controlsDesc("On (Elden Ring): with a gamepad and no lock-on, the camera gently turns to follow the way the player moves (not while the right stick turns it, nor for 3 seconds after). Off: the camera turns only by the right stick.", null));
+            LockSwitchFlick = Bind(c, CONTROLS, "LockOnSwitchFlick", 45, controlsDesc("Locked on, flick the mouse this far (pixels, within about a fifth of a second) left or right to switch to the next target that way; the right stick switches when pushed over. Higher: a bigger flick.", new AcceptableValueRange<int>(10, 400)), "Input - Behaviour");
             // As with the other settings, the quoted key, not the field name, is what the saved
             // value is stored under.
-            AutoLockOn = Bind(c, CONTROLS, "ToggleAutoLock-On", true, tw("Set auto lock-on to new target when former target dies: the lock moves to the enemy nearest the crosshair, as Elden Ring's Auto Lock-On. Off: the lock ends with the target."));
-            AutoTarget = Bind(c, CONTROLS, "UnlockedAimAssist", false, tw("Automatically target an enemy when attacking with no lock, as Elden Ring's Auto Target: an attack turns toward the nearest enemy within 6 m in the direction pushed (or faced), as far as the attack can turn, without locking on."));
-            LeftJoystickInventory = Bind(c, CONTROLS, "LeftJoystickInventory", true, tw("Gamepad, inventory open. Off (Valheim): the left stick and the D-pad move the selection and the player stands still. On: the left stick walks and only the D-pad moves the selection."));
-            DodgeInInventory = Bind(c, CONTROLS, "DodgeInInventory", true, tw("Gamepad, inventory open. Off (Valheim): B closes the inventory. On: B dodges and sprints as usual (with LeftJoystickInventory, in the stick's direction) and only Y closes the inventory. B still closes the dialogs opened from it (split, skills...)."));
+            AutoLockOn = Bind(c, CONTROLS, "ToggleAutoLock-On", true, controlsDesc("Set auto lock-on to new target when former target dies: the lock moves to the enemy nearest the crosshair, as Elden Ring's Auto Lock-On. Off: the lock ends with the target."));
+            AutoTarget = Bind(c, CONTROLS, "UnlockedAimAssist", false, controlsDesc("Automatically target an enemy when attacking with no lock, as Elden Ring's Auto Target: an attack turns toward the nearest enemy within 6 m in the direction pushed (or faced), as far as the attack can turn, without locking on."));
+            LeftJoystickInventory = Bind(c, CONTROLS, "LeftJoystickInventory", true, controlsDesc("Gamepad, inventory open. Off (Valheim): the left stick and the D-pad move the selection and the player stands still. On: the left stick walks and only the D-pad moves the selection."));
+            DodgeInInventory = Bind(c, CONTROLS, "DodgeInInventory", true, controlsDesc("Gamepad, inventory open. Off (Valheim): B closes the inventory. On: B dodges and sprints as usual (with LeftJoystickInventory, in the stick's direction) and only Y closes the inventory. B still closes the dialogs opened from it (split, skills...)."));
 
-            foreach (string[] a in Actions)
+            foreach (string[] action in Actions)
             {
                 // The old Input sections are passed as was, so bindings saved there carry over to
                 // the numbered sections.
-                Keyboard[a[0]] = Bind(c, KEYBOARD, a[0], a[1], new ConfigDescription(a[3] + " Set, then press the key or mouse button. 'Valheim:Name' follows Valheim's own binding for that button; otherwise an input path such as <Keyboard>/capsLock.", null, InputDrawer.For(false)), "Input - Keyboard & Mouse");
-                Gamepad[a[0]] = Bind(c, GAMEPAD, a[0], a[2], new ConfigDescription(a[3] + " Set, then press the gamepad button; 'Valheim:Name' follows Valheim's own binding (JoyUse: its Use button); or an input path such as <Gamepad>/buttonEast, empty for none.", null, InputDrawer.For(true)), "Input - Gamepad");
+                Keyboard[action[0]] = Bind(c, KEYBOARD, action[0], action[1], new ConfigDescription(action[3] + " Set, then press the key or mouse button. 'Valheim:Name' follows Valheim's own binding for that button; otherwise an input path such as <Keyboard>/capsLock.", null, InputDrawer.For(false)), "Input - Keyboard & Mouse");
+                Gamepad[action[0]] = Bind(c, GAMEPAD, action[0], action[2], new ConfigDescription(action[3] + " Set, then press the gamepad button; 'Valheim:Name' follows Valheim's own binding (JoyUse: its Use button); or an input path such as <Gamepad>/buttonEast, empty for none.", null, InputDrawer.For(true)), "Input - Gamepad");
             }
 
             // An earlier default, replaced by Valheim's own gamepad Use binding.
@@ -284,7 +284,7 @@ namespace ErEngine
                 Gamepad["TwoHandModifier"].Value = "Valheim:JoyUse";
 
             var position = Movesets.Length;
-            foreach (string[] m in Movesets)
+            foreach (string[] moveset in Movesets)
             {
                 // Old class names left in the file are mapped to their current names first.
                 foreach (string section in new[] { "Weapons", MOVESETS })
@@ -293,20 +293,20 @@ namespace ErEngine
                     // MOVESETS; an old name outside ErClasses would not pass the
                     // AcceptableValueList. For example, Inseparable Sword saved under Weapons ends
                     // up as Knight's Greatsword, which ClassFor shows as Inseparable Sword again.
-                    if (_orphans != null && _orphans.TryGetValue(new ConfigDefinition(section, m[0]), out string prior) &&
+                    if (_orphans != null && _orphans.TryGetValue(new ConfigDefinition(section, moveset[0]), out string prior) &&
                         Renamed.TryGetValue(prior, out string now))
                     {
-                        _orphans[new ConfigDefinition(section, m[0])] = now;
+                        _orphans[new ConfigDefinition(section, moveset[0])] = now;
                     }
                 }
                 // Order counts down from Movesets.Length, so BareHands gets 11 and Knuckles gets
                 // 1, and the list keeps the array's order. ThrowSpears has the default Order of 0,
                 // so it comes after them.
-                ConfigEntry<string> setting = Bind(c, MOVESETS, m[0], m[1], new ConfigDescription(m[2] + " Any Elden Ring class can be picked.", new AcceptableValueList<string>(ErClasses), new ConfigurationManagerAttributes { Order = position-- }), "Weapons");
+                ConfigEntry<string> setting = Bind(c, MOVESETS, moveset[0], moveset[1], new ConfigDescription(moveset[2] + " Any Elden Ring class can be picked.", new AcceptableValueList<string>(ErClasses), new ConfigurationManagerAttributes { Order = position-- }), "Weapons");
                 // A reader can compare MovesetVersion with a value it kept to tell that some
                 // moveset setting changed.
                 setting.SettingChanged += (_, __) => MovesetVersion++;
-                Moveset[m[0]] = setting;
+                Moveset[moveset[0]] = setting;
             }
 
             WeaponMovesets.Bind(c);
@@ -323,15 +323,15 @@ namespace ErEngine
             // Formerly under Weapons.
             ThrowSpears = Bind(c, MOVESETS, "ThrowSpears", false, "Off (Elden Ring's Smithscript Spear): the spear heavy throws a spear and the one in your hand stays. On (Valheim): the spear itself flies, leaves your inventory and lands where it hits, to be picked up.", "Weapons");
 
-            // tx counts this down the same way: DamageScale gets 100, GuardBlowPercent 99 and
+            // combatDesc counts this down the same way: DamageScale gets 100, GuardBlowPercent 99 and
             // HitStop 98.
-            int combat = 100;          // and the combat ones below
-            DamageScale = Bind(c, COMBAT, "DamageScale", 1f, tx("Multiplies the damage of every Eldenheim swing (1 = the weapon's own damage on a first light attack).", null), "Balance");
-            GuardBlowPercent = Bind(c, COMBAT, "GuardBlowPercent", 85, tx("A blocked blow that alone fills at least this percent of Valheim's block meter, without filling it, throws the player back in Elden Ring's back roll. A full meter is a guard break instead, so 100 = never.", new AcceptableValueRange<int>(0, 100)), "Balance");
-            HitStop = Bind(c, COMBAT, "HitStop", false, tx("Elden Ring's hit-stop: the attacker's swing and the target freeze for a moment when a hit lands. Off: swings carry straight through.", null), "Visuals");
-            KnockdownPercent = Bind(c, COMBAT, "KnockdownPercent", 50, tx("A single hit taking at least this percent of maximum health (after armour) knocks the player down, as Elden Ring's knockdown; smaller hits don't stagger.", new AcceptableValueRange<int>(0, 100)), "Balance");
-            RemoveBlockForce = Bind(c, COMBAT, "RemoveBlockForce", true, tx("On (Elden Ring): blocking a melee blow doesn't push the attacker back. Off (Valheim): the guarding item's Block Force shoves it away."));
-            WeaponKnockbackScale = Bind(c, COMBAT, "WeaponKnockbackScale", 1f, tx("Multiplies how far Eldenheim's hits push what they strike (Valheim's weapon knockback, its Attack Force). 1 = Valheim's; lower it for weapons such as maces that shove enemies far away, 0 = no push.", new AcceptableValueRange<float>(0f, 2f)));
+            int combatOrder = 100;          // and the combat ones below
+            DamageScale = Bind(c, COMBAT, "DamageScale", 1f, combatDesc("Multiplies the damage of every Eldenheim swing (1 = the weapon's own damage on a first light attack).", null), "Balance");
+            GuardBlowPercent = Bind(c, COMBAT, "GuardBlowPercent", 85, combatDesc("A blocked blow that alone fills at least this percent of Valheim's block meter, without filling it, throws the player back in Elden Ring's back roll. A full meter is a guard break instead, so 100 = never.", new AcceptableValueRange<int>(0, 100)), "Balance");
+            HitStop = Bind(c, COMBAT, "HitStop", false, combatDesc("Elden Ring's hit-stop: the attacker's swing and the target freeze for a moment when a hit lands. Off: swings carry straight through.", null), "Visuals");
+            KnockdownPercent = Bind(c, COMBAT, "KnockdownPercent", 50, combatDesc("A single hit taking at least this percent of maximum health (after armour) knocks the player down, as Elden Ring's knockdown; smaller hits don't stagger.", new AcceptableValueRange<int>(0, 100)), "Balance");
+            RemoveBlockForce = Bind(c, COMBAT, "RemoveBlockForce", true, combatDesc("On (Elden Ring): blocking a melee blow doesn't push the attacker back. Off (Valheim): the guarding item's Block Force shoves it away."));
+            WeaponKnockbackScale = Bind(c, COMBAT, "WeaponKnockbackScale", 1f, combatDesc("Multiplies how far Eldenheim's hits push what they strike (Valheim's weapon knockback, its Attack Force). 1 = Valheim's; lower it for weapons such as maces that shove enemies far away, 0 = no push.", new AcceptableValueRange<float>(0f, 2f)));
 
             // The handler is added after Bind, so a value read from the file keeps its decimals
             // until it next changes. For example, 0.47 set in the manager becomes 0.5, which
@@ -344,8 +344,8 @@ namespace ErEngine
             };
             // The file key is StaggerScale, not the field's name. Saved values are found by the
             // key, so changing it would leave them orphaned.
-            PoiseScale = Bind(c, COMBAT, "StaggerScale", 1f, tx("Multiplies how much each swing staggers.", null), "Balance");
-            ValheimIframes = Bind(c, COMBAT, "ValheimIframes", false, tx("Off (Elden Ring): rolls are invincible for frames 0-13 at 30 per second (0.43 s; 0-12 when heavily loaded), the backstep for 0-7 (0.23 s). On (Valheim): every roll and backstep is invincible from its start for as long as Valheim's own dodge is (up to its dodge clip's DodgeMortal event, read from the game; the log line \"Valheim's dodge\" gives it)."));
+            PoiseScale = Bind(c, COMBAT, "StaggerScale", 1f, combatDesc("Multiplies how much each swing staggers.", null), "Balance");
+            ValheimIframes = Bind(c, COMBAT, "ValheimIframes", false, combatDesc("Off (Elden Ring): rolls are invincible for frames 0-13 at 30 per second (0.43 s; 0-12 when heavily loaded), the backstep for 0-7 (0.23 s). On (Valheim): every roll and backstep is invincible from its start for as long as Valheim's own dodge is (up to its dodge clip's DodgeMortal event, read from the game; the log line \"Valheim's dodge\" gives it)."));
             NegativeStamina = Bind(c, STAMINA, "NegativeStamina", true, "On (Elden Ring): any attack can start while there is stamina left, whatever it costs. One that runs the bar dry leaves it empty (flashing red) until that attack is over, so no chain goes on and the next press is a first attack; then it refills as usual. Off (Valheim): an attack needs its whole cost.", "Balance");
             StaminaRegenRate = Bind(c, STAMINA, "StaminaRegenRate", 100, new ConfigDescription("Stamina regeneration, in percent: Valheim's own world setting (setkey staminaregenrate), applied while Eldenheim is enabled. 100 = vanilla.", new AcceptableValueRange<int>(25, 400)), "Balance");
             SneakStamina = Bind(c, STAMINA, "SneakStamina", true, "On: sneaking (crouched and moving) drains stamina as in Valheim. Off (Elden Ring): crouching is free. Sneak skill is raised either way.", "Balance");
@@ -391,17 +391,17 @@ namespace ErEngine
             EventLog = Bind(c, DEBUG, "EventLog", false, "Writes every swing, hit, stamina use and reaction to the BepInEx log and results.log. Each line is a disk write, so leave it off when playing.");
 
             // Each call takes the current order and lowers it, so the descriptions must be built
-            // in the order they should be listed. tw is used only for the controls.
-            ConfigDescription tw(string text, AcceptableValueBase range = null)
+            // in the order they should be listed. controlsDesc is used only for the controls.
+            ConfigDescription controlsDesc(string text, AcceptableValueBase range = null)
             {
                 return new ConfigDescription(text, range, new ConfigurationManagerAttributes { Order = order-- });
             }
 
-            // This works like tw but uses the separate combat counter, so each group starts at
+            // This works like controlsDesc but uses the separate combat counter, so each group starts at
             // 100.
-            ConfigDescription tx(string text, AcceptableValueBase range = null)
+            ConfigDescription combatDesc(string text, AcceptableValueBase range = null)
             {
-                return new ConfigDescription(text, range, new ConfigurationManagerAttributes { Order = combat-- });
+                return new ConfigDescription(text, range, new ConfigurationManagerAttributes { Order = combatOrder-- });
             }
         }
     }

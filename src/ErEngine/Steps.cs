@@ -76,7 +76,7 @@ namespace ErEngine
             if (act && (_lastState != Sim.StateKind.Act || !p.Act.Id.Equals(_lastAct) || p.Act.F < _lastF))
             {
                 Sim.ActionTag tag = p.Act.Id.Tag;
-                if ((byte)tag <= 2) // the first three tags are the dodges: the engine's own dodge effects, so nearby clients hear the roll too
+                if (tag <= Sim.ActionTag.Backstep) // the first three tags are the dodges: the engine's own dodge effects, so nearby clients hear the roll too
                 {
                     // The dodge effect takes no facing (identity rotation); the jump's takes the
                     // player's rotation.
@@ -122,14 +122,14 @@ namespace ErEngine
             // Example: at WALK_SPEED + 0.2 this is a walk step, and at WALK_SPEED + 0.4 it is a
             // plain step.
             bool walking = !sprinting && speed <= Sim.ErData.WALK_SPEED + 0.3f; // the walk threshold, with slack
-            bool run = Running.Invoke(_vp), walk = Walking.Invoke(_vp);
+            bool wasRunning = Running.Invoke(_vp), wasWalking = Walking.Invoke(_vp);
             // FootStep reads these flags to pick its sound. They are set only for this call and
             // restored in finally, even if OnFoot throws.
             Running.Invoke(_vp) = sprinting; Walking.Invoke(_vp) = walking;
             Last = sprinting ? "run step" : walking ? "walk step" : "step";
             // Without a matching foot transform, the effect spawns at the player.
             try { OnFoot.Invoke(_footStep, new object[] { _feet[side] != null ? _feet[side] : _vp.transform }); }
-            finally { Running.Invoke(_vp) = run; Walking.Invoke(_vp) = walk; }
+            finally { Running.Invoke(_vp) = wasRunning; Walking.Invoke(_vp) = wasWalking; }
         }
     }
 }

@@ -26,7 +26,7 @@ namespace ErEngine
             var d = new Dictionary<string, string>();
             // Prefab keys and "@" type keys never collide. A prefab listed twice keeps its later
             // class.
-            foreach (var t in Unique) foreach (var p in t.prefabs) d[p] = t.single;
+            foreach (var t in Unique) foreach (var p in t.prefabs) d[p] = t.erClass;
             // Type defaults are read from Settings.Moveset now, so only entries it already holds
             // reach the defaults.
             foreach (var kv in Settings.Moveset) d["@" + kv.Key] = kv.Value.Value;
@@ -38,7 +38,7 @@ namespace ErEngine
                 null, new object[] { new ConfigurationManagerAttributes { Browsable = false } }));
             // Your list lives in its own section but starts from the same defaults as the
             // server's.
-            MyList = c.Bind("5 - Movesets", "MyWeaponMovesets", defaults, new ConfigDescription(
+            MyList = c.Bind(Settings.MOVESETS, "MyWeaponMovesets", defaults, new ConfigDescription(
                 "Your own weapon movesets, used on servers that let players choose. Edit them in F8 > Weapon movesets.",
                 null, new object[] { new ConfigurationManagerAttributes { Browsable = false } }));
 
@@ -63,7 +63,7 @@ namespace ErEngine
             : "Your weapon movesets. On a server you host, every player uses these unless you let players choose.";
 
         /// <summary>The value a key has in the list's default text, or null.</summary>
-        public static string Starting(string key) => Read((string)(UsingOwn ? MyList : ServerList).DefaultValue).TryGetValue(key, out string v) ? v : null;
+        public static string Starting(string key) => Read((string)InUse.DefaultValue).TryGetValue(key, out string v) ? v : null;
 
         /// <summary>
         /// Every Elden Ring class this game's blades could take after, in the menu's families.
@@ -96,7 +96,7 @@ namespace ErEngine
         /// <summary>
         /// The game's unique weapons and their variants, each with the class it gets by default.
         /// </summary>
-        private static readonly (string[] prefabs, string single)[] Unique =
+        private static readonly (string[] prefabs, string erClass)[] Unique =
         {
             (new[]{ "SpearSplitner", "SpearSplitner_Blood", "SpearSplitner_Lightning", "SpearSplitner_Nature" }, "Cross-Naginata"),
             (new[]{ "SpearGold", "SpearGold_BloodLightning", "SpearGold_FrostFire" }, "Guardian's Swordspear"),
@@ -127,26 +127,26 @@ namespace ErEngine
         private static Dictionary<string, string> parsed = new Dictionary<string, string>();
         private static Dictionary<string, string> Map()
         {
-            string t = InUse != null ? InUse.Value : "";
+            string text = InUse != null ? InUse.Value : "";
             // String == compares contents, so equal text reuses the parse. parsedText starts null,
             // so even "" is parsed once.
-            if (t == parsedText) return parsed;
-            parsedText = t;
+            if (text == parsedText) return parsed;
+            parsedText = text;
             // The cached dictionary is shared; callers that change it must copy it first, as Set
             // does.
-            return parsed = Read(t);
+            return parsed = Read(text);
         }
 
-        private static Dictionary<string, string> Read(string t)
+        private static Dictionary<string, string> Read(string text)
         {
             var d = new Dictionary<string, string>();
-            foreach (string entry in (t ?? "").Split(';'))
+            foreach (string entry in (text ?? "").Split(';'))
             {
-                int e = entry.IndexOf('=');
+                int eq = entry.IndexOf('=');
                 // A missing '=' or nothing before it drops the entry. Example: "A=B; =C; D" reads
                 // as {A=B}. A repeated key keeps its last value.
-                if (e <= 0) continue;
-                string k = entry.Substring(0, e).Trim(), v = entry.Substring(e + 1).Trim();
+                if (eq <= 0) continue;
+                string k = entry.Substring(0, eq).Trim(), v = entry.Substring(eq + 1).Trim();
                 // "X=" with an empty class sets nothing, so the key falls back to its type.
                 if (k.Length > 0 && v.Length > 0) d[k] = v;
             }
@@ -154,15 +154,15 @@ namespace ErEngine
         }
         private static string Write(Dictionary<string, string> d)
         {
-            var b = new StringBuilder();
+            var sb = new StringBuilder();
             // Type keys come first, then prefabs, each sorted by key. Example: {SwordGold=X,
             // @Knives=Dagger} writes "@Knives=Dagger; SwordGold=X".
             foreach (var kv in d.OrderBy(k => k.Key.StartsWith("@") ? 0 : 1).ThenBy(k => k.Key))
             {
-                if (b.Length > 0) b.Append("; ");
-                b.Append(kv.Key).Append('=').Append(kv.Value);
+                if (sb.Length > 0) sb.Append("; ");
+                sb.Append(kv.Key).Append('=').Append(kv.Value);
             }
-            return b.ToString();
+            return sb.ToString();
         }
 
         public static string TypeDefault(string type) =>

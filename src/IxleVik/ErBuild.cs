@@ -66,12 +66,12 @@ namespace IxleVik
                 return;
             }
             var files = new Dictionary<string, byte[]>();
-            foreach (var key in ErArchives.Keys)
+            foreach (var archive in ErArchives.Keys)
             {
-                string bhd = key.Key == "sd" ? Path.Combine(game, "sd", "sd.bhd") : Path.Combine(game, key.Key + ".bhd");
+                string bhd = archive.Key == "sd" ? Path.Combine(game, "sd", "sd.bhd") : Path.Combine(game, archive.Key + ".bhd");
                 if (!File.Exists(bhd)) continue;
-                status = "Building Elden Ring data: reading " + key.Key + "...";
-                foreach (var f in ErArchives.Extract(ErExtract.Files, bhd, Path.ChangeExtension(bhd, ".bdt"), key.Value, true, null)) files[f.Key] = f.Value;
+                status = "Building Elden Ring data: reading " + archive.Key + "...";
+                foreach (var f in ErArchives.Extract(ErExtract.Files, bhd, Path.ChangeExtension(bhd, ".bdt"), archive.Value, true, null)) files[f.Key] = f.Value;
             }
             var src = new ErExtract.Source(files);
             var names = ErBake.ClipNames(src, (new List<ErExtract.WeaponInfo>(), new List<ErExtract.Attack>(), new List<ErExtract.Air>()));
@@ -96,8 +96,8 @@ namespace IxleVik
                 Path.Combine(home, ".steam", "steam", "steamapps", "common", "ELDEN RING"),
                 Path.Combine(home, ".local", "share", "Steam", "steamapps", "common", "ELDEN RING"),
             };
-            foreach (string p in places)
-                foreach (string game in new[] { Path.Combine(p, "Game"), p })
+            foreach (string place in places)
+                foreach (string game in new[] { Path.Combine(place, "Game"), place })
                     if (File.Exists(Path.Combine(game, "Data0.bhd"))) return game;
             return null;
         }

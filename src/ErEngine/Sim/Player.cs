@@ -130,17 +130,17 @@ namespace ErEngine.Sim
             Sprinting = m > 0.1f && c.Sprint && !Crouching;
             Speed = m <= 0.1f ? 0f : Sprinting ? ErData.SPRINT_SPEED : Crouching || m < 0.5f ? ErData.WALK_SPEED : ErData.RUN_SPEED;
             // Any action but the jump needs some stamina left, whatever it costs.
-            bool fresh = Stamina > 0f;
+            bool hasStamina = Stamina > 0f;
             if (c.Jump) Start(ActionTag.Jump, AttackKind.Light1);
-            else if (fresh && c.Dodge)
+            else if (hasStamina && c.Dodge)
             {
                 Start(m > 0.1f ? ActionTag.Roll : ActionTag.Backstep, AttackKind.Light1);
                 Stamina -= TalismanEffects.DodgeCost(ErData.DODGE_STAMINA);
                 DodgeIframes = m > 0.1f ? ErData.ROLL_IFRAMES : ErData.BACKSTEP_IFRAMES;
                 DodgeIframes += TalismanEffects.ExtraIframes(this);
             }
-            else if (fresh && c.Light) Attack(c.Sprint && m > 0.1f ? AttackKind.RunLight : AttackKind.Light1, ErData.LIGHT_STAMINA);
-            else if (fresh && c.Heavy)
+            else if (hasStamina && c.Light) Attack(c.Sprint && m > 0.1f ? AttackKind.RunLight : AttackKind.Light1, ErData.LIGHT_STAMINA);
+            else if (hasStamina && c.Heavy)
             {
                 Attack(AttackKind.HeavyCharge, ErData.HEAVY_STAMINA);
                 // A parry's Elder Brand: this charge starts full.
@@ -165,7 +165,7 @@ namespace ErEngine.Sim
         /// <summary>A hit of this share of max health: false when a dodge's i-frames let it pass.</summary>
         public bool Hit(float share)
         {
-            if (State == StateKind.Act && (byte)Act.Id.Tag <= 2 && Act.F <= DodgeIframes) { TalismanEffects.OnDodged(); return false; }
+            if (State == StateKind.Act && Act.Id.Tag <= ActionTag.Backstep && Act.F <= DodgeIframes) { TalismanEffects.OnDodged(); return false; }
             float k = TalismanEffects.KnockdownScale(this, share);
             // 0 cancels the knockdown; above 1 the hit must take that much more.
             if (k > 0f && share >= Settings.KnockdownPercent.Value / 100f * k) Start(ActionTag.Hurt, AttackKind.Light1);

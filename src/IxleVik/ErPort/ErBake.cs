@@ -38,21 +38,21 @@ namespace IxleVik.ErPort
         /// 25 body bones, then 15 finger bones per side (left side first), 55 in all.
         /// </summary>
         static string[] BuildLean() {
-            var l = new List<string> { "RootPos", "Pelvis", "Spine", "Spine1", "Spine2", "Neck", "Head",
+            var bones = new List<string> { "RootPos", "Pelvis", "Spine", "Spine1", "Spine2", "Neck", "Head",
                 "L_Clavicle", "L_UpperArm", "L_Forearm", "L_Hand", "R_Clavicle", "R_UpperArm", "R_Forearm", "R_Hand",
                 "L_Thigh", "L_Calf", "L_Foot", "L_Toe0", "R_Thigh", "R_Calf", "R_Foot", "R_Toe0", "L_Weapon", "R_Weapon" };
             foreach (string side in new[] { "L_", "R_" })
                 foreach (string f in new[] { "Finger0", "Finger01", "Finger02", "Finger1", "Finger11", "Finger12", "Finger2",
                                              "Finger21", "Finger22", "Finger3", "Finger31", "Finger32", "Finger4", "Finger41", "Finger42" })
-                    l.Add(side + f);
-            return l.ToArray();
+                    bones.Add(side + f);
+            return bones.ToArray();
         }
         // Bones whose model-space positions are written per frame as well.
         static readonly string[] Positioned = { "RootPos", "Pelvis", "L_Weapon", "R_Weapon", "L_Foot", "R_Foot", "L_Hand", "R_Hand", "Head" };
 
         // (anim file, clip id) for every clip the game fetches by name.
-        public static List<(string name, long hash)> WantedClips(ErExtract.Source src,
-                (List<ErExtract.WeaponInfo> weapons, List<ErExtract.Attack> attacks, List<ErExtract.Air> air) g) {
+        public static List<(string anim, long id)> WantedClips(ErExtract.Source src,
+                (List<ErExtract.WeaponInfo> weapons, List<ErExtract.Attack> attacks, List<ErExtract.Air> air) gameParams) {
             // Base, reactions, extras, swaps and stance clips are kept only if the source holds
             // them. Attacks and air clips are added after that filter, so they are never dropped
             // by it.
@@ -61,16 +61,16 @@ namespace IxleVik.ErPort
             foreach (var (_, anim, id) in ErExtract.Reactions) wanted.Add((anim, id));
             foreach (var (anim, id) in Extra) wanted.Add((anim, id));
             foreach (var (_, source, target) in ErExtract.Swaps) { wanted.Add(("a00", source)); wanted.Add(("a00", target)); }
-            foreach (var w in g.weapons) {
+            foreach (var w in gameParams.weapons) {
                 // Two-digit minimum: 3 gives "a03", 125 gives "a125".
-                string a = $"a{w.Stance1:00}", b = $"a{w.Stance2:00}";
-                wanted.Add((a, StanceIdle)); wanted.Add((a, StanceGuard));
-                wanted.Add((b, StanceIdle)); wanted.Add((b, StanceGuard));
-                foreach (int l in StanceLocomotion) wanted.Add((b, l));
+                string stance1 = $"a{w.Stance1:00}", stance2 = $"a{w.Stance2:00}";
+                wanted.Add((stance1, StanceIdle)); wanted.Add((stance1, StanceGuard));
+                wanted.Add((stance2, StanceIdle)); wanted.Add((stance2, StanceGuard));
+                foreach (int id in StanceLocomotion) wanted.Add((stance2, id));
             }
             wanted = wanted.Where(x => src.HkxName(x.Item1, x.Item2) != null).ToList(); // only the clips the source holds
-            foreach (var atk in g.attacks) wanted.Add((atk.File, atk.Id));
-            foreach (var air in g.air) wanted.Add((air.File, air.Id));
+            foreach (var atk in gameParams.attacks) wanted.Add((atk.File, atk.Id));
+            foreach (var air in gameParams.air) wanted.Add((air.File, air.Id));
             var seen = new HashSet<string>();
             // HashSet.Add is false on a repeat, so the first occurrence and its order are kept. Keyed by the clip's
             // name: ("a00", 4000) and ("a000", 4000) are one clip.
@@ -136,30 +136,30 @@ namespace IxleVik.ErPort
             int frames = 0;
             var missing = new List<string>();
             var frameLocal = new (double[] t, double[] q)[bind.Length];
-            foreach (string nm in namesWanted) {
+            foreach (string clipName in namesWanted) {
                 // Names look like "a000_004000": characters 1–3 give the anim number, from 5 on
                 // the clip id. So this gives anim "a00" and id 4000, while "a125_032500" gives
                 // "a125" and 32500.
-                string anim = $"a{int.Parse(nm.Substring(1, 3)):00}";
-                long raw = long.Parse(nm.Substring(5));
-                string hx = src.HkxName(anim, raw) ?? (src.Hkx.ContainsKey(nm) ? nm : null);
+                string anim = $"a{int.Parse(clipName.Substring(1, 3)):00}";
+                long clipId = long.Parse(clipName.Substring(5));
+                string hkx = src.HkxName(anim, clipId) ?? (src.Hkx.ContainsKey(clipName) ? clipName : null);
                 // A missing clip still gets a record (name, blend 0, zero frames) so the record
                 // count matches the header.
-                if (hx == null) { missing.Add(nm); Str(nm); w.Write(0f); w.Write(0); continue; }
-                var an = new ErHavok.Animation(src.Hkx[hx]);
+                if (hkx == null) { missing.Add(clipName); Str(clipName); w.Write(0f); w.Write(0); continue; }
+                var animation = new ErHavok.Animation(src.Hkx[hkx]);
                 double blend;
-                try { blend = ErExtract.BlendFrames(src, anim, raw); } catch { blend = 0; }
+                try { blend = ErExtract.BlendFrames(src, anim, clipId); } catch { blend = 0; }
                 // Samples at i/30 s for i = 0..n-1. If FramesAt30 returns 30, that is 31 samples
                 // from 0 through 1.0 s.
-                int n = an.FramesAt30() + 1;
-                Str(nm); w.Write((float)blend); w.Write(n);
+                int n = animation.FramesAt30() + 1;
+                Str(clipName); w.Write((float)blend); w.Write(n);
                 for (int i = 0; i < n; i++) {
                     // Bones the clip doesn't animate stay on bind rather than inheriting the previous frame's pose.
                     Array.Copy(bind, frameLocal, bind.Length);
-                    var pose = an.SampleSeconds(i / 30.0);
-                    // an.Bones maps each track to its skeleton bone index; tracks beyond the
+                    var pose = animation.SampleSeconds(i / 30.0);
+                    // animation.Bones maps each track to its skeleton bone index; tracks beyond the
                     // sampled pose are ignored.
-                    for (int b = 0; b < an.Bones.Length && b < pose.Count; b++) frameLocal[an.Bones[b]] = pose[b];
+                    for (int b = 0; b < animation.Bones.Length && b < pose.Count; b++) frameLocal[animation.Bones[b]] = pose[b];
                     var frameModel = Model(frameLocal);
                     // Only rotations are quantized here; positions go out as floats for the
                     // positioned bones alone.
@@ -174,7 +174,7 @@ namespace IxleVik.ErPort
 
         // Clip names of every clip the game fetches.
         public static List<string> ClipNames(ErExtract.Source src,
-                (List<ErExtract.WeaponInfo> weapons, List<ErExtract.Attack> attacks, List<ErExtract.Air> air) g)
-            => WantedClips(src, g).Select(x => ErExtract.ClipName(x.name, x.hash)).ToList();
+                (List<ErExtract.WeaponInfo> weapons, List<ErExtract.Attack> attacks, List<ErExtract.Air> air) gameParams)
+            => WantedClips(src, gameParams).Select(x => ErExtract.ClipName(x.anim, x.id)).ToList();
     }
 }
