@@ -7,7 +7,7 @@ using Xunit;
 
 namespace IxleVik.Tests
 {
-    /// <summary>Issue 3: character data, leveling and the level-up screen.</summary>
+    /// <summary>Character data, leveling and the level-up screen.</summary>
     public class CharacterTests
     {
         private static Player Start()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace IxleVik.Tests
 {
-    /// <summary>Issue 5: talismans, scrolls, items and the combat rules, through the stand-in game.</summary>
+    /// <summary>Talismans, scrolls, items and the combat rules, through the stand-in game.</summary>
     public class CombatTests
     {
         static readonly Vector3 BlackForest = new Vector3(1500f, 30f, 0f), Swamp = new Vector3(2500f, 30f, 0f);

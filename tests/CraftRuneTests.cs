@@ -5,7 +5,7 @@ using Object = UnityEngine.Object;
 
 namespace IxleVik.Tests
 {
-    /// <summary>Issue 13: craft runes are earned in play.</summary>
+    /// <summary>Craft runes are earned in play.</summary>
     public class CraftRuneTests
     {
         internal static Player Start(string cfg = null)

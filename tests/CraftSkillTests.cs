@@ -6,7 +6,7 @@ using Object = UnityEngine.Object;
 
 namespace IxleVik.Tests
 {
-    /// <summary>Issue 14: craft skills, Dexterity and Arcane, the vanilla skill lock and the drink slow act in the game.</summary>
+    /// <summary>Craft skills, Dexterity and Arcane, the vanilla skill lock and the drink slow act in the game.</summary>
     public class CraftSkillTests
     {
         private static int Dropped(string prefab) =>

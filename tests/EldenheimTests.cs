@@ -7,7 +7,7 @@ using Xunit;
 
 namespace IxleVik.Tests
 {
-    /// <summary>Issue 7: with Eldenheim present, IxleVik hands it the combat it covers.</summary>
+    /// <summary>With Eldenheim present, IxleVik hands it the combat it covers.</summary>
     public class EldenheimTests
     {
         private const string CombatOnly = "[Systems]\nSouls Combat Only = true\n";

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace IxleVik.Tests
 {
-    /// <summary>Issue 15: the Elden Ring engine in the game: its master switch, the held weapon's moveset, swings
+    /// <summary>The Elden Ring engine in the game: its master switch, the held weapon's moveset, swings
     /// that land, ground in the start.</summary>
     public class EngineGameTests
     {

@@ -15,7 +15,7 @@ using Quaternion = UnityEngine.Quaternion;
 
 namespace IxleVik.Tests
 {
-    /// <summary>Issue 6: the Elden Ring engine and its data build.</summary>
+    /// <summary>The Elden Ring engine and its data build.</summary>
     public class EngineTests
     {
         // ---- a small character: Master turns everything 90 degrees about Y, the lean bones hang under it ----

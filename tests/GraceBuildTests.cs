@@ -4,7 +4,7 @@ using Xunit;
 
 namespace IxleVik.Tests
 {
-    /// <summary>Issue 10: the grace limit counts the world's graces; a world's own difficulty modifiers.</summary>
+    /// <summary>The grace limit counts the world's graces; a world's own difficulty modifiers.</summary>
     public class GraceBuildTests
     {
         [Fact]

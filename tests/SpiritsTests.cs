@@ -7,7 +7,7 @@ using static IxleVik.Tests.CharacterTests;
 
 namespace IxleVik.Tests
 {
-    /// <summary>Issue 11: spirits called with the Calling Bell, spirits and Talisman Pouches from traders, the level
+    /// <summary>Spirits called with the Calling Bell, spirits and Talisman Pouches from traders, the level
     /// screen's slips, gifts that don't fit.</summary>
     public class SpiritsTests
     {

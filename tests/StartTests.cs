@@ -5,7 +5,7 @@ using Xunit;
 
 namespace IxleVik.Tests
 {
-    /// <summary>Issue 2: the plug-in loads in the stand-in host.</summary>
+    /// <summary>The plug-in loads in the stand-in host.</summary>
     public class StartTests
     {
         [Fact]

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace IxleVik.Tests
 {
-    /// <summary>Issue 12: dual wielding, the Y weapon toggle and lock-on; guard break, proc kills and attack stamina.</summary>
+    /// <summary>Dual wielding, the Y weapon toggle and lock-on; guard break, proc kills and attack stamina.</summary>
     public class WieldTests
     {
         const string CombatOnly = "[Systems]\nSouls Combat Only = true\n";

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace IxleVik.Tests
 {
-    /// <summary>Issue 4: Sites of Grace, the world rules and the settings pages.</summary>
+    /// <summary>Sites of Grace, the world rules and the settings pages.</summary>
     public class WorldTests
     {
         internal static Player Start(bool eldenRing = true)

@@ -162,8 +162,8 @@ namespace IxleVik
         {
             private static void Postfix(Smelter __instance, Humanoid user, bool __result, List<string> ___m_queue)
             {
-                var added = __result && Local(user) ? __instance.m_conversion.Find(c => c.m_from.name == ___m_queue.Last()) : null;
-                if (added != null) Pay(Plugin.EarnSmelt.Value * (1 + Tier(added.m_to.name)));
+                var conversion = __result && Local(user) ? __instance.m_conversion.Find(c => c.m_from.name == ___m_queue.Last()) : null;
+                if (conversion != null) Pay(Plugin.EarnSmelt.Value * (1 + Tier(conversion.m_to.name)));
             }
         }
 

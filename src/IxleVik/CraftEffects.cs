@@ -24,7 +24,7 @@ namespace IxleVik
         /// <summary>Cooking: a station's or cauldron's food comes twice.</summary>
         public static bool CookTwice() => Roll(Share(CraftSkill.Cooking, Plugin.CookingDoublePerPoint));
 
-        private static float Less(float use, CraftSkill skill, ConfigEntry<float> perPoint) => use * Mathf.Max(0f, 1f - Share(skill, perPoint));
+        private static float Less(float amount, CraftSkill skill, ConfigEntry<float> perPoint) => amount * Mathf.Max(0f, 1f - Share(skill, perPoint));
 
         // Crafting and building may hand each material back.
         [HarmonyPatch(typeof(Player), nameof(Player.ConsumeResources))]

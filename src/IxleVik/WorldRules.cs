@@ -159,14 +159,14 @@ namespace IxleVik
         /// local player's stands for the strongest nearby.</summary>
         internal static float Bonus(Character enemy, float perPlayer, float perLevel, float perBoss)
         {
-            float b = 0f;
+            float percent = 0f;
             if (Players.Value)
-                b += Mathf.Max(0, Player.s_players.Count(p => Vector3.Distance(p.transform.position, enemy.transform.position) < 100f) - 1) * perPlayer;
+                percent += Mathf.Max(0, Player.s_players.Count(p => Vector3.Distance(p.transform.position, enemy.transform.position) < 100f) - 1) * perPlayer;
             if (Level.Value)
-                b += Mathf.Min((RhPlayers.LocalLevel() - 1) * perLevel, LevelCap.Value);
+                percent += Mathf.Min((RhPlayers.LocalLevel() - 1) * perLevel, LevelCap.Value);
             if (Bosses.Value)
-                b += ZoneSystem.instance.GetGlobalKeys().Count(k => k.StartsWith("defeated_")) * perBoss;
-            return b / 100f;
+                percent += ZoneSystem.instance.GetGlobalKeys().Count(k => k.StartsWith("defeated_")) * perBoss;
+            return percent / 100f;
         }
 
         [HarmonyPatch(typeof(Character), "RPC_Damage")]
